@@ -1,0 +1,618 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using WG.Common.Extentions;
+using WG.common.logger;
+using WG.common.xmltv;
+using System.Xml;
+
+namespace Xmltv {
+	partial class LocalDbRebuilder {
+		public partial class ShowRecord {
+			public void ParseShowXml(XmlNode xm_node) {
+				showIdArray = new string[1];
+				XmlNodeList xml_node;
+				XmlNode showid_node = xm_node.SelectSingleNode("showid");
+				if (showid_node != null) {
+					showIdArray[0] = showid_node.InnerText;
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "ShowId = " + showIdArray[0]);
+				}
+
+				xml_node = xm_node.SelectNodes("episodeid");
+				if (xml_node.Count != 0) {
+					currentShow.episode_id = xml_node[0].InnerText;
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "EpisodeId = " + currentShow.episode_id);
+				}
+
+				xml_node = xm_node.SelectNodes("episode-num");
+				if (xml_node.Count != 0) {
+					currentShow.episode = xml_node[0].InnerText;
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Episode = " + currentShow.episode);
+				}
+
+				xml_node = xm_node.SelectNodes("episode-num-absolute");
+				if (xml_node.Count != 0) {
+					currentShow.episodeabsolute = xml_node[0].InnerText;
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "EpisodeAbsolute = " + currentShow.episodeabsolute);
+				}
+
+				currentShow.title = "";
+				xml_node = xm_node.SelectNodes("titles/title");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode ether_title in xml_node) {
+						currentShow.title += "|" + ether_title.InnerText;
+					}
+
+					if (currentShow.title.StartsWith("|")) {
+						currentShow.title = currentShow.title.Substring(1, currentShow.title.Length - 1);
+					}
+
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Title = " + currentShow.title);
+				}
+
+				xml_node = xm_node.SelectNodes("sub-title");
+				if (xml_node.Count != 0) {
+					currentShow.subtitle = xml_node[0].InnerText;
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Subtitle = " + currentShow.subtitle);
+				}
+
+				xml_node = xm_node.SelectNodes("star-rating");
+				if (xml_node.Count != 0) {
+					currentShow.starrating = xml_node[0].InnerText;
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Starrating = " + currentShow.starrating);
+					if (xml_node[0].Attributes["votes"] != null) {
+						currentShow.starratingvotes = xml_node[0].Attributes["votes"].Value;
+						Log.LogRaw(Log.Lvl.Info, ".");
+						Log.LogLine(Log.Lvl.Verbose, "Starratingvotes = " + currentShow.starratingvotes);
+					}
+				}
+
+				xml_node = xm_node.SelectNodes("description");
+				if (xml_node.Count != 0) {
+					currentShow.description = xml_node[0].InnerText;
+					int l = currentShow.description.Length;
+					string dummy = "";
+					if (l > 60) {
+						l = 60;
+						dummy = " ....";
+					}
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Description = " + currentShow.description.Substring(0, l) + dummy);
+				}
+
+				xml_node = xm_node.SelectNodes("credits//director");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode director_node in xml_node) {
+						currentShow.director += "|" + director_node.InnerText;
+					}
+
+					if (currentShow.director.StartsWith("|")) {
+						currentShow.director = currentShow.director.Substring(1, currentShow.director.Length - 1);
+					}
+
+					string prime_director = currentShow.director.Split('|')[0];
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Director = " + prime_director);
+				}
+
+				xml_node = xm_node.SelectNodes("credits//producer");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode producer_node in xml_node) {
+						currentShow.producer += "|" + producer_node.InnerText;
+					}
+
+					if (currentShow.producer.StartsWith("|")) {
+						currentShow.producer = currentShow.producer.Substring(1, currentShow.producer.Length - 1);
+					}
+
+					string prime_producer = currentShow.producer.Split('|')[0];
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Producer = " + prime_producer);
+				}
+
+				xml_node = xm_node.SelectNodes("credits//actor");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode actor_node in xml_node) {
+						currentShow.actor += "|" + actor_node.InnerText;
+					}
+
+					if (currentShow.actor.StartsWith("|")) {
+						currentShow.actor = currentShow.actor.Substring(1, currentShow.actor.Length - 1);
+					}
+
+					string lead_actor = currentShow.actor.Split('|')[0];
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Lead Actor = " + lead_actor, false);
+				}
+
+				xml_node = xm_node.SelectNodes("country");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode country_node in xml_node) {
+						currentShow.country += "|" + country_node.InnerText;
+					}
+
+					currentShow.country = currentShow.country.TrimStart('|');
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Country of origin = " + currentShow.country.Replace("|", " , "));
+				}
+
+				xml_node = xm_node.SelectNodes("date");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode date_node in xml_node) {
+						currentShow.productiondate += "|" + date_node.InnerText;
+					}
+
+					if (currentShow.productiondate.StartsWith("|")) {
+						currentShow.productiondate = currentShow.productiondate.Substring(1, currentShow.productiondate.Length - 1);
+					}
+
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Productiondate = " + currentShow.productiondate);
+				}
+
+				xml_node = xm_node.SelectNodes("commentsummaries//commentsummary");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode commentsummary_node in xml_node) {
+						currentShow.commentsummary += commentsummary_node.InnerText + "|";
+					}
+
+					if (currentShow.commentsummary.Contains('|')) {
+						currentShow.commentsummary = currentShow.commentsummary.Substring(0, currentShow.commentsummary.LastIndexOf("|"));
+					}
+
+					string first_commentsummary = currentShow.commentsummary.Split('|')[0];
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "First CommentSummary = " + first_commentsummary);
+				}
+
+				xml_node = xm_node.SelectNodes("review");
+				if (xml_node.Count != 0) {
+					currentShow.review = xml_node[0].InnerText;
+					int l = currentShow.review.Length;
+					string dummy = "";
+					if (l > 60) {
+						l = 60;
+						dummy = " ....";
+					}
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Review = " + currentShow.review.Substring(0, l) + dummy);
+				}
+
+				xml_node = xm_node.SelectNodes("plot");
+				if (xml_node.Count != 0) {
+					currentShow.Plot = xml_node[0].InnerText;
+					int l = currentShow.Plot.Length;
+					string dummy = "";
+					if (l > 60) {
+						l = 60;
+						dummy = " ....";
+					}
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Plot = " + currentShow.Plot.Substring(0, l) + dummy);
+				}
+
+				xml_node = xm_node.SelectNodes("icon");
+				if (xml_node.Count != 0) {
+					if (xml_node[0].Attributes["src"] != null) {
+						currentShow.showicon = xml_node[0].Attributes["src"].Value;
+						int l = currentShow.showicon.Length;
+						string dummy = "";
+						if (l > 60) {
+							l = 60;
+							dummy = " ....";
+						}
+						Log.LogRaw(Log.Lvl.Info, ".");
+						Log.LogLine(Log.Lvl.Verbose, "Show Icon = " + currentShow.showicon.Substring(0, l) + dummy);
+					}
+				}
+
+				xml_node = xm_node.SelectNodes("category");
+				if (xml_node.Count != 0) {
+					foreach (XmlNode category_node in xml_node) {
+						currentShow.category += "|" + category_node.InnerText;
+					}
+
+					currentShow.category = currentShow.category.TrimStart('|');
+					Log.LogRaw(Log.Lvl.Info, ".");
+					Log.LogLine(Log.Lvl.Verbose, "Category = " + currentShow.category.Replace("|", " , "));
+				}
+
+			}
+			public bool FillFromMdb(ShowRequest xn, string site) {
+				bool mh = false;
+				foreach (var info in typeof(IEpisodeInfo<string>).GetProperties()) {
+					var info_ether = currentShow.GetType().GetProperty(info.Name);
+					var Mdb_info = xn.Mdb.GetType().GetProperty(info.Name);
+					Dictionary<int, string[]> Mdb_info_dic = (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null);
+					if (Mdb_info_dic != null) {
+						if (Mdb_info_dic.Count > 0) {
+							bool TempElement = false;
+							foreach (var custom_attri in info.GetPublicCustomAttributes(false).Cast<Attribute>()) {
+								if (custom_attri is WGconsole.TempElement) {
+									TempElement = true;
+									break;
+								}
+							}
+
+							if (TempElement) {
+								foreach (var dic in (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null)) {
+									ConvertedScrubParts = ResolveUrls(dic.Value);
+									if (ActualPage != "") {
+										ElementFormatter.ElementName = "mdb_" + info.Name;
+										string ether_value = info_ether.GetValue(currentShow, null).ToString();
+										string new_element_value = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+										if (ether_value != new_element_value) {
+											info_ether.SetValue(currentShow, ether_value + "|" + new_element_value, null);
+										} else {
+											info_ether.SetValue(currentShow, new_element_value, null);
+										}
+
+										if (info_ether.GetValue(currentShow, null).ToString().StartsWith("|")) {
+											info_ether.SetValue(currentShow, info_ether.GetValue(currentShow, null).ToString().Substring(1, info_ether.GetValue(currentShow, null).ToString().Length - 1), null);
+										}
+
+										if (OperationQueue.Operations.Count > 0) {
+											Dictionary<int, string> urlstoget = FetchElements(typeof(IEpisodeInfo<string>).GetProperties().Select(xc => xc.Name).ToList(), site, "");
+											if (urlstoget.Count != 0) {
+												Dictionary<int, string> dummy_getting_url = new Dictionary<int, string>();
+												int dumbcount = 0;
+												foreach (var element in urlstoget) {
+													if (element.Value.StartsWith("mdb_" + info.Name)) {
+														dummy_getting_url[dumbcount] = element.Value;
+														dumbcount++;
+													}
+												}
+
+												ElementFormatter.RunScript(dummy_getting_url, "Mdb", false);
+												OperationQueue.Operations = ShowRequest.MergeOperations(dummy_getting_url, OperationQueue.Operations);
+											}
+										}
+									}
+								}
+							}
+						}
+					}
+				}
+
+				return mh;
+			}
+			public bool FillAndReport(ShowRequest xn, string site) {
+				bool mh = false;
+				List<string> ung = new List<string>();
+
+				foreach (var info in typeof(IEpisodeInfo<string>).GetProperties()) {
+					var info_ether = currentShow.GetType().GetProperty(info.Name);
+					var Mdb_info = xn.Mdb.GetType().GetProperty(info.Name);
+					Dictionary<int, string[]> Mdb_info_dic = (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null);
+					if (Mdb_info_dic != null) {
+						if (Mdb_info_dic.Count > 0) {
+							bool OnlyScrubIfNotSet = false;
+							bool IsElist = false;
+							foreach (var custom_attri in info.GetPublicCustomAttributes(false).Cast<Attribute>()) {
+								if (custom_attri is WGconsole.IsEpisodeList) {
+									IsElist = true;
+								}
+
+								if (custom_attri is WGconsole.OnlyScrubIfNotSet) {
+									OnlyScrubIfNotSet = true;
+								}
+							}
+
+							if (OnlyScrubIfNotSet && info_ether.GetValue(currentShow, null).ToString() != "") {
+								ung.Add(info.Name);
+							} else if (!IsElist) {
+								foreach (var dic in (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null)) {
+									ConvertedScrubParts = ResolveUrls(dic.Value);
+									ElementFormatter.ElementName = "mdb_" + info.Name;
+									string ether_value = info_ether.GetValue(currentShow, null).ToString();
+									string new_element_value = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+									if (ether_value != new_element_value) {
+										info_ether.SetValue(currentShow, ether_value + "|" + new_element_value, null);
+									} else {
+										info_ether.SetValue(currentShow, new_element_value, null);
+									}
+
+									if (info_ether.GetValue(currentShow, null).ToString().StartsWith("|")) {
+										info_ether.SetValue(currentShow, info_ether.GetValue(currentShow, null).ToString().Substring(1, info_ether.GetValue(currentShow, null).ToString().Length - 1), null);
+									}
+								}
+							}
+						}
+					}
+
+				}
+				currentShow.review = ElementFormatter.ApplyFilterChain(currentShow.review, "", null);
+				if (OperationQueue.Operations.Count > 0) {
+					List<string> getting_urls_ee = typeof(IEpisodeInfo<string>).GetProperties().Select(xc => xc.Name).ToList();
+					foreach (var xn_stuff in ung) {
+						getting_urls_ee.Remove("mdb_" + xn_stuff);
+					}
+
+					Dictionary<int, string> urlstoget = FetchElements(getting_urls_ee, "getelements", "");
+					if (urlstoget.Count != 0) {
+						FillFromMdb(xn, "getelements");
+						ElementFormatter.RunScript(urlstoget, "Mdb", false);
+					}
+
+					OperationQueue.Operations = ShowRequest.MergeOperations(urlstoget, OperationQueue.Operations);
+				}
+
+				if (xn.EpisodeSystem == "onscreen" || xn.EpisodeSystem == "xmltv_ns") {
+					var dfgg = EpisodeNum.Parse("xmltv_ns", currentShow.episode);
+					string fed = "";
+					if (dfgg.Episode > 0 || dfgg.Series > 0) {
+						fed = "xmltv_ns";
+					} else {
+						dfgg = EpisodeNum.Parse("onscreen", currentShow.episode);
+						if (dfgg.Episode > 0 || dfgg.Series > 0) {
+							fed = "onscreen";
+						}
+					}
+
+					if (fed != xn.EpisodeSystem) {
+						dfgg = EpisodeNum.Parse(fed, currentShow.episode);
+						currentShow.episode = dfgg.ToString(xn.EpisodeSystem);
+					}
+				}
+
+				if (site == "series") {
+					currentShow.episode_id = currentShow.episode_id.Split('|')[0];
+				}
+
+				if (currentShow.episode_id != "") {
+					Log.LogLine(Log.Lvl.Verbose, "EpisodeId = " + currentShow.episode_id);
+					mh = true;
+				}
+
+				if (currentShow.episode != "") {
+					Log.LogLine(Log.Lvl.Verbose, "Episode = " + currentShow.episode);
+					mh = true;
+				}
+
+				if (currentShow.episodeabsolute != "") {
+					Log.LogLine(Log.Lvl.Verbose, "EpisodeAbsolute = " + currentShow.episodeabsolute);
+					mh = true;
+				}
+
+				if (currentShow.title != "") {
+					int l = currentShow.title.Length;
+					string dummy = "";
+					if (l > 120) {
+						l = 120;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "Title(s) = " + currentShow.title.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (currentShow.subtitle != "") {
+					Log.LogLine(Log.Lvl.Verbose, "Subtitle = " + currentShow.subtitle);
+					mh = true;
+				}
+
+				if (currentShow.starrating != "") {
+					Log.LogLine(Log.Lvl.Verbose, "Starrating = " + currentShow.starrating);
+					mh = true;
+				}
+
+				if (currentShow.description != "") {
+					int l = currentShow.description.Length;
+					string dummy = "";
+					if (l > 120) {
+						l = 120;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "Description = " + currentShow.description.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (currentShow.actor != "") {
+					int l = currentShow.actor.Length;
+					string dummy = "";
+					if (l > 120) {
+						l = 120;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "Actor(s) = " + currentShow.actor.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (currentShow.director != "") {
+					int l = currentShow.director.Length;
+					string dummy = "";
+					if (l > 120) {
+						l = 120;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "Director(s) = " + currentShow.director.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (currentShow.producer != "") {
+					int l = currentShow.producer.Length;
+					string dummy = "";
+					if (l > 120) {
+						l = 120;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "Producer(s) = " + currentShow.producer.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (currentShow.category != "") {
+					Log.LogLine(Log.Lvl.Verbose, "Category = " + currentShow.category);
+					mh = true;
+				}
+
+				if (currentShow.productiondate != "") {
+					Log.LogLine(Log.Lvl.Verbose, "Productiondate = " + currentShow.productiondate);
+					mh = true;
+				}
+
+				if (currentShow.starratingvotes != "") {
+					Log.LogLine(Log.Lvl.Verbose, "Starratingvotes = " + currentShow.starratingvotes);
+					mh = true;
+				}
+
+				if (currentShow.commentsummary != "") {
+					string first_commentsummary = currentShow.commentsummary.Split('|')[0];
+					Log.LogLine(Log.Lvl.Verbose, "First CommentSummary = " + first_commentsummary);
+					mh = true;
+				}
+
+				if (currentShow.review != "") {
+					int l = currentShow.review.Length;
+					string dummy = "";
+					if (l > 60) {
+						l = 60;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "Review = " + currentShow.review.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (currentShow.Plot != "") {
+					int l = currentShow.Plot.Length;
+					string dummy = "";
+					if (l > 120) {
+						l = 120;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "Plot = " + currentShow.Plot.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (currentShow.showicon != "") {
+					int l = currentShow.showicon.Length;
+					string dummy = "";
+					if (l > 120) {
+						l = 120;
+						dummy = " ....";
+					}
+
+					Log.LogLine(Log.Lvl.Verbose, "ShowIcon = " + currentShow.showicon.Substring(0, l) + dummy);
+					mh = true;
+				}
+
+				if (!mh) {
+					Log.LogLine(Log.Lvl.Info, "No usefull data in MDB site!!");
+				}
+
+				return mh;
+			}
+			private void FillEpisodeLists(ShowRequest xn, out bool matched) {
+				if (xn.Mdb.episodetitlelist != null) {
+					if (xn.Mdb.episodetitlelist.Count == 0) {
+						xn.Mdb.episodetitlelist.Add(0, new string[] {
+							"",
+							""
+						});
+					}
+					foreach (var dic in xn.Mdb.episodetitlelist) {
+						ConvertedScrubParts = ResolveUrls(dic.Value);
+						if (LastError == "The remote server returned a ProtocolError") {
+							Log.LogLine(Log.Lvl.Verbose, "--> " + ShowCatalog.ShowIds[MdbRun] + " not a valid ShowId!");
+							break;
+						}
+
+						ElementFormatter.ElementName = "MdbEpisodeTitleList";
+						currentShow.episodetitlelist = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+					}
+
+					if (OperationQueue.Operations.Count > 0) {
+
+						Dictionary<int, string> urlstoget = FilterOperations(
+							new List<string> { "mdb_episodetitlelist" }.Concat(typeof(IEpisodeInfo<string>).GetProperties().Where(x => x.Name == "episodetitlelist")
+							.Select(x => x.Name)).ToList(), "match", "#", "mdb_episodetitlelist");
+
+						if (urlstoget.Count != 0) {
+							FillFromMdb(xn, "match");
+							ElementFormatter.RunScript(urlstoget, "Mdb", false);
+						}
+
+						OperationQueue.Operations = ShowRequest.MergeOperations(urlstoget, OperationQueue.Operations);
+					}
+				}
+
+				matched = false;
+
+				if (xn.Mdb.episodenumlist != null) {
+					if (xn.Mdb.episodenumlist.Count == 0) {
+						xn.Mdb.episodenumlist.Add(0, new string[] {
+							"",
+							""
+						});
+					}
+					foreach (var dic in xn.Mdb.episodenumlist) {
+						ConvertedScrubParts = ResolveUrls(dic.Value);
+						if (LastError == "The remote server returned a ProtocolError") {
+							Log.LogLine(Log.Lvl.Verbose, "--> " + ShowCatalog.ShowIds[MdbRun] + " not a valid ShowId!");
+							break;
+						}
+
+						ElementFormatter.ElementName = "MdbEpisodeNumList";
+						currentShow.episodenumlist = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+					}
+					string[] src = ConvertedScrubParts;
+					if (OperationQueue.Operations.Count > 0) {
+						Dictionary<int, string> urlstoget = FetchElements(
+							new List<string> { "mdb_episodenumlist" }.Concat(typeof(IEpisodeInfo<string>).GetProperties().Where(x => x.Name == "episodenumlist")
+							.Select(x => x.Name)).ToList(), "match", "mdb_episodenumlist");
+
+						if (urlstoget.Count != 0) {
+							FillFromMdb(xn, "match");
+							ElementFormatter.RunScript(urlstoget, "Mdb", false);
+						}
+
+						OperationQueue.Operations = ShowRequest.MergeOperations(urlstoget, OperationQueue.Operations);
+					}
+
+					if (currentShow.episodenumlist != "") {
+						string scr;
+						if (src[0].Contains("pattern")) {
+							scr = ElementProcessor.ApplyOperation(src[0], "pattern=\"(.*)\"", "", ElementProcessor.CaptureGroup.SingleText, ElementProcessor.CaseMode.Singleline, false, "|");
+						} else {
+							scr = "S'S1'.Ep'E1'";
+						}
+						if (scr != "") {
+							string url_fixing = null;
+							string retu_url = "";
+							foreach (string url_fix_episum in currentShow.episodenumlist.Split('|')) {
+								try {
+									var luls = EpisodeNum.Parse("onscreen", url_fix_episum.Trim(), scr);
+									retu_url = luls.ToString("onscreen");
+									if (luls.Series >= 0) {
+										matched = true;
+									}
+								} catch (Exception) {
+									retu_url = "..";
+								}
+								if (retu_url != "") {
+									url_fixing = url_fixing + retu_url + "|";
+								}
+							}
+							currentShow.episodenumlist = url_fixing;
+							if (currentShow.episodenumlist == null) {
+								currentShow.episodenumlist = "";
+							}
+						}
+					}
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,650 @@
+using System;
+using System.Threading.Tasks;
+using WG.common.logger;
+
+namespace Xmltv
+{
+	internal partial class LocalDbRebuilder
+	{
+		public partial class ShowRecord
+		{
+			/// <summary>
+			/// resolves the url parameters and loads the mdb pages
+			/// </summary>
+			public string[] ResolveUrls(string[] o)
+			{
+				encoderSettings.Encoder[1] = currentSite.Encoder[1];
+
+				string[] res = null;
+				if (o != null)
+				{
+					res = new string[o.Length - 1];
+					int pos = 0;
+					for (int i = 0; i < o.Length; ++i)
+					{
+						if (i == 1)
+						{
+							switch (o[1])
+							{
+								case "primary": LastError = primaryPage; break;
+								case "p1":
+									if (mdbP1Text == "")
+									{
+										LoadPages(currentSite, "p1");
+										if (Page1HasData)
+										{
+											if (UrlP1.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb1_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb1_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb1_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP1Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb1_Spl.Format);
+													string Url_p1_tmp = currentMatch.UrlP1.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP1[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_1 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p1_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP1Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP1Text = channelCache.auk(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP1Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP1Text = mdbP1Text.Replace("|", "!?!?!");
+									mdbP1Text = mdbP1Text.Replace("\n", "\r");
+									LastError = mdbP1Text;
+									break;
+								case "p2":
+									if (mdbP2Text == "")
+									{
+										LoadPages(currentSite, "p2");
+										if (Page2HasData)
+										{
+											if (UrlP2.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb2_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb2_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb2_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP2Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb2_Spl.Format);
+													string Url_p2_tmp = currentMatch.UrlP2.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP2[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_2 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p2_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP2Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP2Text = channelCache.auk(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP2Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP2Text = mdbP2Text.Replace("|", "!?!?!");
+									mdbP2Text = mdbP2Text.Replace("\n", "\r");
+									LastError = mdbP2Text;
+									break;
+								case "p3":
+									if (mdbP3Text == "")
+									{
+										LoadPages(currentSite, "p3");
+										if (Page3HasData)
+										{
+											if (UrlP3.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb3_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb3_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb3_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP3Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb3_Spl.Format);
+													string Url_p3_tmp = currentMatch.UrlP3.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP3[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_3 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p3_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP3Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP3Text = channelCache.auk(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP3Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP3Text = mdbP3Text.Replace("|", "!?!?!");
+									mdbP3Text = mdbP3Text.Replace("\n", "\r");
+									LastError = mdbP3Text;
+									break;
+								case "p4":
+									if (mdbP4Text == "")
+									{
+										LoadPages(currentSite, "p4");
+										if (Page4HasData)
+										{
+											if (UrlP4.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb4_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb4_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb4_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP4Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb4_Spl.Format);
+													string Url_p4_tmp = currentMatch.UrlP4.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP4[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_4 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p4_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP4Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP4Text = channelCache.auk(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP4Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP4Text = mdbP4Text.Replace("|", "!?!?!");
+									mdbP4Text = mdbP4Text.Replace("\n", "\r");
+									LastError = mdbP4Text;
+									break;
+								case "p5":
+									if (mdbP5Text == "")
+									{
+										LoadPages(currentSite, "p5");
+										if (Page5HasData)
+										{
+											if (UrlP5.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb5_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb5_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb5_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP5Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb5_Spl.Format);
+													string Url_p5_tmp = currentMatch.UrlP5.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP5[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_5 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p5_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP5Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP5Text = channelCache.auk(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP5Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP5Text = mdbP5Text.Replace("|", "!?!?!");
+									mdbP5Text = mdbP5Text.Replace("\n", "\r");
+									LastError = mdbP5Text;
+									break;
+								case "p6":
+									if (mdbP6Text == "")
+									{
+										LoadPages(currentSite, "p6");
+										if (Page6HasData)
+										{
+											if (UrlP6.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb6_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb6_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb6_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP6Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb6_Spl.Format);
+													string Url_p6_tmp = currentMatch.UrlP6.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP6[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_6 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p6_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP6Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP6Text = channelCache.auk(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP6Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP6Text = mdbP6Text.Replace("|", "!?!?!");
+									mdbP6Text = mdbP6Text.Replace("\n", "\r");
+									LastError = mdbP6Text;
+									break;
+								case "p7":
+									if (mdbP7Text == "")
+									{
+										LoadPages(currentSite, "p7");
+										if (Page7HasData)
+										{
+											if (UrlP7.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb7_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb7_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb7_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP7Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb7_Spl.Format);
+													string Url_p7_tmp = currentMatch.UrlP7.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP7[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_7 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p7_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP7Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP7Text = channelCache.auk(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP7Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP7Text = mdbP7Text.Replace("|", "!?!?!");
+									mdbP7Text = mdbP7Text.Replace("\n", "\r");
+									LastError = mdbP7Text;
+									break;
+								case "p8":
+									if (mdbP8Text == "")
+									{
+										LoadPages(currentSite, "p8");
+										if (Page8HasData)
+										{
+											if (UrlP8.Contains("'subpage'"))
+											{
+												int i_first_page = 0;
+												if (currentSite.UrlMdb8_Spl.CountText != "")
+												{
+													int.TryParse(ResolveParameter(currentSite.UrlMdb8_Spl.CountText), out i_first_page);
+												}
+												else { i_first_page = currentSite.UrlMdb8_Spl.Count; }
+												if (i_first_page > 60)
+												{
+													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													i_first_page = 60;
+												}
+												mdbP8Text = "";
+												string tmp;
+												int ISubPage = 1;
+												while (ISubPage <= i_first_page)
+												{
+													tmp = "";
+													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb8_Spl.Format);
+													string Url_p8_tmp = currentMatch.UrlP8.Replace("'subpage'", ISubPagef);
+													if (currentSite.UrlMdbP8[0].Contains("debug"))
+													{
+														if (ISubPage == 1)
+														{
+															Log.LogLine(Log.Lvl.Info, "Url_Mdp_8 Subpages :", Log.OutputType.File);
+														}
+														Log.LogLine(Log.Lvl.Info, Url_p8_tmp, Log.OutputType.File);
+													}
+													if (currentSite.GrabEngine == "legacy")
+													{
+														tmp = channelCache.auk(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													}
+													else if (currentSite.GrabEngine == "httpclient")
+													{
+														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														taskNg_d.Wait();
+														tmp = taskNg_d.Result;
+													}
+													if (tmp.Contains("The remote server returned a ProtocolError"))
+													{
+														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
+													}
+													mdbP8Text += tmp;
+													++ISubPage;
+												}
+											}
+											else
+											{
+												if (currentSite.GrabEngine == "legacy")
+												{
+													mdbP8Text = channelCache.auk(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+												}
+												else if (currentSite.GrabEngine == "httpclient")
+												{
+													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													taskNg_d.Wait();
+													mdbP8Text = taskNg_d.Result;
+												}
+											}
+										}
+									}
+									mdbP8Text = mdbP8Text.Replace("|", "!?!?!");
+									mdbP8Text = mdbP8Text.Replace("\n", "\r");
+									LastError = mdbP8Text;
+									break;
+							}
+						}
+						else
+						{
+							res[pos] = ResolveParameter(o[i]);
+							pos++;
+						}
+					}
+				}
+				return res;
+			}
+
+			private string ResolveParameter(string s)
+			{
+				string res = s;
+				bool isTranslated = false;
+				s = s.Trim(new char[] { '\'' });
+				switch (s)
+				{
+					case "mdb_show_id":
+					case "show_id": res = ShowIds == null ? "" : ShowIds[ShowIndex]; isTranslated = true; break;
+					case "mdb_episode_id": res = CurrentShow.episode_id; isTranslated = true; break;
+					case "mdb_episodeabsolute": res = CurrentShow.episodeabsolute; isTranslated = true; break;
+					case "subpage": res = "'subpage'"; isTranslated = true; break;
+					case "mdb_variable_element": res = CurrentShow.variable_element; isTranslated = true; break;
+					case "mdb_temp_1": res = CurrentShow.ScratchValue1; isTranslated = true; break;
+					case "mdb_temp_2": res = CurrentShow.ScratchValue2; isTranslated = true; break;
+					case "mdb_temp_3": res = CurrentShow.ScratchValue3; isTranslated = true; break;
+					case "mdb_temp_4": res = CurrentShow.ScratchValue4; isTranslated = true; break;
+					case "mdb_temp_5": res = CurrentShow.ScratchValue5; isTranslated = true; break;
+					case "mdb_temp_6": res = CurrentShow.ScratchValue6; isTranslated = true; break;
+					case "mdb_temp_7": res = CurrentShow.ScratchValue7; isTranslated = true; break;
+					case "mdb_temp_8": res = CurrentShow.ScratchValue8; isTranslated = true; break;
+					case "mdb_temp_9": res = CurrentShow.ScratchValue9; isTranslated = true; break;
+				}
+				if (res == "")
+				{
+					if (!isTranslated) { res = s; }
+					else if (s != "") { res = "'" + s + "'"; }
+				}
+				return res;
+			}
+		}
+	}
+}
