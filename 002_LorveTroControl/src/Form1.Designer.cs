@@ -1,9 +1,3 @@
-using System.Diagnostics;
-using System.Runtime.InteropServices.JavaScript;
-using System.Text.Json;
-using System.Xml.Linq;
-using System.Net.Sockets;
-
 namespace LorveTroControl;
 
 public partial class Form1 : Form
@@ -24,9 +18,44 @@ public partial class Form1 : Form
     private TableLayoutPanel tableLayoutPanel3;
     private TabPage tabPage5;
     
+    private System.ComponentModel.IContainer components = null;
+    private ToolTip toolTip;
+    private TableLayoutPanel panel2Table;
+    private DataGridView settingsGrid;
+    private DataGridView channelGrid;
+    private Panel editorPanel;
+    private StatusStrip statusStrip;
+    private ToolStripStatusLabel statusLabel;
+    private System.Windows.Forms.Timer collapseTimer;
+    private TextBox txtUsername;
+    private TextBox txtPassword;
+    private Button btnLoadVpn;
+    private Button btnSaveVpn;
+    private Button btnLoadLorveTroConfig;
+    private Button btnLoadOvpnFiles;
+    private DataGridView dgvSites;
+    private Button btnXmlToolsSource;
+    private Button btnXmlToolsLoad;
+    private Button btnXmlToolsSave;
+    private Button btnXmlToolsMerge;
+    private TextBox txtSourceXml;
+    private TextBox tbLogoFile;
+    private ComboBox cbTimezone;
+    private ListBox lbMergeFiles;
+    private CheckBox chkRunOnConsoleStart;
+    private CheckBox chkIncludeStars;
+    private DataGridView dgvXmlToolsSites;
+    private ImageList imgSeverity;
+    private DataGridView dgvEpgDebugger;
+    private ListView lvEpgMessages;
+    private Button btnEpgValidate;
+    private Button btnEpgCompare;
+    private Button btnEpgExport;
+
     private void InitializeComponent()
     {
-        System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Form1));
+        components = new System.ComponentModel.Container();
+        toolTip = new ToolTip(components);
         tabControl1 = new TabControl();
         tabPage1 = new TabPage();
         splitContainer1 = new SplitContainer();
@@ -278,10 +307,8 @@ public partial class Form1 : Form
         // 
         AutoScaleDimensions = new SizeF(9F, 21F);
         AutoScaleMode = AutoScaleMode.Font;
-        AutoSize = true;
         ClientSize = new Size(1337, 522);
         Controls.Add(tabControl1);
-        this.Icon = (System.Drawing.Icon)resources.GetObject("$this.Icon");
         Name = "Form1";
         Text = "WG++ Interface";
         Load += Form1_Load;
@@ -301,233 +328,12 @@ public partial class Form1 : Form
         ResumeLayout(false);
     }
 
-    private void ak( string comp, string sev, string msg ) {
-        LogRun( comp, sev, msg );
-    }
-  
-    public static class RunFinalizer
+    protected override void Dispose(bool disposing)
     {
-        public static void RestoreAndFinalize( string backupPath, string configFile, string tempDir, string outputFile, Action<string, string, string> log)
+        if (disposing && (components != null))
         {
-            try
-            {
-                // 1) Restore original config.xml
-                if ( File.Exists( backupPath ) ) {
-                    File.Copy( backupPath, configFile, overwrite: true );
-                    log( "CFG", "INFO", "Original configuration file restored." );
-                    try {
-                        File.Delete( backupPath );
-                        log( "CFG", "INFO", "Deleted backup configuration file." );
-                    } catch ( Exception exDel ) {
-                        log( "CFG", "WARN", "Could not delete backup config: " + exDel.Message );
-                    }
-                }
-                else {
-                    log( "CFG", "INFO", "No backup config found to restore." );
-                }
-
-                // 2) Load the restored config XML
-                XDocument configDoc = XDocument.Load( configFile );
-
-                // 3) Clean up stale .xml files in your temp folder
-                CleanTempDirectory( tempDir, configDoc, log );
-
-                // 4) Merge remaining temp .xml files into the output file
-                MergeXmlTvFiles( tempDir, outputFile, log );
-
-                log( "CFG", "INFO", $"Final merged guide saved → {outputFile}" );
-            } catch ( Exception ex ) {
-                log( "CFG", "ERROR", "Finalization failed: " + ex.Message );
-            }
+            components.Dispose();
         }
-
-        private static void CleanTempDirectory( string tempDir, XDocument configDoc, Action<string, string, string> log)
-        {
-            var validSites = new HashSet<string>( configDoc.Descendants( "channel" )
-                    .Select( ch => ( string )ch.Attribute( "site" ) ?? "" )
-                    .Where( site => !string.IsNullOrWhiteSpace( site ) ),
-                StringComparer.OrdinalIgnoreCase
-            );
-
-            foreach ( var file in Directory.GetFiles( tempDir, "*.xml" ) ) {
-                var name = Path.GetFileNameWithoutExtension( file );
-                if ( !validSites.Contains( name ) ) {
-                    try {
-                        File.Delete( file );
-                        log( "CFG", "INFO", $"Removed stale temp file '{file}' (site no longer in config)." );
-                    } catch ( Exception ex ) {
-                        log( "CFG", "ERROR", $"Failed to delete stale file '{file}': {ex.Message}" );
-                    }
-                }
-            }
-        }
-
-        private static void MergeXmlTvFiles( string tempDir, string finalOutputPath, Action<string, string, string> log )
-        {
-            var merged = new XElement( "tv",
-                new XAttribute( "generator-info-name", "LorveTro+Plus/w MDB & REX Postprocess -- Sam Doe" ),
-                new XAttribute( "generator-info-url", "http://www.lorvetroplus.com" )
-            );
-            var mergedDoc = new XDocument( merged );
-
-            var allChannels = new List<XElement>();
-            var allProgs = new List<XElement>();
-
-            foreach ( var file in Directory.GetFiles( tempDir, "*.xml" ) ) {
-                try {
-                    var src = XDocument.Load( file );
-                    allChannels.AddRange( src.Descendants( "channel" ).Select(ch => new XElement( ch )) );
-                    allProgs.AddRange( src.Descendants( "programme" ).Select(pr => new XElement( pr )) );
-                    log( "CFG", "INFO", "Merged " + file );
-                } catch( Exception ex ) {
-                    log( "CFG", "ERROR", $"Error merging {file}: {ex.Message}" );
-                }
-            }
-
-            foreach ( var chan in allChannels ) mergedDoc.Root.Add( chan );
-            foreach ( var prog in allProgs )    mergedDoc.Root.Add( prog );
-
-            mergedDoc.Save( finalOutputPath );
-        }
-    }
-    
-    
-    public static class LorveTroResolver
-    {
-        /// <summary>
-        /// Resolve exe & config paths:
-        ///  1) If overrides supplied, use them.
-        ///  2) Else on Windows, use default install & LocalAppData.
-        ///  3) Else on Linux/macOS, default to the application directory for both.
-        /// </summary>
-        public static (string Exe, string ConfigDir, string ConfigFile)
-            Resolve(string userExeOverride = null, string userConfigOverride = null)
-        {
-            // 1) user-specified
-            if ( !string.IsNullOrEmpty( userExeOverride ) && !string.IsNullOrEmpty( userConfigOverride ) ) {
-                var cFile = Path.Combine( userConfigOverride, "LorveTro++.config.xml" );
-                return ( userExeOverride, userConfigOverride, cFile );
-            }
-
-            // 2) Windows defaults
-            if ( OperatingSystem.IsWindows() ) {
-                // exe
-                var exe = Environment.Is64BitOperatingSystem
-                    ? @"C:\Program Files (x86)\WebGrab+Plus\bin\LorveTro+Plus.exe"
-                    : @"C:\Program Files\LorveTro+Plus\bin\LorveTroPlus.exe";
-
-                // config under %LOCALAPPDATA%\WebGrab+Plus
-                var localRoot = Environment.GetFolderPath(
-                    Environment.SpecialFolder.LocalApplicationData );
-                var configDir = Path.Combine( localRoot, "LorveTro+Plus" );
-                var configFile = Path.Combine( configDir, "LorveTro++.config.xml" );
-
-                return ( exe, configDir, configFile );
-            }
-
-            // 3) Linux/macOS default: executable & config in the application directory
-            {
-                var exe = "LorveTro+Plus.exe";  // relative name on PATH
-                var cwd = AppDomain.CurrentDomain.BaseDirectory;
-                var configFile = Path.Combine( cwd, "LorveTro++.config.xml" );
-                return ( exe, cwd, configFile );
-            }
-        }
-    }
-
-#pragma warning restore CA1416
-    
-    public partial class SearchResultsForm : Form
-    {
-        private readonly Func<string, string, int, int, SearchResultBatch> _search;
-        private readonly string  _channel, _country;
-        private int              _offset, _batchSize, _totalCount;
-        private RichTextBox      _box;
-        private Button           _btnNext, _btnBack;
-        private Label            _lblPage;
-
-        public SearchResultsForm(
-            SearchResultBatch initialBatch,
-            string             channel,
-            string             country,
-            Func<string, string, int, int, SearchResultBatch> search,
-            int                batchSize = 100)
-        {
-            _search      = search;
-            _channel     = channel;
-            _country     = country;
-            _batchSize   = batchSize;
-            _offset      = 0;
-            _totalCount  = initialBatch.TotalCount;
-
-            // — results view —
-            _box = new RichTextBox {
-                ReadOnly   = true,
-                Dock       = DockStyle.Fill,
-                WordWrap   = false,
-                Font       = new Font("Consolas", 10f),
-                BackColor  = Color.Black,
-                ForeColor  = Color.White
-            };
-
-            // — context menu —
-            var ctx = new ContextMenuStrip();
-            ctx.Items.Add("Copy", null,
-                ( s, e ) => {
-                    if ( !string.IsNullOrEmpty( _box.SelectedText ) )
-                        Clipboard.SetText( _box.SelectedText );
-                });
-            ctx.Items.Add("Select All", null,
-                ( s, e ) => _box.SelectAll());
-            _box.ContextMenuStrip = ctx;
-
-            // — paging panel —
-            _btnBack = new Button { Text = "Back",  Width = 80, Dock = DockStyle.Left };
-            _btnNext = new Button { Text = "Next",  Width = 80, Dock = DockStyle.Right };
-            _lblPage  = new Label { Text = "Page 1", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter };
-
-            var pagerPanel = new Panel {
-                Dock   = DockStyle.Bottom,
-                Height = 40
-            };
-            pagerPanel.Controls.Add(_btnBack);
-            pagerPanel.Controls.Add(_lblPage);
-            pagerPanel.Controls.Add(_btnNext);
-
-            // — compose form —
-            Text   = "Search Results";
-            Width  = 1200;
-            Height = 800;
-            Controls.Add(_box);
-            Controls.Add(pagerPanel);
-
-            // initial highlight
-            ApplySyntaxHighlighting(_box, initialBatch.ResultsText);
-            UpdatePagerLabel();
-
-            // disable Back on first page
-            _btnBack.Enabled = false;
-
-            // wire up
-            _btnNext.Click += BtnNext_Click;
-            _btnBack.Click += BtnBack_Click;
-        }
-
-        private void BtnNext_Click(object? sender, EventArgs e)
-        {
-            int totalPages = ( _totalCount + _batchSize - 1 ) / _batchSize;
-            if ( ( _offset / _batchSize ) + 1 >= totalPages ) {
-                // on last page
-                _btnNext.Enabled = false;
-                return;
-            }
-
-            _offset += _batchSize;
-            var batch = _search(_channel, _country, _batchSize, _offset);
-            ApplySyntaxHighlighting(_box, batch.ResultsText);
-            UpdatePagerLabel();
-            _btnBack.Enabled = _offset > 0;
-            _btnNext.Enabled = ( _offset / _batchSize ) + 1 < totalPages;
-        }
+        base.Dispose(disposing);
     }
 }

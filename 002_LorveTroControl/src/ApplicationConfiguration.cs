@@ -1,0 +1,11 @@
+namespace LorveTroControl
+{
+    internal static class ApplicationConfiguration
+    {
+        public static void Initialize()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+        }
+    }
+}
