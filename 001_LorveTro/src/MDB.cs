@@ -759,7 +759,7 @@ namespace Xmltv
                                 desc = desc.TrimEnd().ToLowerInvariant();
                                 category = category.TrimEnd().ToLowerInvariant();
                                 xmlTv = xmlTv.Replace(".", " ").Replace(",", " ");
-                                xmlTv = ElementFormatter.TransformText(xmlTv, "lower", null);
+                                xmlTv = programFilter.ApplyFilterChain(xmlTv, "lower", null);
                             }
                         }
 

@@ -12,21 +12,28 @@ namespace Xmltv
 	{
 		public enum CaptureGroup
 		{
-			FirstSlot,
-			SecondSlot,
-			ThirdSlot,
-			FourthSlot,
-			FifthSlot,
-			SixthSlot,
-			SeventhSlot
+			Regex,
+			mynumber,
+			explodecharacter,
+			explodeWords,
+			explodesentence,
+			explodeline,
+			First = Regex, FirstHit = Regex, Sub = Regex, Whole = Regex, Ignore = Regex, SingleText = Regex,
+			SeventhSlot = mynumber,
+			Char = explodecharacter,
+			Word = explodeWords,
+			Sentence = explodesentence,
+			Paragraph = explodeline
 		}
 
 		public enum CaseMode
 		{
-			FirstMode,
-			SecondMode,
-			ThirdMode,
-			FourthMode
+			keep,
+			remove,
+			replace,
+			Capture = keep, Substring = keep, Trim = keep, Sensitive = keep, Ignore = keep, OnNoMatch = keep, NoReverse = keep, Singleline = keep,
+			Remove = remove, Insensitive = remove,
+			Replace = replace
 		}
 
 		public partial class DateTimeParser
@@ -66,7 +73,7 @@ namespace Xmltv
 				label = ""; 
 			}
 
-			public DateTimeParser(DateTime date, Channel channel)
+			public DateTimeParser(DateTime date, SiteGrabber channel)
 			{
 				firstDay = channel.ScrubStrings.FirstDay;
 				baseDay = date.Date.Add(TimeSpan.FromDays(-firstDay));
@@ -87,11 +94,11 @@ namespace Xmltv
 				label = "";
 				formatText = channel.ScrubStrings.StartPattern;
 				allowNull = channel.ScrubStrings.DebugStartPattern;
-				any = channel.ScrubStrings.StopPattern;
+				patternText = channel.ScrubStrings.StopPattern;
 				debugStopFlag = channel.ScrubStrings.DebugStopPattern;
 			}
 
-			public void ApplyStartAlternative(ElementProcessor element, Channel channel)
+			public void ApplyStartAlternative(ElementProcessor element, SiteGrabber channel)
 			{
 				label = "";
 				if (element.StartAlternative != "")
@@ -120,7 +127,7 @@ namespace Xmltv
 					{
 						if (count == 0)
 						{
-							this.aob(element, channel);
+							this.ApplyIndexDate(element, channel);
 						}
 						if (formatText != null)
 						{
@@ -133,7 +140,7 @@ namespace Xmltv
 						currentStart = ParseDateTimeOrFail(startText, activeCulture, "starttime from detail", channel);
 						if (debug)
 						{
-							Log.LogLine(Log.Lvl._1, "Converted to: \n" + currentStart.ToString(activeCulture), toscreen: true);
+							Log.LogLine(Log.Lvl._1, "Converted to: \n" + currentStart.ToString(activeCulture), include_program_name: true);
 						}
 						currentStart = currentStart.Add(baseDay - currentStart.Date);
 					}
@@ -151,7 +158,7 @@ namespace Xmltv
 						currentStart = ParseDateTimeOrFail(startText, activeCulture, "startdatetime from detail", channel);
 						if (debug)
 						{
-							Log.LogLine(Log.Lvl._1, "Converted to: \n" + currentStart.ToString(activeCulture), toscreen: true);
+							Log.LogLine(Log.Lvl._1, "Converted to: \n" + currentStart.ToString(activeCulture), include_program_name: true);
 						}
 						baseDay = currentStart.Date;
 					}
@@ -168,8 +175,8 @@ namespace Xmltv
 					{
 						isFlagged = true;
 						isHidden = false;
-						string stopText = this.ScrubTimeString(element.StopAlternative, element, any, debugStopFlag);
-						if (any != null)
+						string stopText = this.ScrubTimeString(element.StopAlternative, element, patternText, debugStopFlag);
+						if (patternText != null)
 						{
 							activeCulture = culture;
 						}
@@ -180,7 +187,7 @@ namespace Xmltv
 						currentStop = ParseDateTimeOrFail(stopText, activeCulture, "stoptimetime from detail", channel);
 						if (channel.ScrubStrings.Stop[0].Contains("debug"))
 						{
-							Log.LogLine(Log.Lvl._1, "Converted to: \n" + currentStop.ToString(activeCulture), toscreen: true);
+							Log.LogLine(Log.Lvl._1, "Converted to: \n" + currentStop.ToString(activeCulture), include_program_name: true);
 						}
 						if (!HasDatePart(stopText))
 						{
@@ -212,7 +219,7 @@ namespace Xmltv
 				}
 			}
 
-			public void ApplyStopAlternative(ElementProcessor element, Channel channel)
+			public void ApplyStopAlternative(ElementProcessor element, SiteGrabber channel)
 			{
 				label = "";
 				DateTime stop = currentStop;
@@ -326,9 +333,9 @@ namespace Xmltv
 					}
 					catch (Exception ex)
 					{
-						Log.LogLine(Log.Lvl._3, "\n" + ex.Message, toscreen: true);
-						Log.LogLine(Log.Lvl._3, "timepattern   " + pattern + " doesnot fit to", toscreen: true);
-						Log.LogLine(Log.Lvl._3, "time scrubbed " + text, toscreen: true);
+						Log.LogLine(Log.Lvl._3, "\n" + ex.Message, include_program_name: true);
+						Log.LogLine(Log.Lvl._3, "timepattern   " + pattern + " doesnot fit to", include_program_name: true);
+						Log.LogLine(Log.Lvl._3, "time scrubbed " + text, include_program_name: true);
 						return text;
 					}
 				}
@@ -340,7 +347,7 @@ namespace Xmltv
 					}
 					catch (Exception ex)
 					{
-						Log.LogLine(Log.Lvl._3, "\n" + ex.Message, toscreen: true);
+						Log.LogLine(Log.Lvl._3, "\n" + ex.Message, include_program_name: true);
 						return text;
 					}
 				}
@@ -385,7 +392,7 @@ namespace Xmltv
 				return result;
 			}
 
-			public static DateTime ParseDateTimeOrFail(string text, CultureInfo provider, string context, Channel channel)
+			public static DateTime ParseDateTimeOrFail(string text, CultureInfo provider, string context, SiteGrabber channel)
 			{
 				try
 				{
@@ -404,7 +411,7 @@ namespace Xmltv
 				}
 			}
 
-			private static TimeSpan ParseDuration(string text, Channel channel)
+			private static TimeSpan ParseDuration(string text, SiteGrabber channel)
 			{
 				TimeSpan result = TimeSpan.Zero;
 				try
@@ -426,9 +433,9 @@ namespace Xmltv
 				}
 				catch (Exception ex)
 				{
-					Log.LogLine(Log.Lvl._4, "timeSpan parsing error : " + ex.Message, toscreen: true);
-					Log.LogLine(Log.Lvl._4, "duration scrubbed " + text, toscreen: true);
-					Log.LogLine(Log.Lvl._4, "execution stopped", toscreen: true);
+					Log.LogLine(Log.Lvl._4, "timeSpan parsing error : " + ex.Message, include_program_name: true);
+					Log.LogLine(Log.Lvl._4, "duration scrubbed " + text, include_program_name: true);
+					Log.LogLine(Log.Lvl._4, "execution stopped", include_program_name: true);
 					Grabber.Totals.SiteIniSummaries[channel.Channel.Site].DateTimeError = 1;
 					Utils.Wait(5.0);
 					Environment.Exit(1);
@@ -639,7 +646,7 @@ namespace Xmltv
 							valueType = "absolute";
 							valueText = absolute.ToString();
 						}
-						Log.LogLine(Log.Lvl._1, "Argument -" + kind + "- , " + valueType + " value = " + valueText, toscreen: true);
+						Log.LogLine(Log.Lvl._1, "Argument -" + kind + "- , " + valueType + " value = " + valueText, include_program_name: true);
 					}
 					maxElement = total;
 					int lowerLimit = 0;

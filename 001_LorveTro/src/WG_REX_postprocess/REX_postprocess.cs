@@ -424,6 +424,19 @@ namespace Xmltv
                     NoMatchSeries.Add(NoMatchSeries.Count, searchString);
             }
 
+            public void LogSummary()
+            {
+                elapsedTime = DateTime.Now.Subtract(startTime);
+                Log.LogLine(Log.Lvl.MINIMAL, "");
+                Log.LogLine(Log.Lvl.MINIMAL, string.Format("Movies matched : {0} of {1}", MatchedMovies, SelectedMovies));
+                Log.LogLine(Log.Lvl.MINIMAL, string.Format("Series matched : {0} of {1}", MatchedSeries, SelectedSeries));
+                foreach (string title in NoMatchMovies.Values)
+                    Log.LogLine(Log.Lvl.VERBOSE, "No match (movie) : " + title);
+                foreach (string title in NoMatchSeries.Values)
+                    Log.LogLine(Log.Lvl.VERBOSE, "No match (serie) : " + title);
+                Log.LogLine(Log.Lvl.MINIMAL, string.Format("Matching done in {0:hh\\:mm\\:ss}", elapsedTime));
+            }
+
             private int matchedMovieCount;
             private int matchedSeriesCount;
             private int selectedMovieCount;
@@ -630,10 +643,10 @@ namespace Xmltv
                         showElement.AppendChild(subtitleElement);
                     }
 
-                    if ((show.CurrentShow.plot) != "")
+                    if ((show.CurrentShow.Plot) != "")
                     {
                         var plotElement = localDb.CreateElement("plot");
-                        plotElement.InnerText = Utils.StripNonValidXMLCharacters(show.CurrentShow.plot);
+                        plotElement.InnerText = Utils.StripNonValidXMLCharacters(show.CurrentShow.Plot);
                         showElement.AppendChild(plotElement);
                     }
 

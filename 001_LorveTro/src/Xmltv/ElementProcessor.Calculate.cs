@@ -167,7 +167,7 @@ namespace Xmltv
                         }
                         else if (l == "productiondate")
                         {
-                            @as = this.ExtractProductionDate(b, s && !Silent);
+                            @as = ElementProcessor.ExtractProductionDate(b, s && !Silent);
                         }
                         else if (l == "chartodec")
                         {

@@ -30,7 +30,7 @@ namespace Xmltv
             this.skipUnescape = false;
             if (parts[0].Contains("type"))
             {
-                valueType = this.ApplyOperation(parts[0], @"type=(\w+)(?:\s|\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                valueType = ApplyOperation(parts[0], @"type=(\w+)(?:\s|\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
                 if ("" == valueType)
                 {
                     WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.Fatal, string.Format("could not get type from operations {0}", parts[0]));
@@ -40,9 +40,9 @@ namespace Xmltv
             {
                 if (!parts[0].Contains("regexgroupseparator")) {
                     hasSeparator = true;
-                    separator = this.ApplyOperation(parts[0], "separator=\"(.+?)\"", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                    separator = ApplyOperation(parts[0], "separator=\"(.+?)\"", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
                 } else {
-                    regexGroupSeparator = this.ApplyOperation(parts[0], "regexgroupseparator=\"(.+?)\"", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                    regexGroupSeparator = ApplyOperation(parts[0], "regexgroupseparator=\"(.+?)\"", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
                     regexGroupSeparator = regexGroupSeparator.Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t").Replace("!??!", "|");
                     if (regexGroupSeparator.Contains(@"\"))
                         regexGroupSeparator = regexGroupSeparator.Replace(@"\", "");
@@ -50,11 +50,11 @@ namespace Xmltv
             }
             if (parts[0].Contains("style"))
             {
-                style = this.ApplyOperation(parts[0], "style=?(\\S+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                style = ApplyOperation(parts[0], "style=?(\\S+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
             }
             if (parts[0].Contains("format"))
             {
-                format = this.ApplyOperation(parts[0], "format=(\\S+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                format = ApplyOperation(parts[0], "format=(\\S+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
                 if (format.ToLower().StartsWith("timespan") && format.EndsWith("days") && parts.Length > 1
                     && ChannelToUpdate.ScrubStrings.Format_Timespan_New && parts[1].Contains("'config_timespan_days'"))
                 {
@@ -64,7 +64,7 @@ namespace Xmltv
             if (parts[0].Contains("removeduplicates"))
             {
                 removeDuplicates = true;
-                style = this.ApplyOperation(parts[0], "removeduplicates=?(\\S+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                style = ApplyOperation(parts[0], "removeduplicates=?(\\S+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
                 if (style == "")
                 {
                     style = "equal,100";
@@ -73,17 +73,17 @@ namespace Xmltv
                 {
                     style = "equal,100";
                 }
-                this.linkNames = this.ApplyOperation(parts[0], "link=(?:(\"\\w+?\")+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|").Split('|');
+                this.linkNames = ApplyOperation(parts[0], "link=(?:(\"\\w+?\")+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|").Split('|');
                 for (int i = 0; i < this.linkNames.Length; i++)
                 {
                     this.linkNames[i] = this.linkNames[i].Trim('\"');
                 }
-                span = this.ApplyOperation(parts[0], "span=(\\d+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
-                keepMode = this.ApplyOperation(parts[0], @"(keepfirst|keeplast)*\s*", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                span = ApplyOperation(parts[0], "span=(\\d+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                keepMode = ApplyOperation(parts[0], @"(keepfirst|keeplast)*\s*", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
             }
             if (parts[0].Contains("tags"))
             {
-                tags = this.ApplyOperation(parts[0], @"tags=(""[^""\\]*(\.[^""\\]*)*"")+\s*", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|").Split('|');
+                tags = ApplyOperation(parts[0], @"tags=(""[^""\\]*(\.[^""\\]*)*"")+\s*", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|").Split('|');
                 for (int i = 0; i < tags.Length; i++)
                 {
                     tags[i] = tags[i].Trim('\"').Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t");
@@ -93,7 +93,7 @@ namespace Xmltv
             if (operation == "calculate" && parts[0].Contains("timezone="))
             {
                 evaluateTemplate = false;
-                timeZone = this.ApplyOperation(parts[0], "timezone=\"*?(\\w.+?)\"*?(?:\\s|\\))", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                timeZone = ApplyOperation(parts[0], "timezone=\"*?(\\w.+?)\"*?(?:\\s|\\))", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
                 operation = "timezone";
             }
             if (operation == "calculate" & evaluateTemplate && value != "")
@@ -540,7 +540,7 @@ namespace Xmltv
                                 filename = expression1;
                             }
                             if (!existsInGrabberDir) {
-                                foreach (KeyValuePair<string, SiteDefinition> kvp in Grabber.Config.Sites) {
+                                foreach (KeyValuePair<string, SiteIniConfig> kvp in Grabber.Config.Sites) {
                                     filename = kvp.Value.Folder + Path.DirectorySeparatorChar + expression1;
                                     if (File.Exists(filename)) {
                                         found_file = true;
@@ -709,16 +709,16 @@ namespace Xmltv
                         }
                     }
                 }
-                if (!found && AppState.CurrentShow != null && AppState.CurrentShow.Mdb != null)
+                if (!found && LocalDbRebuilder.currentMatch != null && LocalDbRebuilder.currentMatch.Mdb != null)
                 {
                     PropertyInfo[] properties = typeof(IEpisodeInfo<string>).GetProperties();
                     foreach (PropertyInfo propertyInfo in properties)
                     {
                         if (element.Equals("mdb_" + propertyInfo.Name))
                         {
-                            PropertyInfo property = AppState.CurrentShow.Mdb.GetType().GetProperty(propertyInfo.Name);
-                            string value = RemoveElements(property.GetValue(AppState.CurrentShow.Mdb, null).ToString(), indexes);
-                            property.SetValue(AppState.CurrentShow.Mdb, value, null);
+                            PropertyInfo property = LocalDbRebuilder.currentMatch.Mdb.GetType().GetProperty(propertyInfo.Name);
+                            string value = RemoveElements(property.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString(), indexes);
+                            property.SetValue(LocalDbRebuilder.currentMatch.Mdb, value, null);
                             found = true;
                             break;
                         }
@@ -775,46 +775,46 @@ namespace Xmltv
                             urlSubdetail = RemoveElements(urlSubdetail, indexes);
                             break;
                         case "x_title":
-                            AppState.CurrentShow.XTitle = RemoveElements(AppState.CurrentShow.XTitle, indexes);
+                            LocalDbRebuilder.currentMatch.XTitle = RemoveElements(LocalDbRebuilder.currentMatch.XTitle, indexes);
                             break;
                         case "x_subtitle":
-                            AppState.CurrentShow.XSubTitle = RemoveElements(AppState.CurrentShow.XSubTitle, indexes);
+                            LocalDbRebuilder.currentMatch.XSubTitle = RemoveElements(LocalDbRebuilder.currentMatch.XSubTitle, indexes);
                             break;
                         case "x_productiondate":
-                            AppState.CurrentShow.XProductionDate = RemoveElements(AppState.CurrentShow.XProductionDate, indexes);
+                            LocalDbRebuilder.currentMatch.XProductionDate = RemoveElements(LocalDbRebuilder.currentMatch.XProductionDate, indexes);
                             break;
                         case "x_actor":
-                            AppState.CurrentShow.XActor = RemoveElements(AppState.CurrentShow.XActor, indexes);
+                            LocalDbRebuilder.currentMatch.XActor = RemoveElements(LocalDbRebuilder.currentMatch.XActor, indexes);
                             break;
                         case "x_director":
-                            AppState.CurrentShow.XDirector = RemoveElements(AppState.CurrentShow.XDirector, indexes);
+                            LocalDbRebuilder.currentMatch.XDirector = RemoveElements(LocalDbRebuilder.currentMatch.XDirector, indexes);
                             break;
                         case "url_primarysearch":
-                            AppState.CurrentShow.UrlPrimary = RemoveElements(AppState.CurrentShow.UrlPrimary, indexes);
+                            LocalDbRebuilder.currentMatch.UrlPrimary = RemoveElements(LocalDbRebuilder.currentMatch.UrlPrimary, indexes);
                             break;
                         case "url_mdb_p1":
-                            AppState.CurrentShow.UrlP1 = RemoveElements(AppState.CurrentShow.UrlP1, indexes);
+                            LocalDbRebuilder.currentMatch.UrlP1 = RemoveElements(LocalDbRebuilder.currentMatch.UrlP1, indexes);
                             break;
                         case "url_mdb_p2":
-                            AppState.CurrentShow.UrlP2 = RemoveElements(AppState.CurrentShow.UrlP2, indexes);
+                            LocalDbRebuilder.currentMatch.UrlP2 = RemoveElements(LocalDbRebuilder.currentMatch.UrlP2, indexes);
                             break;
                         case "url_mdb_p3":
-                            AppState.CurrentShow.UrlP3 = RemoveElements(AppState.CurrentShow.UrlP3, indexes);
+                            LocalDbRebuilder.currentMatch.UrlP3 = RemoveElements(LocalDbRebuilder.currentMatch.UrlP3, indexes);
                             break;
                         case "url_mdb_p4":
-                            AppState.CurrentShow.UrlP4 = RemoveElements(AppState.CurrentShow.UrlP4, indexes);
+                            LocalDbRebuilder.currentMatch.UrlP4 = RemoveElements(LocalDbRebuilder.currentMatch.UrlP4, indexes);
                             break;
                         case "url_mdb_p5":
-                            AppState.CurrentShow.UrlP5 = RemoveElements(AppState.CurrentShow.UrlP5, indexes);
+                            LocalDbRebuilder.currentMatch.UrlP5 = RemoveElements(LocalDbRebuilder.currentMatch.UrlP5, indexes);
                             break;
                         case "url_mdb_p6":
-                            AppState.CurrentShow.UrlP6 = RemoveElements(AppState.CurrentShow.UrlP6, indexes);
+                            LocalDbRebuilder.currentMatch.UrlP6 = RemoveElements(LocalDbRebuilder.currentMatch.UrlP6, indexes);
                             break;
                         case "show_id":
-                            AppState.CurrentShow.ShowId = RemoveElements(AppState.CurrentShow.ShowId, indexes);
+                            LocalDbRebuilder.currentMatch.ShowId = RemoveElements(LocalDbRebuilder.currentMatch.ShowId, indexes);
                             break;
                         case "mdb_variable_element":
-                            AppState.CurrentShow.Mdb.variable_element = RemoveElements(AppState.CurrentShow.Mdb.variable_element, indexes);
+                            LocalDbRebuilder.currentMatch.Mdb.variable_element = RemoveElements(LocalDbRebuilder.currentMatch.Mdb.variable_element, indexes);
                             break;
                     }
                 }

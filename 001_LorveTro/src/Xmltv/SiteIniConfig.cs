@@ -662,6 +662,7 @@ internal class SiteIniConfig
 		{
 			int lineNumber = 0;
 			bool debugWarned = false;
+			CommandParser syntaxCheck = new CommandParser();
 			try
 			{
 				string line;
@@ -669,6 +670,10 @@ internal class SiteIniConfig
 				{
 					lineNumber++;
 					line = line.Trim();
+					if (decryptionErrors.Count < 2 && !syntaxCheck.Parse(lineNumber, line))
+					{
+						throw new InvalidSiteIniSyntaxException(syntaxCheck.error);
+					}
 					int closePos = line.LastIndexOf("}");
 					if (closePos != -1)
 					{

@@ -19,7 +19,7 @@ namespace Xmltv
     {
         public string ComposeString (string source, string[] scrubStrings, bool isTopLevel)
         {
-            var hasMdb = AppState.currentMatch != null;
+            var hasMdb = LocalDbRebuilder.currentMatch != null;
             if (isTopLevel) this.debugEnabled = false;
             if (string.Compare(source, null) == 0) return "";
             var result = new StringBuilder("");
@@ -41,16 +41,16 @@ namespace Xmltv
                     {
                         headString = scrubStrings[1];
                         headString = headString.Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-                        var properties = typeof (GlobalSettings).GetProperties();
+                        var properties = typeof (ExtraStringInfo).GetProperties();
                         foreach (var property in properties)
                             headString = headString.Replace("'global_" + property.Name + "'",
                                 property.GetValue(this.ChannelToUpdate.Globals, null).ToString());
                         if (hasMdb)
                         {
-                            headString = headString.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                            properties = typeof (MdbSettings).GetProperties();
+                            headString = headString.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                            properties = typeof (IEpisodeInfo<string>).GetProperties();
                             foreach (var mdbProperty in properties)
-                                headString = headString.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                                headString = headString.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                         }
                         argIndex++;
                     }
@@ -69,32 +69,32 @@ namespace Xmltv
                     {
                         typeArgs = scrubStrings[0];
                         typeArgs = typeArgs.Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-                        var properties = typeof (GlobalSettings).GetProperties();
+                        var properties = typeof (ExtraStringInfo).GetProperties();
                         foreach (var property in properties)
                             typeArgs = typeArgs.Replace("'global_" + property.Name + "'",
                                 property.GetValue(this.ChannelToUpdate.Globals, null).ToString());
                         if (hasMdb)
                         {
-                            typeArgs = typeArgs.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                            properties = typeof (MdbSettings).GetProperties();
+                            typeArgs = typeArgs.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                            properties = typeof (IEpisodeInfo<string>).GetProperties();
                             foreach (var mdbProperty in properties)
-                                typeArgs = typeArgs.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                                typeArgs = typeArgs.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                         }
                     }
                     if (scrubStrings.Length > argIndex + 1)
                     {
                         blockStart = scrubStrings[argIndex + 1];
                         blockStart = blockStart.Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-                        var properties = typeof (GlobalSettings).GetProperties();
+                        var properties = typeof (ExtraStringInfo).GetProperties();
                         foreach (var property in properties)
                             blockStart = blockStart.Replace("'global_" + property.Name + "'",
                                 property.GetValue(this.ChannelToUpdate.Globals, null).ToString());
                         if (hasMdb)
                         {
-                            blockStart = blockStart.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                            properties = typeof (MdbSettings).GetProperties();
+                            blockStart = blockStart.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                            properties = typeof (IEpisodeInfo<string>).GetProperties();
                             foreach (var mdbProperty in properties)
-                                blockStart = blockStart.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                                blockStart = blockStart.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                         }
                         argIndex++;
                     }
@@ -103,16 +103,16 @@ namespace Xmltv
                     {
                         elementStart = scrubStrings[argIndex + 1];
                         elementStart = elementStart.Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-                        var properties = typeof (GlobalSettings).GetProperties();
+                        var properties = typeof (ExtraStringInfo).GetProperties();
                         foreach (var property in properties)
                             elementStart = elementStart.Replace("'global_" + property.Name + "'",
                                 property.GetValue(this.ChannelToUpdate.Globals, null).ToString());
                         if (hasMdb)
                         {
-                            elementStart = elementStart.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                            properties = typeof (MdbSettings).GetProperties();
+                            elementStart = elementStart.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                            properties = typeof (IEpisodeInfo<string>).GetProperties();
                             foreach (var mdbProperty in properties)
-                                elementStart = elementStart.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                                elementStart = elementStart.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                         }
                         argIndex++;
                     }
@@ -121,16 +121,16 @@ namespace Xmltv
                     {
                         elementEnd = scrubStrings[argIndex + 1];
                         elementEnd = elementEnd.Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-                        var properties = typeof (GlobalSettings).GetProperties();
+                        var properties = typeof (ExtraStringInfo).GetProperties();
                         foreach (var property in properties)
                             elementEnd = elementEnd.Replace("'global_" + property.Name + "'",
                                 property.GetValue(this.ChannelToUpdate.Globals, null).ToString());
                         if (hasMdb)
                         {
-                            elementEnd = elementEnd.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                            properties = typeof (MdbSettings).GetProperties();
+                            elementEnd = elementEnd.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                            properties = typeof (IEpisodeInfo<string>).GetProperties();
                             foreach (var mdbProperty in properties)
-                                elementEnd = elementEnd.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                                elementEnd = elementEnd.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                         }
                         argIndex++;
                     }
@@ -139,16 +139,16 @@ namespace Xmltv
                     {
                         blockEnd = scrubStrings[argIndex + 1];
                         blockEnd = blockEnd.Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-                        var properties = typeof (GlobalSettings).GetProperties();
+                        var properties = typeof (ExtraStringInfo).GetProperties();
                         foreach (var property in properties)
                             blockEnd = blockEnd.Replace("'global_" + property.Name + "'",
                                 property.GetValue(this.ChannelToUpdate.Globals, null).ToString());
                         if (hasMdb)
                         {
-                            blockEnd = blockEnd.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                            properties = typeof (MdbSettings).GetProperties();
+                            blockEnd = blockEnd.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                            properties = typeof (IEpisodeInfo<string>).GetProperties();
                             foreach (var mdbProperty in properties)
-                                blockEnd = blockEnd.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                                blockEnd = blockEnd.Replace("'mdb_" + mdbProperty.Name + "'", mdbProperty.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                         }
                         argIndex++;
                     }

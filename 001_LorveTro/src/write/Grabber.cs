@@ -420,7 +420,7 @@ namespace Xmltv
                                             {
 
                                                 // init loop
-                                                cmsg.ScrubStrings.SetSubPages(null);
+                                                cmsg.ScrubStrings.ParseSubPageFormat(null);
                                                 // init stopstring
                                                 if (cmsg.ScrubStrings.SubPageFormatType != "list")
                                                 {
@@ -487,7 +487,7 @@ namespace Xmltv
 
                                                     if (subPages && aha == 1)
                                                     {
-                                                        if (cmsg.ScrubStrings.SubPagesFromIndex)
+                                                        if (cmsg.ScrubStrings.subPageComposerUsed)
                                                         {
                                                             issi.ProcessSubpages(cmsg.ScrubStrings);
                                                         }
@@ -539,7 +539,7 @@ namespace Xmltv
                                                     cmsg.UrlIndex[yu] = mm;
                                                     if ((!Config.Mode.Contains('!')) && (mm.StartsWith("http")) && (!mm.Contains("http://localhost")) && (yu == 0 && index == 0))
                                                     {
-                                                        cmsg.Allowed = cmsg.ScrubStrings.IsGrabAllowed(mm, w.Settings);
+                                                        cmsg.Allowed = cmsg.ScrubStrings.IsAllowedByRobots(mm, w.Settings);
                                                     }
                                                     if (!cmsg.Allowed)
                                                     {
@@ -1034,10 +1034,10 @@ namespace Xmltv
                                                     }
                                                     // ============================
                                                     // grab subpages from webserver
-                                                    if ((aha == 1) && cmsg.ScrubStrings.SubPagesFromIndex)
+                                                    if ((aha == 1) && cmsg.ScrubStrings.subPageComposerUsed)
                                                     {
                                                         issi.ApplyGlobalsAndVariables(textResult, cmsg.ScrubStrings);
-                                                        cmsg.ScrubStrings.SetSubPages(issi);
+                                                        cmsg.ScrubStrings.ParseSubPageFormat(issi);
                                                         subPageMax = cmsg.ScrubStrings.SubPageList.Length;  // v. 4.2.8 cleanup after subpage updates!
                                                     }
 
@@ -2536,10 +2536,10 @@ namespace Xmltv
                                 // block site in case of a robots.txt block : cache test result for site : 
                                 if ((!Config.Mode.Contains("!")) && (!robotsChecked) && (cmsgb.Allowed) && (sht.StartsWith("http")) && (!sht.Contains("http://localhost")))
                                 {
-                                    cmsgb.Allowed = cmsgb.ScrubStrings.IsGrabAllowed(sht, ChannelSettings);
+                                    cmsgb.Allowed = cmsgb.ScrubStrings.IsAllowedByRobots(sht, ChannelSettings);
                                     if (mxcb != "" && cmsgb.Allowed)
                                     {
-                                        cmsgb.Allowed = cmsgb.ScrubStrings.IsGrabAllowed(mxcb, ChannelSettings);
+                                        cmsgb.Allowed = cmsgb.ScrubStrings.IsAllowedByRobots(mxcb, ChannelSettings);
                                     }
                                     robotsChecked = true;
                                     if (!cmsgb.Allowed)
@@ -3589,9 +3589,9 @@ namespace Xmltv
 
                                 // (OOB) Includes extra Urls in detail
 
-                                if (mmse.Detail.url != "" || mmse.Index.url != "" || mmse.Subdetail.url != "")
+                                if (mmse.Detail.Url != "" || mmse.Index.Url != "" || mmse.Subdetail.Url != "")
                                 {
-                                    foreach (var a1af in (mmse.Index.url + "|" + mmse.Detail.url + "|" + mmse.Subdetail.url).Split('|'))
+                                    foreach (var a1af in (mmse.Index.Url + "|" + mmse.Detail.Url + "|" + mmse.Subdetail.Url).Split('|'))
                                     {
                                         if ("" != a1af) mmst.Programme.Urls.Add(new Url(Utils.StripNonValidXMLCharacters(a1af.Trim()).Replace("!??!", "|")));
                                     }

@@ -50,7 +50,7 @@ namespace Xmltv
 
         }
 
-        private string SortElements(string[] all_elements, SiteDefinition chc, string modus)
+        private string SortElements(string[] all_elements, SiteIniConfig chc, string modus)
         {
             string newelement = "";
             string oconf = "ascending";

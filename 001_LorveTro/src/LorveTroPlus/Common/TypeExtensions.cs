@@ -6,7 +6,7 @@ namespace WG.Common.Extentions
 {
   public static class TypeExtensions
   {
-    public static IEnumerable<object> GetPublicCustomAttributes(this PropertyInfo property, bool inherit)
+    public static object[] GetPublicCustomAttributes(this PropertyInfo property, bool inherit)
     {
       var type = property.DeclaringType;
 
@@ -14,7 +14,7 @@ namespace WG.Common.Extentions
         .Concat(type.GetInterfaces())
         .SelectMany(interfaceType => interfaceType.GetProperties())
         .Where(prop => prop.Name == property.Name)
-        .SelectMany(prop => prop.GetCustomAttributes(inherit));
+        .SelectMany(prop => prop.GetCustomAttributes(inherit)).ToArray();
     }
   }
 }

@@ -55,7 +55,7 @@ namespace Xmltv
             }
             if (!matched)
             {
-                foreach (var pi in typeof(GlobalSettings).GetProperties())
+                foreach (var pi in typeof(ExtraStringInfo).GetProperties())
                     if (token.Equals("global_" + pi.Name))
                     {
                         pi.SetValue(this.globalData, ProcessElement(pi.GetValue(this.globalData).ToString(), tokenValues, startTime));
@@ -252,7 +252,7 @@ namespace Xmltv
                     }
                     if (!found)
                     {
-                        foreach (var pi in typeof(GlobalSettings).GetProperties())
+                        foreach (var pi in typeof(ExtraStringInfo).GetProperties())
                         {
                             if ("global_" + pi.Name == fullAttName)
                             {

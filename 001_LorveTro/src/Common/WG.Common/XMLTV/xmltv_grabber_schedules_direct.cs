@@ -184,7 +184,7 @@ namespace Xmltv
                     {
                         foreach (XmlNode item5 in xmlNode.SelectNodes("./actor"))
                         {
-                            age = age + item5.InnerText + "|";
+                            actorText = actorText + item5.InnerText + "|";
                             XmlAttribute xmlAttribute4 = item5.Attributes["role"];
                             if (xmlAttribute4 != null)
                             {
@@ -195,7 +195,7 @@ namespace Xmltv
                                 actorRoleText += "|";
                             }
                         }
-                        age = TrimSuffixChar(age, '|');
+                        actorText = TrimSuffixChar(actorText, '|');
                         actorRoleText = TrimSuffixChar(actorRoleText, '|');
                     }
                     if (xmlNode.SelectSingleNode("./presenter") != null)
@@ -613,11 +613,11 @@ namespace Xmltv
                     case "actor":
                         if (!withAttribute)
                         {
-                            value = age.Replace("|", separator);
+                            value = actorText.Replace("|", separator);
                             text = actorRoleText.Replace("|", separator);
                             break;
                         }
-                        value = BuildLookupValue(age, actorRoleText, Actor.SupportedAttributes()[0]);
+                        value = BuildLookupValue(actorText, actorRoleText, Actor.SupportedAttributes()[0]);
                         break;
                     case "presenter":
                         value = presenter.Replace("|", separator);
@@ -773,6 +773,9 @@ namespace Xmltv
             {
                 Exact,
                 Partial,
+                Equal,
+                NotEqual,
+                Default = Equal,
             }
         }
     }

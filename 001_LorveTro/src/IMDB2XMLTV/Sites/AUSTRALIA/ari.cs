@@ -245,9 +245,9 @@ namespace Xmltv {
 								foreach (var dic in (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null)) {
 									ConvertedScrubParts = ResolveUrls(dic.Value);
 									if (ActualPage != "") {
-										ElementFormatter.ElementName = "mdb_" + info.Name;
+										programFilter.ElementName = "mdb_" + info.Name;
 										string ether_value = info_ether.GetValue(currentShow, null).ToString();
-										string new_element_value = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+										string new_element_value = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
 										if (ether_value != new_element_value) {
 											info_ether.SetValue(currentShow, ether_value + "|" + new_element_value, null);
 										} else {
@@ -258,7 +258,7 @@ namespace Xmltv {
 											info_ether.SetValue(currentShow, info_ether.GetValue(currentShow, null).ToString().Substring(1, info_ether.GetValue(currentShow, null).ToString().Length - 1), null);
 										}
 
-										if (OperationQueue.Operations.Count > 0) {
+										if (currentSite.Operations.Count > 0) {
 											Dictionary<int, string> urlstoget = FetchElements(typeof(IEpisodeInfo<string>).GetProperties().Select(xc => xc.Name).ToList(), site, "");
 											if (urlstoget.Count != 0) {
 												Dictionary<int, string> dummy_getting_url = new Dictionary<int, string>();
@@ -270,8 +270,8 @@ namespace Xmltv {
 													}
 												}
 
-												ElementFormatter.RunScript(dummy_getting_url, "Mdb", false);
-												OperationQueue.Operations = ShowRequest.MergeOperations(dummy_getting_url, OperationQueue.Operations);
+												programFilter.RunScript(dummy_getting_url, "Mdb", false);
+												currentSite.Operations = ShowRequest.MergeOperations(dummy_getting_url, currentSite.Operations);
 											}
 										}
 									}
@@ -310,9 +310,9 @@ namespace Xmltv {
 							} else if (!IsElist) {
 								foreach (var dic in (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null)) {
 									ConvertedScrubParts = ResolveUrls(dic.Value);
-									ElementFormatter.ElementName = "mdb_" + info.Name;
+									programFilter.ElementName = "mdb_" + info.Name;
 									string ether_value = info_ether.GetValue(currentShow, null).ToString();
-									string new_element_value = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+									string new_element_value = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
 									if (ether_value != new_element_value) {
 										info_ether.SetValue(currentShow, ether_value + "|" + new_element_value, null);
 									} else {
@@ -328,8 +328,8 @@ namespace Xmltv {
 					}
 
 				}
-				currentShow.review = ElementFormatter.ApplyFilterChain(currentShow.review, "", null);
-				if (OperationQueue.Operations.Count > 0) {
+				currentShow.review = programFilter.ApplyFilterChain(currentShow.review, "", null);
+				if (currentSite.Operations.Count > 0) {
 					List<string> getting_urls_ee = typeof(IEpisodeInfo<string>).GetProperties().Select(xc => xc.Name).ToList();
 					foreach (var xn_stuff in ung) {
 						getting_urls_ee.Remove("mdb_" + xn_stuff);
@@ -338,10 +338,10 @@ namespace Xmltv {
 					Dictionary<int, string> urlstoget = FetchElements(getting_urls_ee, "getelements", "");
 					if (urlstoget.Count != 0) {
 						FillFromMdb(xn, "getelements");
-						ElementFormatter.RunScript(urlstoget, "Mdb", false);
+						programFilter.RunScript(urlstoget, "Mdb", false);
 					}
 
-					OperationQueue.Operations = ShowRequest.MergeOperations(urlstoget, OperationQueue.Operations);
+					currentSite.Operations = ShowRequest.MergeOperations(urlstoget, currentSite.Operations);
 				}
 
 				if (xn.EpisodeSystem == "onscreen" || xn.EpisodeSystem == "xmltv_ns") {
@@ -525,15 +525,15 @@ namespace Xmltv {
 					foreach (var dic in xn.Mdb.episodetitlelist) {
 						ConvertedScrubParts = ResolveUrls(dic.Value);
 						if (LastError == "The remote server returned a ProtocolError") {
-							Log.LogLine(Log.Lvl.Verbose, "--> " + ShowCatalog.ShowIds[MdbRun] + " not a valid ShowId!");
+							Log.LogLine(Log.Lvl.Verbose, "--> " + currentMatch.ShowIds[MdbRun] + " not a valid ShowId!");
 							break;
 						}
 
-						ElementFormatter.ElementName = "MdbEpisodeTitleList";
-						currentShow.episodetitlelist = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+						programFilter.ElementName = "MdbEpisodeTitleList";
+						currentShow.episodetitlelist = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
 					}
 
-					if (OperationQueue.Operations.Count > 0) {
+					if (currentSite.Operations.Count > 0) {
 
 						Dictionary<int, string> urlstoget = FilterOperations(
 							new List<string> { "mdb_episodetitlelist" }.Concat(typeof(IEpisodeInfo<string>).GetProperties().Where(x => x.Name == "episodetitlelist")
@@ -541,10 +541,10 @@ namespace Xmltv {
 
 						if (urlstoget.Count != 0) {
 							FillFromMdb(xn, "match");
-							ElementFormatter.RunScript(urlstoget, "Mdb", false);
+							programFilter.RunScript(urlstoget, "Mdb", false);
 						}
 
-						OperationQueue.Operations = ShowRequest.MergeOperations(urlstoget, OperationQueue.Operations);
+						currentSite.Operations = ShowRequest.MergeOperations(urlstoget, currentSite.Operations);
 					}
 				}
 
@@ -560,25 +560,25 @@ namespace Xmltv {
 					foreach (var dic in xn.Mdb.episodenumlist) {
 						ConvertedScrubParts = ResolveUrls(dic.Value);
 						if (LastError == "The remote server returned a ProtocolError") {
-							Log.LogLine(Log.Lvl.Verbose, "--> " + ShowCatalog.ShowIds[MdbRun] + " not a valid ShowId!");
+							Log.LogLine(Log.Lvl.Verbose, "--> " + currentMatch.ShowIds[MdbRun] + " not a valid ShowId!");
 							break;
 						}
 
-						ElementFormatter.ElementName = "MdbEpisodeNumList";
-						currentShow.episodenumlist = ElementFormatter.ComposeString(LastError, ConvertedScrubParts, true);
+						programFilter.ElementName = "MdbEpisodeNumList";
+						currentShow.episodenumlist = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
 					}
 					string[] src = ConvertedScrubParts;
-					if (OperationQueue.Operations.Count > 0) {
+					if (currentSite.Operations.Count > 0) {
 						Dictionary<int, string> urlstoget = FetchElements(
 							new List<string> { "mdb_episodenumlist" }.Concat(typeof(IEpisodeInfo<string>).GetProperties().Where(x => x.Name == "episodenumlist")
 							.Select(x => x.Name)).ToList(), "match", "mdb_episodenumlist");
 
 						if (urlstoget.Count != 0) {
 							FillFromMdb(xn, "match");
-							ElementFormatter.RunScript(urlstoget, "Mdb", false);
+							programFilter.RunScript(urlstoget, "Mdb", false);
 						}
 
-						OperationQueue.Operations = ShowRequest.MergeOperations(urlstoget, OperationQueue.Operations);
+						currentSite.Operations = ShowRequest.MergeOperations(urlstoget, currentSite.Operations);
 					}
 
 					if (currentShow.episodenumlist != "") {

@@ -108,7 +108,7 @@ namespace Xmltv
 			//  global_
 			if (!Matched)
 			{
-				foreach (PropertyInfo Prop in typeof(GlobalSettings).GetProperties())
+				foreach (PropertyInfo Prop in typeof(ExtraStringInfo).GetProperties())
 				{
 					if (Variable.Equals("global_" + Prop.Name))
 					{
@@ -120,13 +120,13 @@ namespace Xmltv
 				}
 			}
 			//mdb
-			if (!Matched && AppState.currentMatch != null && AppState.currentMatch.Mdb != null)
+			if (!Matched && LocalDbRebuilder.currentMatch != null && LocalDbRebuilder.currentMatch.Mdb != null)
 			{
 				foreach (PropertyInfo Prop in typeof(IEpisodeInfo<string>).GetProperties())
 				{
 					if (Variable.Equals("mdb_" + Prop.Name))
 					{
-						Output = AppState.currentMatch.Mdb.GetType().GetProperty(Prop.Name).GetValue(AppState.currentMatch.Mdb, null).ToString();
+						Output = LocalDbRebuilder.currentMatch.Mdb.GetType().GetProperty(Prop.Name).GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString();
 						Matched = true;
 						break;
 					}
@@ -226,7 +226,7 @@ namespace Xmltv
 							case 'm':  //  mdb_variable_element
 								if (Variable == "mdb_variable_element")
 								{
-									Output = AppState.currentMatch.Mdb.variable_element;
+									Output = LocalDbRebuilder.currentMatch.Mdb.variable_element;
 									Matched = true;
 								}
 								break;
@@ -267,7 +267,7 @@ namespace Xmltv
 							case '_':  //  url_primarysearch
 								if (Variable == "url_primarysearch")
 								{
-									Output = AppState.currentMatch.UrlPrimary;
+									Output = LocalDbRebuilder.currentMatch.UrlPrimary;
 									Matched = true;
 								}
 								break;
@@ -295,27 +295,27 @@ namespace Xmltv
 							case 'i':  //  x_title
 								if (Variable == "x_title")
 								{
-									Output = AppState.currentMatch.XTitle;
+									Output = LocalDbRebuilder.currentMatch.XTitle;
 									Matched = true;
 								}
 								break;
 							case 'c':  //x_actor
 								if (Variable == "x_actor")
 								{
-									Output = AppState.currentMatch.XActor;
+									Output = LocalDbRebuilder.currentMatch.XActor;
 									Matched = true;
 								}
 								break;
 							case 'w':  //  show_id
 								if (Variable == "show_id")
 								{
-									if (AppState.currentMatch.ShowIds != null)
+									if (LocalDbRebuilder.currentMatch.ShowIds != null)
 									{
-										Output = AppState.currentMatch.ShowIds[AppState.currentMatch.MdbRun];
+										Output = LocalDbRebuilder.currentMatch.ShowIds[LocalDbRebuilder.currentMatch.MdbRun];
 									}
 									else
 									{
-										Output = AppState.currentMatch.ShowId;
+										Output = LocalDbRebuilder.currentMatch.ShowId;
 									}
 									Matched = true;
 								}
@@ -403,7 +403,7 @@ namespace Xmltv
 								}
 								else if (Variable == "x_subtitle")
 								{
-									Output = AppState.currentMatch.XSubTitle;
+									Output = LocalDbRebuilder.currentMatch.XSubTitle;
 									Matched = true;
 								}
 								break;
@@ -418,14 +418,14 @@ namespace Xmltv
 							case 'r':  //  x_director
 								if (Variable == "x_director")
 								{
-									Output = AppState.currentMatch.XDirector;
+									Output = LocalDbRebuilder.currentMatch.XDirector;
 									Matched = true;
 								}
 								break;
 							case '1':  //  url_mdb_p1
 								if (Variable == "url_mdb_p1")
 								{
-									Output = AppState.currentMatch.UrlP1;
+									Output = LocalDbRebuilder.currentMatch.UrlP1;
 									Matched = true;
 								}
 								break;
@@ -433,7 +433,7 @@ namespace Xmltv
 							case '2':  //  url_mdb_p2
 								if (Variable == "url_mdb_p2")
 								{
-									Output = AppState.currentMatch.UrlP2;
+									Output = LocalDbRebuilder.currentMatch.UrlP2;
 									Matched = true;
 								}
 								break;
@@ -441,7 +441,7 @@ namespace Xmltv
 							case '3':  //  url_mdb_p3
 								if (Variable == "url_mdb_p3")
 								{
-									Output = AppState.currentMatch.UrlP3;
+									Output = LocalDbRebuilder.currentMatch.UrlP3;
 									Matched = true;
 								}
 								break;
@@ -449,7 +449,7 @@ namespace Xmltv
 							case '4':  //  url_mdb_p4
 								if (Variable == "url_mdb_p4")
 								{
-									Output = AppState.currentMatch.UrlP4;
+									Output = LocalDbRebuilder.currentMatch.UrlP4;
 									Matched = true;
 								}
 								break;
@@ -457,7 +457,7 @@ namespace Xmltv
 							case '5':  //  url_mdb_p5
 								if (Variable == "url_mdb_p5")
 								{
-									Output = AppState.currentMatch.UrlP5;
+									Output = LocalDbRebuilder.currentMatch.UrlP5;
 									Matched = true;
 								}
 								break;
@@ -465,7 +465,7 @@ namespace Xmltv
 							case '6':  //  url_mdb_p6
 								if (Variable == "url_mdb_p6")
 								{
-									Output = AppState.currentMatch.UrlP6;
+									Output = LocalDbRebuilder.currentMatch.UrlP6;
 									Matched = true;
 								}
 								break;
@@ -486,13 +486,13 @@ namespace Xmltv
 							case 'm':  //  mdb_show_id
 								if (Variable == "mdb_show_id")
 								{
-									if (AppState.currentMatch.ShowIds != null)
+									if (LocalDbRebuilder.currentMatch.ShowIds != null)
 									{
-										Output = AppState.currentMatch.ShowIds[AppState.currentMatch.MdbRun];
+										Output = LocalDbRebuilder.currentMatch.ShowIds[LocalDbRebuilder.currentMatch.MdbRun];
 									}
 									else
 									{
-										Output = AppState.currentMatch.ShowId;
+										Output = LocalDbRebuilder.currentMatch.ShowId;
 									}
 									Matched = true;
 								}
@@ -620,7 +620,7 @@ namespace Xmltv
 						switch (Variable)
 						{
 							case "x_productiondate":  //  x_productiondate
-								Output = AppState.currentMatch.XProductionDate;
+								Output = LocalDbRebuilder.currentMatch.XProductionDate;
 								Matched = true;
 								break;
 						}

@@ -64,11 +64,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -84,11 +84,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP1Text = channelCache.auk(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP1Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP1Text = taskNg_d.Result;
 												}
@@ -136,11 +136,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -156,11 +156,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP2Text = channelCache.auk(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP2Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP2Text = taskNg_d.Result;
 												}
@@ -208,11 +208,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -228,11 +228,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP3Text = channelCache.auk(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP3Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP3Text = taskNg_d.Result;
 												}
@@ -280,11 +280,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -300,11 +300,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP4Text = channelCache.auk(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP4Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP4Text = taskNg_d.Result;
 												}
@@ -352,11 +352,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -372,11 +372,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP5Text = channelCache.auk(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP5Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP5Text = taskNg_d.Result;
 												}
@@ -424,11 +424,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -444,11 +444,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP6Text = channelCache.auk(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP6Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP6Text = taskNg_d.Result;
 												}
@@ -496,11 +496,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -516,11 +516,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP7Text = channelCache.auk(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP7Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP7Text = taskNg_d.Result;
 												}
@@ -568,11 +568,11 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.auk(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														tmp = channelCache.DownloadPages(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.auj(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 														taskNg_d.Wait();
 														tmp = taskNg_d.Result;
 													}
@@ -588,11 +588,11 @@ namespace Xmltv
 											{
 												if (currentSite.GrabEngine == "legacy")
 												{
-													mdbP8Text = channelCache.auk(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													mdbP8Text = channelCache.DownloadPages(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.auj(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													taskNg_d.Wait();
 													mdbP8Text = taskNg_d.Result;
 												}

@@ -273,7 +273,7 @@ part=Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(part));
             break;
 
         case "base64decode":
-            byte[] decodedBytes=Convert.FromBase64String(part);string byteList="";
+            byte[] decodedBytes=Convert.FromBase64String(part);string byteList="";bool all=false;
 
             if(!options.Contains("dec"))
 {part=System.Text.Encoding.UTF8.GetString(decodedBytes);

@@ -15,7 +15,6 @@ using WG.Common;
 using WG.common.logger;
 using WG.common.timezone;
 using WG.common.xmltv;
-using WG.donators;
 
 namespace Xmltv
 {
@@ -202,7 +201,7 @@ namespace Xmltv
                 CandidateSelector xmltvStats = new CandidateSelector(xmltvDocument);
                 result.SelectedMovies = xmltvStats.SelectedMovies.Count;
                 result.SelectedSeries = xmltvStats.SelectedSeries.Count;
-                Grabber.Timings.bbl("Reset");
+                Grabber.Timings.HandleCommand("Reset");
                 int num = 5;
                 int num2 = 0;
                 bool flag = true;
@@ -252,7 +251,7 @@ namespace Xmltv
                             {
                                 break;
                             }
-                            Grabber.Timings.bbl("Start");
+                            Grabber.Timings.HandleCommand("Start");
                             config.ChannelCookieJar = new CookieContainer();
                             channelCache = new PageDownloader(config);
                             if (flag)
@@ -682,11 +681,11 @@ namespace Xmltv
                                     Log.LogLine(Log.Lvl.NOTICE, title + " .. no result!");
                                     Log.LogLine(Log.Lvl.MINIMAL, "no result!");
                                 }
-                                Grabber.Timings.bbl("Stop");
+                                Grabber.Timings.HandleCommand("Stop");
                                 if (Grabber.Timings.TimeSpanPerUpdate.TotalSeconds >= 0.0)
                                 {
                                     Log.LogLine(Log.Lvl.MINIMAL, "Done in " + Math.Round(Grabber.Timings.TimeSpanPerUpdate.TotalSeconds, 2).ToString() + " sec\n");
-                                    Grabber.Timings.bbl("Reset");
+                                    Grabber.Timings.HandleCommand("Reset");
                                 }
                             }
                         }
@@ -726,7 +725,7 @@ namespace Xmltv
                     Log.LogLine(Log.Lvl.MINIMAL, outputConfig.XmltvFile);
                 }
             }
-            result.ua();
+            result.LogSummary();
             Log.LogLine(Log.Lvl.VERBOSE, "");
             Log.LogLine(Log.Lvl.VERBOSE, "");
             Log.LogLine(Log.Lvl.MINIMAL, "Finished Postprocess MDB");

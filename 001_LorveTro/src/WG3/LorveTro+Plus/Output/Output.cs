@@ -170,6 +170,7 @@ namespace Xmltv
             private string credits = "";
             private string directorText = "";
             private string producerText = "";
+            private string actorText = "";
             private string actorRoleText = "";
             private string presenter = "";
             private string aspectRatio = "";
@@ -335,8 +336,8 @@ namespace Xmltv
                         review = "";
 
                     //add plot
-                    if (show.CurrentShow.plot != "")
-                        plot = show.CurrentShow.plot.StripNonValidXMLCharacters();
+                    if (show.CurrentShow.Plot != "")
+                        plot = show.CurrentShow.Plot.StripNonValidXMLCharacters();
                     else
                         plot = "";
 

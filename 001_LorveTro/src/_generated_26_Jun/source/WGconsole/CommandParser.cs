@@ -62,13 +62,14 @@ namespace Xmltv
       if (Regex.Match(sLine, @"urldate[\. ]").Success) return true;
       if (Regex.Match(sLine, @"url_index\.headers\s*\{").Success) return true;
       if (Regex.Match(sLine, @"index_urlshow.headers\s*\{").Success) return true;
+      if (Regex.Match(sLine, @"^else\s*\(").Success) return true;
 
       // Step 3 : check for single string element
       Match mremain = Regex.Match(sLine, @"^(\w+)$");
       if (mremain.Success)
       {
         string sstring = mremain.Groups[1].Value;
-        if ("end_scope" == sstring || "end_loop" == sstring) return true;
+        if ("end_scope" == sstring || "end_loop" == sstring || "end_if" == sstring || "else" == sstring) return true;
         sError.Append(string.Format(" Invalid command ({0})\n", mremain.Groups[1].Value));
         return false;
       }
@@ -81,11 +82,17 @@ namespace Xmltv
         switch (sstring)
         {
           case "url_index":
+          case "url_preload":
           case "loop":
+          case "if":
+          case "else":
           case "index_urlchannellogo":
           case "index_urlshow":
+          case "index_urlshow_preload":
           case "index_showicon":
           case "index_urlsubdetail":
+          case "urlsubdetail":
+          case "detail_urlsubdetail":
           case "url_primarysearch":
           case "url_mdb_p1":
           case "url_mdb_p2":
@@ -160,6 +167,7 @@ namespace Xmltv
         case "addstart":
         case "sort":
         case "list":
+        case "set":
         case "":
           sLine = Regex.Replace(sLine, @"^\{\s*([^\(\|\}]*)\s*", ""); ;
           nCursorPos = sIniLine.Length - sLine.Length;

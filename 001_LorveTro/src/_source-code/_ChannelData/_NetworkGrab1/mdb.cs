@@ -36,7 +36,7 @@ namespace Xmltv
                 Dictionary<int, string> getelementsMOD = new Dictionary<int, string>();
                 int GE_Start = -1, GE_End = -1;
 
-                foreach (var scopeitem in OperationQueue.ScopeList)
+                foreach (var scopeitem in currentSite.ScopeList)
                 {
                     switch (scopeitem.Key)
                     {
@@ -49,17 +49,17 @@ namespace Xmltv
                                 int pscount = 0;
                                 for (int j = PS_Start; j <= PS_End; j++)
                                 {
-                                    if (Regex.Match(OperationQueue.Operations[j], @"(.+?)\.modify").Groups[1].Value.Contains("temp"))
+                                    if (Regex.Match(currentSite.Operations[j], @"(.+?)\.modify").Groups[1].Value.Contains("temp"))
                                     {
-                                        string scopedValue = Regex.Match(OperationQueue.Operations[j], @"scope=primarysearch,([^\s\)]+)").Groups[1].Value;
+                                        string scopedValue = Regex.Match(currentSite.Operations[j], @"scope=primarysearch,([^\s\)]+)").Groups[1].Value;
                                         if (scopedValue == placeholder || scopedValue == "")
                                         {
-                                            primarysearchMOD.Add(pscount, OperationQueue.Operations[j]);
+                                            primarysearchMOD.Add(pscount, currentSite.Operations[j]);
                                         }
                                     }
                                     else
                                     {
-                                        primarysearchMOD.Add(pscount, OperationQueue.Operations[j]);
+                                        primarysearchMOD.Add(pscount, currentSite.Operations[j]);
                                     }
                                     pscount++;
                                 }
@@ -75,17 +75,17 @@ namespace Xmltv
                                 int mcount = 0;
                                 for (int m = M_Start; m <= M_End; m++)
                                 {
-                                    if (Regex.Match(OperationQueue.Operations[m], @"(.+?)\.modify").Groups[1].Value.Contains("temp"))
+                                    if (Regex.Match(currentSite.Operations[m], @"(.+?)\.modify").Groups[1].Value.Contains("temp"))
                                     {
-                                        string scopedValue = Regex.Match(OperationQueue.Operations[m], @"scope=match,([^\s\)]+)").Groups[1].Value;
+                                        string scopedValue = Regex.Match(currentSite.Operations[m], @"scope=match,([^\s\)]+)").Groups[1].Value;
                                         if (scopedValue == placeholder || scopedValue == "")
                                         {
-                                            matchMOD.Add(mcount, OperationQueue.Operations[m]);
+                                            matchMOD.Add(mcount, currentSite.Operations[m]);
                                         }
                                     }
                                     else
                                     {
-                                        matchMOD.Add(mcount, OperationQueue.Operations[m]);
+                                        matchMOD.Add(mcount, currentSite.Operations[m]);
                                     }
                                     mcount++;
 
@@ -102,17 +102,17 @@ namespace Xmltv
                                 int gecount = 0;
                                 for (int e = GE_Start; e <= GE_End; e++)
                                 {
-                                    if (Regex.Match(OperationQueue.Operations[e], @"(.+?)\.modify").Groups[1].Value.Contains("temp"))
+                                    if (Regex.Match(currentSite.Operations[e], @"(.+?)\.modify").Groups[1].Value.Contains("temp"))
                                     {
-                                        string scopedValue = Regex.Match(OperationQueue.Operations[e], @"scope=getelements,([^\s\)]+)").Groups[1].Value;
+                                        string scopedValue = Regex.Match(currentSite.Operations[e], @"scope=getelements,([^\s\)]+)").Groups[1].Value;
                                         if (scopedValue == placeholder || scopedValue == "")
                                         {
-                                            getelementsMOD.Add(gecount, OperationQueue.Operations[e]);
+                                            getelementsMOD.Add(gecount, currentSite.Operations[e]);
                                         }
                                     }
                                     else
                                     {
-                                        getelementsMOD.Add(gecount, OperationQueue.Operations[e]);
+                                        getelementsMOD.Add(gecount, currentSite.Operations[e]);
                                     }
                                     gecount++;
                                 }
@@ -120,14 +120,14 @@ namespace Xmltv
                             }
                             break;
                         case "noscope":
-                            if (scopeitem.Value.Count == OperationQueue.Operations.Count)
+                            if (scopeitem.Value.Count == currentSite.Operations.Count)
                             {
                                 hadScopes = false;
                             }
                             break;
                     }
                 }
-                if (!hadScopes) { output = OperationQueue.Operations; }
+                if (!hadScopes) { output = currentSite.Operations; }
                 switch (scope)
                 {
                     case "primarysearch":
@@ -137,7 +137,7 @@ namespace Xmltv
                             int count = 0;
                             for (int i = 0; i < M_Start; i++)
                             {
-                                output.Add(count, OperationQueue.Operations[i]);
+                                output.Add(count, currentSite.Operations[i]);
                                 count++;
                             }
                         }
@@ -146,7 +146,7 @@ namespace Xmltv
                             int count = 0;
                             for (int i = 0; i < GE_Start; i++)
                             {
-                                output.Add(count, OperationQueue.Operations[i]);
+                                output.Add(count, currentSite.Operations[i]);
                                 count++;
                             }
                         }
@@ -158,7 +158,7 @@ namespace Xmltv
                             int count = 0;
                             for (int i = PS_End + 1; i < GE_Start; i++)
                             {
-                                output.Add(count, OperationQueue.Operations[i]);
+                                output.Add(count, currentSite.Operations[i]);
                                 count++;
                             }
                         }
@@ -167,16 +167,16 @@ namespace Xmltv
                             int count = 0;
                             for (int i = 0; i < GE_Start; i++)
                             {
-                                output.Add(count, OperationQueue.Operations[i]);
+                                output.Add(count, currentSite.Operations[i]);
                                 count++;
                             }
                         }
                         else if (hasPrimarySearch && !hasGetElements)
                         {
                             int count = 0;
-                            for (int i = PS_End + 1; i < OperationQueue.Operations.Count; i++)
+                            for (int i = PS_End + 1; i < currentSite.Operations.Count; i++)
                             {
-                                output.Add(count, OperationQueue.Operations[i]);
+                                output.Add(count, currentSite.Operations[i]);
                                 count++;
                             }
                         }
@@ -186,18 +186,18 @@ namespace Xmltv
                         else if (hasMatch)
                         {
                             int count = 0;
-                            for (int i = M_End + 1; i < OperationQueue.Operations.Count; i++)
+                            for (int i = M_End + 1; i < currentSite.Operations.Count; i++)
                             {
-                                output.Add(count, OperationQueue.Operations[i]);
+                                output.Add(count, currentSite.Operations[i]);
                                 count++;
                             }
                         }
                         else if (hasPrimarySearch)
                         {
                             int count = 0;
-                            for (int i = PS_End + 1; i < OperationQueue.Operations.Count; i++)
+                            for (int i = PS_End + 1; i < currentSite.Operations.Count; i++)
                             {
-                                output.Add(count, OperationQueue.Operations[i]);
+                                output.Add(count, currentSite.Operations[i]);
                                 count++;
                             }
                         }
@@ -260,30 +260,30 @@ namespace Xmltv
 
                     if (LastError == "The remote server returned a ProtocolError")
                     {
-                        Log.LogLine(Log.Lvl.ERROR, "--> " + ShowCatalog.ShowIds[MdbRun] + " not a valid ShowId!", true, Log.OutputType.Both);
+                        Log.LogLine(Log.Lvl.ERROR, "--> " + currentMatch.ShowIds[MdbRun] + " not a valid ShowId!", true, Log.OutputType.Both);
                         break;
                     }
-                    ElementFormatter.ElementName = "MdbTitle";
+                    programFilter.ElementName = "MdbTitle";
 
                     if (currentShow.title != "")
                     {
-                        currentShow.title += "|" + ElementFormatter.GetElementFromParts(LastError, ConvertedScrubParts, true);
+                        currentShow.title += "|" + programFilter.ComposeString(LastError, ConvertedScrubParts, true);
                     }
                     else
                     {
-                        currentShow.title = ElementFormatter.GetElementFromParts(LastError, ConvertedScrubParts, true);
+                        currentShow.title = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
                     }
                 }
-                if (OperationQueue.Operations.Count > 0)
+                if (currentSite.Operations.Count > 0)
                 {
 
-                    Dictionary<int, string> mod = FilterOperations(new List<string>(new List<string> { "mdb_title" }.Concat(typeof(MdbFields<string>).GetProperties().Where(x => !x.CustomAttributes.Any(y => y.AttributeType == typeof(Ignore)) && !x.CustomAttributes.Any(y => y.AttributeType == typeof(Yaml.Serialization.YamlIgnoreAttribute))).Select(pr => { return pr.Name; }))), "match", placeholder, "mdb_title");
+                    Dictionary<int, string> mod = FilterOperations(new List<string>(new List<string> { "mdb_title" }.Concat(typeof(MdbFields<string>).GetProperties().Where(x => !x.CustomAttributes.Any(y => y.AttributeType == typeof(Ignore))).Select(pr => { return pr.Name; }))), "match", placeholder, "mdb_title");
                     if (mod.Count > 0)
                     {
                         FillFromMdb(info, "match");
-                        ElementFormatter.GetElement(mod, "Mdb", false);
+                        programFilter.RunScript(mod, "Mdb", false);
                     }
-                    OperationQueue.Operations = ShowRequest.MergeOperations(mod, OperationQueue.Operations, placeholder);
+                    currentSite.Operations = ShowRequest.MergeOperations(mod, currentSite.Operations, placeholder);
                     MdbVariablesByName.Add("title", mod);
 
                     outtitles.AddRange(currentShow.title.Split('|'));
@@ -303,18 +303,18 @@ namespace Xmltv
                 showIdText = "";
 
                 convertedScrubDictStore = FilterTitleMap(info.MdbShowId);
-                ElementFormatter.ElementName = "Show_Id";
-                showIdText = ElementFormatter.GetElement(LastError, convertedScrubDictStore);
-                if (OperationQueue.Operations.Count > 0)
+                programFilter.ElementName = "Show_Id";
+                showIdText = programFilter.CombineSelections(LastError, convertedScrubDictStore);
+                if (currentSite.Operations.Count > 0)
                 {
 
-                    Dictionary<int, string> mod = FilterOperations(new List<string>(new List<string> { "mdb_show_id" }.Concat(typeof(MdbFields<string>).GetProperties().Where(x => !x.CustomAttributes.Any(y => y.AttributeType == typeof(Ignore)) && !x.CustomAttributes.Any(y => y.AttributeType == typeof(Yaml.Serialization.YamlIgnoreAttribute))).Select(pr => { return pr.Name; }))), "primarysearch", "mdb_show_id");
+                    Dictionary<int, string> mod = FilterOperations(new List<string>(new List<string> { "mdb_show_id" }.Concat(typeof(MdbFields<string>).GetProperties().Where(x => !x.CustomAttributes.Any(y => y.AttributeType == typeof(Ignore))).Select(pr => { return pr.Name; }))), "primarysearch", "mdb_show_id");
                     if (mod.Count > 0)
                     {
                         FillFromMdb(info, "primarysearch");
-                        ElementFormatter.GetElement(mod, "Mdb", false);
+                        programFilter.RunScript(mod, "Mdb", false);
                     }
-                    OperationQueue.Operations = ShowRequest.MergeOperations(mod, OperationQueue.Operations);
+                    currentSite.Operations = ShowRequest.MergeOperations(mod, currentSite.Operations);
                 }
                 showIdArray = WG.Common.Utils.RemoveDuplicates(showIdText.Split('|'), "equal", 100, false, "all", "keepfirst");
                 showIdText = "";
@@ -348,18 +348,18 @@ namespace Xmltv
                     info.Mdb.episode_id.Add(0, new string[] { "", "" });
                 }
                 convertedScrubDictStore = FilterTitleMap(info.Mdb.episode_id);
-                ElementFormatter.ElementName = "Epsode_Id";
-                currentShow.episode_id = ElementFormatter.GetElement(LastError, convertedScrubDictStore);
-                if (OperationQueue.Operations.Count > 0)
+                programFilter.ElementName = "Epsode_Id";
+                currentShow.episode_id = programFilter.CombineSelections(LastError, convertedScrubDictStore);
+                if (currentSite.Operations.Count > 0)
                 {
 
-                    Dictionary<int, string> mod = FilterOperations(new List<string>(new List<string> { "mdb_episode_id", "mdb_episodeabsolute", "mdb_episode", "mdb_subtitle" }.Concat(typeof(MdbFields<string>).GetProperties().Where(x => !x.CustomAttributes.Any(y => y.AttributeType == typeof(Ignore)) && !x.CustomAttributes.Any(y => y.AttributeType == typeof(Yaml.Serialization.YamlIgnoreAttribute))).Select(pr => { return pr.Name; }))), "getelements", "");
+                    Dictionary<int, string> mod = FilterOperations(new List<string>(new List<string> { "mdb_episode_id", "mdb_episodeabsolute", "mdb_episode", "mdb_subtitle" }.Concat(typeof(MdbFields<string>).GetProperties().Where(x => !x.CustomAttributes.Any(y => y.AttributeType == typeof(Ignore))).Select(pr => { return pr.Name; }))), "getelements", "");
                     if (mod.Count > 0)
                     {
                         FillFromMdb(info, "getelements");
-                        ElementFormatter.GetElement(mod, "Mdb", false);
+                        programFilter.RunScript(mod, "Mdb", false);
                     }
-                    OperationQueue.Operations = ShowRequest.MergeOperations(mod, OperationQueue.Operations);
+                    currentSite.Operations = ShowRequest.MergeOperations(mod, currentSite.Operations);
                 }
             }
 

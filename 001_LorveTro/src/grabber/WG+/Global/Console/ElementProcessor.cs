@@ -8,7 +8,7 @@ using System.IO;
 
 using WG.Common;
 using WG.Common.Extentions;
-using WG.Common.TimeZones;
+using WG.common.timezone;
 using WG.common.logger;
 using WG.common.xmltv;
 using WGconsole;
@@ -24,7 +24,7 @@ namespace Xmltv
         /// <param name="iIndexIn">URL-data with date conversion applied {d} and other defines resolved</param>
         /// <param name="siteDefinition">Site definition</param>
         /// <param name="aHasSubdetailScripts">indexshowdetails script</param>
-        public void LoadIndex(string iIndexIn, SiteDefinition siteDefinition, bool aHasSubdetailScripts)
+        public void LoadIndex(string iIndexIn, SiteIniConfig siteDefinition, bool aHasSubdetailScripts)
         {
             this.pageSource = iIndexIn;
             this.currentSource = this.pageSource;
@@ -55,14 +55,14 @@ namespace Xmltv
                     Dictionary<int, string[]> sc = (Dictionary<int, string[]>)property.GetValue(siteDefinition.Index, null);
                     if (sc.Count < 1)
                     {
-                        a = this.CombineSelections(iIndexIn, null);
+                        a = this.CombineSelections(iIndexIn, (Dictionary<int, string[]>)null);
                     }
                     else
                     {
                         a = this.CombineSelections(iIndexIn, sc);
                     }
                 }
-                typeof(Programme).GetProperty(property.Name).SetValue(indexData, a, null);
+                typeof(ProgramInfo2).GetProperty(property.Name).SetValue(indexData, a, null);
             }
 
             this.ElementName = "index_urlshow_preload";
@@ -514,7 +514,7 @@ namespace Xmltv
                         {
                             foreach (string b in incrulestmp)
                             {
-                                if (blocks[i].Match(b, "contains"))
+                                if (Utils.Match(blocks[i], b, "contains"))
                                 {
                                     include += "|" + blocks[i];
                                     added = true;
@@ -528,7 +528,7 @@ namespace Xmltv
                             bool contains = true;
                             foreach (string b in excrulestemp)
                             {
-                                if (!blocks[i].Match(b, "contains"))
+                                if (!Utils.Match(blocks[i], b, "contains"))
                                 {
                                     contains = false;
                                 }
@@ -647,18 +647,18 @@ namespace Xmltv
             if (aScrubString.Length > 0)
             {
                 type = aScrubString[0].Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-                foreach (var prop in typeof(GlobalSettings).GetProperties())
+                foreach (var prop in typeof(ExtraStringInfo).GetProperties())
                 {
                     type = type.Replace("'global_" + prop.Name + "'", prop.GetValue(this.ChannelToUpdate.Globals, null).ToString());
                 }
 
                 //replace the MDB string
-                if (AppState.currentMatch != null)
+                if (LocalDbRebuilder.currentMatch != null)
                 {
-                    type = type.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                    foreach (var prop in typeof(MdbSettings).GetProperties())
+                    type = type.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                    foreach (var prop in typeof(IEpisodeInfo<string>).GetProperties())
                     {
-                        type = type.Replace("'mdb_" + prop.Name + "'", prop.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                        type = type.Replace("'mdb_" + prop.Name + "'", prop.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                     }
                 }
             }
@@ -691,16 +691,16 @@ namespace Xmltv
             string screg = aScrubString[2];
             screg = screg.Replace("!??!", "|");
             screg = screg.Replace("'index_variable_element'", this.ChannelToUpdate.VariableElement);
-            foreach (var prop in typeof(GlobalSettings).GetProperties())
+            foreach (var prop in typeof(ExtraStringInfo).GetProperties())
             {
                 screg = screg.Replace("'global_" + prop.Name + "'", prop.GetValue(this.ChannelToUpdate.Globals, null).ToString());
             }
-            if (AppState.currentMatch != null)
+            if (LocalDbRebuilder.currentMatch != null)
             {
-                screg = screg.Replace("'mdb_variable_element'", AppState.currentMatch.Mdb.variable_element);
-                foreach (var prop in typeof(MdbSettings).GetProperties())
+                screg = screg.Replace("'mdb_variable_element'", LocalDbRebuilder.currentMatch.Mdb.variable_element);
+                foreach (var prop in typeof(IEpisodeInfo<string>).GetProperties())
                 {
-                    screg = screg.Replace("'mdb_" + prop.Name + "'", prop.GetValue(AppState.currentMatch.Mdb, null).ToString());
+                    screg = screg.Replace("'mdb_" + prop.Name + "'", prop.GetValue(LocalDbRebuilder.currentMatch.Mdb, null).ToString());
                 }
             }
             if (screg != aScrubString[2])
