@@ -131,7 +131,7 @@ namespace Xmltv
                         {
                             continue;
                         }
-                        if (partValue == "")
+                        if (partValue == "" || partValue == placeholderValue && (partAttribute == "" || partAttribute == "?"))
                         {
                             continue;
                         }
@@ -143,8 +143,16 @@ namespace Xmltv
                         else
                         {
                             string sectionSeparator = PickSeparatorValue(SectionSeparatorSettings2, lastSeparator, partSeparator);
-                            SplitSections(value + sectionSeparator + partValue, attribute + sectionSeparator + partAttribute,
-                                new List<string> { sectionSeparator, lastSeparator, partSeparator }, out value, out attribute);
+                            if (sectionSeparator == emptyMarker && (lastSeparator != "|" || partSeparator != "|"))
+                            {
+                                value = value + emptyMarker + partValue;
+                                attribute = attribute + emptyMarker + partAttribute;
+                            }
+                            else
+                            {
+                                SplitSections(value + sectionSeparator + partValue, attribute + sectionSeparator + partAttribute,
+                                    new List<string> { sectionSeparator, lastSeparator, partSeparator }, out value, out attribute);
+                            }
                         }
                         lastSeparator = partSeparator;
                     }
@@ -157,7 +165,7 @@ namespace Xmltv
                     if (fields[0] != "####")
                     {
                         attribute = ForceTargetAttribute2 || attribute == "" ? fields[0]
-                            : string.Join("|", attribute.Split('|').Select(item => item == "" || item == "?" ? fields[0] : item));
+                            : Regex.Replace(attribute, "(?<=^|[|" + emptyMarker + "])\\??(?=[|" + emptyMarker + "]|$)", fields[0]);
                     }
                     valueList.Add(value);
                     attributeList.Add(attribute);

@@ -285,9 +285,8 @@ namespace Xmltv
                     }
                     currentSite.Operations = ShowRequest.MergeOperations(mod, currentSite.Operations, placeholder);
                     MdbVariablesByName.Add("title", mod);
-
-                    outtitles.AddRange(currentShow.title.Split('|'));
                 }
+                outtitles.AddRange(currentShow.title.Split('|'));
                 outtitles.RemoveAll(string.IsNullOrWhiteSpace);
                 outtitles = outtitles.Distinct().ToList();
                 currentShow.title = String.Join("|", outtitles);
@@ -316,7 +315,7 @@ namespace Xmltv
                     }
                     currentSite.Operations = ShowRequest.MergeOperations(mod, currentSite.Operations);
                 }
-                showIdArray = WG.Common.Utils.RemoveDuplicates(showIdText.Split('|'), "equal", 100, false, "all", "keepfirst");
+                showIdArray = WG.Common.Utils.RemoveDuplicates(showIdText.Split('|'), "equal", 100, false, "all", "keepfirst").Skip(1).ToArray();
                 showIdText = "";
 
                 foreach (string s in showIdArray)
