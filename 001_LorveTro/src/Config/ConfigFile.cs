@@ -99,6 +99,10 @@ namespace Xmltv {
         foreach (ChannelGroup group in ChannelGroups) {
           foreach (ChannelConfig channel in group.Channels) {
             channelCnt++;
+            if (!Grabber.Totals.SiteIniSummaries.ContainsKey(channel.Site)) {//the grabber counts per siteini
+              Grabber.Totals.SiteIniSummaries.Add(channel.Site, new SiteIniSummary());
+            }
+            Grabber.Totals.SiteIniSummaries[channel.Site].ChannelsMax++;
             if (Sites.ContainsKey(channel.Site)) {
               continue;
             }
@@ -110,6 +114,7 @@ namespace Xmltv {
             var site = new SiteIniConfig(iniPath, userKey ?? "", License, channel.UpdateT == UpdateType.channellist, channel.ChannelListCreationSegment, null);
             site.License_Block = Sites.Count >= License.Benefits.SiteInis;
             Sites.Add(channel.Site, site);
+            Grabber.Totals.SiteIniSummaries[channel.Site].Version = site.Header.Revision.Number;
           }
         }
         TotalChannelCnt = Math.Min(channelCnt, License.Benefits.Channels_Total);

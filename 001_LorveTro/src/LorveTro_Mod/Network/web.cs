@@ -117,7 +117,7 @@ namespace Xmltv
             else
             {
                 //look in url_index[].header & find anything with 'credentials='
-                foreach (string hdr in site.ScrubStrings.UrlIndexHeaders)
+                foreach (string hdr in site.ScrubStrings.UrlIndexHeaders ?? Array.Empty<string>())
                 {
                     if (hdr.StartsWith("credentials=") &&
                          hdr.Split('=')[1] != "")
@@ -141,7 +141,8 @@ namespace Xmltv
                 {
                     intTimeOut = attempts * intTimeOut;
 
-                    var client = new FtpClient(url);
+                    var ftpUri = new Uri(url); // FtpClient(url) keeps the :port in the host name and connects to 21
+                    var client = new FtpClient(ftpUri.Host, ftpUri.Port);
                     var ftpconfig = client.Config;
                     client.Credentials = new NetworkCredential(usr, pass);
 

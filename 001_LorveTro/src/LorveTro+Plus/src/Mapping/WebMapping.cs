@@ -18,11 +18,11 @@ namespace Xmltv
 				string[] res = null;
 				if (o != null)
 				{
-					res = new string[o.Length - 1];
+					res = new string[o.Length];
 					int pos = 0;
 					for (int i = 0; i < o.Length; ++i)
 					{
-						if (i == 1)
+						if (i == 1 && (o[1] == "primary" || o[1].Length == 2 && o[1][0] == 'p' && char.IsDigit(o[1][1]))) // scrub lines: the page to scrub; url lines: a part of the url
 						{
 							switch (o[1])
 							{
@@ -611,6 +611,7 @@ namespace Xmltv
 							pos++;
 						}
 					}
+					Array.Resize(ref res, pos);
 				}
 				return res;
 			}

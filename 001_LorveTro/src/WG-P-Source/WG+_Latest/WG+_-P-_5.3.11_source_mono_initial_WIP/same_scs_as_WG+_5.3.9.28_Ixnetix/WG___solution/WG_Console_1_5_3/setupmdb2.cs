@@ -302,7 +302,7 @@ namespace Xmltv
                     Log.LogLine(Log.Lvl.Info, currentMatch.UrlPrimary, Log.OutputType.Console);
                 }
                 // READ and ASSEMBLE KEYS
-                for (int i = 0; i < Dict_UrlPrimarySearchHeaders[0].Length; i++)
+                for (int i = 0; i < (Dict_UrlPrimarySearchHeaders[0]?.Length ?? 0); i++)
                 {
                     string header = Dict_UrlPrimarySearchHeaders[0][i];
                     if (header.Count(ch => ch == '\'') == 2)
