@@ -114,7 +114,7 @@ namespace Xmltv
             string output;
             var parts = commandLine.Split(' ');
             var program = parts[0];
-            var arguments = commandLine.Replace(program + " ", "");
+            var arguments = commandLine.Substring(program.Length).Trim();
             var programPath = "";
             bool canExecute = true;
             bool isDotnetDll = false;

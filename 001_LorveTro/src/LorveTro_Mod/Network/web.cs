@@ -737,7 +737,7 @@ namespace Xmltv
                                 else
                                     handler.Credentials = new NetworkCredential(username, password, domain);
 
-                                if (userAgentCustom)
+                                if (userAgentCustom && Grabber.ChannelSettings.UserAgent != null)
                                     client.DefaultRequestHeaders.Add("User-Agent", Grabber.ChannelSettings.UserAgent);
                                 else
                                     client.DefaultRequestHeaders.Add("User-Agent", "LorveTro+Plus");
@@ -1494,7 +1494,7 @@ namespace Xmltv
                                 else
                                     handler.Credentials = new NetworkCredential(username, password, domain);
 
-                                if (userAgentCustom)
+                                if (userAgentCustom && Grabber.ChannelSettings.UserAgent != null)
                                     client.DefaultRequestHeaders.Add("User-Agent", Grabber.ChannelSettings.UserAgent);
                                 else
                                     client.DefaultRequestHeaders.Add("User-Agent", "LorveTro+Plus");
@@ -2169,7 +2169,7 @@ namespace Xmltv
                         {
                             webRequest.UseDefaultCredentials = true;
                         }
-                        if (userAgentCustom)
+                        if (userAgentCustom && Grabber.ChannelSettings.UserAgent != null)
                         {
                             webRequest.UserAgent = Grabber.ChannelSettings.UserAgent;
                         }
