@@ -12,7 +12,7 @@ namespace WG.common.logger
     {
         /// <summary>
         /// Severity, most important first. The files spell the levels in their own ways: the other spellings are aliases.
-        /// DEBUG holds the output that site ini debug switches ask for.
+        /// The output that site ini debug switches ask for is INFO (Info0, high, _1, _3); DEBUG holds unguarded trace lines.
         /// </summary>
         public enum Lvl
         {
@@ -21,8 +21,8 @@ namespace WG.common.logger
             ERROR = 2, Error = 2, error = 2, errors = 2, ERR = 2, Alert = 2, _4 = 2,
             WARNING = 3, WARN = 3, Warn = 3, Warning = 3, warning = 3, warnings = 3, WAR = 3,
             VERBOSE = 4, Verbose = 4, VERBOSEINFO = 4, Detail = 4,
-            INFO = 5, Info = 5, info = 5, Basic = 5, NORMAL = 5, NOTICE = 5, MINIMAL = 5, minimalinfo = 5, TRACE = 5, Trace = 5,
-            DEBUG = 6, Info0 = 6, high = 6, logall = 6, _1 = 6, _3 = 6, FatalQuiet = 6
+            INFO = 5, Info = 5, info = 5, Basic = 5, NORMAL = 5, NOTICE = 5, MINIMAL = 5, minimalinfo = 5, TRACE = 5, Trace = 5, Info0 = 5, high = 5, _1 = 5, _3 = 5,
+            DEBUG = 6, logall = 6, FatalQuiet = 6
         }
 
         /// <summary>

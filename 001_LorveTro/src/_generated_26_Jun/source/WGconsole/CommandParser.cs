@@ -364,7 +364,6 @@ namespace Xmltv
       int i = 0;
       if (!string.IsNullOrEmpty(sLine))
       {
-        i = 1;
         for (; i < sLine.Length; i++)
         {
           if ('*' == sLine[i])
