@@ -308,6 +308,7 @@ public partial class Form1 : Form
         AutoScaleDimensions = new SizeF(9F, 21F);
         AutoScaleMode = AutoScaleMode.Font;
         ClientSize = new Size(1337, 522);
+        Font = new Font("Segoe UI", 12F);
         Controls.Add(tabControl1);
         Name = "Form1";
         Text = "WG++ Interface";

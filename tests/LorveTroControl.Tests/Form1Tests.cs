@@ -7,6 +7,7 @@ using Xunit;
 
 namespace LorveTroControl.Tests
 {
+    [Collection("Form")]
     public class Form1Tests
     {
         static IEnumerable<Control> All(Control parent) =>
