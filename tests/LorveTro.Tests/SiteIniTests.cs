@@ -19,10 +19,8 @@ namespace LorveTro.Tests
         // a config folder with one channel on fakesite.ini; returns the config file path
         private static string Folder(string ini)
         {
-            string folder = Directory.CreateTempSubdirectory("lt-ini").FullName;
-            File.WriteAllText(Path.Combine(folder, "fakesite.ini"), ini);
-            File.WriteAllText(Path.Combine(folder, "LorveTro++.config.xml"),
-                "<settings><filename>guide.xml</filename><mode>~</mode><channel update=\"f\" site=\"fakesite\" site_id=\"ch1\" xmltv_id=\"Fake.One\">Fake One</channel></settings>");
+            string folder = GrabHarness.Folder("<settings><filename>guide.xml</filename><mode>~</mode><channel update=\"f\" site=\"fakesite\" site_id=\"ch1\" xmltv_id=\"Fake.One\">Fake One</channel></settings>",
+                ("fakesite.ini", ini));
             return Path.Combine(folder, "LorveTro++.config.xml");
         }
 
