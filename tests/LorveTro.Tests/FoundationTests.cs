@@ -63,8 +63,7 @@ namespace LorveTro.Tests
             Assert.True(zone.InTransition(inGap) && zone.IsDst(inGap));
             Assert.False(zone.InTransition(new DateTime(2026, 10, 25, 2, 30, 0)));
             var t = zone.GetOffsets(inGap);
-            Assert.Equal(new DateTime(2026, 3, 29, 3, 0, 0), t.CutoverDate.Add(t.DstOffset));
-            Assert.Equal(new DateTime(2026, 3, 29, 1, 59, 0), t.CutoverDate.AddMinutes(-1));
+            Assert.Equal((new DateTime(2026, 3, 29, 2, 0, 0), TimeSpan.FromHours(1)), (t.CutoverDate, t.DstOffset));
         }
 
         // Run sets INFO and logs most lines at VERBOSE: those must reach the file; less important lines than the level don't

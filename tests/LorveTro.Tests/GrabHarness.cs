@@ -156,20 +156,22 @@ namespace LorveTro.Tests
         public int Port { get; }
         public string Url => "http://127.0.0.1:" + Port + "/";
 
-        public PageServer(Dictionary<string, string> pages, int port = 0)
+        public PageServer(Dictionary<string, string> pages)
         {
             Pages = pages;
-            if (port == 0)
-            {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Port = port;
+            Port = FreePort();
             listener.Prefixes.Add(Url);
             listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        internal static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         void Serve()

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Xml;
 using Xmltv;
@@ -102,10 +101,7 @@ namespace LorveTro.Tests
         {
             string root = Directory.CreateTempSubdirectory("lt-ftp").FullName;
             File.WriteAllText(Path.Combine(root, "ch1"), Page);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = PageServer.FreePort();
             // Debian's python3-pyftpdlib (anonymous, read only); /usr/bin/python3 is the system python that package installs into
             using var ftpd = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -d {root}") { RedirectStandardError = true, RedirectStandardOutput = true });
             try
@@ -156,7 +152,6 @@ namespace LorveTro.Tests
         public void AMissingConfigFolderStopsTheProgramWithExitCode1()
         {
             string dll = Path.Combine(AppContext.BaseDirectory, "LorveTro+Plus.dll");
-            if (!File.Exists(dll)) dll = "/work/main/bin/LorveTro+Plus.dll";
             using var run = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { dll, "/nonexistent" }, RedirectStandardOutput = true });
             string output = run.StandardOutput.ReadToEnd();
             Assert.True(run.WaitForExit(30000));

@@ -17,7 +17,7 @@ namespace LorveTroControl.Tests
     public class RunTabCollection { }
 
     [Collection("RunTab")]
-    public class RunTabTests
+    public class RunTabTests : IDisposable
     {
         static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Config = Path.Combine(Dir, "LorveTro++.config.xml");
@@ -39,17 +39,36 @@ namespace LorveTroControl.Tests
         static T Field<T>(Form1 form, string name) =>
             (T)typeof(Form1).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 
+        // what a run leaves in the test's folder
+        static void Clean()
+        {
+            if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
+            foreach (var f in new[] { "adaptersettings.json", "two.ovpn", "LorveTro++.config.xml", "LorveTro++.config.original.xml", "runlog.txt", "adapterlog.txt",
+                "guide.xml", "LorveTro++.log.txt", "WGLicense.log.txt", "merged.xml", "merged_prev.xml" })
+                File.Delete(Path.Combine(Dir, f));
+        }
+
+        public void Dispose()
+        {
+            Clean();
+            File.Delete(Exe);
+        }
+
         static Form1 NewForm()
         {
             Environment.CurrentDirectory = Dir; // icons/ and adaptersettings.json
-            File.Delete("adaptersettings.json");
-            if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
-            foreach (var f in new[] { "runlog.txt", "adapterlog.txt", "guide.xml", "LorveTro++.log.txt", "LorveTro++.config.original.xml" })
-                File.Delete(Path.Combine(Dir, f));
+            Clean();
             var form = new Form1();
             typeof(Form1).GetField("autorun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
             form.Show();
             return form;
+        }
+
+        // the run's awaits continue on this thread: Mono's WindowsFormsSynchronizationContext posts to the thread that first made one
+        sealed class ThisThread : SynchronizationContext
+        {
+            public readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)> Posted = new System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => Posted.Enqueue((d, state));
         }
 
         // WG++ Start: runs runBtn_Click on this thread's message loop, pressing WG++ Stop once stopWhen(box text) holds;
@@ -57,14 +76,17 @@ namespace LorveTroControl.Tests
         static string Start(Form1 form, Func<string, bool> stopWhen = null)
         {
             var old = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var context = new ThisThread();
+            SynchronizationContext.SetSynchronizationContext(context);
             var shown = new List<string>();
+            var watch = Stopwatch.StartNew();
             try
             {
                 var run = (Task)Call(form, "runBtn_Click", null, EventArgs.Empty);
-                while (!run.IsCompleted)
+                while (!run.IsCompleted && watch.Elapsed < TimeSpan.FromMinutes(2))
                 {
                     Application.DoEvents();
+                    while (context.Posted.TryDequeue(out var posted)) posted.Item1(posted.Item2);
                     shown.Add(Field<RichTextBox>(form, "richTextBoxOutput").Text);
                     if (stopWhen != null && stopWhen(shown.Last()))
                     {
@@ -73,6 +95,7 @@ namespace LorveTroControl.Tests
                     }
                     Thread.Sleep(20);
                 }
+                Assert.True(run.IsCompleted, "the run did not end");
                 run.GetAwaiter().GetResult();
             }
             finally { SynchronizationContext.SetSynchronizationContext(old); }
@@ -126,8 +149,6 @@ namespace LorveTroControl.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("PATH", path);
-                File.Delete(Path.Combine(Dir, "adaptersettings.json"));
-                File.Delete(Path.Combine(Dir, "two.ovpn"));
             }
         }
 
@@ -151,7 +172,6 @@ namespace LorveTroControl.Tests
                 Assert.DoesNotContain("Starting site 'two.tv'", log);
                 Assert.Equal(ConfigXml, File.ReadAllText(Config));
             }
-            File.Delete(Exe);
         }
 
         [Fact]
@@ -203,7 +223,6 @@ namespace LorveTroControl.Tests
                 Assert.Equal("pw2", saved.Vpn.Password);
                 Assert.Equal("/vpn", saved.Vpn.OvpnFolder);
                 Assert.Equal("one.tv=nl two.tv=", string.Join(" ", saved.Vpn.Sites.Select(m => $"{m.Site}={m.Name}")));
-                File.Delete("adaptersettings.json");
             }
         }
 

@@ -23,7 +23,7 @@ namespace LorveTroControl.Tests
         {
             Environment.CurrentDirectory = Base;  // icons/*.png
             form = new Form1();
-            form.Show();  // binds the time zone combo; Form1_Load resets autorun
+            form.Show();  // binds the time zone combo
             Set("autorun", true);
         }
 

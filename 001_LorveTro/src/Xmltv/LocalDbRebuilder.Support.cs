@@ -28,7 +28,6 @@ namespace Xmltv
     }
 
     /// <summary>Keeps a property out of the mdb operation names</summary>
-    [AttributeUsage(AttributeTargets.Property, Inherited = false, AllowMultiple = false)]
     internal sealed class Ignore : Attribute
     {
     }

@@ -112,8 +112,6 @@ namespace WG.common.logger
             Level = level;
             Message = message;
         }
-
-        public override string ToString() { return Message; }
     }
 
     /// <summary>

@@ -3,18 +3,16 @@ using System.Text.RegularExpressions;
 namespace WG.Common
 {
     /// <summary>
-    /// The header lines of a site ini: * @Site: ..., * @MinSWversion: ..., * @Revision N - [dd/mm/yyyy] ...
+    /// The header lines of a site ini: * @MinSWversion: ..., * @Revision N - [dd/mm/yyyy] ...
     /// </summary>
     public class SiteIniHeader
     {
         public class RevisionInfo
         {
             public int Number;
-            public string Date = "";
             public string NumberString => Number.ToString();
         }
 
-        public string Site = "";
         public string MinSw = "V0.0.0.0"; // "V" + version, as MDB.cs compares it as text with "V1.56.12"
         public RevisionInfo Revision = new RevisionInfo();
 
@@ -30,19 +28,13 @@ namespace WG.Common
             var value = m.Groups[2].Value.Trim();
             switch (m.Groups[1].Value.ToLowerInvariant())
             {
-                case "site":
-                    Site = value;
-                    break;
                 case "minswversion":
                     MinSw = "V" + value.TrimStart('V', 'v').Trim();
                     break;
                 case "revision":
-                    var r = Regex.Match(value, @"^(\d+)\s*-?\s*\[?([\d/]*)");
+                    var r = Regex.Match(value, @"^(\d+)");
                     if (r.Success)
-                    {
                         Revision.Number = int.Parse(r.Groups[1].Value);
-                        Revision.Date = r.Groups[2].Value;
-                    }
                     break;
             }
             return false;

@@ -250,12 +250,7 @@ namespace WG.common.xmltv
 
     public class Video : BaseXmltv_Element
     {
-        private readonly Dictionary<string, string> attributes;
-
-        public Video(Dictionary<string, string> attributes) : base("video", null)
-        {
-            this.attributes = attributes;
-        }
+        public Video(Dictionary<string, string> attributes) : base("video", null) { }
 
         public Aspect Aspect { get; set; }
         public Quality Quality { get; set; }
@@ -263,7 +258,7 @@ namespace WG.common.xmltv
         public override XmlElement Export(XmlDocument doc)
         {
             XmlElement e = base.Export(doc);
-            foreach (BaseXmltv_Element c in new[] { new BaseXmltv_Element("present", Get(attributes, "present")), new BaseXmltv_Element("colour", Get(attributes, "colour")), Aspect, Quality })
+            foreach (BaseXmltv_Element c in new BaseXmltv_Element[] { Aspect, Quality })
             {
                 if (!string.IsNullOrEmpty(c?.Value))
                 {
@@ -352,11 +347,6 @@ namespace WG.common.xmltv
                 off = local - utc;
             }
             return local.ToString(format ?? "yyyyMMddHHmmss", CultureInfo.InvariantCulture) + " " + (off < TimeSpan.Zero ? "-" : "+") + off.Duration().ToString("hhmm");
-        }
-
-        public override string ToString()
-        {
-            return ToString(null, null);
         }
     }
 

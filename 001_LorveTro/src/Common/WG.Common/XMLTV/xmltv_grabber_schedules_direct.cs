@@ -184,7 +184,7 @@ namespace Xmltv
                     {
                         foreach (XmlNode item5 in xmlNode.SelectNodes("./actor"))
                         {
-                            actorText = actorText + item5.InnerText + "|";
+                            age = age + item5.InnerText + "|";
                             XmlAttribute xmlAttribute4 = item5.Attributes["role"];
                             if (xmlAttribute4 != null)
                             {
@@ -195,7 +195,7 @@ namespace Xmltv
                                 actorRoleText += "|";
                             }
                         }
-                        actorText = TrimSuffixChar(actorText, '|');
+                        age = TrimSuffixChar(age, '|');
                         actorRoleText = TrimSuffixChar(actorRoleText, '|');
                     }
                     if (xmlNode.SelectSingleNode("./presenter") != null)
@@ -613,11 +613,11 @@ namespace Xmltv
                     case "actor":
                         if (!withAttribute)
                         {
-                            value = actorText.Replace("|", separator);
+                            value = age.Replace("|", separator);
                             text = actorRoleText.Replace("|", separator);
                             break;
                         }
-                        value = BuildLookupValue(actorText, actorRoleText, Actor.SupportedAttributes()[0]);
+                        value = BuildLookupValue(age, actorRoleText, Actor.SupportedAttributes()[0]);
                         break;
                     case "presenter":
                         value = presenter.Replace("|", separator);

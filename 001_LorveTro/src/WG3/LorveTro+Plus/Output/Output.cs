@@ -170,7 +170,7 @@ namespace Xmltv
             private string credits = "";
             private string directorText = "";
             private string producerText = "";
-            private string actorText = "";
+            private string age = "";
             private string actorRoleText = "";
             private string presenter = "";
             private string aspectRatio = "";
