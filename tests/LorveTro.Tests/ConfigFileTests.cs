@@ -12,7 +12,7 @@ namespace LorveTro.Tests
             string folder = Directory.CreateTempSubdirectory("lt-cfg").FullName;
             File.WriteAllText(Path.Combine(folder, "LorveTro++.config.xml"),
                 "<settings><filename>guide.xml</filename><channel update=\"f\" site=\"s\" site_id=\"1\" xmltv_id=\"A\" colour=\"red\">A</channel></settings>");
-            Assert.Throws<InvalidConfigException>(() => new ConfigFile(Path.Combine(folder, "LorveTro++.config.xml"), Licensed.Manager()));
+            Assert.Throws<InvalidConfigException>(() => new ConfigFile(Path.Combine(folder, "LorveTro++.config.xml")));
         }
 
         // Run grabs when a token holds "grab=true", LocalDbRebuilder runs those with "|run=true", the REX config reads "run=" up to "|grab"
@@ -26,7 +26,7 @@ namespace LorveTro.Tests
         {
             string folder = Directory.CreateTempSubdirectory("lt-cfg").FullName;
             File.WriteAllText(Path.Combine(folder, "LorveTro++.config.xml"), "<settings><filename>guide.xml</filename>" + postprocess + "</settings>");
-            var config = new ConfigFile(Path.Combine(folder, "LorveTro++.config.xml"), Licensed.Manager());
+            var config = new ConfigFile(Path.Combine(folder, "LorveTro++.config.xml"));
             Assert.Equal(tokens, config.PostProcess[0] == null ? null : string.Join(",", config.PostProcess));
         }
     }

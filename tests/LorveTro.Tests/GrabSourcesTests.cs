@@ -45,14 +45,14 @@ namespace LorveTro.Tests
             string folder = GrabHarness.Folder(Config("~!"), ("fakesite.ini", Ini(server.Url + "channels.html",
                 "index_site_id.scrub {multi|<div class=\"ch\" id=\"||\">|</div>}\nindex_site_channel.scrub {multi|<div class=\"ch\"|\">|</div>|</div>}\n")));
 
-            var guide = GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
             var doc = new XmlDocument();
             doc.Load(Path.Combine(folder, "fakesite.channels.xml"));
             var channels = doc.SelectNodes("/site/channels/channel").Cast<XmlElement>().ToArray();
             Assert.Equal(new[] { "bbc1", "itv" }, channels.Select(c => c.GetAttribute("site_id")));
             Assert.Equal(new[] { "BBC One", "ITV" }, channels.Select(c => c.InnerText));
-            Assert.Empty(guide.XTarget.SelectNodes("/tv/programme"));
+            Assert.False(File.Exists(Path.Combine(folder, "guide.xml")));
         }
 
         [Theory]
@@ -63,7 +63,7 @@ namespace LorveTro.Tests
             using var server = new PageServer(new Dictionary<string, string> { ["/ch1.html"] = Page, ["/robots.txt"] = "User-agent: *\nDisallow: /" });
             string folder = GrabHarness.Folder(Config(mode), ("fakesite.ini", Ini(server.Url + "|channel|.html")));
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
             Assert.Equal(mode.Contains('!') ? 0 : 1, server.Requests.Count(r => r.Path == "/robots.txt"));
             Assert.Equal(agent, server.Requests.Single(r => r.Path == "/ch1.html").Headers["User-Agent"]);
@@ -78,7 +78,7 @@ namespace LorveTro.Tests
             Directory.CreateDirectory(Path.Combine(folder, "pages"));
             File.WriteAllText(Path.Combine(folder, "pages", "ch1.html"), Page);
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
             Assert.Equal(new[] { "Morning News", "Cartoons" }, Titles(folder));
         }
@@ -90,7 +90,7 @@ namespace LorveTro.Tests
                 ("fetch.sh", "#!/bin/bash\ncd \"$(dirname \"$0\")\" && cp \"$1.page\" response.txt\n"));
             File.SetUnixFileMode(Path.Combine(folder, "fetch.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
             Assert.Equal(new[] { "Morning News", "Cartoons" }, Titles(folder));
             Assert.False(File.Exists(Path.Combine(folder, "response.txt")));
@@ -114,7 +114,7 @@ namespace LorveTro.Tests
                 }
                 string folder = GrabHarness.Folder(Config("~"), ("fakesite.ini", Ini("ftp://127.0.0.1:" + port + "/")));
 
-                GrabHarness.Grab(folder);
+                Assert.Equal(0, GrabHarness.Run(folder));
 
                 Assert.Equal(new[] { "Morning News", "Cartoons" }, Titles(folder));
             }
@@ -134,7 +134,7 @@ namespace LorveTro.Tests
                 "index_title.modify {replace|Morning|Early}\nindex_title.modify {addend| (HD)}\n"
                 + "index_start.modify {calculate(timezone=\"Europe/Amsterdam\")}\nindex_stop.modify {calculate(timezone=\"Europe/Amsterdam\")}\n", "")));
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
             Assert.False(File.Exists(Path.Combine(folder, "guide.xml")));
             var doc = new XmlDocument();

@@ -56,9 +56,9 @@ namespace LorveTro.Tests
                 Show("06:00", "07:00", "Morning News", "<span class=\"desc\">Headlines.</span><span class=\"cat\">News</span>"),
                 Show("07:00", "08:30", "Cartoons", "<span class=\"desc\">Fun.</span><span class=\"cat\">Kids</span>")));
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            Assert.Empty(GrabHarness.Errors);
+            Assert.DoesNotContain("Unable to update channel", GrabHarness.Log(folder));
             var guide = Guide(folder);
             Assert.Equal("Fake One", guide.SelectSingleNode("/tv/channel[@id='Fake.One']/display-name").InnerText);
             var shows = guide.SelectNodes("/tv/programme[@channel='Fake.One']").Cast<XmlElement>().ToList();
@@ -81,9 +81,9 @@ namespace LorveTro.Tests
             string folder = ExampleFolder(server, Page(Show("20:00", "21:30", "Film", "<a href=\"show/1.html\">more</a>")),
                 ini: s => s + "index_urlshow {url|" + server.Url + "|<a href=\"||\"|\"}\ntitle.scrub {single|<h1>||</h1>|</h1>}\ndescription.scrub {single|<p class=\"long\">||</p>|</p>}\ncategory.scrub {single|<p class=\"genre\">||</p>|</p>}\n");
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            Assert.Empty(GrabHarness.Errors);
+            Assert.DoesNotContain("Unable to update channel", GrabHarness.Log(folder));
             var show = (XmlElement)Guide(folder).SelectSingleNode("/tv/programme[@channel='Fake.One']");
             Assert.Equal("Film", show["title"].InnerText);
             Assert.StartsWith("A long story.", show["desc"].InnerText);
@@ -99,20 +99,20 @@ namespace LorveTro.Tests
             using var server = new PageServer(new Dictionary<string, string>());
             string a = Show("06:00", "07:00", "News"), b = Show("07:00", "08:30", "Cartoons"), c = Show("08:30", "10:00", "Film");
             string folder = ExampleFolder(server, Page(a, b));
-            GrabHarness.Grab(folder);
+            GrabHarness.Run(folder);
             Assert.Equal(new[] { "News", "Cartoons" }, Titles(folder));
 
             // the site drops Cartoons and adds Film
             string config = File.ReadAllText(Path.Combine(folder, "LorveTro++.config.xml"));
             File.WriteAllText(Path.Combine(folder, "LorveTro++.config.xml"), config.Replace("update=\"f\"", "update=\"i\""));
             Serve(server, Page(a, c));
-            GrabHarness.Grab(folder);
-            Assert.Empty(GrabHarness.Errors);
+            Assert.Equal(0, GrabHarness.Run(folder));
+            Assert.DoesNotContain("Unable to update channel", GrabHarness.Log(folder));
             Assert.Equal(new[] { "News", "Cartoons", "Film" }, Titles(folder));
             Assert.Equal(1, Grabber.Totals.NbrOfNewShows);
 
             File.WriteAllText(Path.Combine(folder, "LorveTro++.config.xml"), config);
-            GrabHarness.Grab(folder);
+            GrabHarness.Run(folder);
             Assert.Equal(new[] { "News", "Film" }, Titles(folder));
         }
 
@@ -124,7 +124,7 @@ namespace LorveTro.Tests
             using var server = new PageServer(new Dictionary<string, string>());
             string folder = ExampleFolder(server, Page(Show("06:00", "07:00", "News")),
                 config: s => s.Replace("<timespan>", "<timespan keeppastdays=\"" + keepPastDays + "\">"));
-            GrabHarness.Grab(folder);
+            GrabHarness.Run(folder);
             var guide = Guide(folder);
             var old = (XmlElement)guide.SelectSingleNode("/tv/programme").CloneNode(true);
             old.SetAttribute("start", Stamp(6, 0, -3));
@@ -133,9 +133,9 @@ namespace LorveTro.Tests
             guide.DocumentElement.InsertBefore(old, guide.SelectSingleNode("/tv/programme"));
             guide.Save(Path.Combine(folder, "guide.xml"));
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            Assert.Empty(GrabHarness.Errors);
+            Assert.DoesNotContain("Unable to update channel", GrabHarness.Log(folder));
             Assert.Equal(titles, Titles(folder));
         }
 
@@ -149,9 +149,9 @@ namespace LorveTro.Tests
             string folder = ExampleFolder(server, Page(Show("06:00", "07:00", "News"), Show("07:00", "08:30", "Cartoons")),
                 config: s => s.Replace("</settings>", "<channel same_as=\"Fake.One\" xmltv_id=\"Fake.One.HD\">Fake One HD</channel>\n<channel same_as=\"Fake.One\" offset=\"1\" xmltv_id=\"Fake.One.Plus1\">Fake One +1</channel>\n</settings>"));
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            Assert.Empty(GrabHarness.Errors);
+            Assert.DoesNotContain("Unable to update channel", GrabHarness.Log(folder));
             var guide = Guide(folder);
             Assert.Equal(new[] { "Fake One", "Fake One HD" }, guide.SelectNodes("/tv/channel[@id='Fake.One']/display-name").Cast<XmlNode>().Select(n => n.InnerText));
             Assert.Null(guide.SelectSingleNode("/tv/channel[@id='Fake.One.HD']"));
@@ -170,9 +170,9 @@ namespace LorveTro.Tests
                     "<channel update=\"f\" site=\"fakesite\" site_id=\"ch2\" xmltv_id=\"Fake.Mix\" period=\"08:00-10:00\" include=\"Sport\">Mix</channel>"));
             Serve(server, Page(Show("07:00", "08:00", "Sport Early"), Show("08:00", "09:00", "Sport Live"), Show("09:00", "10:00", "Talk")), "ch2");
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            Assert.Empty(GrabHarness.Errors);
+            Assert.DoesNotContain("Unable to update channel", GrabHarness.Log(folder));
             var mix = Shows(Guide(folder), "Fake.Mix");
             Assert.Equal(new[] { "News", "Sport Live" }, mix.Select(p => p["title"].InnerText));
         }
@@ -182,12 +182,13 @@ namespace LorveTro.Tests
         {
             using var server = new PageServer(new Dictionary<string, string>());
             string folder = ExampleFolder(server, Page(Show("06:00", "07:00", "News")));
-            GrabHarness.Grab(folder);
+            GrabHarness.Run(folder);
             server.Pages.Clear();
 
-            GrabHarness.Grab(folder);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            Assert.IsType<GrabbingException>(Assert.Single(GrabHarness.Errors));
+            Assert.Contains("no index page data received from Fake.One", GrabHarness.Log(folder));
+            Assert.Contains("Existing guide data restored!", GrabHarness.Log(folder));
             Assert.Equal(new[] { "News" }, Titles(folder));
         }
     }

@@ -1,4 +1,6 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
+using HarmonyLib;
 using Xmltv;
 
 // the grabber keeps its run in static fields (Grabber.Config, configFolder, Totals ...): one test at a time
@@ -7,16 +9,19 @@ using Xmltv;
 namespace LorveTro.Tests
 {
     /// <summary>
-    /// The licensed state the tests begin behind: built in the test's own code, never through a file, setting or key.
+    /// The licensed state the tests begin behind, in this test process only: LicenseManager's constructor is replaced by one
+    /// that sets the program's own "classic" benefit set. No file, setting or key; the product's check stays whole.
     /// </summary>
     internal static class Licensed
     {
-        internal static LicenseManager Manager()
+        [ModuleInitializer]
+        internal static void BeginBehindTheLicence() =>
+            new Harmony("LorveTro.Tests").Patch(typeof(LicenseManager).GetConstructors()[0], prefix: new HarmonyMethod(typeof(Licensed), nameof(Classic)));
+
+        static bool Classic(LicenseManager __instance)
         {
-            var license = (LicenseManager)RuntimeHelpers.GetUninitializedObject(typeof(LicenseManager));
-            typeof(LicenseManager).GetField("benefits", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                .SetValue(license, new LicenseManager.BenefitSet("classic"));
-            return license;
+            typeof(LicenseManager).GetField("benefits", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(__instance, new LicenseManager.BenefitSet("classic"));
+            return false;
         }
     }
 }

@@ -1,12 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
-using System.Threading.Tasks;
 using System.Xml;
-using WG.common.logger;
-using Xmltv;
 using Xunit;
 
 namespace LorveTro.Tests
@@ -19,22 +15,13 @@ namespace LorveTro.Tests
             + "<title lang=\"en\">The Long Film</title><desc lang=\"en\">A story.</desc><category lang=\"en\">Drama</category>"
             + "<star-rating><value>3/5</value></star-rating></programme></tv>";
 
-        // a config folder with the guide and postprocess tokens as Run reads them, the statics Run sets before the postprocess
+        // a config folder with the guide and the postprocess elements; Run grabs nothing ("no epg update requested!") and runs them
         private static string Setup(string postprocess)
         {
             string folder = Directory.CreateTempSubdirectory("lt-pp").FullName;
             File.WriteAllText(Path.Combine(folder, "guide.xml"), Guide);
             File.WriteAllText(Path.Combine(folder, "LorveTro++.config.xml"),
-                "<settings><filename>guide.xml</filename><mode>~</mode>" + postprocess + "</settings>");
-            Grabber.configFolder = folder + Path.DirectorySeparatorChar;
-            Log.SetLogFile(Path.Combine(folder, "LorveTro++.log.txt"));
-            Grabber.Config = new ConfigFile(Path.Combine(folder, "LorveTro++.config.xml"), Licensed.Manager());
-            Grabber.Timings = new UpdateTimer();
-            ProgramInfo.SetFullName("LorveTro+Plus/w MDB & REX Postprocess");
-            ProgramInfo.SetAuthor("test");
-            ProgramInfo.AddCoAuthor("test");
-            ProgramInfo.SetVersion(typeof(Grabber).Assembly.GetName().Version);
-            Grabber.ChannelSettings = Grabber.Config.ChannelGroups[0].Settings;
+                "<settings><filename>guide.xml</filename><mode>~</mode><logging>on</logging>" + postprocess + "</settings>");
             return folder;
         }
 
@@ -50,7 +37,7 @@ namespace LorveTro.Tests
                 + "<desc lang=\"en\">'description'{Genre: 'category'.}</desc>"
                 + "<star-rating>'starrating'</star-rating></settings>");
 
-            new LocalDbRebuilder(Grabber.Config.PostProcess);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
             var rex = new XmlDocument();
             rex.Load(Path.Combine(folder, "rex", "rex-guide.xml"));
@@ -70,11 +57,13 @@ namespace LorveTro.Tests
             File.WriteAllText(Path.Combine(folder, "rex", "rex.config.xml"),
                 "<settings><filename>rex-guide.xml</filename><title>Film: 'title'</title><desc>'description'{ by 'category'}</desc></settings>");
 
-            var options = new LocalDbRebuilder.ListingOptions(Path.Combine(folder, "rex", "rex.config.xml"));
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            Assert.Empty(options.XTitle);
-            Assert.Single(options.XDescription);
-            Assert.Contains("text \"Film: \" not within { } is not supported", File.ReadAllText(Log.GetLogFile()));
+            Assert.Contains("text \"Film: \" not within { } is not supported", GrabHarness.Log(folder));
+            var rex = new XmlDocument();
+            rex.Load(Path.Combine(folder, "rex", "rex-guide.xml"));
+            Assert.Equal("The Long Film", rex.SelectSingleNode("/tv/programme/title").InnerText);
+            Assert.Equal(new[] { "A story.", " by Drama" }, rex.SelectNodes("/tv/programme/desc").Cast<XmlNode>().Select(desc => desc.InnerText));
         }
 
         // a name that is neither mdb nor rex runs that program (here from postprocess_plugins/), its output logged; a run="n" entry is skipped
@@ -84,45 +73,16 @@ namespace LorveTro.Tests
         public void OtherNameRunsAPluginAndLogsItsOutput(string commandLine, string output)
         {
             string folder = Setup("<postprocess run=\"y\">" + commandLine + "</postprocess><postprocess run=\"n\">rex</postprocess>");
-            Assert.Equal(new[] { commandLine + "|run=true|grab=false", "rex|run=false|grab=false" }, Grabber.Config.PostProcess);
             Directory.CreateDirectory(Path.Combine(folder, "postprocess_plugins", "sub"));
             string plugin = Path.Combine(folder, "postprocess_plugins", "sub", "plugin.sh");
             File.WriteAllText(plugin, "#!/bin/bash\necho \"plugin ran with $# argument(s): $*\"\n");
             File.SetUnixFileMode(plugin, (UnixFileMode)0x1ED);
 
-            new LocalDbRebuilder(Grabber.Config.PostProcess);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
-            string log = File.ReadAllText(Log.GetLogFile());
+            string log = GrabHarness.Log(folder);
             Assert.Contains(output, log);
             Assert.DoesNotContain("Starting REX", log);
-        }
-
-        // a small MDB site: a search page listing show ids and a detail page per id
-        private static HttpListener MdbSite(out int port)
-        {
-            port = PageServer.FreePort();
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            Task.Run(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
-                    string path = context.Request.Url.AbsolutePath, query = WebUtility.UrlDecode(context.Request.Url.Query);
-                    string page = path == "/search" && query.Contains("The Long Film") ? "<ul class=\"results\"><li><a href=\"/title/tt42\">The Long Film</a></li></ul>"
-                        : path == "/search" ? "<ul class=\"results\"></ul>"
-                        : path == "/title/tt42" ? "<h1>The Long Film</h1><p class=\"director\">Ann Director</p><ul class=\"cast\"><li>Bob Actor</li><li>Cy Actor</li></ul><span class=\"year\">1999</span>"
-                        : "";
-                    byte[] body = Encoding.UTF8.GetBytes("<html><body>" + page + "</body></html>");
-                    context.Response.StatusCode = page == "" ? 404 : 200;
-                    context.Response.ContentType = "text/html; charset=utf-8";
-                    context.Response.OutputStream.Write(body, 0, body.Length);
-                    context.Response.Close();
-                }
-            });
-            return listener;
         }
 
         [Fact]
@@ -131,12 +91,17 @@ namespace LorveTro.Tests
             string folder = Setup("<postprocess run=\"y\" grab=\"n\">mdb</postprocess>");
             File.WriteAllText(Path.Combine(folder, "guide.xml"), Guide.Replace("</tv>",
                 "<programme start=\"20260101220000 +0000\" stop=\"20260102000000 +0000\" channel=\"A\"><title lang=\"en\">Nothing Known</title></programme></tv>"));
-            using HttpListener site = MdbSite(out int port);
+            // a small MDB site: a search page listing show ids and a detail page per id
+            using var site = new PageServer(new Dictionary<string, string>
+            {
+                ["/search"] = "<html><body><ul class=\"results\"><li><a href=\"/title/tt42\">The Long Film</a></li></ul></body></html>",
+                ["/title/tt42"] = "<html><body><h1>The Long Film</h1><p class=\"director\">Ann Director</p><ul class=\"cast\"><li>Bob Actor</li><li>Cy Actor</li></ul><span class=\"year\">1999</span></body></html>",
+            });
             string mdb = Directory.CreateDirectory(Path.Combine(folder, "mdb")).FullName;
             File.WriteAllText(Path.Combine(mdb, "testmdb.ini"), string.Join("\n",
                 "site {url=127.0.0.1|mdbinitype=movie|cultureinfo=en-GB|charset=UTF-8}",
-                "url_primarysearch {url|http://127.0.0.1:" + port + "/search?q=|'title'}",
-                "url_mdb_p1 {url|http://127.0.0.1:" + port + "/title/|'mdb_show_id'}",
+                "url_primarysearch {url|" + site.Url + "search?q=|'title'}",
+                "url_mdb_p1 {url|" + site.Url + "title/|'mdb_show_id'}",
                 "mdb_show_id.scrub {multi|primary|<ul class=\"results\">|<a href=\"/title/|\">|</ul>}",
                 "mdb_title.scrub {single|p1|<h1>||</h1>|</h1>}",
                 "mdb_director.scrub {single|p1|<p class=\"director\">||</p>|</p>}",
@@ -147,7 +112,7 @@ namespace LorveTro.Tests
                 + "<selectmovies><duration>90</duration></selectmovies><matchmovies><must>title</must><minimum>1</minimum></matchmovies>"
                 + "<title lang=\"en\">'title'</title><director>'mdb-director'</director><actor>'mdb-actor'</actor><date>'mdb-productiondate'</date></settings>");
 
-            new LocalDbRebuilder(Grabber.Config.PostProcess);
+            Assert.Equal(0, GrabHarness.Run(folder));
 
             var guide = new XmlDocument();
             guide.Load(Path.Combine(mdb, "mdb-guide.xml"));

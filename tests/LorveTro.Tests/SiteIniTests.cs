@@ -16,15 +16,12 @@ namespace LorveTro.Tests
             + "index_start.scrub {single(pattern=\"HH:mm\")|<span class=\"start\">||</span>|</span>}\n"
             + "index_title.scrub {single|<span class=\"title\">||</span>|</span>}\n";
 
-        // a config folder with one channel on fakesite.ini; returns the config file path
-        private static string Folder(string ini)
-        {
-            string folder = GrabHarness.Folder("<settings><filename>guide.xml</filename><mode>~</mode><channel update=\"f\" site=\"fakesite\" site_id=\"ch1\" xmltv_id=\"Fake.One\">Fake One</channel></settings>",
+        // a config folder with one channel on fakesite.ini
+        private static string Folder(string ini) =>
+            GrabHarness.Folder("<settings><filename>guide.xml</filename><mode>~</mode><channel update=\"f\" site=\"fakesite\" site_id=\"ch1\" xmltv_id=\"Fake.One\">Fake One</channel></settings>",
                 ("fakesite.ini", ini));
-            return Path.Combine(folder, "LorveTro++.config.xml");
-        }
 
-        // the syntax check, and the site line's time zone, stop the config at the line of the site ini
+        // the syntax check, and the site line's time zone, stop the run at the line of the site ini
         [Theory]
         [InlineData("index_title.scrubb {single|<b>||</b>|</b>}\n", 5)]
         [InlineData("index_title.scrub {singel|<b>||</b>|</b>}\n", 5)]
@@ -34,11 +31,11 @@ namespace LorveTro.Tests
         public void ABadSiteIniLineIsASiteIniSyntaxError(string line, int lineNumber)
         {
             string ini = line.StartsWith("site") ? Header + line : Header + Site + line;
-            var ex = Assert.Throws<InvalidSiteIniSyntaxException>(() => new ConfigFile(Folder(ini), Licensed.Manager()));
+            var ex = Assert.Throws<InvalidSiteIniSyntaxException>(() => GrabHarness.Run(Folder(ini)));
             Assert.Equal(lineNumber, ex.Line);
         }
 
-        // as ProcessIndexPage: split the page into shows, then each show's index elements with their .modify lines; only cleanup drops tags
+        // ProcessIndexPage splits the page into shows (the last, with no stop, is left out), then takes each show's index elements with their .modify lines; only cleanup drops tags
         [Theory]
         [InlineData("", "Morning <b>News</b>.|Cartoons")]
         [InlineData("index_title.modify {replace|News|Show}\n", "Morning <b>Show</b>.|Cartoons")]
@@ -46,24 +43,18 @@ namespace LorveTro.Tests
         [InlineData("index_title.modify {cleanup}\n", "Morning News|Cartoons")]
         public void ShowsAreScrubbedAndModifiedWithTheSiteIniLines(string modify, string titles)
         {
-            string path = Folder(Header + Site + Scrubs + modify);
-            Grabber.configFolder = Path.GetDirectoryName(path) + Path.DirectorySeparatorChar;
-            Grabber.Totals = new UpdateSummary();
-            var config = Grabber.Config = new ConfigFile(path, Licensed.Manager());
-            var channel = new XmlDocument();
-            channel.LoadXml("<channel id=\"Fake.One\"/>");
-            var site = new SiteGrabber(config, new Dictionary<string, XmlDocument> { { "Fake.One", channel } }, config.ChannelGroups[0].Channels[0]);
-            var processor = new ElementProcessor(site, false);
-            string page = "<html><body><ul class=\"guide\">"
+            using var server = new PageServer(new Dictionary<string, string> { ["/ch1.html"] = "<html><body><ul class=\"guide\">"
                 + "<li class=\"show\"><span class=\"start\">06:00</span><span class=\"title\">Morning <b>News</b>.</span></li>"
                 + "<li class=\"show\"><span class=\"start\">07:00</span><span class=\"title\">Cartoons</span></li>"
-                + "</ul></body></html>";
-            var shows = processor.SplitIndexShows(page, site.ScrubStrings);
-            Assert.Equal(titles, string.Join("|", shows.Select(show =>
-            {
-                processor.LoadIndex(show, site.ScrubStrings, false);
-                return processor.Index.title;
-            })));
+                + "<li class=\"show\"><span class=\"start\">08:00</span><span class=\"title\">End</span></li>"
+                + "</ul></body></html>" });
+            string folder = Folder(Header + Site + "url_index {url|" + server.Url + "|channel|.html}\n" + Scrubs + modify);
+
+            Assert.Equal(0, GrabHarness.Run(folder));
+
+            var guide = new XmlDocument();
+            guide.Load(Path.Combine(folder, "guide.xml"));
+            Assert.Equal(titles, string.Join("|", guide.SelectNodes("/tv/programme/title").Cast<XmlNode>().Select(title => title.InnerText).Take(2)));
         }
     }
 }

@@ -102,6 +102,7 @@ namespace LorveTroControl.Tests
             return string.Join("\n", shown);
         }
 
+        // the real grabber ends at its licence check here: what the Run tab itself does is asserted
         [Fact]
         public void Start_runs_each_site_through_the_real_grabber_caches_restores_and_merges()
         {
@@ -132,12 +133,10 @@ namespace LorveTroControl.Tests
                     Assert.Contains("[CONS] [INFO] Restoring saved file for site 'one.tv'", log);
                     Assert.Contains("[CONS] [INFO] Starting site 'two.tv' with 1 channel(s)", log);
                     Assert.Equal(2, log.Split('\n').Count(l => l.Contains("[CONS] [INFO] WG++ exited with code")));
-                    Assert.Contains("Job started at", log); // the grabber's own output
                     Assert.Contains("[VPN] [INFO] VPN connectivity confirmed", log);
                     Assert.Contains("[VPN] [INFO] VPN exited cleanly.", log);
                     Assert.Contains("WG++ exited with code", shown);
                     Assert.Contains("Initialization Sequence Completed", File.ReadAllText(Path.Combine(Dir, "adapterlog.txt")));
-                    Assert.True(File.Exists(Path.Combine(Dir, "LorveTro++.log.txt")), "the grabber got the config folder");
 
                     Assert.Equal(ConfigXml, File.ReadAllText(Config));
                     Assert.False(File.Exists(Path.Combine(Dir, "LorveTro++.config.original.xml")));

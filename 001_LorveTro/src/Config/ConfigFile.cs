@@ -30,11 +30,8 @@ namespace Xmltv {
     public TimeSpan MinuteSkip { get; } = TimeSpan.FromMinutes(1);
     public bool SiteIni_Debug { get; }
 
-    public ConfigFile(string path) : this(path, LicenseFromConfig(path)) {
-    }
-
-    internal ConfigFile(string path, LicenseManager license) {
-      License = license;//before the siteini's, their reader needs License.Benefits
+    public ConfigFile(string path) {
+      License = LicenseFromConfig(path);//before the siteini's, their reader needs License.Benefits
       ConfigFolder = Path.GetDirectoryName(Path.GetFullPath(path));
       var doc = new PositionXmlDocument();
       using (XmlReader reader = XmlReader.Create(path)) {
