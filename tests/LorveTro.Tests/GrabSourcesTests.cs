@@ -37,13 +37,15 @@ namespace LorveTro.Tests
             return doc.SelectNodes("/tv/programme/title").Cast<XmlNode>().Select(n => n.InnerText).ToArray();
         }
 
+        // update="c" uncomments the site ini's @auto_xml_channel section (here with \n line ends) and grabs with its lines
         [Fact]
         public void ChannelListModeWritesTheSiteChannelsFileAndNoShows()
         {
             using var server = new PageServer(new Dictionary<string, string> { ["/channels.html"] =
                 "<div class=\"ch\" id=\"bbc1\">BBC One</div><div class=\"ch\" id=\"itv\">ITV</div>" });
-            string folder = GrabHarness.Folder(Config("~!"), ("fakesite.ini", Ini(server.Url + "channels.html",
-                "index_site_id.scrub {multi|<div class=\"ch\" id=\"||\">|</div>}\nindex_site_channel.scrub {multi|<div class=\"ch\"|\">|</div>|</div>}\n")));
+            string folder = GrabHarness.Folder(Config("~!").Replace("update=\"f\"", "update=\"c\""), ("fakesite.ini", Ini(server.Url + "|channel|.html",
+                "** @auto_xml_channel_start\n*url_index {url|" + server.Url + "channels.html}\n"
+                + "*index_site_id.scrub {multi|<div class=\"ch\" id=\"||\">|</div>}\n*index_site_channel.scrub {multi|<div class=\"ch\"|\">|</div>|</div>}\n** @auto_xml_channel_end\n")));
 
             Assert.Equal(0, GrabHarness.Run(folder));
 

@@ -28,10 +28,10 @@ namespace LorveTro.Tests
             return folder;
         }
 
-        static void Serve(PageServer server, string page, string siteId = "ch1")
+        static void Serve(PageServer server, string page, string siteId = "ch1", int day = 0)
         {
-            server.Pages["/" + siteId + "/" + DateTime.UtcNow.ToString("yyyy-MM-dd") + ".html"] = page;
-            server.Pages["/" + siteId + "/" + Today.ToString("yyyy-MM-dd") + ".html"] = page;
+            server.Pages["/" + siteId + "/" + DateTime.UtcNow.AddDays(day).ToString("yyyy-MM-dd") + ".html"] = page;
+            server.Pages["/" + siteId + "/" + Today.AddDays(day).ToString("yyyy-MM-dd") + ".html"] = page;
         }
 
         static string Stamp(int hour, int minute, int day = 0)
@@ -160,21 +160,28 @@ namespace LorveTro.Tests
             Assert.Equal(new[] { Stamp(7, 0), Stamp(8, 0), Stamp(8, 0), Stamp(9, 30) }, plus1.SelectMany(p => new[] { p.GetAttribute("start"), p.GetAttribute("stop") }));
         }
 
+        // over two days: each day's shows are measured against that day's period
         [Fact]
         public void CombiChannelJoinsThePeriodsAndFiltersOfItsSiteChannels()
         {
             using var server = new PageServer(new Dictionary<string, string>());
-            string folder = ExampleFolder(server, Page(Show("06:00", "07:00", "News"), Show("07:00", "08:00", "Cartoons"), Show("08:00", "09:00", "Film")),
-                config: s => s.Replace("<channel update=\"f\" site=\"fakesite\" site_id=\"ch1\" xmltv_id=\"Fake.One\">Fake One</channel>",
+            string ch1 = Page(Show("06:00", "07:00", "News"), Show("07:00", "08:00", "Cartoons"), Show("08:00", "09:00", "Film"), Show("22:00", "23:00", "Late"));
+            string ch2 = Page(Show("08:00", "09:00", "Sport Live"), Show("09:00", "10:00", "Talk"), Show("22:00", "23:00", "Late"));
+            string folder = ExampleFolder(server, ch1,
+                config: s => s.Replace("<timespan>0</timespan>", "<timespan>1</timespan>").Replace("<channel update=\"f\" site=\"fakesite\" site_id=\"ch1\" xmltv_id=\"Fake.One\">Fake One</channel>",
                     "<channel update=\"f\" site=\"fakesite\" site_id=\"ch1\" xmltv_id=\"Fake.Mix\" period=\"06:00-08:00\" exclude=\"Cartoons\">Mix</channel>\n" +
-                    "<channel update=\"f\" site=\"fakesite\" site_id=\"ch2\" xmltv_id=\"Fake.Mix\" period=\"08:00-10:00\" include=\"Sport\">Mix</channel>"));
-            Serve(server, Page(Show("07:00", "08:00", "Sport Early"), Show("08:00", "09:00", "Sport Live"), Show("09:00", "10:00", "Talk")), "ch2");
+                    "<channel update=\"f\" site=\"fakesite\" site_id=\"ch2\" xmltv_id=\"Fake.Mix\" period=\"08:00-10:00\" include=\"Sport\">Mix</channel>"),
+                ini: s => s.Replace("maxdays=1", "maxdays=2"));
+            Serve(server, ch1, day: 1);
+            Serve(server, ch2, "ch2");
+            Serve(server, ch2, "ch2", 1);
 
             Assert.Equal(0, GrabHarness.Run(folder));
 
             Assert.DoesNotContain("Unable to update channel", GrabHarness.Log(folder));
             var mix = Shows(Guide(folder), "Fake.Mix");
-            Assert.Equal(new[] { "News", "Sport Live" }, mix.Select(p => p["title"].InnerText));
+            Assert.Equal(new[] { "News", "Sport Live", "News", "Sport Live" }, mix.Select(p => p["title"].InnerText));
+            Assert.Equal(new[] { Stamp(6, 0), Stamp(8, 0), Stamp(6, 0, 1), Stamp(8, 0, 1) }, mix.Select(p => p.GetAttribute("start")));
         }
 
         [Fact]

@@ -2508,7 +2508,7 @@ internal class SiteIniConfig
 		char newLine = '\n';
 		if (!text.Contains("\r\n", StringComparison.CurrentCulture) || !text.Contains('\n', StringComparison.CurrentCulture))
 		{
-			if (text.IndexOf("\r") != 0)
+			if (text.IndexOf("\r") != -1)
 			{
 				newLine = '\r';
 			}

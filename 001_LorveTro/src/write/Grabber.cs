@@ -1912,9 +1912,6 @@ namespace Xmltv
                     var _timeFound = false;
 
 
-                    // date of the current show, used for the channel period
-                    var bri = idx.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture);
-
                     var cia = yey[mu];
 
                     mmse.LoadIndex(cia, cmsgb.ScrubStrings, false);
@@ -1942,6 +1939,9 @@ namespace Xmltv
                     // fill date with updated value
 
                     idx = mmsg.Date;
+
+                    // date of the current show, used for the channel period
+                    var bri = idx.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture);
 
                     // crap detect, als je enkel zonder time in mmsg.Start een gat kan vullen, en hebt een lege time, vul deze time dan in
 
