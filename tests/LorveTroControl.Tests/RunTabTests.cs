@@ -201,27 +201,41 @@ namespace LorveTroControl.Tests
             Directory.Delete(dir, true);
         }
 
+        // the window runs from bin/, which it shares with the grabber: here the form binds its libraries from there too
         [Fact]
         public void Vpn_settings_load_from_and_save_to_adaptersettings_json()
         {
-            using (var form = NewForm())
+            var domain = AppDomain.CreateDomain("bin", null, new AppDomainSetup { ApplicationBase = Path.Combine(Root, "bin") });
+            try
             {
-                File.WriteAllText("adaptersettings.json",
-                    "{\"Vpn\":{\"Username\":\"user1\",\"Password\":\"pw1\",\"OvpnFolder\":\"/vpn\",\"Sites\":[{\"Site\":\"one.tv\",\"Name\":\"nl\"},{\"Site\":\"two.tv\",\"Name\":\"\"}]}}");
+                var form = (VpnSettings)domain.CreateInstanceFromAndUnwrap(typeof(VpnSettings).Assembly.Location, typeof(VpnSettings).FullName);
+                Assert.Equal(new[] { "user1", "one.tv two.tv", "user1 pw2 /vpn one.tv=nl two.tv=" }, form.LoadSaveLoad(Dir));
+            }
+            finally { AppDomain.Unload(domain); }
+        }
 
-                Call(form, "LoadAdapterSettingsFromFile");
-                Assert.Equal("user1", Field<TextBox>(form, "txtUsername").Text);
-                Assert.Equal(new[] { "one.tv", "two.tv" },
-                    Field<DataGridView>(form, "dgvSites").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Site"].Value));
+        // in the bin/ domain: loads adaptersettings.json, saves a new password, reads the file back
+        public class VpnSettings : MarshalByRefObject
+        {
+            public string[] LoadSaveLoad(string dir)
+            {
+                Environment.CurrentDirectory = dir;
+                using (var form = new Form1())
+                {
+                    typeof(Form1).GetField("autorun", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, true);
+                    form.Show();
+                    File.WriteAllText("adaptersettings.json",
+                        "{\"Vpn\":{\"Username\":\"user1\",\"Password\":\"pw1\",\"OvpnFolder\":\"/vpn\",\"Sites\":[{\"Site\":\"one.tv\",\"Name\":\"nl\"},{\"Site\":\"two.tv\",\"Name\":\"\"}]}}");
 
-                Field<TextBox>(form, "txtPassword").Text = "pw2";
-                Call(form, "SaveAdapterSettings");
+                    Call(form, "LoadAdapterSettingsFromFile");
+                    string user = Field<TextBox>(form, "txtUsername").Text;
+                    string sites = string.Join(" ", Field<DataGridView>(form, "dgvSites").Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["Site"].Value));
+                    Field<TextBox>(form, "txtPassword").Text = "pw2";
+                    Call(form, "SaveAdapterSettings");
 
-                var saved = (Form1.AdapterConfigFile)Call(form, "LoadAdapterSettings");
-                Assert.Equal("user1", saved.Vpn.Username);
-                Assert.Equal("pw2", saved.Vpn.Password);
-                Assert.Equal("/vpn", saved.Vpn.OvpnFolder);
-                Assert.Equal("one.tv=nl two.tv=", string.Join(" ", saved.Vpn.Sites.Select(m => $"{m.Site}={m.Name}")));
+                    var saved = (Form1.AdapterConfigFile)Call(form, "LoadAdapterSettings");
+                    return new[] { user, sites, $"{saved.Vpn.Username} {saved.Vpn.Password} {saved.Vpn.OvpnFolder} " + string.Join(" ", saved.Vpn.Sites.Select(m => $"{m.Site}={m.Name}")) };
+                }
             }
         }
 

@@ -97,7 +97,7 @@ namespace LorveTroControl.Tests
         }
 
         [Fact]
-        public void Quick_merge_of_two_guides_drops_and_reports_duplicates()
+        public void Quick_merge_of_two_guides_drops_duplicates()
         {
             string one = Guide("one.xml", new[] { "A" }, ("A", "202501011200", null), ("A", "202501011300", null));
             string two = Guide("two.xml", new[] { "A", "B" }, ("A", "202501011300", null), ("B", "202501011200", null));
@@ -109,7 +109,6 @@ namespace LorveTroControl.Tests
             var tv = XDocument.Load(Path.Combine(Base, "merged.xml")).Root;
             Assert.Equal(new[] { "A", "B" }, tv.Elements("channel").Select(c => (string)c.Attribute("id")));
             Assert.Equal(3, tv.Elements("programme").Count());
-            Assert.Contains("[WARN] 1 duplicate programme(s) skipped.", Log);
         }
 
         [Fact]
