@@ -362,6 +362,16 @@ namespace WG.common.xmltv
         public EpisodeNum(string value, string system) : base("episode-num", value)
         {
             System = system;
+            if (TryParse(system, value, out EpisodeNum p))
+            {
+                Series = p.Series;
+                SeriesTotal = p.SeriesTotal;
+                Episode = p.Episode;
+                EpisodeTotal = p.EpisodeTotal;
+                Part = p.Part;
+                PartTotal = p.PartTotal;
+                SubPartsRatio = p.SubPartsRatio;
+            }
             if (system == "xmltv_ns" && Parse(system, value).SubPartsRatio == 0)
             {
                 throw new FormatException("'" + value + "' is not an xmltv_ns episode-num");
