@@ -588,7 +588,7 @@ namespace Xmltv {
         return;
       }
 
-      char[] charsToTrim = { ',', ' ' };
+      char[] charsToTrim = { ',' };
       string[] words = timespan.InnerText.Trim().Split(charsToTrim);
       int iVal;
       if (Int32.TryParse(words[0], out iVal)) {
