@@ -224,7 +224,7 @@ namespace Xmltv
 								}
 								break;
 							case 'm':  //  mdb_variable_element
-								if (Variable == "mdb_variable_element")
+								if (Variable == "mdb_variable_element" && LocalDbRebuilder.currentMatch != null && LocalDbRebuilder.currentMatch.Mdb != null)
 								{
 									Output = LocalDbRebuilder.currentMatch.Mdb.variable_element;
 									Matched = true;
@@ -293,14 +293,14 @@ namespace Xmltv
 								}
 								break;
 							case 'i':  //  x_title
-								if (Variable == "x_title")
+								if (Variable == "x_title" && LocalDbRebuilder.currentMatch != null)
 								{
 									Output = LocalDbRebuilder.currentMatch.XTitle;
 									Matched = true;
 								}
 								break;
 							case 'c':  //x_actor
-								if (Variable == "x_actor")
+								if (Variable == "x_actor" && LocalDbRebuilder.currentMatch != null)
 								{
 									Output = LocalDbRebuilder.currentMatch.XActor;
 									Matched = true;
@@ -401,7 +401,7 @@ namespace Xmltv
 									Output = Date;
 									Matched = true;
 								}
-								else if (Variable == "x_subtitle")
+								else if (Variable == "x_subtitle" && LocalDbRebuilder.currentMatch != null)
 								{
 									Output = LocalDbRebuilder.currentMatch.XSubTitle;
 									Matched = true;
@@ -416,7 +416,7 @@ namespace Xmltv
 								}
 								break;
 							case 'r':  //  x_director
-								if (Variable == "x_director")
+								if (Variable == "x_director" && LocalDbRebuilder.currentMatch != null)
 								{
 									Output = LocalDbRebuilder.currentMatch.XDirector;
 									Matched = true;
@@ -619,7 +619,7 @@ namespace Xmltv
 					case 16:
 						switch (Variable)
 						{
-							case "x_productiondate":  //  x_productiondate
+							case "x_productiondate" when LocalDbRebuilder.currentMatch != null:  //  x_productiondate
 								Output = LocalDbRebuilder.currentMatch.XProductionDate;
 								Matched = true;
 								break;
