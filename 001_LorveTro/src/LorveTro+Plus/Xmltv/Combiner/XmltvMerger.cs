@@ -289,6 +289,10 @@ internal class XmltvMerger
                                 string change = site + "," + foundOffset + "," + siteOffset;
                                 if (Array.IndexOf<string>(offsetChanges, change) == -1)
                                 {
+                                    if (changeCount == offsetChanges.Length)
+                                    {
+                                        Array.Resize(ref offsetChanges, changeCount + 1);
+                                    }
                                     offsetChanges[changeCount] = change;
                                     changeCount++;
                                 }
