@@ -941,7 +941,7 @@ namespace Xmltv
                         IsUnixMillisecondsInRange(rawTimestamp) ||
                         IsTicksInRange(rawTimestamp);
 
-                return "valid datetime number";
+                if (numberislargerthen) return "valid datetime number";
             }
 
             // If nothing matches, return "Unknown format"
