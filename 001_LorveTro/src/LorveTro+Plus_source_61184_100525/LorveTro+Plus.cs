@@ -764,6 +764,7 @@ namespace Xmltv
 
                     // get a container for best matches
                     float[] compareMatchResults = new float[2];
+                    float[] bestMatchResults = new float[2];
                     float currHiMatch = currentSite.StringMatch;
 
                     // cycle through schedule entries for title match
@@ -774,19 +775,21 @@ namespace Xmltv
 
                         // run title and subtitle on each xmltv block
                         compareMatchResults = ScoreShowNode(xedbShowNode, matchMdbSubTitle, matchMdbEpiNum, matchMdbTitle);
+                        if (i == 0) bestMatchResults = compareMatchResults;
 
                         if (compareMatchResults[0] > currHiMatch)
                         {
                             // store best match
                             currHiMatch = compareMatchResults[0];
                             mdbEntryNodeIndex = i;
+                            bestMatchResults = compareMatchResults;
 
                             // perfect match - we can leave the loop then
                             if (currHiMatch == 100) break;
                         }
                     }
                     entryNode = xndbShows[mdbEntryNodeIndex];
-                    matchResultPercent = (int)compareMatchResults[1];
+                    matchResultPercent = (int)bestMatchResults[1];
 
                     if (matchMdbEpiNum && matchResultPercent >= (matchCount - 1))
                     {
@@ -812,6 +815,7 @@ namespace Xmltv
                     // get a container for best matches
                     bool noCondition = true;
                     float[] compareMatchResults = new float[2];
+                    float[] bestMatchResults = new float[2];
                     for (int i = 0; i < xndbShows.Count; i++)
                     {
                         // select one show elements out of local interface data
@@ -820,15 +824,21 @@ namespace Xmltv
                         // run title and subtitle on each xmltv block
                         compareMatchResults = ScoreShowNode(xedbShowNode, matchMdbSubTitle, matchMdbEpiNum, noCondition);
 
+                        // keep the best scoring entry
+                        if (i == 0 || compareMatchResults[0] > bestMatchResults[0])
+                        {
+                            mdbEntryNodeIndex = i;
+                            bestMatchResults = compareMatchResults;
+                        }
+
                         // get matches with all elements
                         if (compareMatchResults[0] == 100)
                         {
-                            mdbEntryNodeIndex = i;
                             break;
                         }
                     }
                     entryNode = xndbShows[mdbEntryNodeIndex];
-                    matchResultPercent = (int)compareMatchResults[1];
+                    matchResultPercent = (int)bestMatchResults[1];
                     if (!matchMdbTitle)
                     {
                         matchResultPercent--;
@@ -953,6 +963,7 @@ namespace Xmltv
                                             srcEpisodeNum = sourceEpisodeNumPusher;
                                         }
                                     }// find highest ratio from schedule data
+                                    if (srcEpisodeNum == null) break;
 
                                     // determine the comparison ratio to the scheduled data
                                     float scheduleRatio = 0;
@@ -1016,11 +1027,12 @@ namespace Xmltv
                                     // we are now reworking the episode number for matching 
                                     // on_screen and xmltv_ns will be reworked
 
+                                    if (srcEpisodeNum == null) break;
                                     var cleanOnScreen = Regex.Replace(srcEpisodeNum.ToString("onscreen", null), @"/\d*", "");
                                     var cleanXmlTvNs = Regex.Replace(srcEpisodeNum.ToString("xmltv_ns", null), @"/\d*", "");
                                     int onscreenMatchAgainstSource = WG.common.xmltv.EpisodeNum.Parse("onscreen", cleanOnScreen, null).Episode;
                                     int xmlTvNsMatchAgainstSource =  WG.common.xmltv.EpisodeNum.Parse("xmltv_ns", cleanXmlTvNs, null).Episode;
-                                    int lMdbOnScreenMatcher = WG.common.xmltv.EpisodeNum.Parse("onscreen", xnLmdbEpisodeNumAbs.InnerText, null).Episode;
+                                    int lMdbOnScreenMatcher = xnLmdbEpisodeNumAbs == null ? -1 : WG.common.xmltv.EpisodeNum.Parse("onscreen", xnLmdbEpisodeNumAbs.InnerText, null).Episode;
                                     bool hasLdbXmlTVns = srcEpisodeNum.Series < 0;
 
                                     // match the ldb episode-num against the reworked source numbers
@@ -1036,7 +1048,7 @@ namespace Xmltv
                                     }
 
                                     // match the episode numbers against the absolute ldb episode-num
-                                    if (hasLdbXmlTVns || convertPushRatio >= scheduleRatio)
+                                    if (xnLmdbEpisodeNumAbs != null && (hasLdbXmlTVns || convertPushRatio >= scheduleRatio))
                                     {
                                         if ((onscreenMatchAgainstSource == lMdbOnScreenMatcher)
                                          || (xmlTvNsMatchAgainstSource == lMdbOnScreenMatcher))
@@ -1069,7 +1081,10 @@ namespace Xmltv
 
 
                     // store best result
-                    finalRunResults = subRunResults;
+                    if (subRunResults[1] > finalRunResults[1])
+                    {
+                        finalRunResults = subRunResults;
+                    }
 
                     // flag a match on the first title
                     if (titleResultIndex == 0)
