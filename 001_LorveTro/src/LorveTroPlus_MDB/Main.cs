@@ -89,7 +89,7 @@ namespace Xmltv
                                         titles = GetTitles(request);
                                     }
                                     float bestTitle = 0f;
-                                    foreach (string title in titles)
+                                    foreach (string title in titles ?? new string[0])
                                     {
                                         currentShow.title = title;
                                         if (string.IsNullOrEmpty(currentShow.title))
@@ -264,7 +264,7 @@ namespace Xmltv
                                         for (int i = 0; i < episodeNodes.Count; i++)
                                         {
                                             episodeNums[i] = episodeNodes[i].InnerText;
-                                            system = episodeNodes[i].Attributes["system"].InnerText;
+                                            system = episodeNodes[i].Attributes["system"]?.InnerText ?? "onscreen";
                                             float best = 0f;
                                             float minimum = 2f;
                                             if (!hasSeasons)
@@ -303,6 +303,7 @@ namespace Xmltv
                                                             {
                                                                 best = ratio;
                                                                 bestText = parsed.ToString("onscreen");
+                                                                onscreen[i] = "";
                                                                 if (parsed.Series >= 0)
                                                                 {
                                                                     onscreen[i] = "S" + parsed.Series;
@@ -716,7 +717,7 @@ namespace Xmltv
                             }
                         }
                     }
-                    if (pages.Contains("p3") && request.UrlMdbP3[0].Contains("debug"))
+                    if (pages.Contains("p3") && request.UrlMdbP3 != null && request.UrlMdbP3[0].Contains("debug"))
                     {
                         Log.LogLine(Log.Lvl.ERROR, "url_mdb_p3 = " + Page3Text, Log.OutputType.FILE);
                     }
