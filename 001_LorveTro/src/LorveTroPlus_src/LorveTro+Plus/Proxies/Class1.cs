@@ -400,7 +400,8 @@ for(int k=0;k<tokens.Count;k++)
                 if(bracket!="")
 {char openChar=bracket.ToCharArray()[0];
                     string[] pieces=tokens[k].Split(bracket.ToCharArray());
-                    char closeChar=ApplyOperation(pieces[1],@"(?:I|V|X|L|C|D|M)(\W)\z","",CaptureGroup.First,CaseMode.Ignore,false,"|").ToCharArray()[0];
+                    string closeMatch=ApplyOperation(pieces[1],@"(?:I|V|X|L|C|D|M)(\W)\z","",CaptureGroup.First,CaseMode.Ignore,false,"|");
+                    char closeChar=closeMatch!="" ? closeMatch.ToCharArray()[0] : '\0';
                     if(openChar=='(' && closeChar==')' || (openChar=='[' && closeChar==']' || openChar=='{' && closeChar=='}'))
 pieces[1]=pieces[1].TrimEnd(closeChar);
 
@@ -414,8 +415,9 @@ pieces[1]=pieces[1].TrimEnd(closeChar);
 
 for(int q=0;q<tokens.Count;q++)
 {string token=tokens[q];
+                tokenPosition=part.IndexOf(token,tokenPosition);
                 if(ApplyOperation(token,@"^(M{0,4})(CM|CD|D?C{0,3})(XC|XL|L?X{0,3})(IX|IV|V?I{0,3})$","",CaptureGroup.First,CaseMode.Ignore,false,"|").Replace("|","")==token)
-{tokenPosition=part.IndexOf(token);
+{
                     char[] romanChars=token.ToUpper().ToCharArray();
                     var romanValues=new Dictionary<char,short>{{'M',1000},{'D',500},{'C',100},{'L',50},{'X',10},{'V',5},{'I',1}};
                     int total=0;
@@ -430,9 +432,11 @@ total+=romanValues[romanChars[v]];
                     }
 
 if(total!=0)
-part=part.Substring(0,tokenPosition)+total.ToString()+part.Substring(tokenPosition+token.Length);
+{part=part.Substring(0,tokenPosition)+total.ToString()+part.Substring(tokenPosition+token.Length);
+                        tokenPosition+=total.ToString().Length-token.Length;}
                 }
 
+tokenPosition+=token.Length;
 }
 
 break;
