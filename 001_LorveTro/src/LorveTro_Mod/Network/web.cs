@@ -78,7 +78,7 @@ namespace Xmltv
                 }
                 try
                 {
-                    if (File.Exists(tmpUri.LocalPath))
+                    if (tmpUri != null && File.Exists(tmpUri.LocalPath))
                     {
                         Encoding urlIndexEncode = null;
                         urlIndexEncode = siteIni.Encoder[0];
@@ -871,15 +871,15 @@ namespace Xmltv
 
                             Stream stream = await response.Content.ReadAsStreamAsync();
 
-                            if (response.Content.Headers.ContentEncoding.Contains("gzip") || handler.AutomaticDecompression == DecompressionMethods.GZip)
+                            if (response.Content.Headers.ContentEncoding.Contains("gzip"))
                             {
                                 stream = new GZipStream(stream, CompressionMode.Decompress);
                             }
-                            else if (response.Content.Headers.ContentEncoding.Contains("deflate") || handler.AutomaticDecompression == DecompressionMethods.Deflate)
+                            else if (response.Content.Headers.ContentEncoding.Contains("deflate"))
                             {
                                 stream = new DeflateStream(stream, CompressionMode.Decompress);
                             }
-                            else if (response.Content.Headers.ContentEncoding.Contains("br") || handler.AutomaticDecompression == DecompressionMethods.Brotli)
+                            else if (response.Content.Headers.ContentEncoding.Contains("br"))
                             {
                                 stream = new BrotliStream(stream, CompressionMode.Decompress);
                             }
@@ -1031,7 +1031,7 @@ namespace Xmltv
                         currentDay = urlIndexVariableElement.ChannelToUpdate.UrlDate[0];
                     }
                     //0=get 1= postback > replace string in postback
-                    if (indexPostData[1] != null)
+                    if (indexPostData.ContainsKey(1) && indexPostData[1] != null)
                     {
                         try
                         {
@@ -1628,15 +1628,15 @@ namespace Xmltv
 
                             Stream stream = await response.Content.ReadAsStreamAsync();
 
-                            if (response.Content.Headers.ContentEncoding.Contains("gzip") || handler.AutomaticDecompression == DecompressionMethods.GZip)
+                            if (response.Content.Headers.ContentEncoding.Contains("gzip"))
                             {
                                 stream = new GZipStream(stream, CompressionMode.Decompress);
                             }
-                            else if (response.Content.Headers.ContentEncoding.Contains("deflate") || handler.AutomaticDecompression == DecompressionMethods.Deflate)
+                            else if (response.Content.Headers.ContentEncoding.Contains("deflate"))
                             {
                                 stream = new DeflateStream(stream, CompressionMode.Decompress);
                             }
-                            else if (response.Content.Headers.ContentEncoding.Contains("br") || handler.AutomaticDecompression == DecompressionMethods.Brotli)
+                            else if (response.Content.Headers.ContentEncoding.Contains("br"))
                             {
                                 stream = new BrotliStream(stream, CompressionMode.Decompress);
                             }
@@ -1788,7 +1788,7 @@ namespace Xmltv
                         currentDay = urlIndexVariableElement.ChannelToUpdate.UrlDate[0];
                     }
                     //0=get 1= postback > replace string in postback
-                    if (indexPostData[1] != null)
+                    if (indexPostData.ContainsKey(1) && indexPostData[1] != null)
                     {
                         try
                         {
@@ -1994,7 +1994,10 @@ namespace Xmltv
                     Dictionary<int, string> custom_headers = new Dictionary<int, string>();
 
                     if (redirect)
+                    {
                         strToWork = uri.ToString();
+                        redirect = false;
+                    }
 
                     try
                     {
@@ -2020,7 +2023,10 @@ namespace Xmltv
 
                             if (Grabber.ChannelSettings.Proxy.Proxy != "automatic")
                             {
-                                proxy.Address = new Uri("http://" + Grabber.ChannelSettings.Proxy.Proxy);
+                                if (Grabber.ChannelSettings.Proxy.Proxy.StartsWith("http"))
+                                    proxy.Address = new Uri(Grabber.ChannelSettings.Proxy.Proxy);
+                                else
+                                    proxy.Address = new Uri("http://" + Grabber.ChannelSettings.Proxy.Proxy);
                                 if (Grabber.ChannelSettings.Proxy.User != null & Grabber.ChannelSettings.Proxy.Password != null)
                                 {
                                     proxy.Credentials = new NetworkCredential(Grabber.ChannelSettings.Proxy.User, Grabber.ChannelSettings.Proxy.Password);
@@ -2105,7 +2111,6 @@ namespace Xmltv
 
                                         case "allowautoredirect":
                                             webRequest.AllowAutoRedirect = Boolean.Parse(option.Replace("allowautoredirect=", ""));
-                                            webRequest.AllowAutoRedirect = false;
                                             break;
 
                                         case "referer":
@@ -2438,7 +2443,7 @@ namespace Xmltv
                         currentDay = urlIndexVariableElement.ChannelToUpdate.UrlDate[0];
                     }
                     //0=get 1= postback > replace string in postback
-                    if (indexPostData[1] != null)
+                    if (indexPostData.ContainsKey(1) && indexPostData[1] != null)
                     {
                         try
                         {
