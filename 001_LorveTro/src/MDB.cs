@@ -611,7 +611,7 @@ namespace Xmltv
                             Format = match1.Groups[1].Value;
 
                         // check for exact number of steps in subpages
-                        var match = Regex.Match(subpageArray[0], @"count=(\d+?)");
+                        var match = Regex.Match(subpageArray[0], @"count=(\d+)");
                         if (match.Success)
                         {
                             Count = int.Parse(match.Groups[1].Value);
@@ -627,7 +627,7 @@ namespace Xmltv
                         }
 
                         // check for step size in subpages
-                        match = Regex.Match(subpageArray[0], @"step=(\d+?)");
+                        match = Regex.Match(subpageArray[0], @"step=(\d+)");
                         if (match.Success)
                         {
                             Step = int.Parse(match.Groups[1].Value);
@@ -770,9 +770,9 @@ namespace Xmltv
                             flagmovie = true;
                             if (unselectList != null)
                             {
-                                key = "all";
                                 foreach (var s1 in unselectList)
                                 {
+                                    key = "all";
                                     var value = s1.ToLowerInvariant();
                                     if (s1.Contains("="))
                                     {
@@ -837,9 +837,9 @@ namespace Xmltv
                             if (flagmovie && containsList != null)
                             {
                                 flagmovie = false;
-                                key = "all";
                                 foreach (var s1 in containsList)
                                 {
+                                    key = "all";
                                     var value = s1.ToLowerInvariant();
                                     if (s1.Contains("="))
                                     {
@@ -1026,6 +1026,10 @@ namespace Xmltv
                                 detectedChars += ".";
                             }
                         }
+                        else
+                        {
+                            flagseries = false;
+                        }
 
                         if (flagsetmatch && flagsetmatch2)
                         {
@@ -1045,7 +1049,7 @@ namespace Xmltv
                     }
 
 
-                    if (!flagmovie && !flagseries)
+                    if (xmlTv != null && !flagmovie && !flagseries)
                     {
                         notSelectedNodes.Add(si, allNodes);
                         si++;
