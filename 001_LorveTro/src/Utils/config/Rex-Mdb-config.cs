@@ -695,10 +695,10 @@ namespace Xmltv
                     forceTargetAttribute = false;
                     if (patternNodes.Count != 0)
                     {
-                        string key = "";
-                        string enumMode = "relative";
                         foreach (XmlNode item in patternNodes)
                         {
+                            string key = "";
+                            string enumMode = "relative";
                             if (item.Attributes["site"] != null)
                             {
                                 key = item.Attributes["site"].InnerText;
@@ -718,7 +718,7 @@ namespace Xmltv
                             {
                                 list.Add(enumMode);
                             }
-                            episodeNumPatterns.Add(key, list.ToArray());
+                            episodeNumPatterns[key] = list.ToArray();
                         }
                     }
                     LoadSettings(settingsNode);
