@@ -34,7 +34,7 @@ namespace Xmltv
                                 }
                                 break;
                             case "description":
-                                if (programme.SelectSingleNode("description") != null)
+                                if (programme.SelectSingleNode("desc") != null)
                                 {
                                     found++;
                                 }
