@@ -559,7 +559,8 @@ namespace Xmltv
                 XmlNode xmlNodeShowId = localDb.SelectSingleNode(string.Format(@"/shows/show/showid[.={0}]",
                     Utils.XPathEscapeDoubleQuotes(show.ShowIds[show.MdbRun].Split('/')[0])));
                 XmlNode xmlNodeSubtitle =
-                    localDb.SelectSingleNode(string.Format(@" / shows/show/sub-title[.={0}]",
+                    localDb.SelectSingleNode(string.Format(@"/shows/show[showid={0}]/sub-title[.={1}]",
+                        Utils.XPathEscapeDoubleQuotes(show.ShowIds[show.MdbRun].Split('/')[0]),
                         Utils.XPathEscapeDoubleQuotes(show.CurrentShow.subtitle)));
                 switch (mediaType)
                 {
@@ -570,7 +571,7 @@ namespace Xmltv
                             {
                                 XmlNode showIdChild = showNode.SelectSingleNode("showid");
                                 XmlNode episodeIdChild = showNode.SelectSingleNode("episodeid");
-                                if (showIdChild.InnerText ==
+                                if (showIdChild != null && showIdChild.InnerText ==
                                     show.ShowIds[show.MdbRun].Split('/')[0] &&
                                     episodeIdChild == null)
                                     duplicate = true;
