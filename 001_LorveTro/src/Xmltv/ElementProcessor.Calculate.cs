@@ -93,7 +93,7 @@ namespace Xmltv
                             b = text + " " + b;
                             if (!DateTime.TryParse(b.Split(array, StringSplitOptions.None)[0], out @or))
                             {
-                                @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(array, StringSplitOptions.None)[0]), l, "HH:mm"));
+                                @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Substring(text.Length + 1).Split(array, StringSplitOptions.None)[0]), l, "HH:mm"));
                             }
                             @do = true;
                         }
@@ -202,7 +202,7 @@ namespace Xmltv
                         a = text + " " + a;
                         if (!DateTime.TryParse(a, out @or))
                         {
-                            @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(a), l, "HH:mm"));
+                            @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(a.Substring(text.Length + 1)), l, "HH:mm"));
                         }
                         @do = true;
                     }
@@ -229,7 +229,7 @@ namespace Xmltv
                         {
                             @and = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(a), l, bdb));
                         }
-                        if (!b.Contains(".") && !a.Contains(","))
+                        if (!b.Contains(".") && !b.Contains(","))
                         {
                             l += "/minutes";
                             string format = "";
