@@ -79,7 +79,9 @@ namespace Xmltv
                     this.linkNames[i] = this.linkNames[i].Trim('\"');
                 }
                 span = ApplyOperation(parts[0], "span=(\\d+)(?:\\s|\\))+", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
-                keepMode = ApplyOperation(parts[0], @"(keepfirst|keeplast)*\s*", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                keepMode = ApplyOperation(parts[0], @"(keepfirst|keeplast)", "", CaptureGroup.FirstHit, CaseMode.Trim, false, "|");
+                if (keepMode == "")
+                    keepMode = "keepfirst";
             }
             if (parts[0].Contains("tags"))
             {
