@@ -243,6 +243,8 @@ namespace Xmltv {
 									NormalizeEpisodeNum(valueList[i], targetSystem, LocalDbRebuilder.episodeNumPatterns, out value);
 								}
 								mergedValues = mergedValues + value + currentSeparator;
+							} else {
+								mergedValues = mergedValues + currentSeparator;
 							}
 						}
 						if (mode == MatchMode.Equal && current != targetSystem.ToLower() && (elementName == "episode-num" && valueList[i] != "")) {
@@ -332,8 +334,9 @@ namespace Xmltv {
 						string value = values[i];
 						string attribute = attributes[i];
 						if (value.Contains('|') || value.Contains(altSeparator)) {
-							splitValues = value.Split(new char[] { altSeparator, '|' }, StringSplitOptions.None).ToList();
-							splitAttributes = Enumerable.Repeat<string>(attribute, splitValues.Count).ToList();
+							List<string> parts = value.Split(new char[] { altSeparator, '|' }, StringSplitOptions.None).ToList();
+							splitValues.AddRange(parts);
+							splitAttributes.AddRange(Enumerable.Repeat<string>(attribute, parts.Count));
 						} else {
 							splitValues.Add(value);
 							splitAttributes.Add(attribute);
@@ -379,7 +382,7 @@ namespace Xmltv {
 						} else if (finalValues[0] == "") {
 							int remaining = existing.Count;
 							for (int m = 0; m < existing.Count; m++) {
-								if (existing[m].Attributes.Count != 0 && existing[m].Attributes[attributeName].Value == finalAttributes[0] && remaining > 0) {
+								if (existing[m].Attributes.Count != 0 && existing[m].Attributes[attributeName]?.Value == finalAttributes[0] && remaining > 0) {
 									existing[m].ParentNode.RemoveChild(existing[m]);
 									if (elementPath == "title") {
 										remaining--;
@@ -442,7 +445,7 @@ namespace Xmltv {
 											if (anchor == null) {
 												programme.SelectSingleNode(parentName).AppendChild(element);
 											} else {
-												programme.InsertBefore(element, anchor);
+												anchor.ParentNode.InsertBefore(element, anchor);
 											}
 										}
 									}
@@ -515,8 +518,8 @@ namespace Xmltv {
 				}
 				for (int i = valueList.Count - 1; i >= 0; i--) {
 					if (valueList[i] == "" && attributeList[i] == "") {
-						valueList.Remove(valueList[i]);
-						attributeList.Remove(attributeList[i]);
+						valueList.RemoveAt(i);
+						attributeList.RemoveAt(i);
 					}
 				}
 				splitValues = valueList.ToArray();
@@ -668,7 +671,7 @@ namespace Xmltv {
 							string suffix = "";
 							string part = parts[i];
 							if (command != "max_elements") {
-								if (part.EndsWith(")")) {
+								if (part.EndsWith(")") && part.Contains("(")) {
 									suffix = part.Substring(part.LastIndexOf("("));
 								}
 								if (suffix != "") {
