@@ -214,7 +214,7 @@ namespace Xmltv
                                 return;
                             }
                         }
-                        else if (channels.Count > 1)
+                        if (channelIndex + 1 < channels.Count)
                         {
                             index = channelIndex + 1;
                             do
@@ -229,6 +229,10 @@ namespace Xmltv
                             {
                                 this.anchorNode = programmes[0];
                                 this.insertMode = InsertMode.Before;
+                            }
+                            else
+                            {
+                                this.insertMode = InsertMode.Append;
                             }
                         }
                         else
