@@ -45,7 +45,7 @@ namespace Xmltv
     public bool Parse(int nLineNr, string sLine)
     {
       nIniLineNr = nLineNr;
-      sIniLine = sLine.TrimEnd();
+      sIniLine = sLine = sLine.TrimEnd();
       nCursorPos = 0;
       string sActionSpecifier = "";
 
@@ -255,7 +255,7 @@ namespace Xmltv
       // Step 13 : handle the regex special operator
       if ("regex" == sOperand)
       {
-        if ('|' != sLine[0])
+        if (string.IsNullOrEmpty(sLine) || '|' != sLine[0])
         {
           sError.Append(string.Format(" Expected a |\n"));
           return false;
@@ -278,7 +278,7 @@ namespace Xmltv
         sLine = sLine.Substring(1);
         nCursorPos++;
 
-        if ('|' != sLine[0])
+        if (string.IsNullOrEmpty(sLine) || '|' != sLine[0])
         {
           sError.Append(string.Format(" Expected a |\n"));
           return false;
