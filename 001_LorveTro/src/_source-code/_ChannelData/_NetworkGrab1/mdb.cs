@@ -210,7 +210,7 @@ namespace Xmltv
                 {
                     bool match = false;
                     string scopePrefix = kvp.Value.Split('.')[0];
-                    if (!scopePrefix.StartsWith(element))
+                    if (element == "" || !scopePrefix.StartsWith(element))
                     {
                         foreach (string value in data)
                         {
