@@ -298,10 +298,11 @@ namespace Xmltv
                 }
                 else if (sdArray.Keys.Count == 1)
                 {
-                    bsSorted = sdArray[0];
-                    if (b.IndexShowSplit[0][0].Contains("sort"))
+                    var onlyKey = new List<int>(sdArray.Keys)[0];
+                    bsSorted = sdArray[onlyKey];
+                    if (b.IndexShowSplit[onlyKey][0].Contains("sort"))
                     {
-                        bsSorted = SortStartTimes(bsSorted, b.IndexShowSplit[0][0], b.IndexStart, debugEnabled);
+                        bsSorted = SortStartTimes(bsSorted, b.IndexShowSplit[onlyKey][0], b.IndexStart, debugEnabled);
                     }
                 }
             }
@@ -675,7 +676,7 @@ namespace Xmltv
                                     {
                                         tmp += idtArray[i][j].ToShortTimeString() + " ";
                                         double test = Utils.ConvertToDouble(j.ToString()) / 20;
-                                        var tmptest = test.ToString("F2").Split('.')[1];
+                                        var tmptest = test.ToString("F2", CultureInfo.InvariantCulture).Split('.')[1];
                                         if (j != 0 && tmptest == "00")
                                         {
                                             Log.LogLine(Log.Lvl.INFO, tmp);
@@ -691,7 +692,7 @@ namespace Xmltv
                                     {
                                         tmp += referenceSort[i].ToShortTimeString() + " ";
                                         double test = Utils.ConvertToDouble(i.ToString()) / 20;
-                                        if (i != 0 && test.ToString("F2").Split('.')[1] == "00")
+                                        if (i != 0 && test.ToString("F2", CultureInfo.InvariantCulture).Split('.')[1] == "00")
                                         {
                                             Log.LogLine(Log.Lvl.INFO, tmp);
                                             tmp = "";
@@ -860,7 +861,7 @@ namespace Xmltv
                 {
                     tmp += unsortedTimes[i] + " ";
                     double test = Utils.ConvertToDouble(i.ToString()) / 20;
-                    if (i != 0 && test.ToString("F2").Split('.')[1] == "00")
+                    if (i != 0 && test.ToString("F2", CultureInfo.InvariantCulture).Split('.')[1] == "00")
                     {
                         Log.LogLine(Log.Lvl.INFO, tmp);
                         tmp = "";
@@ -872,7 +873,7 @@ namespace Xmltv
                 {
                     tmp += resultTimes[i] + " ";
                     double test = Utils.ConvertToDouble(i.ToString()) / 20;
-                    if (i != 0 && test.ToString("F2").Split('.')[1] == "00")
+                    if (i != 0 && test.ToString("F2", CultureInfo.InvariantCulture).Split('.')[1] == "00")
                     {
                         Log.LogLine(Log.Lvl.INFO, tmp);
                         tmp = "";
