@@ -204,7 +204,7 @@ namespace Xmltv
                                 {
                                     Log.LogLine(Log.Lvl.high, "pattern          : " + rawPattern, Log.OutputType.file);
                                 }
-                                inputEpisodeNum = episodeNum.Replace(" ", "").ToLowerInvariant();
+                                inputEpisodeNum = attrEpisodeDisplay.Replace(" ", "").ToLowerInvariant();
 
                                 EpisodeNum xepisodeNum;  // resulting episode num of match
                                 if (EpisodeNum.TryParse("onscreen", inputEpisodeNum, pattern, out xepisodeNum))
@@ -234,7 +234,7 @@ namespace Xmltv
                                 {
                                     Log.LogLine(Log.Lvl.warning, "Unknown episode-num pattern matching error", true, Log.OutputType.both);
                                     Log.LogLine(Log.Lvl.warning, "Episode remains unchanged " + attrEpisodeDisplay, true, Log.OutputType.both);
-                                    bestResult = attrEpisodeDisplay;
+                                    if (bestRatio == 0f) { bestResult = attrEpisodeDisplay; }
                                 }
                             }
 
@@ -418,17 +418,13 @@ namespace Xmltv
                     }
                     if (IsApplied2)
                     {
-                        roll = new int[blocks.Length - idx];
-                        rollCheck = 0;
+                        roll = new int[blocks.Length - aStartOverride - idx];
+                        rollCheck = 1;
                         for (int i = 0; i < roll.Length; i++)
                         {
-                            foreach (int b in roll2)
+                            while (roll2.Contains(rollCheck))
                             {
-                                if (b == rollCheck)
-                                {
-                                    rollCheck++;
-                                    break;
-                                }
+                                rollCheck++;
                             }
                             roll[i] = rollCheck;
                             rollCheck++;
