@@ -238,7 +238,7 @@ namespace Xmltv
                         if (elementStart != "")
                         {
                             separators[0] = elementStart;
-                            for (var blockIndex = 1; blockIndex < selectedBlocks.Length; blockIndex++)
+                            for (var blockIndex = firstBlock; blockIndex < selectedBlocks.Length; blockIndex++)
                             {
                                 try
                                 {
@@ -246,13 +246,13 @@ namespace Xmltv
                                     for (var partIndex = 1; partIndex < parts.Length; partIndex++)
                                     {
                                         if (parts[partIndex].Contains(elementEnd))
-                                            elements[blockIndex - 1] = elements[blockIndex - 1] + "|" + parts[partIndex];
+                                            elements[blockIndex - firstBlock] = elements[blockIndex - firstBlock] + "|" + parts[partIndex];
                                         else
                                         {
-                                            elements[blockIndex - 1] = elements[blockIndex - 1] + parts[partIndex] + elementStart;
+                                            elements[blockIndex - firstBlock] = elements[blockIndex - firstBlock] + parts[partIndex] + elementStart;
                                         }
                                     }
-                                    if (elements[blockIndex - 1].StartsWith("|")) elements[blockIndex - 1] = elements[blockIndex - 1].Substring(1);
+                                    if (elements[blockIndex - firstBlock].StartsWith("|")) elements[blockIndex - firstBlock] = elements[blockIndex - firstBlock].Substring(1);
                                 }
                                 catch
                                 {
@@ -401,7 +401,7 @@ namespace Xmltv
                                     var position = 0;
                                     foreach (var element in elements)
                                     {
-                                        if (!element.StartsWith("|")) elements[position] = "|" + element;
+                                        if (!selector.Both && position == blockIndex && !element.StartsWith("|")) elements[position] = "|" + element;
                                         position++;
                                     }
 
