@@ -2823,7 +2823,7 @@ namespace Xmltv
                                             }
                                             stdt[static_Suburl] = header;
                                         }
-                                        stde.Add(0, stdt);
+                                        stde[0] = stdt;
 
                                     }
 
@@ -2964,7 +2964,7 @@ namespace Xmltv
                                 }
                                 else
                                 {
-                                    mmse = new ElementProcessor();   // clear settings when there isn't a detailpage. index-settings apply now.
+                                    mmse.ResetDetails();   // clear settings when there isn't a detailpage. index-settings apply now.
                                 }
 
                             }
@@ -3002,7 +3002,7 @@ namespace Xmltv
                                     }
 
                                     // take into account that zone might observe DST.
-                                    if (TimeZoneInfo.Local.IsDaylightSavingTime(mmia))
+                                    if (cmsgb.ScrubStrings.Zone.IsDst(mmia))
                                     {
                                         uar = mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst;
                                     }
@@ -3024,7 +3024,7 @@ namespace Xmltv
                                         mmia = Utils.ConvertToTime(mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetStd, false, cmsgb.ScrubStrings.Zone);
                                     }
 
-                                    if (TimeZoneInfo.Local.IsDaylightSavingTime(mmia))
+                                    if (cmsgb.ScrubStrings.Zone.IsDst(mmia))
                                     {
                                         shj = mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst;
                                     }
