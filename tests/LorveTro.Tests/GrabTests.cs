@@ -90,6 +90,25 @@ namespace LorveTro.Tests
             Assert.Equal("Drama", show["category"].InnerText);
         }
 
+        // a stop time from the detail page takes the daylight saving time of the site's zone, not this machine's (one of the two zones is on it today)
+        [Fact]
+        public void DetailStopTimesTakeTheDaylightSavingTimeOfTheSitesZone()
+        {
+            var sydney = TimeZoneInfo.FindSystemTimeZoneById("Australia/Sydney");
+            var zone = sydney.IsDaylightSavingTime(DateTime.UtcNow) ? sydney : Amsterdam;
+            var stop = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone).Date.AddHours(6.75);
+            using var server = new PageServer(new Dictionary<string, string> { ["/show/1.html"] = "<html><h1>News</h1><p class=\"stop\">06:45</p></html>" });
+            string page = Page(Show("06:00", "07:00", "News", "<a href=\"show/1.html\">more</a>"));
+            string folder = ExampleFolder(server, page, ini: s => s.Replace("Europe/Amsterdam", zone.Id)
+                + "index_urlshow {url|" + server.Url + "|<a href=\"||\"|\"}\ntitle.scrub {single|<h1>||</h1>|</h1>}\nstop.scrub {single(pattern=\"HH:mm\")|<p class=\"stop\">||</p>|</p>}\n");
+            server.Pages["/ch1/" + stop.ToString("yyyy-MM-dd") + ".html"] = page;
+
+            Assert.Equal(0, GrabHarness.Run(folder));
+
+            var show = (XmlElement)Guide(folder).SelectSingleNode("/tv/programme[@channel='Fake.One']");
+            Assert.Equal(stop.ToString("yyyyMMddHHmmss") + " +" + zone.GetUtcOffset(stop).ToString("hhmm"), show.GetAttribute("stop"));
+        }
+
         static string[] Titles(string folder) =>
             Guide(folder).SelectNodes("/tv/programme[@channel='Fake.One']/title").Cast<XmlNode>().Select(t => t.InnerText).ToArray();
 
@@ -114,6 +133,32 @@ namespace LorveTro.Tests
             File.WriteAllText(Path.Combine(folder, "LorveTro++.config.xml"), config);
             GrabHarness.Run(folder);
             Assert.Equal(new[] { "News", "Film" }, Titles(folder));
+        }
+
+        // a scrub with an empty block start takes the whole page as its one block
+        [Fact]
+        public void AShowSplitWithoutBlockStartSplitsTheWholePage()
+        {
+            using var server = new PageServer(new Dictionary<string, string>());
+            string folder = ExampleFolder(server, Page(Show("06:00", "07:00", "News"), Show("07:00", "08:30", "Cartoons")),
+                ini: s => s.Replace("{multi|<ul class=\"guide\">|<li class=\"show\">|</li>|</ul>}", "{multi||<li class=\"show\">|</li>|}"));
+
+            Assert.Equal(0, GrabHarness.Run(folder));
+
+            Assert.Equal(new[] { "News", "Cartoons" }, Titles(folder));
+        }
+
+        // a site that asks for compressed pages (compression=gzip) has them read, not decompressed a second time
+        [Fact]
+        public void ACompressedSiteHasItsPagesRead()
+        {
+            using var server = new PageServer(new Dictionary<string, string>());
+            string folder = ExampleFolder(server, Page(Show("06:00", "07:00", "News")), ini: s => s.Replace("charset=UTF-8", "charset=UTF-8|compression=gzip"));
+
+            Assert.Equal(0, GrabHarness.Run(folder));
+
+            Assert.Equal(new[] { "News" }, Titles(folder));
+            Assert.Equal("gzip", server.Requests.Last(r => r.Path.StartsWith("/ch1/")).Headers["Accept-Encoding"]);
         }
 
         [Theory]

@@ -90,7 +90,8 @@ namespace LorveTro.Tests
         {
             string folder = Setup("<postprocess run=\"y\" grab=\"n\">mdb</postprocess>");
             File.WriteAllText(Path.Combine(folder, "guide.xml"), Guide.Replace("</tv>",
-                "<programme start=\"20260101220000 +0000\" stop=\"20260102000000 +0000\" channel=\"A\"><title lang=\"en\">Nothing Known</title></programme></tv>"));
+                "<programme start=\"20260101220000 +0000\" stop=\"20260102000000 +0000\" channel=\"A\"><title lang=\"en\">Nothing Known</title></programme>"
+                + "<programme start=\"20260102000000 +0000\" stop=\"20260102003000 +0000\" channel=\"A\"><title lang=\"en\">News</title><category lang=\"en\">Bulletin</category></programme></tv>"));
             // a small MDB site: a search page listing show ids and a detail page per id
             using var site = new PageServer(new Dictionary<string, string>
             {
@@ -110,7 +111,7 @@ namespace LorveTro.Tests
             File.WriteAllText(Path.Combine(mdb, "mdb.config.xml"), "<settings><filename>mdb-guide.xml</filename>"
                 + "<mdbsite_movies>testmdb</mdbsite_movies><ldb_file>local-mdb.xml</ldb_file><ldb_update>i</ldb_update><ldb_add_nomatch>y</ldb_add_nomatch>"
                 + "<selectmovies><duration>90</duration></selectmovies><matchmovies><must>title</must><minimum>1</minimum></matchmovies>"
-                + "<title lang=\"en\">'title'</title><director>'mdb-director'</director><actor>'mdb-actor'</actor><date>'mdb-productiondate'</date></settings>");
+                + "<title lang=\"en\">'title'</title><sub-title lang=\"en\">'category'</sub-title><director>'mdb-director'</director><actor>'mdb-actor'</actor><date>'mdb-productiondate'</date></settings>");
 
             Assert.Equal(0, GrabHarness.Run(folder));
 
@@ -120,6 +121,8 @@ namespace LorveTro.Tests
             Assert.Equal("Ann Director", film.SelectSingleNode("credits/director").InnerText);
             Assert.Equal(new[] { "Bob Actor", "Cy Actor" }, film.SelectNodes("credits/actor").Cast<XmlNode>().Select(actor => actor.InnerText));
             Assert.Equal("1999", film.SelectSingleNode("date").InnerText);
+            // too short for a movie, and no series are selected: the show is not selected, and the output rules rebuild it too
+            Assert.Equal("Bulletin", guide.SelectSingleNode("/tv/programme[title='News']/sub-title").InnerText);
             var ldb = new XmlDocument();
             ldb.Load(Path.Combine(mdb, "local-mdb.xml"));
             Assert.NotNull(ldb.SelectSingleNode("/shows/show"));
