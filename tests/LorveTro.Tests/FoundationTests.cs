@@ -9,7 +9,7 @@ using Xunit;
 
 namespace LorveTro.Tests
 {
-    /// <summary>Issue 3: the rules the grab rests on (episode numbers, xmltv times across DST, log filtering, title matching).</summary>
+    /// <summary>The rules the grab rests on (episode numbers, xmltv times across DST, log filtering, title matching).</summary>
     public class FoundationTests
     {
         // numbers are human (one-based): xmltv_ns writes them zero-based, totals as counts; onscreen as read

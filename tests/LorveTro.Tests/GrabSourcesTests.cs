@@ -10,7 +10,7 @@ using Xunit;
 
 namespace LorveTro.Tests
 {
-    /// <summary>Issue 6, jobs 5-9: channel lists, robots.txt, non-http index sources, modify/skip/debug, harmless mistakes.</summary>
+    /// <summary>Channel lists, robots.txt, non-http index sources, modify/skip/debug, harmless mistakes.</summary>
     public class GrabSourcesTests
     {
         const string Page = "<ul class=\"guide\">"

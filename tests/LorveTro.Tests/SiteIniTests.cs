@@ -7,7 +7,7 @@ using Xunit;
 
 namespace LorveTro.Tests
 {
-    /// <summary>Issue 4: site inis read behind the licence through the config, and shows scrubbed with their lines.</summary>
+    /// <summary>Site inis read behind the licence through the config, and shows scrubbed with their lines.</summary>
     public class SiteIniTests
     {
         private const string Header = "* @Site: fakesite\n* @Revision 1 - [01/01/2025] test\n* @header_end\n";
