@@ -116,8 +116,8 @@ namespace Xmltv
         /// <returns>Error messagenumber</returns>
         private static int Run(string[] args)
         {
-            var hulp = "";
-            hulp = hulp.PadRight(HeaderWidth, '-');
+            var separatorLine = "";
+            separatorLine = separatorLine.PadRight(HeaderWidth, '-');
             ProgramInfo.SetFullName("LorveTro+Plus/w MDB & REX Postprocess");
             ProgramInfo.SetAuthor("Sam Sample");
             ProgramInfo.AddCoAuthor("Alex Example");
@@ -132,14 +132,14 @@ namespace Xmltv
             initLmsg.LogLine(Log.Lvl.HEADER, ProgramInfo.NameVersionDetail.CenterString(HeaderWidth));
             initLmsg.LogLine(Log.Lvl.HEADER, "");
             initLmsg.LogLine(Log.Lvl.HEADER, ProgramInfo.Author.CenterString(HeaderWidth));
-            foreach (var ss in ProgramInfo.CoAuthors)
+            foreach (var coAuthor in ProgramInfo.CoAuthors)
             {
-                initLmsg.LogLine(Log.Lvl.HEADER, ss.CenterString(HeaderWidth));
+                initLmsg.LogLine(Log.Lvl.HEADER, coAuthor.CenterString(HeaderWidth));
             }
 
             initLmsg.LogLine(Log.Lvl.HEADER, "");
             initLmsg.LogLine(Log.Lvl.HEADER, "thanks to Robin Placeholder, User0001, User0002 and all the contributing users".CenterString(HeaderWidth));
-            initLmsg.LogLine(Log.Lvl.HEADER, hulp.CenterString(HeaderWidth));
+            initLmsg.LogLine(Log.Lvl.HEADER, separatorLine.CenterString(HeaderWidth));
             initLmsg.LogLine(Log.Lvl.HEADER, "");
             Log.LogMessages(initLmsg, Log.OutputType.BOTH);
 
@@ -237,19 +237,19 @@ namespace Xmltv
                 Timings = new UpdateTimer();
                 Log.Enable = Config.Logging; //output switch variable initialisation
 
-                var mmsg = new XmltvMerger(Config);
-                if (mmsg.Pass)
+                var merger = new XmltvMerger(Config);
+                if (merger.Pass)
                 {
                     //create the xmltv object that will contain the new epg data
-                    var xmldd = new XmltvWriter(mmsg.XSource, Config);
+                    var writer = new XmltvWriter(merger.XSource, Config);
 
                     // update post processing from config file and always first write to file!
                     var xwrite = false;
                     if (Config.PostProcess[0] != null)
                     {
-                        foreach (var ps in Config.PostProcess)
+                        foreach (var postProcessSetting in Config.PostProcess)
                         {
-                            if (ps.Contains("grab=true"))
+                            if (postProcessSetting.Contains("grab=true"))
                             {
                                 xwrite = true;
                             }
@@ -276,28 +276,28 @@ namespace Xmltv
                         Log.LogLine(Log.Lvl.VERBOSE, "      i=index  .=same  c=change  g=gab  r=replace  n=new", true, Log.OutputType.BOTH);
                         Log.LogLine(Log.Lvl.VERBOSE, "", true, Log.OutputType.BOTH);
 
-                        var dcn = 0;
-                        foreach (var w in Config.ChannelGroups)
+                        var channelCount = 0;
+                        foreach (var channelGroup in Config.ChannelGroups)
                         {
                             Log.LogLine(Log.Lvl.VERBOSE, "", true, Log.OutputType.BOTH);
-                            Log.LogLine(Log.Lvl.VERBOSE, string.Format("Group ({0}) {1}:", w.Number, w.Name), true, Log.OutputType.BOTH);
-                            Log.LogLine(Log.Lvl.VERBOSE, "update requested for - " + System.Convert.ToString(w.Channels.Count) + " - out of - " + System.Convert.ToString(Config.TotalChannelCnt) + " - channels for " + System.Convert.ToString(w.Settings.Timespan + 1) + " day(s)", true, Log.OutputType.BOTH);
+                            Log.LogLine(Log.Lvl.VERBOSE, string.Format("Group ({0}) {1}:", channelGroup.Number, channelGroup.Name), true, Log.OutputType.BOTH);
+                            Log.LogLine(Log.Lvl.VERBOSE, "update requested for - " + System.Convert.ToString(channelGroup.Channels.Count) + " - out of - " + System.Convert.ToString(Config.TotalChannelCnt) + " - channels for " + System.Convert.ToString(channelGroup.Settings.Timespan + 1) + " day(s)", true, Log.OutputType.BOTH);
 
-                            if (DateTime.MinValue != w.Settings.TimeOneShowOnly)
+                            if (DateTime.MinValue != channelGroup.Settings.TimeOneShowOnly)
                             {
-                                Log.LogLine(Log.Lvl.VERBOSE, "one-show-only mode for show around " + w.Settings.TimeOneShowOnly.ToString("t"), true, Log.OutputType.BOTH);
+                                Log.LogLine(Log.Lvl.VERBOSE, "one-show-only mode for show around " + channelGroup.Settings.TimeOneShowOnly.ToString("t"), true, Log.OutputType.BOTH);
                             }
 
-                            ChannelSettings = w.Settings;
-                            foreach (var x in w.Channels)
+                            ChannelSettings = channelGroup.Settings;
+                            foreach (var channelConfig in channelGroup.Channels)
                             {
-                                if (dcn >= Config.TotalChannelCnt)
+                                if (channelCount >= Config.TotalChannelCnt)
                                 {
                                     Log.LogLine(Log.Lvl.VERBOSE, "Maximum number of allowed channels " + Config.TotalChannelCnt + " reached!", Log.OutputType.BOTH);
                                     break;
                                 }
 
-                                var cmsg = new SiteGrabber(Config, mmsg.XChannels, x);
+                                var cmsg = new SiteGrabber(Config, merger.XChannels, channelConfig);
                                 var modeTxt = "";
                                 switch (cmsg.Channel.UpdateT)
                                 {
@@ -325,14 +325,14 @@ namespace Xmltv
                                 }
 
                                 //initialise the variable needed to search for each show within the new guide for this channel
-                                ElementProcessor issi = new ElementProcessor(cmsg, false);
+                                ElementProcessor processor = new ElementProcessor(cmsg, false);
 
-                                var fg = false;
+                                var cookieMissing = false;
                                 if ((cmsg.ScrubStrings.LoadCookie != null) && (cmsg.ScrubStrings.Cookies == null))
                                 {
-                                    fg = true;
+                                    cookieMissing = true;
                                     Log.LogLine(Log.Lvl.ERROR, "", true, Log.OutputType.BOTH);
-                                    Log.LogLine(Log.Lvl.ERROR, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- mode {2}", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, dcn + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH);
+                                    Log.LogLine(Log.Lvl.ERROR, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- mode {2}", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, channelCount + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH);
                                     Log.LogLine(Log.Lvl.ERROR, "cannot find " + configFolder + cmsg.ScrubStrings.LoadCookie + " !", true, Log.OutputType.BOTH);
                                     Log.LogLine(Log.Lvl.ERROR, "loadcookie failed! ... cannot update this channel", true, Log.OutputType.BOTH);
 
@@ -340,15 +340,15 @@ namespace Xmltv
                                 }
 
 
-                                if ((cmsg.Channel.UpdateT != ConfigFile.UpdateType.None) && (fg == false) && (cmsg.ScrubStrings.Decryption_Fails == false))
+                                if ((cmsg.Channel.UpdateT != ConfigFile.UpdateType.None) && (cookieMissing == false) && (cmsg.ScrubStrings.Decryption_Fails == false))
                                 {
-                                    var customDelay = w.Settings.ChanDelay;
+                                    var customDelay = channelGroup.Settings.ChanDelay;
                                     if (cmsg.ScrubStrings.ChanDelay != 0)
                                     {
                                         customDelay = cmsg.ScrubStrings.ChanDelay;
                                     }
 
-                                    if (dcn != 0)
+                                    if (channelCount != 0)
                                     {
                                         if (Config.License.Benefits.Delay_Channel > customDelay)
                                         {
@@ -361,11 +361,11 @@ namespace Xmltv
 
                                     if (cmsg.AsChannel == "")
                                     {
-                                        Log.LogLine(Log.Lvl.VERBOSE, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- mode {2}", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, dcn + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH);
+                                        Log.LogLine(Log.Lvl.VERBOSE, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- mode {2}", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, channelCount + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH);
 
                                         if (cmsg.ScrubStrings.License_Block)
                                         {
-                                            Log.LogLine(Log.Lvl.VERBOSE, "Cannot grab from " + x.Site + " , siteini blocked due to a license restriction", Log.OutputType.BOTH);
+                                            Log.LogLine(Log.Lvl.VERBOSE, "Cannot grab from " + channelConfig.Site + " , siteini blocked due to a license restriction", Log.OutputType.BOTH);
                                             Log.LogLine(Log.Lvl.CONSOLE, "", Log.OutputType.SCREEN);
                                             continue;
                                         }
@@ -373,7 +373,7 @@ namespace Xmltv
                                         //Do we want to create a list of channels?
                                         if ((cmsg.Channel.IsCombiChannel) && (cmsg.Channel.IsCombiChannelFirst))
                                         {
-                                            SyncChannelProgrammes(mmsg, xmldd, cmsg.Channel.XmltvId);
+                                            SyncChannelProgrammes(merger, writer, cmsg.Channel.XmltvId);
                                         }
 
                                         if (cmsg.Period != "")
@@ -382,28 +382,28 @@ namespace Xmltv
                                         }
 
                                         //Are we handing a listchannel?
-                                        var gg = false;
+                                        var channelListCreated = false;
                                         var listChannel = (cmsg.ScrubStrings.IndexSiteId != null);
 
                                         var segName = cmsg.Channel.ChannelListCreationSegmentName; //v4.2.5 file name from channel element with autoupdate="channellist" atttribute
 
                                         PageDownloader oriGet = new PageDownloader(cmsg);
-                                        var aha = 0;
-                                        var tmi = w.Settings.Timespan + 1;
+                                        var subPageNumber = 0;
+                                        var dayCount = channelGroup.Settings.Timespan + 1;
 
                                         // tuner variables
-                                        var cc = new StringBuilder("");
+                                        var indexPage = new StringBuilder("");
                                         if (cmsg.ScrubStrings.KeepIndexPage && Config.Sites[cmsg.Channel.Site].IndexPage != null)
                                         {
 
                                             // reuse cached index page
-                                            cc.Clear();
-                                            cc.Append(Config.Sites[cmsg.Channel.Site].IndexPage);
-                                            cmsg.UrlDate = new string[tmi];
-                                            for (int c = 0; c < tmi; c++)
+                                            indexPage.Clear();
+                                            indexPage.Append(Config.Sites[cmsg.Channel.Site].IndexPage);
+                                            cmsg.UrlDate = new string[dayCount];
+                                            for (int day = 0; day < dayCount; day++)
                                             {
                                                 Log.LogRaw(Log.Lvl.VERBOSE, "i", Log.OutputType.SCREEN);
-                                                cmsg.ScrubStrings.BuildUrl("index", cmsg, c, 1, false, issi);
+                                                cmsg.ScrubStrings.BuildUrl("index", cmsg, day, 1, false, processor);
                                             }
                                         }
                                         else
@@ -416,7 +416,7 @@ namespace Xmltv
                                             var index = 0;
 
 
-                                            if (subPages && aha == 0)
+                                            if (subPages && subPageNumber == 0)
                                             {
 
                                                 // init loop
@@ -444,22 +444,22 @@ namespace Xmltv
                                             // restrain days limit by channels setting
                                             var maxPages = cmsg.ScrubStrings.MaxPages;
                                             var maxDays = cmsg.ScrubStrings.MaxDays;
-                                            if (tmi > maxDays)
+                                            if (dayCount > maxDays)
                                             {
-                                                tmi = maxDays;
+                                                dayCount = maxDays;
                                             }
 
                                             var pages = 0;
                                             if (maxDays > 0)
                                             {
-                                                pages = 1 + ((maxPages * (tmi - 1)) / maxDays);
+                                                pages = 1 + ((maxPages * (dayCount - 1)) / maxDays);
                                             }
                                             cmsg.Pages = pages; // needed when writing channel list
                                             cmsg.UrlIndex = new string[pages];
-                                            cmsg.UrlDate = new string[tmi];
+                                            cmsg.UrlDate = new string[dayCount];
 
 
-                                            for (var yu = 0; yu < pages; yu++)
+                                            for (var page = 0; page < pages; page++)
                                             {
 
                                                 if ((subPageMax < index) && subPages)
@@ -469,45 +469,45 @@ namespace Xmltv
                                                     Log.LogLine(Log.Lvl.INFO, "check website index page and subpage test string in siteini file!", true, Log.OutputType.BOTH);
 
                                                 }
-                                                aha = 1; // for index pages with subpages noneindex-page. URLIndex
+                                                subPageNumber = 1; // for index pages with subpages noneindex-page. URLIndex
                                                 index = 0;
                                                 // ============================
                                                 // retrieve the page from a website
                                                 string textResult = "";
                                                 do
                                                 {
-                                                    var bp = (yu * cmsg.ScrubStrings.MaxDays) / cmsg.ScrubStrings.MaxPages;
-                                                    if (bp > tmi - 1)
+                                                    var day = (page * cmsg.ScrubStrings.MaxDays) / cmsg.ScrubStrings.MaxPages;
+                                                    if (day > dayCount - 1)
                                                     {
-                                                        bp = tmi - 1;
+                                                        day = dayCount - 1;
                                                     }
 
-                                                    cmsg.ActualUrlDate = DateTime.UtcNow.Add(-cmsg.ScrubStrings.Offset).AddDays(bp);
-                                                    cmsg.Day = bp;
+                                                    cmsg.ActualUrlDate = DateTime.UtcNow.Add(-cmsg.ScrubStrings.Offset).AddDays(day);
+                                                    cmsg.Day = day;
 
-                                                    if (subPages && aha == 1)
+                                                    if (subPages && subPageNumber == 1)
                                                     {
                                                         if (cmsg.ScrubStrings.subPageComposerUsed)
                                                         {
-                                                            issi.ProcessSubpages(cmsg.ScrubStrings);
+                                                            processor.ProcessSubpages(cmsg.ScrubStrings);
                                                         }
                                                     }
 
-                                                    issi.UrlIndex = cmsg.ScrubStrings.BuildUrl("index", cmsg, bp, aha, subPages, issi); // v4.2.5 videohub - experimental
+                                                    processor.UrlIndex = cmsg.ScrubStrings.BuildUrl("index", cmsg, day, subPageNumber, subPages, processor); // v4.2.5 videohub - experimental
 
-                                                    string mm = issi.ProcessUrlIndex(cmsg.ScrubStrings);
+                                                    string indexUrl = processor.ProcessUrlIndex(cmsg.ScrubStrings);
 
-                                                    string a9 = "";
-                                                    for (int yb = 1; yb < cmsg.ScrubStrings.DateFormat.Length; yb++)
+                                                    string formatValues = "";
+                                                    for (int i = 1; i < cmsg.ScrubStrings.DateFormat.Length; i++)
                                                     {
-                                                        a9 = a9 + "|" + cmsg.ScrubStrings.DateFormat[yb];
+                                                        formatValues = formatValues + "|" + cmsg.ScrubStrings.DateFormat[i];
                                                     }
 
                                                     var debugmode = false;
                                                     if (cmsg.ScrubStrings.UrlIndexPreload != null)
                                                     {
                                                         // preload index page or other resource
-                                                        issi.UrlPreload = cmsg.ScrubStrings.BuildUrl("preload", cmsg, bp, aha, subPages, issi);
+                                                        processor.UrlPreload = cmsg.ScrubStrings.BuildUrl("preload", cmsg, day, subPageNumber, subPages, processor);
 
 
                                                         // debugger helper
@@ -516,30 +516,30 @@ namespace Xmltv
                                                             debugmode = true;
                                                             Log.LogLine(Log.Lvl.INFO, "debugging information siteini; urlpreload builder", true, Log.OutputType.BOTH);
                                                             Log.LogLine(Log.Lvl.INFO, "siteini entry :", true, Log.OutputType.BOTH);
-                                                            string ss = "";
-                                                            for (int ba = 1; ba < cmsg.ScrubStrings.UrlIndexPreload.Length; ba++)
+                                                            string siteIniEntry = "";
+                                                            for (int i = 1; i < cmsg.ScrubStrings.UrlIndexPreload.Length; i++)
                                                             {
-                                                                ss = ss + cmsg.ScrubStrings.UrlIndexPreload[ba] + "|";
+                                                                siteIniEntry = siteIniEntry + cmsg.ScrubStrings.UrlIndexPreload[i] + "|";
                                                             }
                                                             Log.LogLine(Log.Lvl.INFO, "url_preload :", true, Log.OutputType.BOTH);
-                                                            Log.LogLine(Log.Lvl.INFO, "   " + ss.Trim('|'), true, Log.OutputType.BOTH);
-                                                            Log.LogLine(Log.Lvl.INFO, "urldate format type: " + cmsg.ScrubStrings.DateFormat[0] + ", value: " + a9, true, Log.OutputType.BOTH);
+                                                            Log.LogLine(Log.Lvl.INFO, "   " + siteIniEntry.Trim('|'), true, Log.OutputType.BOTH);
+                                                            Log.LogLine(Log.Lvl.INFO, "urldate format type: " + cmsg.ScrubStrings.DateFormat[0] + ", value: " + formatValues, true, Log.OutputType.BOTH);
                                                             Log.LogLine(Log.Lvl.INFO, "url_preload created:", true, Log.OutputType.BOTH);
-                                                            Log.LogLine(Log.Lvl.INFO, "   " + issi.UrlPreload, true, Log.OutputType.BOTH);
+                                                            Log.LogLine(Log.Lvl.INFO, "   " + processor.UrlPreload, true, Log.OutputType.BOTH);
 
                                                         }
                                                         // debugger helper
                                                     }
 
-                                                    if (mm.StartsWith("//"))
+                                                    if (indexUrl.StartsWith("//"))
                                                     {
-                                                        mm = "file:" + mm;
+                                                        indexUrl = "file:" + indexUrl;
                                                     }
 
-                                                    cmsg.UrlIndex[yu] = mm;
-                                                    if ((!Config.Mode.Contains('!')) && (mm.StartsWith("http")) && (!mm.Contains("http://localhost")) && (yu == 0 && index == 0))
+                                                    cmsg.UrlIndex[page] = indexUrl;
+                                                    if ((!Config.Mode.Contains('!')) && (indexUrl.StartsWith("http")) && (!indexUrl.Contains("http://localhost")) && (page == 0 && index == 0))
                                                     {
-                                                        cmsg.Allowed = cmsg.ScrubStrings.IsAllowedByRobots(mm, w.Settings);
+                                                        cmsg.Allowed = cmsg.ScrubStrings.IsAllowedByRobots(indexUrl, channelGroup.Settings);
                                                     }
                                                     if (!cmsg.Allowed)
                                                     {
@@ -551,38 +551,38 @@ namespace Xmltv
                                                     }
 
 
-                                                    if (mm != "")
+                                                    if (indexUrl != "")
                                                     {
                                                         // debugger helper
                                                         if (cmsg.ScrubStrings.UrlIndex[0].Contains("debug"))
                                                         {
 
-                                                            if (yu == 0 && aha < 2)
+                                                            if (page == 0 && subPageNumber < 2)
                                                             {
                                                                 Log.LogLine(Log.Lvl.INFO, "debugging information siteini; urlindex builder", true, Log.OutputType.BOTH);
                                                                 Log.LogLine(Log.Lvl.INFO, "siteini entry :", true, Log.OutputType.BOTH);
                                                             }
 
-                                                            string ss = "";
-                                                            for (int yb = 1; yb < cmsg.ScrubStrings.UrlIndex.Length; yb++)
+                                                            string siteIniEntry = "";
+                                                            for (int i = 1; i < cmsg.ScrubStrings.UrlIndex.Length; i++)
                                                             {
-                                                                ss = ss + cmsg.ScrubStrings.UrlIndex[yb] + "|";
+                                                                siteIniEntry = siteIniEntry + cmsg.ScrubStrings.UrlIndex[i] + "|";
                                                             }
-                                                            if ((debugmode == false) && (yu == 0 && aha < 2))
+                                                            if ((debugmode == false) && (page == 0 && subPageNumber < 2))
                                                             {
-                                                                Log.LogLine(Log.Lvl.INFO, "urldate format type: " + cmsg.ScrubStrings.DateFormat[0] + ", value: " + a9, true, Log.OutputType.BOTH);
+                                                                Log.LogLine(Log.Lvl.INFO, "urldate format type: " + cmsg.ScrubStrings.DateFormat[0] + ", value: " + formatValues, true, Log.OutputType.BOTH);
                                                             }
-                                                            Log.LogLine(Log.Lvl.INFO, "   " + ss.Trim('|'), true, Log.OutputType.BOTH);
+                                                            Log.LogLine(Log.Lvl.INFO, "   " + siteIniEntry.Trim('|'), true, Log.OutputType.BOTH);
 
-                                                            if (subPages && yu == 0 && aha == 1)
+                                                            if (subPages && page == 0 && subPageNumber == 1)
                                                             {
-                                                                a9 = "";
-                                                                for (int yb = 1; yb < cmsg.ScrubStrings.PageFormat.Length; yb++)
+                                                                formatValues = "";
+                                                                for (int i = 1; i < cmsg.ScrubStrings.PageFormat.Length; i++)
                                                                 {
-                                                                    a9 = a9 + "|" + cmsg.ScrubStrings.PageFormat[yb];
+                                                                    formatValues = formatValues + "|" + cmsg.ScrubStrings.PageFormat[i];
                                                                 }
 
-                                                                Log.LogLine(Log.Lvl.INFO, "subpage format type: " + cmsg.ScrubStrings.PageFormat[0] + ", value: " + a9, true, Log.OutputType.BOTH);
+                                                                Log.LogLine(Log.Lvl.INFO, "subpage format type: " + cmsg.ScrubStrings.PageFormat[0] + ", value: " + formatValues, true, Log.OutputType.BOTH);
                                                                 if (cmsg.ScrubStrings.SubPageList != null)
                                                                 {
                                                                     Log.LogLine(Log.Lvl.INFO, "subpage list:", true, Log.OutputType.BOTH);
@@ -592,18 +592,18 @@ namespace Xmltv
                                                                     }
                                                                 }
                                                             }
-                                                            if (yu == 0 && aha < 2)
+                                                            if (page == 0 && subPageNumber < 2)
                                                             {
                                                                 Log.LogLine(Log.Lvl.INFO, "url_index created:", true, Log.OutputType.BOTH);
                                                             }
-                                                            Log.LogLine(Log.Lvl.INFO, "   " + mm, true, Log.OutputType.BOTH);
+                                                            Log.LogLine(Log.Lvl.INFO, "   " + indexUrl, true, Log.OutputType.BOTH);
 
                                                         }
                                                         // debugger helper
 
 
                                                         // check index delay
-                                                        var indexDelay = w.Settings.IndexDelay;
+                                                        var indexDelay = channelGroup.Settings.IndexDelay;
                                                         if (cmsg.ScrubStrings.IndexDelay != 0)
                                                         { indexDelay = cmsg.ScrubStrings.IndexDelay; }
                                                         if (Config.License.Benefits.Delay_Index > indexDelay)
@@ -611,18 +611,18 @@ namespace Xmltv
                                                             indexDelay = Config.License.Benefits.Delay_Index;
                                                         }
 
-                                                        if ((yu != 0) | subPages)
+                                                        if ((page != 0) | subPages)
                                                         {
                                                             Utils.Wait(indexDelay);
                                                         }
 
                                                         // build new urlindex header collection
                                                         var NewUrlIndexHeaderCollection = new Dictionary<int, string[]>();
-                                                        NewUrlIndexHeaderCollection = BuildIndexHeaders(cmsg, yu);
+                                                        NewUrlIndexHeaderCollection = BuildIndexHeaders(cmsg, page);
 
                                                         // process the UrlPreload header extra element
-                                                        var nos = NewUrlIndexHeaderCollection.Count;
-                                                        if (issi.UrlPreload != "") nos++;
+                                                        var headerSetCount = NewUrlIndexHeaderCollection.Count;
+                                                        if (processor.UrlPreload != "") headerSetCount++;
 
                                                         // build subpage headers collection from siteini headerlist
                                                         if (subPages)
@@ -633,24 +633,24 @@ namespace Xmltv
                                                             }
 
                                                             // determine adjustmentfactor
-                                                            var aaj = 0;
+                                                            var postBackAdjustment = 0;
                                                             if (cmsg.ScrubStrings.IsUrlIndexPostBack)
                                                             {
-                                                                aaj = 1;
+                                                                postBackAdjustment = 1;
                                                             }
-                                                            var ll = 0;
+                                                            var preloadAdjustment = 0;
 
                                                             if (cmsg.ScrubStrings.UrlIndexPreload != null)
                                                             {
-                                                                ll++;
+                                                                preloadAdjustment++;
                                                             }
 
-                                                            var rr = cmsg.ScrubStrings.SubPageHeaderList;
+                                                            var subPageHeaderList = cmsg.ScrubStrings.SubPageHeaderList;
 
-                                                            var subHeader = aha;
-                                                            if (rr[1] == "")
+                                                            var subHeader = subPageNumber;
+                                                            if (subPageHeaderList[1] == "")
                                                             {
-                                                                subHeader = subHeader + aaj;
+                                                                subHeader = subHeader + postBackAdjustment;
                                                                 if (subHeader > NewUrlIndexHeaderCollection.Count)
                                                                 {
                                                                     subHeader = NewUrlIndexHeaderCollection.Count;
@@ -659,13 +659,13 @@ namespace Xmltv
                                                             else
                                                             {
                                                                 var targetSubHeader = "";
-                                                                if (rr.Length > aha + aaj)
+                                                                if (subPageHeaderList.Length > subPageNumber + postBackAdjustment)
                                                                 {
-                                                                    targetSubHeader = rr[aha + aaj];
+                                                                    targetSubHeader = subPageHeaderList[subPageNumber + postBackAdjustment];
                                                                 }
-                                                                if (targetSubHeader == "-" && aha != 1)
+                                                                if (targetSubHeader == "-" && subPageNumber != 1)
                                                                 {
-                                                                    targetSubHeader = rr[aha + aaj - 1];
+                                                                    targetSubHeader = subPageHeaderList[subPageNumber + postBackAdjustment - 1];
                                                                 }
 
                                                                 var site = cmsg.ScrubStrings.FileName;
@@ -699,7 +699,7 @@ namespace Xmltv
                                                                     Log.LogLine(Log.Lvl.VERBOSE, "Correct the subpage.headers {list|...} in " + site, Log.OutputType.FILE);
                                                                 }
                                                             }
-                                                            subHeader = subHeader + ll - 1;
+                                                            subHeader = subHeader + preloadAdjustment - 1;
 
                                                             // reorder collection based on subdetail.headerlist setting
                                                             var TempHeaderCollection = new Dictionary<int, string[]>(NewUrlIndexHeaderCollection);
@@ -720,9 +720,9 @@ namespace Xmltv
                                                         {
 
                                                             // build urlindex headers collection from siteini headerlist
-                                                            var bub = cmsg.ScrubStrings.UrlIndexHeaderList;
-                                                            var hnh = 0;
-                                                            var yik = "";
+                                                            var headerList = cmsg.ScrubStrings.UrlIndexHeaderList;
+                                                            var headerNumber = 0;
+                                                            var headerValue = "";
                                                             var site = cmsg.ScrubStrings.FileName;
 
 
@@ -730,39 +730,39 @@ namespace Xmltv
                                                             var TempHeaderCollection = new Dictionary<int, string[]>(NewUrlIndexHeaderCollection);
                                                             NewUrlIndexHeaderCollection.Clear();
 
-                                                            for (int i = 0; i < nos; i++)
+                                                            for (int i = 0; i < headerSetCount; i++)
                                                             {
-                                                                yik = bub[i + 1];
+                                                                headerValue = headerList[i + 1];
 
-                                                                if (!Int32.TryParse(yik, out hnh))
+                                                                if (!Int32.TryParse(headerValue, out headerNumber))
                                                                 {
-                                                                    hnh = 1;
-                                                                    if (yik != "")
+                                                                    headerNumber = 1;
+                                                                    if (headerValue != "")
                                                                     {
-                                                                        Log.LogLine(Log.Lvl.ERROR, "headerlist value :" + yik + " must be an integer!!", Log.OutputType.FILE);
-                                                                        Log.LogLine(Log.Lvl.VERBOSE, "value replaced by : " + hnh + " !", Log.OutputType.FILE);
+                                                                        Log.LogLine(Log.Lvl.ERROR, "headerlist value :" + headerValue + " must be an integer!!", Log.OutputType.FILE);
+                                                                        Log.LogLine(Log.Lvl.VERBOSE, "value replaced by : " + headerNumber + " !", Log.OutputType.FILE);
                                                                         Log.LogLine(Log.Lvl.VERBOSE, "Correct the urlindex.headers {list|...} in " + site, Log.OutputType.FILE);
                                                                     }
                                                                 }
                                                                 else
-                                                                if (hnh == 0)
+                                                                if (headerNumber == 0)
                                                                 {
-                                                                    hnh = 1;
+                                                                    headerNumber = 1;
 
                                                                     Log.LogLine(Log.Lvl.ERROR, "headerlist value : 0 not allowed!", Log.OutputType.FILE);
-                                                                    Log.LogLine(Log.Lvl.VERBOSE, "value replaced by : " + hnh + " !", Log.OutputType.FILE);
+                                                                    Log.LogLine(Log.Lvl.VERBOSE, "value replaced by : " + headerNumber + " !", Log.OutputType.FILE);
                                                                     Log.LogLine(Log.Lvl.VERBOSE, "Correct the urlindex.headers {list|...} in " + site, Log.OutputType.FILE);
                                                                 }
                                                                 else
-                                                                if (hnh > TempHeaderCollection.Count)
+                                                                if (headerNumber > TempHeaderCollection.Count)
                                                                 {
-                                                                    hnh = TempHeaderCollection.Count;
+                                                                    headerNumber = TempHeaderCollection.Count;
 
-                                                                    Log.LogLine(Log.Lvl.ERROR, "headerlist value : " + yik + " bigger than number of headersets", Log.OutputType.FILE);
+                                                                    Log.LogLine(Log.Lvl.ERROR, "headerlist value : " + headerValue + " bigger than number of headersets", Log.OutputType.FILE);
                                                                     Log.LogLine(Log.Lvl.VERBOSE, "value replaced by : " + TempHeaderCollection.Count + " !", Log.OutputType.FILE);
                                                                     Log.LogLine(Log.Lvl.VERBOSE, "Correct the urlindex.headers {list|...} in " + site, Log.OutputType.FILE);
                                                                 }
-                                                                NewUrlIndexHeaderCollection.Add(i, TempHeaderCollection[hnh - 1]);
+                                                                NewUrlIndexHeaderCollection.Add(i, TempHeaderCollection[headerNumber - 1]);
 
                                                             }
                                                         }
@@ -772,42 +772,42 @@ namespace Xmltv
 
                                                         // start collection url headers postdata modification and expansion of variable-elements
                                                         string[] PostDataSet = null;
-                                                        string[] xnew = null;
+                                                        string[] headerSet = null;
 
 
                                                         //process a headerset
-                                                        var tt = false;
+                                                        var debugUrlIndex = false;
 
-                                                        for (int c = 0; c < NewUrlIndexHeaderCollection.Count; c++)
+                                                        for (int headerSetIndex = 0; headerSetIndex < NewUrlIndexHeaderCollection.Count; headerSetIndex++)
                                                         {
-                                                            if (c < TempHeaderCollection1.Count)
+                                                            if (headerSetIndex < TempHeaderCollection1.Count)
                                                             {
-                                                                xnew = TempHeaderCollection1[c];
+                                                                headerSet = TempHeaderCollection1[headerSetIndex];
                                                             }
                                                             else
                                                             {
-                                                                xnew = cmsg.ScrubStrings.UrlPreloadHeaders;
+                                                                headerSet = cmsg.ScrubStrings.UrlPreloadHeaders;
                                                             }
 
-                                                            if (xnew != null)
+                                                            if (headerSet != null)
                                                             {
-                                                                PostDataSet = new string[xnew.Length];
+                                                                PostDataSet = new string[headerSet.Length];
                                                                 try
                                                                 {
                                                                     if (cmsg.ScrubStrings.UrlIndex[0].Contains("debug"))
                                                                     {
-                                                                        tt = true;
+                                                                        debugUrlIndex = true;
                                                                     }
                                                                 }
                                                                 catch
                                                                 { }
-                                                                if (tt == false)
+                                                                if (debugUrlIndex == false)
                                                                 {
                                                                     foreach (var element in cmsg.ScrubStrings.Operations.Values)
                                                                     {
                                                                         if (element.StartsWith("url_index") && (element.Contains("(debug")))
                                                                         {
-                                                                            tt = true;
+                                                                            debugUrlIndex = true;
                                                                             break;
                                                                         }
                                                                     }
@@ -815,33 +815,33 @@ namespace Xmltv
 
 
 
-                                                                for (int b = 0; b < PostDataSet.Length; b++)
+                                                                for (int headerIndex = 0; headerIndex < PostDataSet.Length; headerIndex++)
                                                                 {
-                                                                    var header = xnew[b];
+                                                                    var header = headerSet[headerIndex];
 
-                                                                    if (c == 1 && cmsg.ScrubStrings.IsUrlIndexPostBack)
+                                                                    if (headerSetIndex == 1 && cmsg.ScrubStrings.IsUrlIndexPostBack)
                                                                     {
                                                                         if (header.StartsWith("method="))
                                                                         {
                                                                             header = "method=" + cmsg.ScrubStrings.UrlIndexMethodSequence[1].ToUpper();
                                                                         }
-                                                                        PostDataSet[b] = header;
+                                                                        PostDataSet[headerIndex] = header;
                                                                     }
                                                                     else
                                                                     {
-                                                                        var xnew1 = new StringBuilder(header);
+                                                                        var headerBuilder = new StringBuilder(header);
 
                                                                         // keep in main string builder
                                                                         if (header.StartsWith("postdata"))
                                                                         {
-                                                                            if (c == 0 && cmsg.UrlIndexPostData != null)
+                                                                            if (headerSetIndex == 0 && cmsg.UrlIndexPostData != null)
                                                                             { // override standard postdata headerpost if youre not using overruleheaderpost
                                                                                 header = cmsg.UrlIndexPostData;
                                                                             }
 
-                                                                            if (c == 0 && tt == true)
+                                                                            if (headerSetIndex == 0 && debugUrlIndex == true)
                                                                             {
-                                                                                if (!cmsg.ScrubStrings.IsUrlIndexPostBack || yu != 0)
+                                                                                if (!cmsg.ScrubStrings.IsUrlIndexPostBack || page != 0)
                                                                                 {
                                                                                     Log.LogLine(Log.Lvl.INFO, "url_index.header postdata:", true, Log.OutputType.BOTH);
                                                                                     Log.LogLine(Log.Lvl.INFO, header, true, Log.OutputType.BOTH);
@@ -850,7 +850,7 @@ namespace Xmltv
                                                                             }
 
 
-                                                                            header = header.Replace("'urldate'", cmsg.UrlDate[bp]);
+                                                                            header = header.Replace("'urldate'", cmsg.UrlDate[day]);
                                                                             header = header.Replace("'channel'", cmsg.Channel.SiteId);
                                                                             header = header.Replace("'config_credentials_user'", cmsg.Credentials_User);
                                                                             header = header.Replace("'config_credentials_password'", cmsg.Credentials_Password);
@@ -868,39 +868,39 @@ namespace Xmltv
                                                                             // replace index temp marker
                                                                             if (header.Contains("'index_temp"))
                                                                             {
-                                                                                header = issi.ResolveTemplate(header, false);
+                                                                                header = processor.ResolveTemplate(header, false);
                                                                             }
 
                                                                             // replace subpage marker
                                                                             if (header.Contains("'subpage'") && cmsg.ScrubStrings.SubPageList != null)
                                                                             {
-                                                                                header = header.Replace("'subpage'", cmsg.ScrubStrings.SubPageList[aha - 1]);
+                                                                                header = header.Replace("'subpage'", cmsg.ScrubStrings.SubPageList[subPageNumber - 1]);
                                                                             }
 
-                                                                            PostDataSet[b] = header;
+                                                                            PostDataSet[headerIndex] = header;
 
-                                                                            if (tt == true)
+                                                                            if (debugUrlIndex == true)
                                                                             {
                                                                                 Log.LogLine(Log.Lvl.INFO, header, true, Log.OutputType.BOTH);
                                                                             }
                                                                         }
                                                                         else
                                                                         {
-                                                                            var ge = false;
+                                                                            var hasGlobal = false;
 
                                                                             foreach (var element in typeof(ExtraStringInfo).GetProperties())
                                                                             {
                                                                                 if (header.Contains("'global_" + element.Name + "'"))
                                                                                 {
-                                                                                    ge = true;
+                                                                                    hasGlobal = true;
                                                                                     break;
                                                                                 }
                                                                             }
-                                                                            if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'config_credentials") | header.Contains("'channel'") | ge == true)
+                                                                            if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'config_credentials") | header.Contains("'channel'") | hasGlobal == true)
                                                                             {
-                                                                                if (tt == true)
+                                                                                if (debugUrlIndex == true)
                                                                                 {
-                                                                                    if (!cmsg.ScrubStrings.IsUrlIndexPostBack || yu != 0)
+                                                                                    if (!cmsg.ScrubStrings.IsUrlIndexPostBack || page != 0)
                                                                                     {
                                                                                         Log.LogLine(Log.Lvl.INFO, "url_index.header:", true, Log.OutputType.BOTH);
                                                                                         Log.LogLine(Log.Lvl.INFO, header, true, Log.OutputType.BOTH);
@@ -908,60 +908,60 @@ namespace Xmltv
                                                                                     }
                                                                                 }
 
-                                                                                xnew1.Replace("'channel'", cmsg.Channel.SiteId);
-                                                                                header = issi.ResolveTemplate(xnew1.ToString(), false);
+                                                                                headerBuilder.Replace("'channel'", cmsg.Channel.SiteId);
+                                                                                header = processor.ResolveTemplate(headerBuilder.ToString(), false);
 
-                                                                                if (tt == true)
+                                                                                if (debugUrlIndex == true)
                                                                                 {
                                                                                     Log.LogLine(Log.Lvl.INFO, header, true, Log.OutputType.BOTH);
                                                                                 }
                                                                             }
-                                                                            PostDataSet[b] = header;
+                                                                            PostDataSet[headerIndex] = header;
                                                                         }
                                                                     }
                                                                 }
 
                                                             }
 
-                                                            if (issi.UrlPreload != "")
+                                                            if (processor.UrlPreload != "")
                                                             {
-                                                                if (c == nos - 1)
+                                                                if (headerSetIndex == headerSetCount - 1)
                                                                 {
                                                                     NewUrlIndexHeaderCollection[0] = PostDataSet;
                                                                 }
                                                                 else
                                                                 {
-                                                                    NewUrlIndexHeaderCollection[c + 1] = PostDataSet;
+                                                                    NewUrlIndexHeaderCollection[headerSetIndex + 1] = PostDataSet;
                                                                 }
                                                             }
                                                             else
                                                             {
-                                                                NewUrlIndexHeaderCollection[c] = PostDataSet;
+                                                                NewUrlIndexHeaderCollection[headerSetIndex] = PostDataSet;
                                                             }
 
                                                         }
 
                                                         // the new collection of urlindex-headers with postdata expanded and variables expanded
-                                                        mm = mm.Replace("!??!", "|");
+                                                        indexUrl = indexUrl.Replace("!??!", "|");
 
                                                         // get the index page
                                                         string[] urlSet = null;
                                                         if (cmsg.ScrubStrings.UrlIndexPreload != null)
                                                         {
-                                                            urlSet = (issi.UrlPreload + "|" + mm).Split('|');
+                                                            urlSet = (processor.UrlPreload + "|" + indexUrl).Split('|');
                                                         }
                                                         else if (cmsg.ScrubStrings.IsUrlIndexPostBack)
                                                         {
-                                                            urlSet = mm.Split('|');
+                                                            urlSet = indexUrl.Split('|');
                                                             if (urlSet.Length == 1)
-                                                                urlSet = (mm + "|" + mm).Split('|');
+                                                                urlSet = (indexUrl + "|" + indexUrl).Split('|');
                                                         }
                                                         else
                                                         {
-                                                            urlSet = mm.Split('|');
+                                                            urlSet = indexUrl.Split('|');
                                                         }
 
-                                                        if (tt == true)
+                                                        if (debugUrlIndex == true)
                                                         {
                                                             Log.LogLine(Log.Lvl.INFO, "", Log.OutputType.FILE);
                                                             Log.LogLine(Log.Lvl.INFO, "UrlIndex Header-Set", Log.OutputType.FILE);
@@ -976,7 +976,7 @@ namespace Xmltv
                                                             Log.LogLine(Log.Lvl.INFO, "", Log.OutputType.FILE);
                                                         }
 
-                                                        if (mm.StartsWith("http"))
+                                                        if (indexUrl.StartsWith("http"))
                                                         {
 
                                                             // standard gettext from a website
@@ -1000,18 +1000,18 @@ namespace Xmltv
                                                             }
                                                         }
                                                         else
-                                                        if (mm.StartsWith("ftp"))
+                                                        if (indexUrl.StartsWith("ftp"))
                                                         { // download from ftp
-                                                            textResult = PageDownloader.DownloadFtpPage(mm, cmsg, Config);
+                                                            textResult = PageDownloader.DownloadFtpPage(indexUrl, cmsg, Config);
                                                         }
                                                         else
-                                                        if (mm.StartsWith("file") | mm.StartsWith("//") | mm.StartsWith(@"\\"))
+                                                        if (indexUrl.StartsWith("file") | indexUrl.StartsWith("//") | indexUrl.StartsWith(@"\\"))
                                                         {  //v4.1.7 mm.StartsWith("\\\\") is UNC
-                                                            textResult = PageDownloader.LoadLocalFile(Config.Sites[cmsg.Channel.Site].Folder, mm, cmsg.ScrubStrings, "i");
+                                                            textResult = PageDownloader.LoadLocalFile(Config.Sites[cmsg.Channel.Site].Folder, indexUrl, cmsg.ScrubStrings, "i");
                                                         }
                                                         else
                                                         { // local file or direct-epg text
-                                                            textResult = PageDownloader.RunExternalProgram(mm, "i"); // external call to site specific procedure
+                                                            textResult = PageDownloader.RunExternalProgram(indexUrl, "i"); // external call to site specific procedure
                                                         }
                                                     }
 
@@ -1024,7 +1024,7 @@ namespace Xmltv
                                                     {
                                                         if (!subPages)
                                                         {
-                                                            yu = pages;
+                                                            page = pages;
                                                         }
                                                         else
                                                         {
@@ -1034,10 +1034,10 @@ namespace Xmltv
                                                     }
                                                     // ============================
                                                     // grab subpages from webserver
-                                                    if ((aha == 1) && cmsg.ScrubStrings.subPageComposerUsed)
+                                                    if ((subPageNumber == 1) && cmsg.ScrubStrings.subPageComposerUsed)
                                                     {
-                                                        issi.ApplyGlobalsAndVariables(textResult, cmsg.ScrubStrings);
-                                                        cmsg.ScrubStrings.ParseSubPageFormat(issi);
+                                                        processor.ApplyGlobalsAndVariables(textResult, cmsg.ScrubStrings);
+                                                        cmsg.ScrubStrings.ParseSubPageFormat(processor);
                                                         subPageMax = cmsg.ScrubStrings.SubPageList.Length;  // v. 4.2.8 cleanup after subpage updates!
                                                     }
 
@@ -1053,7 +1053,7 @@ namespace Xmltv
                                                             {
                                                                 if ((string.IsNullOrEmpty(stopString)) || (!textResult.Contains(stopString)))
                                                                 {
-                                                                    cc.Append(textResult);
+                                                                    indexPage.Append(textResult);
                                                                     ok = true;
                                                                 }
                                                                 else
@@ -1066,52 +1066,52 @@ namespace Xmltv
                                                         {
                                                             if (textResult != "")
                                                             {
-                                                                cc.Append(textResult);
+                                                                indexPage.Append(textResult);
                                                                 ok = true;
                                                             }
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        cc.Append(textResult);
+                                                        indexPage.Append(textResult);
                                                         ok = true;
                                                     }
                                                     if (listChannel)
                                                     {
-                                                        if (!ok) cc.Append(textResult);
-                                                        if ((aha == subPageMax && yu == 0 && cc.Length != 0) || oriGet.Error) // ignore other pages when robots disallowed or unable to identify page
+                                                        if (!ok) indexPage.Append(textResult);
+                                                        if ((subPageNumber == subPageMax && page == 0 && indexPage.Length != 0) || oriGet.Error) // ignore other pages when robots disallowed or unable to identify page
                                                         {
-                                                            var ccc = new ElementProcessor(cmsg, false);
-                                                            cc.Replace("|", "!??!");
+                                                            var channelListProcessor = new ElementProcessor(cmsg, false);
+                                                            indexPage.Replace("|", "!??!");
                                                             if (!cmsg.ScrubStrings.KeepTabs)
                                                             { // v4.2.7 indexpage preserves tabs
-                                                                cc.Replace('\t', ' ');
+                                                                indexPage.Replace('\t', ' ');
                                                             }
-                                                            ccc.ApplyIndexValues(cc.ToString(), cmsg.ScrubStrings);
-                                                            xmldd.SaveSiteChannels(ccc.IndexSiteChannel, ccc.IndexSiteId, cmsg, ProgramInfo.NameVersionAuthor);
-                                                            gg = true;
-                                                            yu = pages;
+                                                            channelListProcessor.ApplyIndexValues(indexPage.ToString(), cmsg.ScrubStrings);
+                                                            writer.SaveSiteChannels(channelListProcessor.IndexSiteChannel, channelListProcessor.IndexSiteId, cmsg, ProgramInfo.NameVersionAuthor);
+                                                            channelListCreated = true;
+                                                            page = pages;
                                                         }
                                                     }
                                                     else if (!subPages && !ok)
                                                     {
-                                                        cc.Append(textResult);
+                                                        indexPage.Append(textResult);
                                                     }
-                                                    if (subPages && aha > 0)
+                                                    if (subPages && subPageNumber > 0)
                                                     {
                                                         oriGet.Error = false;  // ignore errors (robots.txt, etc)
                                                     }
-                                                    aha++;
+                                                    subPageNumber++;
                                                     index++;
                                                 }
-                                                while (((textResult != "") && (aha <= subPageMax)));
+                                                while (((textResult != "") && (subPageNumber <= subPageMax)));
                                                 textResult = "";
 
                                                 GC.Collect(); // clean up //v5.0.3
                                             }
                                         }
 
-                                        if (gg)
+                                        if (channelListCreated)
                                         {
                                             Log.LogLine(Log.Lvl.CONSOLE, "", Log.OutputType.SCREEN);
                                             Log.LogLine(Log.Lvl.VERBOSE, "Channellist file " + segName + " created.", true, Log.OutputType.BOTH);
@@ -1120,35 +1120,35 @@ namespace Xmltv
 
                                         try
                                         {
-                                            cc.Replace("|", "!??!");
+                                            indexPage.Replace("|", "!??!");
                                             if (!cmsg.ScrubStrings.KeepTabs)
                                             { // v4.2.7 
-                                                cc.Replace('\t', ' ');
+                                                indexPage.Replace('\t', ' ');
                                             }
-                                            if ((cc.Length > 0) && (!oriGet.Error))
+                                            if ((indexPage.Length > 0) && (!oriGet.Error))
                                             {
                                                 if (cmsg.ScrubStrings.KeepIndexPage == true)
                                                 {
-                                                    Config.Sites[cmsg.Channel.Site].IndexPage = cc.ToString();
+                                                    Config.Sites[cmsg.Channel.Site].IndexPage = indexPage.ToString();
                                                     // v4.3.1 Cache processed column position headers
                                                     if (cmsg.ScrubStrings.Operations.Count > 0)
                                                     {
-                                                        var dda = issi.CombineSelections("urlindex", cmsg.ScrubStrings.Operations);
-                                                        issi.RunScript(dda, "urlindex", false);
+                                                        var urlIndexOperations = processor.CombineSelections("urlindex", cmsg.ScrubStrings.Operations);
+                                                        processor.RunScript(urlIndexOperations, "urlindex", false);
                                                     }
                                                     // v4.3.1
                                                 }
 
-                                                var res = ProcessIndexPage(cc.ToString(), cmsg, xmldd);
-                                                if ((Config.Mode.Contains('v')) & res == true)
+                                                var changesMade = ProcessIndexPage(indexPage.ToString(), cmsg, writer);
+                                                if ((Config.Mode.Contains('v')) & changesMade == true)
                                                 {
                                                     Log.LogLine(Log.Lvl.VERBOSE, "Verifying result and performing remaining updates", true, Log.OutputType.BOTH);
-                                                    mmsg.RefreshChannel(xmldd.XTarget, cmsg.Channel.XmltvId);
-                                                    ProcessIndexPage(cc.ToString(), cmsg, xmldd);
+                                                    merger.RefreshChannel(writer.XTarget, cmsg.Channel.XmltvId);
+                                                    ProcessIndexPage(indexPage.ToString(), cmsg, writer);
                                                 }
                                             }
                                             else
-                                            if ((cc.Length == 0) || (oriGet.Error))
+                                            if ((indexPage.Length == 0) || (oriGet.Error))
                                             {
                                                 var messages = new LogMessageList();
                                                 messages.LogLine(Log.Lvl.ERROR, "no index page data received from " + cmsg.Channel.XmltvId);
@@ -1203,12 +1203,12 @@ namespace Xmltv
                                             // for some error we can restore the previous version of the epg data
                                             try
                                             {
-                                                if ((mmsg.XChannelsOriginal != null) && (mmsg.XChannelsOriginal.ContainsKey(cmsg.Channel.XmltvId)))
+                                                if ((merger.XChannelsOriginal != null) && (merger.XChannelsOriginal.ContainsKey(cmsg.Channel.XmltvId)))
                                                 {
-                                                    var x_channel = mmsg.XChannelsOriginal[cmsg.Channel.XmltvId];
+                                                    var x_channel = merger.XChannelsOriginal[cmsg.Channel.XmltvId];
                                                     if (x_channel != null)
                                                     {
-                                                        xmldd.ReplaceChannel(cmsg.Channel.XmltvId, x_channel);
+                                                        writer.ReplaceChannel(cmsg.Channel.XmltvId, x_channel);
 
                                                     }
                                                     Log.LogLine(Log.Lvl.VERBOSE, "Existing guide data restored!", true, Log.OutputType.BOTH);
@@ -1220,19 +1220,19 @@ namespace Xmltv
                                                 }
 
                                             }
-                                            catch (Exception exc2)
+                                            catch (Exception restoreException)
                                             {
 
                                                 Log.LogLine(Log.Lvl.WARNING, "Attempt to restore existing guide data failed! - no data to restore", true, Log.OutputType.BOTH);
-                                                Log.LogLine(Log.Lvl.WARNING, "Exception: " + exc2, true, Log.OutputType.BOTH);
+                                                Log.LogLine(Log.Lvl.WARNING, "Exception: " + restoreException, true, Log.OutputType.BOTH);
                                             }
 
                                             if (Config.Mode.Contains('d'))
                                             {
-                                                xmldd.SaveDocumentWithSuffix("debug");
+                                                writer.SaveDocumentWithSuffix("debug");
                                             }
                                             else
-                                            if (!xmldd.SaveDocument())
+                                            if (!writer.SaveDocument())
                                             {
                                                 Log.LogLine(Log.Lvl.ERROR, "     unable to write to " + Config.XmltvFile, true, Log.OutputType.BOTH);
                                                 Log.LogLine(Log.Lvl.ERROR, "     file in use by other process? corrupt?", true, Log.OutputType.BOTH);
@@ -1254,15 +1254,15 @@ namespace Xmltv
                                             Log.LogLine(Log.Lvl.VERBOSE, "channel " + cmsg.Channel.XmltvId + " same as -- " + cmsg.AsChannel + " -- time offset " + cmsg.Offset + " hour(s)", true, Log.OutputType.BOTH);
                                         }
 
-                                        ProcessSameAsChannel(cmsg, xmldd);
+                                        ProcessSameAsChannel(cmsg, writer);
                                     }
                                 }
                                 else
                                 {
-                                    if ((fg == false) && (cmsg.ScrubStrings.Decryption_Fails == false))
+                                    if ((cookieMissing == false) && (cmsg.ScrubStrings.Decryption_Fails == false))
                                     {
                                         Log.LogLine(Log.Lvl.VERBOSE, "", true, Log.OutputType.BOTH);
-                                        Log.LogLine(Log.Lvl.VERBOSE, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- skipped --> mode {2}", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, dcn + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH); //v5.0.7
+                                        Log.LogLine(Log.Lvl.VERBOSE, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- skipped --> mode {2}", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, channelCount + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH); //v5.0.7
                                         Log.LogLine(Log.Lvl.VERBOSE, "", true, Log.OutputType.BOTH);
                                     }
                                     else
@@ -1270,7 +1270,7 @@ namespace Xmltv
                                         if (cmsg.ScrubStrings.Decryption_Fails == true)
                                         {
                                             Log.LogLine(Log.Lvl.VERBOSE, "", true, Log.OutputType.BOTH);
-                                            Log.LogLine(Log.Lvl.VERBOSE, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- skipped --> encrypted SiteIni", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, dcn + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH);
+                                            Log.LogLine(Log.Lvl.VERBOSE, string.Format("({3,4}/{4,-4}) {1} -- chan. (xmltv_id={0}) -- skipped --> encrypted SiteIni", cmsg.Channel.XmltvId, cmsg.Channel.Site.ToUpper(), modeTxt, channelCount + 1, Config.TotalChannelCnt), true, Log.OutputType.BOTH);
                                             Log.LogLine(Log.Lvl.VERBOSE, "", true, Log.OutputType.BOTH);
                                         }
                                     }
@@ -1279,21 +1279,21 @@ namespace Xmltv
                                 // each channel update, save progress made by then to be sure of validity EPG !
                                 if (Config.Mode.Contains('d'))
                                 {
-                                    xmldd.SaveDocumentWithSuffix("debug");
+                                    writer.SaveDocumentWithSuffix("debug");
                                 }
                                 else
-                                if (!xmldd.SaveDocument())
+                                if (!writer.SaveDocument())
                                 {
                                     Log.LogLine(Log.Lvl.ERROR, "     unable to write to " + Config.XmltvFile, true, Log.OutputType.BOTH);
                                     Log.LogLine(Log.Lvl.ERROR, "     file in use by other process? corrupt?", true, Log.OutputType.BOTH);
                                     Log.LogLine(Log.Lvl.ERROR, "     channel update not saved", true, Log.OutputType.BOTH);
                                 }
-                                dcn++;
+                                channelCount++;
                             }
                         }
                         //EPG data complete, so inform the user
                         Log.LogLine(Log.Lvl.INFO, "", true, Log.OutputType.BOTH);
-                        Log.LogLine(Log.Lvl.INFO, System.Convert.ToString(xmldd.XTarget.SelectNodes("/tv/programme").Count) + " shows in " + System.Convert.ToString(xmldd.XTarget.SelectNodes("/tv/channel").Count) + " channels", true, Log.OutputType.BOTH);
+                        Log.LogLine(Log.Lvl.INFO, System.Convert.ToString(writer.XTarget.SelectNodes("/tv/programme").Count) + " shows in " + System.Convert.ToString(writer.XTarget.SelectNodes("/tv/channel").Count) + " channels", true, Log.OutputType.BOTH);
                         Log.LogLine(Log.Lvl.INFO, System.Convert.ToString(Totals.NbrOfUpdates) + " updated shows", true, Log.OutputType.BOTH);
                         Log.LogLine(Log.Lvl.INFO, System.Convert.ToString(Totals.NbrOfNewShows) + " new shows added", true, Log.OutputType.BOTH);
                         Log.LogLine(Log.Lvl.VERBOSE, "", true, Log.OutputType.BOTH);
@@ -1312,18 +1312,18 @@ namespace Xmltv
             }
             finally
             {
-                var tsk = DateTime.Now.Subtract(jobStart);
-                if (tsk.TotalMinutes < 1)
+                var elapsed = DateTime.Now.Subtract(jobStart);
+                if (elapsed.TotalMinutes < 1)
                 {
-                    Log.LogLine(Log.Lvl.HEADER, $"Job finished at {DateTime.Now.ToString()} done in {tsk:%s}s", true, Log.OutputType.BOTH);
+                    Log.LogLine(Log.Lvl.HEADER, $"Job finished at {DateTime.Now.ToString()} done in {elapsed:%s}s", true, Log.OutputType.BOTH);
                 }
-                else if (tsk.TotalHours < 1)
+                else if (elapsed.TotalHours < 1)
                 {
-                    Log.LogLine(Log.Lvl.HEADER, $"Job finished at {DateTime.Now.ToString()} done in {tsk:%m}m {tsk:%s}s", true, Log.OutputType.BOTH);
+                    Log.LogLine(Log.Lvl.HEADER, $"Job finished at {DateTime.Now.ToString()} done in {elapsed:%m}m {elapsed:%s}s", true, Log.OutputType.BOTH);
                 }
                 else
                 {
-                    Log.LogLine(Log.Lvl.HEADER, $"Job finished at {DateTime.Now.ToString()} done in {Math.Floor(tsk.TotalHours)}h {tsk:%m}m {tsk:%s}s", true, Log.OutputType.BOTH);
+                    Log.LogLine(Log.Lvl.HEADER, $"Job finished at {DateTime.Now.ToString()} done in {Math.Floor(elapsed.TotalHours)}h {elapsed:%m}m {elapsed:%s}s", true, Log.OutputType.BOTH);
                 }
                 if (err != null)
                 {
@@ -1341,7 +1341,7 @@ namespace Xmltv
             {
                 try
                 {
-                    var cko1 = new LocalDbRebuilder(Config.PostProcess);
+                    var rebuilder = new LocalDbRebuilder(Config.PostProcess);
                     PostProcessPending = false;
                 }
                 catch (Exception exc)
@@ -1377,7 +1377,7 @@ namespace Xmltv
             double idle = 0;
             if (allow == true)
             {
-                var bb = DateTime.Now;
+                var exportStart = DateTime.Now;
                 string exportText = "";
                 string exportJson = "\"wgV1\":" + stats.Major
                                    + ",\"wgV2\":" + stats.Minor
@@ -1389,9 +1389,9 @@ namespace Xmltv
                     var inuse = "\"channels\":" + kvp.Value.ChannelsMax;
                     var inactive = "\"inactive\":" + kvp.Value.ChannelsInactive;
                     var version = "\"siteini_version\":" + kvp.Value.Version;
-                    var typ = "\"devel\":" + devel;
+                    var develEntry = "\"devel\":" + devel;
 
-                    exportText = exportText + "{" + exportJson + "," + name + "," + version + "," + inuse + "," + inactive + "," + typ + ",\"OS\":\"" + osVersion + "\",";
+                    exportText = exportText + "{" + exportJson + "," + name + "," + version + "," + inuse + "," + inactive + "," + develEntry + ",\"OS\":\"" + osVersion + "\",";
                     if ((kvp.Value.RobotsDisallow
                       + kvp.Value.CookieNotFound
                       + kvp.Value.NoIndexPage
@@ -1400,50 +1400,50 @@ namespace Xmltv
                       + kvp.Value.DateTimeError
                       + kvp.Value.RunTimeError) > 0)
                     {
-                        var r1 = "";
+                        var robotsDisallowItem = "";
                         if (kvp.Value.RobotsDisallow == 1)
                         {
-                            var ai1 = "\"robots_dissallow\":" + kvp.Value.RobotsDisallow;
-                            r1 = ai1 + ",";
+                            var robotsDisallowJson = "\"robots_dissallow\":" + kvp.Value.RobotsDisallow;
+                            robotsDisallowItem = robotsDisallowJson + ",";
                         }
-                        var r2 = "";
+                        var cookieNotFoundItem = "";
                         if (kvp.Value.CookieNotFound == 1)
                         {
-                            var ai2 = "\"cookie_not_found\":" + kvp.Value.CookieNotFound;
-                            r2 = ai2 + ",";
+                            var cookieNotFoundJson = "\"cookie_not_found\":" + kvp.Value.CookieNotFound;
+                            cookieNotFoundItem = cookieNotFoundJson + ",";
                         }
-                        var r3 = "";
+                        var noIndexPageItem = "";
                         if (kvp.Value.NoIndexPage == 1)
                         {
-                            var ai3 = "\"no_indexpage\":" + kvp.Value.NoIndexPage;
-                            r3 = ai3 + ",";
+                            var noIndexPageJson = "\"no_indexpage\":" + kvp.Value.NoIndexPage;
+                            noIndexPageItem = noIndexPageJson + ",";
                         }
-                        var r4 = "";
+                        var noShowsItem = "";
                         if (kvp.Value.NoShows == 1)
                         {
-                            var ai4 = "\"no_shows\":" + kvp.Value.NoShows;
-                            r4 = ai4 + ",";
+                            var noShowsJson = "\"no_shows\":" + kvp.Value.NoShows;
+                            noShowsItem = noShowsJson + ",";
                         }
-                        var r5 = "";
+                        var dateTimeErrorItem = "";
                         if (kvp.Value.DateTimeError == 1)
                         {
-                            var ai5 = "\"datetime_error\":" + kvp.Value.DateTimeError;
-                            r5 = ai5 + ",";
+                            var dateTimeErrorJson = "\"datetime_error\":" + kvp.Value.DateTimeError;
+                            dateTimeErrorItem = dateTimeErrorJson + ",";
                         }
-                        var r6 = "";
+                        var noTitleItem = "";
                         if (kvp.Value.NoTitle == 1)
                         {
-                            var ai6 = "\"no_title\":" + kvp.Value.NoTitle;
-                            r6 = ai6 + ",";
+                            var noTitleJson = "\"no_title\":" + kvp.Value.NoTitle;
+                            noTitleItem = noTitleJson + ",";
                         }
-                        var r7 = "";
+                        var runTimeErrorItem = "";
                         if (kvp.Value.RunTimeError == 1)
                         {
-                            var ai7 = "\"runtime_error\":" + kvp.Value.RunTimeError;
-                            r7 = ai7 + ",";
+                            var runTimeErrorJson = "\"runtime_error\":" + kvp.Value.RunTimeError;
+                            runTimeErrorItem = runTimeErrorJson + ",";
                         }
-                        var s = ("\"errors\":{" +r1  + r2 + r3 + r4 + r5 + r6 + r7).TrimEnd(',') + "}}";
-                        exportText = exportText + s +",";
+                        var errorsJson = ("\"errors\":{" +robotsDisallowItem  + cookieNotFoundItem + noIndexPageItem + noShowsItem + dateTimeErrorItem + noTitleItem + runTimeErrorItem).TrimEnd(',') + "}}";
+                        exportText = exportText + errorsJson +",";
                     }
                     else
                     {
@@ -1451,15 +1451,15 @@ namespace Xmltv
                     }
                 }
                 exportText = "data=[" + exportText.TrimEnd(',') + "]";
-                var atc = new PageDownloader();
-                idle = (DateTime.Now - bb).TotalSeconds;
+                var downloader = new PageDownloader();
+                idle = (DateTime.Now - exportStart).TotalSeconds;
             }
             if (!((Config.Mode.Contains('~')))) // if not suppress wait parameter
             {
-                double c1d = 3;  // idle time of 3 seconds
-                double c2tim = c1d - idle;
-                if (c2tim < 0) c2tim = 0;
-                Utils.Wait(c2tim);
+                double minimumIdle = 3;  // idle time of 3 seconds
+                double remainingWait = minimumIdle - idle;
+                if (remainingWait < 0) remainingWait = 0;
+                Utils.Wait(remainingWait);
             }
             return 0;
         }
@@ -1484,136 +1484,136 @@ namespace Xmltv
         /// <summary>
         /// Builds a collection of headers for provided index
         /// </summary>
-        /// <param name="cmsg">Channel Message object</param>
+        /// <param name="grabber">Channel Message object</param>
         /// <param name="index">index DateIndex</param>
         /// <returns>Index based dictionary collection of headerarrays</returns>
-        private static Dictionary<int, string[]> BuildIndexHeaders(SiteGrabber cmsg, int index)
+        private static Dictionary<int, string[]> BuildIndexHeaders(SiteGrabber grabber, int index)
         {
-            var xb = cmsg.ScrubStrings.UrlIndexHeaders;  // get the settings headers   
+            var urlIndexHeaders = grabber.ScrubStrings.UrlIndexHeaders;  // get the settings headers   
             
-            var ad = new List<string>();
+            var headerItems = new List<string>();
             
-            var xc = cmsg.UrlIndex[index];
-            var subPages = (cmsg.ScrubStrings.PageFormat != null);  // v4.1.7 fixes earlier subpage construction
+            var urlIndex = grabber.UrlIndex[index];
+            var subPages = (grabber.ScrubStrings.PageFormat != null);  // v4.1.7 fixes earlier subpage construction
 
-            var ba = cmsg.ScrubStrings.IsUrlIndexPostBack; // url_index.headers containing method=POST to PostBack url else GET to a virtual index url
+            var isPostBack = grabber.ScrubStrings.IsUrlIndexPostBack; // url_index.headers containing method=POST to PostBack url else GET to a virtual index url
             var fnd = false;  // v4.1.7 fixes earlier subpage construction
 
             var index_Headers = new Dictionary<int, string[]>(); //v5.0.1
 
-            if (xb != null)
+            if (urlIndexHeaders != null)
             {
                 // check if headersets are required
-                var hsc = 1;
+                var headerSetCount = 1;
                 var headerCounter = 0;
-                var of = 1;
-                var cmsdd = new Dictionary<string, string>();
+                var headerSetCounter = 1;
+                var distinctHeaders = new Dictionary<string, string>();
                 
-                foreach (var ss in xb)
+                foreach (var headerLine in urlIndexHeaders)
                 {
-                    if (ss.StartsWith("="))
+                    if (headerLine.StartsWith("="))
                     {
-                        of++;  // headersetcounter to measure number of headsets
-                        if (of > hsc)
+                        headerSetCounter++;  // headersetcounter to measure number of headsets
+                        if (headerSetCounter > headerSetCount)
                         {
-                            hsc = of;
+                            headerSetCount = headerSetCounter;
                         }
-                        ad.Add(ss);  // header item
+                        headerItems.Add(headerLine);  // header item
                         continue;
                     }
-                    of = 1;
-                    var uuy1 = ss.IndexOf('=');
-                    if (ss.StartsWith("customheader="))
+                    headerSetCounter = 1;
+                    var separatorIndex = headerLine.IndexOf('=');
+                    if (headerLine.StartsWith("customheader="))
                     {
-                        uuy1 = ss.Replace("customheader=", "customheader¿").IndexOf('=');
+                        separatorIndex = headerLine.Replace("customheader=", "customheader¿").IndexOf('=');
                     }
 
                     try
                     {
-                        cmsdd.Add(ss.Substring(0, uuy1), "");  // sitespecific headers cache for those headers that have duplicates
-                        ad.Add(ss);
+                        distinctHeaders.Add(headerLine.Substring(0, separatorIndex), "");  // sitespecific headers cache for those headers that have duplicates
+                        headerItems.Add(headerLine);
                         headerCounter++;  // distinct headers
                     }
                     catch
                     {
                         // remove header(s) if already existing
-                        for (var i = 0; i < ad.Count; i++)
+                        for (var i = 0; i < headerItems.Count; i++)
                         {
-                            if (ad[i].StartsWith(ss.Substring(0, uuy1)))
+                            if (headerItems[i].StartsWith(headerLine.Substring(0, separatorIndex)))
                             {
-                                ad.RemoveAt(i);
-                                while (ad.Count > i && ad[i].StartsWith("=")) // remove subsequent headersets
+                                headerItems.RemoveAt(i);
+                                while (headerItems.Count > i && headerItems[i].StartsWith("=")) // remove subsequent headersets
                                 {
-                                    ad.RemoveAt(i);
+                                    headerItems.RemoveAt(i);
                                 }
                             }
                         }
-                        ad.Add(ss);
+                        headerItems.Add(headerLine);
                     }
                 }
 
-                if (!subPages && !ba && !fnd)  // v4.1.7  postback_url also
+                if (!subPages && !isPostBack && !fnd)  // v4.1.7  postback_url also
                 {
-                    hsc = xc.Split('|').Length; // referenced urlindex is already expanded so each column indicates a headerset
+                    headerSetCount = urlIndex.Split('|').Length; // referenced urlindex is already expanded so each column indicates a headerset
                 }
                 else
-                if (((ba | fnd) == true) & subPages == false)
+                if (((isPostBack | fnd) == true) & subPages == false)
                 {
-                    hsc = 2; // set at 2 as we're going to ignore any trailing dateformat columns
+                    headerSetCount = 2; // set at 2 as we're going to ignore any trailing dateformat columns
                 }
 
-                var TempHeaderList = new List<string>(hsc);  // for recombining single header sets
+                var TempHeaderList = new List<string>(headerSetCount);  // for recombining single header sets
                 var nextHeaderCounter = new Dictionary<string, List<string>>(headerCounter); //for recombining columns to single header
                  
-                var hn = 0; // counter new headerset index
-                string s1; // value for header from headerlist
+                var headerSetIndex = 0; // counter new headerset index
+                string headerValue; // value for header from headerlist
 
-                for (int i = 0; i < ad.Count; i++)
+                for (int i = 0; i < headerItems.Count; i++)
                 {
-                    s1 = "";
-                    if (hn == hsc) // renew headerset
+                    headerValue = "";
+                    if (headerSetIndex == headerSetCount) // renew headerset
                     {
-                        TempHeaderList = new List<string>(hsc);
+                        TempHeaderList = new List<string>(headerSetCount);
                     }
-                    var uuy = ad[i];
-                    if (!uuy.StartsWith("=")) // mixed list of different headersets
+                    var headerItem = headerItems[i];
+                    if (!headerItem.StartsWith("=")) // mixed list of different headersets
                     {
-                        var uuyk = uuy.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries); // split argument, if custom header the key includes its name
+                        var headerParts = headerItem.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries); // split argument, if custom header the key includes its name
                         string key;
 
-                        if (uuyk[0] == "customheader")
+                        if (headerParts[0] == "customheader")
                         {
-                            key = uuyk[0] + "=" + uuyk[1];
-                            var v = Regex.Match(uuy, @"\A" + key + @"\s?=(.+)");
-                            if (v.Success)
+                            key = headerParts[0] + "=" + headerParts[1];
+                            var match = Regex.Match(headerItem, @"\A" + key + @"\s?=(.+)");
+                            if (match.Success)
                             {
-                                s1 = v.Groups[1].Value;
+                                headerValue = match.Groups[1].Value;
                             }
                         }
                         else
                         {
-                            key = uuyk[0];
-                            var v = Regex.Match(uuy, @"\A" + key + @"\s?=(.+)");
-                            if (v.Success)
+                            key = headerParts[0];
+                            var match = Regex.Match(headerItem, @"\A" + key + @"\s?=(.+)");
+                            if (match.Success)
                             {
-                                s1 = v.Groups[1].Value;
+                                headerValue = match.Groups[1].Value;
                             }
                         }
-                        TempHeaderList.Add(s1);
+                        TempHeaderList.Add(headerValue);
                         nextHeaderCounter.Add(key, TempHeaderList); //refresh collection
-                        hn = 1;
-                        if (i < ad.Count - 1)
+                        headerSetIndex = 1;
+                        if (i < headerItems.Count - 1)
                         {
-                            if (!ad[i + 1].StartsWith("="))
+                            if (!headerItems[i + 1].StartsWith("="))
                             {
-                                if (hn < hsc)
+                                if (headerSetIndex < headerSetCount)
                                 {
                                     do
                                     {
-                                        TempHeaderList.Add(s1);
-                                        hn++;
+                                        TempHeaderList.Add(headerValue);
+                                        headerSetIndex++;
                                     }
-                                    while (hn < hsc);
+                                    while (headerSetIndex < headerSetCount);
                                 }
                             }
                         }
@@ -1621,48 +1621,48 @@ namespace Xmltv
                         {
                             do
                             {
-                                TempHeaderList.Add(s1);
-                                hn++;
+                                TempHeaderList.Add(headerValue);
+                                headerSetIndex++;
                             }
-                            while (hn < hsc);
+                            while (headerSetIndex < headerSetCount);
                         }
                     }
                     else // this ad[x] is a row separator 
                     {
-                        if (hsc > 1 && i > 0)
+                        if (headerSetCount > 1 && i > 0)
                         {
-                            if (ad[i] == "=-") // same as row before 
+                            if (headerItems[i] == "=-") // same as row before 
                             {
-                                TempHeaderList.Add(ad[i - 1].Substring(1, ad[i - 1].Length - 1)); //exclude equal sign
-                                hn++;
-                                if (i < ad.Count - 1)
+                                TempHeaderList.Add(headerItems[i - 1].Substring(1, headerItems[i - 1].Length - 1)); //exclude equal sign
+                                headerSetIndex++;
+                                if (i < headerItems.Count - 1)
                                 {
-                                    if (!ad[i + 1].StartsWith("="))
+                                    if (!headerItems[i + 1].StartsWith("="))
                                     {
-                                        if (hn < hsc)
+                                        if (headerSetIndex < headerSetCount)
                                         {
-                                            TempHeaderList.Add(ad[i - 1].Substring(1, ad[i - 1].Length - 1));
-                                            hn++;
+                                            TempHeaderList.Add(headerItems[i - 1].Substring(1, headerItems[i - 1].Length - 1));
+                                            headerSetIndex++;
                                         }
                                     }
                                 }
                             }
-                            else if (ad[i].StartsWith("="))  // duplicate previous headerline
+                            else if (headerItems[i].StartsWith("="))  // duplicate previous headerline
                             {
-                                TempHeaderList.Add(ad[i].Substring(1, ad[i].Length - 1));
-                                hn++;
-                                if (i < ad.Count - 1)
+                                TempHeaderList.Add(headerItems[i].Substring(1, headerItems[i].Length - 1));
+                                headerSetIndex++;
+                                if (i < headerItems.Count - 1)
                                 {
-                                    if (!ad[i + 1].StartsWith("="))
+                                    if (!headerItems[i + 1].StartsWith("="))
                                     {
-                                        if (hn < hsc)
+                                        if (headerSetIndex < headerSetCount)
                                         {
                                             do                                                                      // v4.2.1 special construct to allow mixed gaps in headers for urlpreload
                                             {
                                                 TempHeaderList.Add(TempHeaderList[0]);
-                                                hn++;
+                                                headerSetIndex++;
                                             }
-                                            while (hn < hsc);
+                                            while (headerSetIndex < headerSetCount);
                                         }
                                     }
                                 }
@@ -1672,23 +1672,23 @@ namespace Xmltv
                 }
 
 
-                for (int di = 0; di < hsc; di++)
+                for (int setIndex = 0; setIndex < headerSetCount; setIndex++)
                 {
-                    var h1 = 0;
-                    var x = new string[headerCounter];
+                    var headerIndex = 0;
+                    var headers = new string[headerCounter];
                     foreach (var kvp in nextHeaderCounter)
                     {
-                        var sa = kvp.Key;
-                        var sb = kvp.Value[di];
-                        x[h1] = sa + "=" + sb;
-                        h1++;
+                        var name = kvp.Key;
+                        var value = kvp.Value[setIndex];
+                        headers[headerIndex] = name + "=" + value;
+                        headerIndex++;
                     }
-                    index_Headers.Add(di, x);
+                    index_Headers.Add(setIndex, headers);
                 }
             }
             else
             {
-                if (xc != null)
+                if (urlIndex != null)
                 {
                     index_Headers.Add(0, null);
                 }
@@ -1697,56 +1697,56 @@ namespace Xmltv
             return index_Headers;
         }
 
-        private static void SyncChannelProgrammes(XmltvMerger mmsb, XmltvWriter xmlmmsh, string a)
+        private static void SyncChannelProgrammes(XmltvMerger merger, XmltvWriter writer, string channelId)
         {
             // delete all programmes for a channel   // v4.2.8
-            var xc = mmsb.XChannels[a];
+            var channelDocument = merger.XChannels[channelId];
             
-            foreach (XmlNode xcm in new Isolator(xc.SelectNodes("/channel/programme")))
+            foreach (XmlNode programme in new Isolator(channelDocument.SelectNodes("/channel/programme")))
             {
-                xcm.ParentNode.RemoveChild(xcm);
+                programme.ParentNode.RemoveChild(programme);
             }
             
             //add programs from the target tv/programme/, append them to the file
             
-            foreach (XmlNode xce in xmlmmsh.XTarget.SelectNodes
-                ("/tv/programme[@channel = \"" + a + "\"]"))
+            foreach (XmlNode targetProgramme in writer.XTarget.SelectNodes
+                ("/tv/programme[@channel = \"" + channelId + "\"]"))
             {
-                var xcx = xc.ImportNode(xce, true);
-                xc.DocumentElement.AppendChild(xcx);
+                var importedProgramme = channelDocument.ImportNode(targetProgramme, true);
+                channelDocument.DocumentElement.AppendChild(importedProgramme);
             }
 
             //update the xmldocument list
-            mmsb.XChannels[a] = xc;
+            merger.XChannels[channelId] = channelDocument;
             
         }
 
         /// <summary>
         /// Keep the times of the previous show for the next one
         /// </summary>
-        /// <param name="ml"></param>
+        /// <param name="previousShow"></param>
         /// <param name="target"></param>
-        public static void CopyPreviousShow(ElementProcessor ml, ElementProcessor target)
+        public static void CopyPreviousShow(ElementProcessor previousShow, ElementProcessor target)
         {
-            if (ml.Start != "")
+            if (previousShow.Start != "")
             {
-                target.PreviousStart = ml.Start;
-                target.PreviousDuration = ml.Duration;
-                target.PreviousStop = ml.Stop;
-                target.CopyPreviousValues(ml);
+                target.PreviousStart = previousShow.Start;
+                target.PreviousDuration = previousShow.Duration;
+                target.PreviousStop = previousShow.Stop;
+                target.CopyPreviousValues(previousShow);
             }
         }
 
         /// <summary>
         /// process mms and update the xmltv object
         /// </summary>
-        /// <param name="mmr"></param>
-        /// <param name="xmlmmsm"></param>
+        /// <param name="grabber"></param>
+        /// <param name="writer"></param>
         /// <returns></returns>
-        private static bool ProcessSameAsChannel(SiteGrabber mmr, XmltvWriter xmlmmsm)
+        private static bool ProcessSameAsChannel(SiteGrabber grabber, XmltvWriter writer)
         {
             // create transfer object for logging
-            var logmms = new ChannelStats(mmr.XChannel, (ElementProcessor)null);
+            var logmms = new ChannelStats(grabber.XChannel, (ElementProcessor)null);
 
             // During program execution times accumulate, show relative figures when transfer is complete.
 
@@ -1755,26 +1755,26 @@ namespace Xmltv
                 Timings.HandleCommand("Start");
             }
 
-            if (mmr.Offset == null)
+            if (grabber.Offset == null)
             {
                 // Add diplay-name to channel
-                var xplus = xmlmmsm.XTarget.DocumentElement.SelectSingleNode("/tv/channel[@id = \"" + mmr.AsChannel + "\"]");
+                var sameAsChannel = writer.XTarget.DocumentElement.SelectSingleNode("/tv/channel[@id = \"" + grabber.AsChannel + "\"]");
 
-                var nl = xplus.SelectNodes("display-name");
+                var displayNames = sameAsChannel.SelectNodes("display-name");
 
-                var oldchild = nl[0];
-                var lastdisplayname = nl[nl.Count - 1];
+                var oldchild = displayNames[0];
+                var lastdisplayname = displayNames[displayNames.Count - 1];
                 var xmldisplayhulp = oldchild.Clone();
-                xmldisplayhulp.InnerText = mmr.Channel.Name;
+                xmldisplayhulp.InnerText = grabber.Channel.Name;
 
-                xplus.InsertAfter(xmldisplayhulp, lastdisplayname);
+                sameAsChannel.InsertAfter(xmldisplayhulp, lastdisplayname);
 
 
                 // Remove the combination channel element
-                var xe = xmlmmsm.XTarget.DocumentElement.SelectSingleNode("/tv");
-                var xf = xmlmmsm.XTarget.DocumentElement.SelectSingleNode("/tv/channel[@id = \"" + mmr.Channel.XmltvId + "\"]");
+                var tvNode = writer.XTarget.DocumentElement.SelectSingleNode("/tv");
+                var combinationChannel = writer.XTarget.DocumentElement.SelectSingleNode("/tv/channel[@id = \"" + grabber.Channel.XmltvId + "\"]");
 
-                xe.RemoveChild(xf); // delete combinationchannel
+                tvNode.RemoveChild(combinationChannel); // delete combinationchannel
             }
             else // Channel combination is defined with offset hours
             {
@@ -1782,40 +1782,40 @@ namespace Xmltv
                 //update the file directly
 
                 // delete all programmes for a channel 
-                xmlmmsm.RemoveChannelProgrammes(mmr.Channel.XmltvId);
+                writer.RemoveChannelProgrammes(grabber.Channel.XmltvId);
 
                 //add programs from the target tv/programme/, append them to the file
-                var ex = xmlmmsm.XTarget.SelectNodes("/tv/programme[@channel = \"" + mmr.AsChannel + "\"]");
-                XmlNode exa;
+                var programmes = writer.XTarget.SelectNodes("/tv/programme[@channel = \"" + grabber.AsChannel + "\"]");
+                XmlNode programme;
                 var extra = "";
 
-                for (var wq = 0; wq < ex.Count; wq++)
+                for (var i = 0; i < programmes.Count; i++)
                 {                           
                     // Import the old node and give it the new tag
 
-                    exa = ex[wq].Clone();
+                    programme = programmes[i].Clone();
                     // Make distinction between Summer and Wintertime
                    
-                    var start = exa.Attributes["start"].Value;
+                    var start = programme.Attributes["start"].Value;
                     if (start.Contains(' '))
                     {
                         extra = " " + start.Split(' ')[1];
                     }
                     var starttime = Utils.ConvertToTime(start);
-                    starttime = starttime.AddHours(double.Parse(mmr.Offset));
+                    starttime = starttime.AddHours(double.Parse(grabber.Offset));
 
-                    var stop = exa.Attributes["stop"].Value;                    
+                    var stop = programme.Attributes["stop"].Value;                    
                     var stoptime = Utils.ConvertToTime(stop);
-                    stoptime = stoptime.AddHours(double.Parse(mmr.Offset));
+                    stoptime = stoptime.AddHours(double.Parse(grabber.Offset));
 
                     start = starttime.ToString("yyyyMMddHHmmss") + extra;
                     stop = stoptime.ToString("yyyyMMddHHmmss") + extra;
 
-                    exa.Attributes["start"].Value = start;
-                    exa.Attributes["stop"].Value = stop;
-                    exa.Attributes["channel"].Value = mmr.Channel.XmltvId;
+                    programme.Attributes["start"].Value = start;
+                    programme.Attributes["stop"].Value = stop;
+                    programme.Attributes["channel"].Value = grabber.Channel.XmltvId;
 
-                    xmlmmsm.InsertProgramme(exa); // append to channel data (id="xmltvid")
+                    writer.InsertProgramme(programme); // append to channel data (id="xmltvid")
 
                     logmms.Changed++;
                     logmms.Shows++;
@@ -1839,124 +1839,124 @@ namespace Xmltv
         /// <summary>
         /// analyse show and program them into the xmltv file
         /// </summary>
-        /// <param name="xmlmsga"></param>
-        /// <param name="cmsgb"></param>
-        /// <param name="xmlmmsc"></param>
+        /// <param name="indexPage"></param>
+        /// <param name="siteGrabber"></param>
+        /// <param name="xmltvWriter"></param>
         /// <returns></returns>
-        private static bool ProcessIndexPage(string xmlmsga, SiteGrabber cmsgb, XmltvWriter xmlmmsc)
+        private static bool ProcessIndexPage(string indexPage, SiteGrabber siteGrabber, XmltvWriter xmltvWriter)
         {
             GC.Collect();
 
-            var mmsd = new PageDownloader(cmsgb);
-            var mmse = new ElementProcessor(cmsgb, false);
-            mmse.ApplyDateAndLogo(xmlmsga, cmsgb.ScrubStrings);
+            var pageDownloader = new PageDownloader(siteGrabber);
+            var elementProcessor = new ElementProcessor(siteGrabber, false);
+            elementProcessor.ApplyDateAndLogo(indexPage, siteGrabber.ScrubStrings);
 
 
-            var ivj = DateTime.UtcNow; // v5.2.0 in preparation of Grabber v2.0.0
+            var utcNow = DateTime.UtcNow; // v5.2.0 in preparation of Grabber v2.0.0
 
-            var idx = ivj.Add(-cmsgb.ScrubStrings.Offset);
-            var mmsg = new ElementProcessor.DateTimeParser(idx.Date, cmsgb);
+            var showDate = utcNow.Add(-siteGrabber.ScrubStrings.Offset);
+            var dateTimeParser = new ElementProcessor.DateTimeParser(showDate.Date, siteGrabber);
 
             var robotsChecked = false;
 
-            var xchn = cmsgb.XChannel.DocumentElement.Attributes["id"].Value;
-            var mmsi = new ChannelStats(cmsgb.XChannel, mmse);
-            var yey = mmse.SplitIndexShows(xmlmsga, cmsgb.ScrubStrings);
+            var channelId = siteGrabber.XChannel.DocumentElement.Attributes["id"].Value;
+            var channelStats = new ChannelStats(siteGrabber.XChannel, elementProcessor);
+            var shows = elementProcessor.SplitIndexShows(indexPage, siteGrabber.ScrubStrings);
 
 
             // showlist not empty
-            if (yey != null)
+            if (shows != null)
             {
-                var hgyhgt = ChannelSettings.TimeOneShowOnly;
+                var timeOneShowOnly = ChannelSettings.TimeOneShowOnly;
 
-                var o = 0;
-                if (cmsgb.ScrubStrings.FirstShow != -1)
+                var firstShow = 0;
+                if (siteGrabber.ScrubStrings.FirstShow != -1)
                 {
-                    o = cmsgb.ScrubStrings.FirstShow;
+                    firstShow = siteGrabber.ScrubStrings.FirstShow;
                 }
 
                 // Add declarations for single and double shows
-                var mmst = new ProgrammeData();
-                var mmsu = new ProgrammeData();
+                var programmeData = new ProgrammeData();
+                var previousProgrammeData = new ProgrammeData();
 
                 // check each show in the list
-                for (var mu = o; mu < yey.Length; mu++)
+                for (var showIndex = firstShow; showIndex < shows.Length; showIndex++)
                 {
 
-                    mmse.DebugIndex = mu; // v4.2.1 introduced for loop of indexpage
+                    elementProcessor.DebugIndex = showIndex; // v4.2.1 introduced for loop of indexpage
 
                     //init new show, and inherit from settings of next show
-                    mmsu = mmst;
-                    mmst = new ProgrammeData();
-                    CopyPreviousShow(mmse, mmse);
+                    previousProgrammeData = programmeData;
+                    programmeData = new ProgrammeData();
+                    CopyPreviousShow(elementProcessor, elementProcessor);
 
                     //add defaultlanguage
-                    if (cmsgb.ScrubStrings.LangOverrule != null)
+                    if (siteGrabber.ScrubStrings.LangOverrule != null)
                     {
-                        mmst.Programme.DefaultLang = cmsgb.ScrubStrings.LangOverrule;
+                        programmeData.Programme.DefaultLang = siteGrabber.ScrubStrings.LangOverrule;
                     }
-                    else if (cmsgb.ScrubStrings.SiteIniCultureInfo != null)
+                    else if (siteGrabber.ScrubStrings.SiteIniCultureInfo != null)
                     {
-                        mmst.Programme.DefaultLang = cmsgb.ScrubStrings.SiteIniCultureInfo.TwoLetterISOLanguageName;
+                        programmeData.Programme.DefaultLang = siteGrabber.ScrubStrings.SiteIniCultureInfo.TwoLetterISOLanguageName;
                     }
                     else
                     {
-                        mmst.Programme.DefaultLang = "en";
+                        programmeData.Programme.DefaultLang = "en";
                     }
 
-                    mmst.RatingSystem = cmsgb.ScrubStrings.RatingSystem;
-                    mmst.EpisodeNumSystem = cmsgb.ScrubStrings.EpisodeNumSystem;
-                    mmst.SubtitlesType = cmsgb.ScrubStrings.SubtitlesType;
+                    programmeData.RatingSystem = siteGrabber.ScrubStrings.RatingSystem;
+                    programmeData.EpisodeNumSystem = siteGrabber.ScrubStrings.EpisodeNumSystem;
+                    programmeData.SubtitlesType = siteGrabber.ScrubStrings.SubtitlesType;
 
-                    var str = "";
+                    var skipReason = "";
                     var _timeFound = false;
 
 
-                    var cia = yey[mu];
+                    var show = shows[showIndex];
 
-                    mmse.LoadIndex(cia, cmsgb.ScrubStrings, false);
+                    elementProcessor.LoadIndex(show, siteGrabber.ScrubStrings, false);
 
 
-                    if (mmse.Start != "" && (!cmsgb.ScrubStrings.TimesFromDetail))
+                    if (elementProcessor.Start != "" && (!siteGrabber.ScrubStrings.TimesFromDetail))
                     {
 
-                        mmsg.ParseShowTimes(mu, yey, mmse, cmsgb, mmsi);
+                        dateTimeParser.ParseShowTimes(showIndex, shows, elementProcessor, siteGrabber, channelStats);
 
-                        if (mmsg.Last)
+                        if (dateTimeParser.Last)
                         {
-                            mu = yey.Length; // end de for-loop
+                            showIndex = shows.Length; // end de for-loop
                         }
                         else
                         {
-                            mu = mmsg.Occurrence; // v4.2.1
+                            showIndex = dateTimeParser.Occurrence; // v4.2.1
                         }
 
                     }
 
                     // logging start show 
-                    var ddyd = mmsg.LogStart;
+                    var logStart = dateTimeParser.LogStart;
 
                     // fill date with updated value
 
-                    idx = mmsg.Date;
+                    showDate = dateTimeParser.Date;
 
                     // date of the current show, used for the channel period
-                    var bri = idx.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture);
+                    var showDateText = showDate.ToString("dd/MM/yyyy", CultureInfo.CurrentCulture);
 
                     // crap detect, als je enkel zonder time in mmsg.Start een gat kan vullen, en hebt een lege time, vul deze time dan in
 
-                    var has = mmsg.Crap;
-                    str = mmsg.StrCrap;
-                    var shd = "";
-                    var uar = "";
-                    var shj = "";
+                    var skipShow = dateTimeParser.Crap;
+                    skipReason = dateTimeParser.StrCrap;
+                    var periodWarning = "";
+                    var xmltvStart = "";
+                    var xmltvStop = "";
 
                     //handle override-timespan from ***.config.xml channel section
-                    if (cmsgb.Period != "")
+                    if (siteGrabber.Period != "")
                     {
 
-                        var periodStart = DateTime.Parse(bri + " " + cmsgb.Period.Split('-')[0].Trim(), CultureInfo.CurrentCulture);
-                        var periodStop = DateTime.Parse(bri + " " + cmsgb.Period.Split('-')[1].Trim(), CultureInfo.CurrentCulture);
+                        var periodStart = DateTime.Parse(showDateText + " " + siteGrabber.Period.Split('-')[0].Trim(), CultureInfo.CurrentCulture);
+                        var periodStop = DateTime.Parse(showDateText + " " + siteGrabber.Period.Split('-')[1].Trim(), CultureInfo.CurrentCulture);
                         if (periodStop <= periodStart)
                         {
                             periodStop = periodStop.AddDays(1);
@@ -1965,42 +1965,42 @@ namespace Xmltv
 
                         //check overspannings
 
-                        if (!(mmsg.Start >= periodStart) || !(mmsg.Stop <= periodStop))
+                        if (!(dateTimeParser.Start >= periodStart) || !(dateTimeParser.Stop <= periodStop))
                         {
-                            has = true;
-                            str = "; not within requested channel period";
+                            skipShow = true;
+                            skipReason = "; not within requested channel period";
                         }
-                        if (mmsg.Start < periodStart && mmsg.Stop > periodStart)
+                        if (dateTimeParser.Start < periodStart && dateTimeParser.Stop > periodStart)
                         {
-                            mmsg.Start = periodStart;
-                            has = false;
-                            shd = "WARNING : show starts before " + periodStart.ToString("t") + "!! ";
+                            dateTimeParser.Start = periodStart;
+                            skipShow = false;
+                            periodWarning = "WARNING : show starts before " + periodStart.ToString("t") + "!! ";
                             Log.LogLine(Log.Lvl.INFO, "   start time before requested period start (" + periodStart.ToString("t") + "), start time adapted", true, Log.OutputType.BOTH);
                         }
-                        if (mmsg.Start < periodStop && mmsg.Stop > periodStop)
+                        if (dateTimeParser.Start < periodStop && dateTimeParser.Stop > periodStop)
                         {
-                            mmsg.Stop = periodStop;
-                            has = false;
-                            shd = "WARNING : show ends after " + periodStop.ToString("t") + "!! ";
+                            dateTimeParser.Stop = periodStop;
+                            skipShow = false;
+                            periodWarning = "WARNING : show ends after " + periodStop.ToString("t") + "!! ";
                             Log.LogLine(Log.Lvl.INFO, "   stop time after requested period end (" + periodStop.ToString("t") + "), stop time adapted", true, Log.OutputType.BOTH);
                         }
                     }
 
                     //showonlymode handling
-                    if (DateTime.MinValue != hgyhgt)
+                    if (DateTime.MinValue != timeOneShowOnly)
                     {
-                        var mmd = mmsg.Stop - mmsg.Start;
-                        var mmc = hgyhgt - mmsg.Start;
-                        if (mmc < TimeSpan.FromTicks(0))
+                        var showDuration = dateTimeParser.Stop - dateTimeParser.Start;
+                        var timeToOneShowOnly = timeOneShowOnly - dateTimeParser.Start;
+                        if (timeToOneShowOnly < TimeSpan.FromTicks(0))
                         {
-                            hgyhgt = hgyhgt.Add(TimeSpan.FromDays(1));
-                            mmc += TimeSpan.FromDays(1);
+                            timeOneShowOnly = timeOneShowOnly.Add(TimeSpan.FromDays(1));
+                            timeToOneShowOnly += TimeSpan.FromDays(1);
                         }
                         // if not in range ignore show
-                        if (mmc > mmd)
+                        if (timeToOneShowOnly > showDuration)
                         {
-                            has = true;
-                            str = "show starting at " + mmsg.Start + ",  one-show-only mode!";
+                            skipShow = true;
+                            skipReason = "show starting at " + dateTimeParser.Start + ",  one-show-only mode!";
                         }
                         else
                         {
@@ -2008,39 +2008,39 @@ namespace Xmltv
                         }
                     }
 
-                    var shm = mmse.Index.title;
-                    if (shm == "")
+                    var title = elementProcessor.Index.title;
+                    if (title == "")
                     {
-                        has = true;
-                        mmsi.Crap++;
-                        str = "show without a title at " + ddyd;
-                        Totals.SiteIniSummaries[cmsgb.Channel.Site].NoTitle = 1;
+                        skipShow = true;
+                        channelStats.Crap++;
+                        skipReason = "show without a title at " + logStart;
+                        Totals.SiteIniSummaries[siteGrabber.Channel.Site].NoTitle = 1;
                     }
 
                     // Exclude/include check for unwanted showtitles
-                    if (cmsgb.Excludes != null)
+                    if (siteGrabber.Excludes != null)
                     {
-                        foreach (var t in cmsgb.Excludes)
+                        foreach (var excludeWord in siteGrabber.Excludes)
                         {
-                            if (shm.ToLower().Contains(t.ToLower()))
+                            if (title.ToLower().Contains(excludeWord.ToLower()))
                             {
-                                has = true;
-                                mmsi.Crap++;
-                                str = "; showtitle contains " + t;
+                                skipShow = true;
+                                channelStats.Crap++;
+                                skipReason = "; showtitle contains " + excludeWord;
                             }
                         }
                     }
 
                     // each showtitle needs to contain an includeword !!, otherwise ignored ( includes valid for whole channel, not overrulable )
-                    if (cmsgb.Includes != null)
+                    if (siteGrabber.Includes != null)
                     {
-                        foreach (var t in cmsgb.Includes)
+                        foreach (var includeWord in siteGrabber.Includes)
                         {
-                            if (!shm.ToLower().Contains(t.ToLower()))
+                            if (!title.ToLower().Contains(includeWord.ToLower()))
                             {
-                                has = true;
-                                mmsi.Crap++;
-                                str = "; showtitle doesn't contain " + t;
+                                skipShow = true;
+                                channelStats.Crap++;
+                                skipReason = "; showtitle doesn't contain " + includeWord;
                             }
                         }
                     }
@@ -2049,11 +2049,11 @@ namespace Xmltv
 
                     bool noskip;
                     TimeSpan hourskip, minuteskip;
-                    if (cmsgb.ScrubStrings.SkipOverrule)
+                    if (siteGrabber.ScrubStrings.SkipOverrule)
                     {
-                        noskip = cmsgb.ScrubStrings.NoSkip;
-                        hourskip = cmsgb.ScrubStrings.HourSkip;
-                        minuteskip = cmsgb.ScrubStrings.MinuteSkip;
+                        noskip = siteGrabber.ScrubStrings.NoSkip;
+                        hourskip = siteGrabber.ScrubStrings.HourSkip;
+                        minuteskip = siteGrabber.ScrubStrings.MinuteSkip;
                     }
                     else
                     {
@@ -2067,44 +2067,44 @@ namespace Xmltv
                     {
 
                         // detect shows shorter than minuteskip
-                        if (minuteskip != TimeSpan.FromMinutes(0) && (mmsg.Stop - mmsg.Start) <= minuteskip) //v4.3.4 can't be zero. it simply isn't !!
+                        if (minuteskip != TimeSpan.FromMinutes(0) && (dateTimeParser.Stop - dateTimeParser.Start) <= minuteskip) //v4.3.4 can't be zero. it simply isn't !!
                         {
-                            if (!has)
+                            if (!skipShow)
                             {
-                                has = true;
-                                mmsi.Crap++;
-                                str = "show shorter than " + minuteskip.Minutes + " minute(s) at " + ddyd + " title " + shm;
+                                skipShow = true;
+                                channelStats.Crap++;
+                                skipReason = "show shorter than " + minuteskip.Minutes + " minute(s) at " + logStart + " title " + title;
                             }
                         }
 
                         // detect shows longer than hourskip
-                        if ((mmsg.Stop - mmsg.Start) >= hourskip)
+                        if ((dateTimeParser.Stop - dateTimeParser.Start) >= hourskip)
                         {
-                            has = true;
-                            mmsi.Crap++;
-                            str = "show longer than " + hourskip.Hours + " hour(s) at " + ddyd + " title " + shm;
+                            skipShow = true;
+                            channelStats.Crap++;
+                            skipReason = "show longer than " + hourskip.Hours + " hour(s) at " + logStart + " title " + title;
                         }
                     }
 
-                    mmsg.Start = DateTime.SpecifyKind(mmsg.Start, DateTimeKind.Local);
-                    mmsg.Stop = DateTime.SpecifyKind(mmsg.Stop, DateTimeKind.Local);
+                    dateTimeParser.Start = DateTime.SpecifyKind(dateTimeParser.Start, DateTimeKind.Local);
+                    dateTimeParser.Stop = DateTime.SpecifyKind(dateTimeParser.Stop, DateTimeKind.Local);
 
-                    if (has == false)
+                    if (skipShow == false)
                     {
                         //some platforms refuse invalid times
-                        var stopInTransition = cmsgb.ScrubStrings.Zone.InTransition(mmsg.Stop);
-                        var startInTransition = cmsgb.ScrubStrings.Zone.InTransition(mmsg.Start);
+                        var stopInTransition = siteGrabber.ScrubStrings.Zone.InTransition(dateTimeParser.Stop);
+                        var startInTransition = siteGrabber.ScrubStrings.Zone.InTransition(dateTimeParser.Start);
                         if (stopInTransition && !startInTransition)
                         {
                             //set to one minute before the transition
-                            var t = cmsgb.ScrubStrings.Zone.GetOffsets(mmsg.Stop);
-                            if (cmsgb.ScrubStrings.Zone.IsDst(mmsg.Stop))
+                            var offsets = siteGrabber.ScrubStrings.Zone.GetOffsets(dateTimeParser.Stop);
+                            if (siteGrabber.ScrubStrings.Zone.IsDst(dateTimeParser.Stop))
                             {
                                 //works because dtmsg.Stop is a rule-generated time and not a literal
-                                mmsg.Stop = t.CutoverDate.AddMinutes(-1);
-                                Log.LogLine(Log.Lvl.INFO, "Stop time " + shj + " is not valid in Daylight Saving Time!", true, Log.OutputType.BOTH);
-                                Log.LogLine(Log.Lvl.INFO, "changed to last valid time " + mmsg.Stop.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
-                                mmse.Index.description += "-- Changed stoptime! -- ";
+                                dateTimeParser.Stop = offsets.CutoverDate.AddMinutes(-1);
+                                Log.LogLine(Log.Lvl.INFO, "Stop time " + xmltvStop + " is not valid in Daylight Saving Time!", true, Log.OutputType.BOTH);
+                                Log.LogLine(Log.Lvl.INFO, "changed to last valid time " + dateTimeParser.Stop.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
+                                elementProcessor.Index.description += "-- Changed stoptime! -- ";
                             }
                         }
                         if (startInTransition)
@@ -2112,119 +2112,119 @@ namespace Xmltv
                             if (!stopInTransition)
                             {
                                 //set to the first valid time after the transition
-                                var t = cmsgb.ScrubStrings.Zone.GetOffsets(mmsg.Start);
-                                if (cmsgb.ScrubStrings.Zone.IsDst(mmsg.Start))
+                                var offsets = siteGrabber.ScrubStrings.Zone.GetOffsets(dateTimeParser.Start);
+                                if (siteGrabber.ScrubStrings.Zone.IsDst(dateTimeParser.Start))
                                 {
-                                    mmsg.Start = t.CutoverDate.Add(t.DstOffset);
-                                    Log.LogLine(Log.Lvl.INFO, "Start time " + uar + " is not valid in Daylight Saving Time!", true, Log.OutputType.BOTH);
-                                    Log.LogLine(Log.Lvl.INFO, "changed to next valid time " + mmsg.Start.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
-                                    mmse.Index.description += "-- Changed starttime! -- ";
+                                    dateTimeParser.Start = offsets.CutoverDate.Add(offsets.DstOffset);
+                                    Log.LogLine(Log.Lvl.INFO, "Start time " + xmltvStart + " is not valid in Daylight Saving Time!", true, Log.OutputType.BOTH);
+                                    Log.LogLine(Log.Lvl.INFO, "changed to next valid time " + dateTimeParser.Start.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
+                                    elementProcessor.Index.description += "-- Changed starttime! -- ";
                                 }
                             }
                             else
                             {
                                 //Impossible time.
-                                has = true;
-                                str = "a show scheduled in the DayLight Saving Time transition period\n      invalid start at " + mmsg.Start +
-                                      " and stop at " + mmsg.Stop;
+                                skipShow = true;
+                                skipReason = "a show scheduled in the DayLight Saving Time transition period\n      invalid start at " + dateTimeParser.Start +
+                                      " and stop at " + dateTimeParser.Stop;
                             }
                         }
                     }
 
-                    if (has == true)
+                    if (skipShow == true)
                     {
                         //  Skippable programs
-                        if (str != "")
+                        if (skipReason != "")
                         {
-                            Log.LogLine(Log.Lvl.INFO, "   skipped " + str, true, Log.OutputType.BOTH);
+                            Log.LogLine(Log.Lvl.INFO, "   skipped " + skipReason, true, Log.OutputType.BOTH);
                         }
                     }
                     else
                     {
 
                         // Add posibility to switch off local time output by commandline !!
-                        DateTime mmia;
-                        var flag = true; // default states a local time channel typing
-                        foreach (var e in Config.Mode.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                        DateTime detailTime;
+                        var useLocalTime = true; // default states a local time channel typing
+                        foreach (var modeOption in Config.Mode.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            if (e == "f") flag = false;
+                            if (modeOption == "f") useLocalTime = false;
                         }
 
                         //if we don't know any offset, don't apply it and rebase UTC time to correct the listing.
-                        if (cmsgb.ScrubStrings.TimeOffsetDst == cmsgb.ScrubStrings.TimeOffsetStd)
+                        if (siteGrabber.ScrubStrings.TimeOffsetDst == siteGrabber.ScrubStrings.TimeOffsetStd)
                         {
-                            flag = false;
+                            useLocalTime = false;
                         }
 
 
-                        if (flag)
+                        if (useLocalTime)
                         {
-                            if (!cmsgb.cancelled)
+                            if (!siteGrabber.cancelled)
                             {
                                 // detect shows in 'Winter Period', and set afterwards flag
-                                var _summerTime = cmsgb.ScrubStrings.Zone.IsDst(mmsg.Start);
+                                var _summerTime = siteGrabber.ScrubStrings.Zone.IsDst(dateTimeParser.Start);
                                 if (_summerTime)
                                 {
-                                    uar = mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst;
+                                    xmltvStart = dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetDst;
                                 }
                                 else
                                 {
-                                    uar = mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetStd;
+                                    xmltvStart = dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetStd;
                                 }
-                                if (_summerTime != cmsgb.ScrubStrings.Dst)
+                                if (_summerTime != siteGrabber.ScrubStrings.Dst)
                                 {
-                                    cmsgb.ScrubStrings.Dst = _summerTime;
-                                    cmsgb.cancelled = true; // local time output switch
-                                    cmsgb.lastError = uar.Substring(14, uar.Length - 14);
+                                    siteGrabber.ScrubStrings.Dst = _summerTime;
+                                    siteGrabber.cancelled = true; // local time output switch
+                                    siteGrabber.lastError = xmltvStart.Substring(14, xmltvStart.Length - 14);
 
                                     Log.LogLine(Log.Lvl.INFO, "coming 'Day-Light-Saving-Time' change!", true, Log.OutputType.BOTH);
-                                    Log.LogLine(Log.Lvl.INFO, "time-offset change for all shows after starttime " + uar, true, Log.OutputType.BOTH);
-                                    Log.LogLine(Log.Lvl.INFO, "starting with show : " + shm + " at local time " + mmsg.Start.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
+                                    Log.LogLine(Log.Lvl.INFO, "time-offset change for all shows after starttime " + xmltvStart, true, Log.OutputType.BOTH);
+                                    Log.LogLine(Log.Lvl.INFO, "starting with show : " + title + " at local time " + dateTimeParser.Start.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
                                 }
 
 
 
-                                _summerTime = cmsgb.ScrubStrings.Zone.IsDst(mmsg.Stop);
+                                _summerTime = siteGrabber.ScrubStrings.Zone.IsDst(dateTimeParser.Stop);
                                 if (_summerTime)
                                 { // uur+0200
-                                    shj = mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst;
+                                    xmltvStop = dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetDst;
                                 }
                                 else
                                 { // uur+0100
-                                    shj = mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetStd;
+                                    xmltvStop = dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetStd;
                                 }
-                                if (_summerTime != cmsgb.ScrubStrings.Dst)
+                                if (_summerTime != siteGrabber.ScrubStrings.Dst)
                                 {
-                                    cmsgb.ScrubStrings.Dst = _summerTime;
-                                    cmsgb.cancelled = true; // local time output switch
-                                    cmsgb.lastError = shj.Substring(14, shj.Length - 14);
+                                    siteGrabber.ScrubStrings.Dst = _summerTime;
+                                    siteGrabber.cancelled = true; // local time output switch
+                                    siteGrabber.lastError = xmltvStop.Substring(14, xmltvStop.Length - 14);
 
                                   
                                     Log.LogLine(Log.Lvl.INFO, "coming 'Day-Light-Saving-Time' change!", true, Log.OutputType.BOTH);
-                                    Log.LogLine(Log.Lvl.INFO, "time-offset change for all shows after stoptime " + shj, true, Log.OutputType.BOTH);
-                                    Log.LogLine(Log.Lvl.INFO, "starting with show : " + shm + " at local time " + mmsg.Stop.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
+                                    Log.LogLine(Log.Lvl.INFO, "time-offset change for all shows after stoptime " + xmltvStop, true, Log.OutputType.BOTH);
+                                    Log.LogLine(Log.Lvl.INFO, "starting with show : " + title + " at local time " + dateTimeParser.Stop.ToString("dd/MM/yyyy HH:mm"), true, Log.OutputType.BOTH);
                                 }
                             }
                             else
                             {
                                 // use fixed summertime flag 
-                                uar = mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.lastError; //"+0200" or "+0100"
-                                shj = mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.lastError;
+                                xmltvStart = dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.lastError; //"+0200" or "+0100"
+                                xmltvStop = dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.lastError;
                             }
                         }
                         else
                         {
-                            uar = mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetUtc;
-                            shj = mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetUtc;
+                            xmltvStart = dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetUtc;
+                            xmltvStop = dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetUtc;
                         }
 
-                        if (cmsgb.ScrubStrings.IndexStart != null && cmsgb.ScrubStrings.IndexStart[0].Contains("debug"))
+                        if (siteGrabber.ScrubStrings.IndexStart != null && siteGrabber.ScrubStrings.IndexStart[0].Contains("debug"))
                         {
-                            Log.LogLine(Log.Lvl.INFO, "xmltv starttime string:\n" + uar, true, Log.OutputType.BOTH);
+                            Log.LogLine(Log.Lvl.INFO, "xmltv starttime string:\n" + xmltvStart, true, Log.OutputType.BOTH);
                         }
-                        if (cmsgb.ScrubStrings.IndexStop != null && cmsgb.ScrubStrings.IndexStop[0].Contains("debug"))
+                        if (siteGrabber.ScrubStrings.IndexStop != null && siteGrabber.ScrubStrings.IndexStop[0].Contains("debug"))
                         {
-                            Log.LogLine(Log.Lvl.INFO, "xmltv stoptime string:\n" + shj, true, Log.OutputType.BOTH);
+                            Log.LogLine(Log.Lvl.INFO, "xmltv stoptime string:\n" + xmltvStop, true, Log.OutputType.BOTH);
                         }
 
 
@@ -2233,96 +2233,96 @@ namespace Xmltv
 
                         var _found = false;
 
-                        var abb = "s"; // used to reporting on the log, 2 programs on the same start-stop time
+                        var showType = "s"; // used to reporting on the log, 2 programs on the same start-stop time
 
                         // look for previos found show at <<x>> time-slot
 
-                        XmlNodeList x4s = null;
+                        XmlNodeList existingShows = null;
 
 
-                        if (!cmsgb.ScrubStrings.NoStartinIndex)
+                        if (!siteGrabber.ScrubStrings.NoStartinIndex)
                         {
-                            if (!cmsgb.ScrubStrings.HasDetailStop)
+                            if (!siteGrabber.ScrubStrings.HasDetailStop)
                             {
-                                x4s = cmsgb.XChannel.SelectNodes("/channel/programme[@start = \"" + uar + "\" and @stop = \"" + shj + "\"]");
+                                existingShows = siteGrabber.XChannel.SelectNodes("/channel/programme[@start = \"" + xmltvStart + "\" and @stop = \"" + xmltvStop + "\"]");
                             }
                             else
                             {
-                                if (cmsgb.ScrubStrings != null)
+                                if (siteGrabber.ScrubStrings != null)
                                 {
-                                    x4s = cmsgb.XChannel.SelectNodes("/channel/programme[@start = \"" + uar + "\"]");
+                                    existingShows = siteGrabber.XChannel.SelectNodes("/channel/programme[@start = \"" + xmltvStart + "\"]");
                                 }
                             }
                         }
                         else
                         {
-                            if (cmsgb.ScrubStrings.TimesFromDetail)
+                            if (siteGrabber.ScrubStrings.TimesFromDetail)
                             {
-                                var m = "";
-                                x4s = cmsgb.XChannel.SelectNodes("/channel/programme[@start = \"" + m + "\"]");
+                                var emptyStart = "";
+                                existingShows = siteGrabber.XChannel.SelectNodes("/channel/programme[@start = \"" + emptyStart + "\"]");
                                 // Not possible to match on start & stop time; just match on title !!
                             }
                         }
 
-                        if (x4s != null && x4s.Count >= 1)
+                        if (existingShows != null && existingShows.Count >= 1)
                         {
                             var matchlevel = 0f;
-                            var a0u = "";
-                            var deflang = cmsgb.ScrubStrings.SiteIniCultureInfo.TwoLetterISOLanguageName;
+                            var existingTitle = "";
+                            var deflang = siteGrabber.ScrubStrings.SiteIniCultureInfo.TwoLetterISOLanguageName;
 
-                            if (x4s.Count > 1)
+                            if (existingShows.Count > 1)
                             {
-                                Log.LogLine(Log.Lvl.INFO, "multiple entry of a show at " + uar, true, Log.OutputType.BOTH);
-                                for (int ab = 0; ab < x4s.Count; ab++)
+                                Log.LogLine(Log.Lvl.INFO, "multiple entry of a show at " + xmltvStart, true, Log.OutputType.BOTH);
+                                for (int nodeIndex = 0; nodeIndex < existingShows.Count; nodeIndex++)
                                 {
-                                    a0u = x4s[ab].SelectSingleNode("title[@lang = '" + deflang + "']").InnerText;
-                                    var a9s = Utils.TitleMatchLev(a0u, shm);
-                                    if (a9s > matchlevel)
+                                    existingTitle = existingShows[nodeIndex].SelectSingleNode("title[@lang = '" + deflang + "']").InnerText;
+                                    var candidateLevel = Utils.TitleMatchLev(existingTitle, title);
+                                    if (candidateLevel > matchlevel)
                                     {
-                                        if (ab > 0)
+                                        if (nodeIndex > 0)
                                         {
-                                            xmlmmsc.RemoveProgramme(x4s[ab - 1]); // delete previously found show
+                                            xmltvWriter.RemoveProgramme(existingShows[nodeIndex - 1]); // delete previously found show
                                         }
-                                        matchlevel = a9s;
+                                        matchlevel = candidateLevel;
                                     }
                                     else
                                     {
-                                        xmlmmsc.RemoveProgramme(x4s[ab]);
+                                        xmltvWriter.RemoveProgramme(existingShows[nodeIndex]);
                                     }
                                 }
                             }
 
                             try
                             {
-                                a0u = x4s[0].SelectSingleNode("title[@lang = \"" + deflang + "\"]").InnerText;
+                                existingTitle = existingShows[0].SelectSingleNode("title[@lang = \"" + deflang + "\"]").InnerText;
                             }
                             catch
                             {
-                                if (x4s[0].SelectSingleNode("title") != null)
+                                if (existingShows[0].SelectSingleNode("title") != null)
                                 {
-                                    a0u = x4s[0].SelectSingleNode("title").InnerText;
+                                    existingTitle = existingShows[0].SelectSingleNode("title").InnerText;
                                 }
                             }
 
-                            a0u = a0u.Split(':')[0];
-                            shm = shm.Split(':')[0];
+                            existingTitle = existingTitle.Split(':')[0];
+                            title = title.Split(':')[0];
 
-                            if (a0u.Contains("(?)") || a0u.Contains("(!)")) // v5.2.5 added special char to findshow at correct time
+                            if (existingTitle.Contains("(?)") || existingTitle.Contains("(!)")) // v5.2.5 added special char to findshow at correct time
                             {
                                 
                                 _timeFound = true;
                             }
-                            if (shm.Contains("(?)") || shm.Contains("(!)"))
+                            if (title.Contains("(?)") || title.Contains("(!)"))
                             {
                                 _timeFound = true;
                             }
 
-                            var fk = new List<string>() { "lang" };
-                            Utils.ParseElementAttributes(a0u, fk, out a0u, out var _);
-                            Utils.ParseElementAttributes(shm, fk, out shm, out var _);
+                            var attributeNames = new List<string>() { "lang" };
+                            Utils.ParseElementAttributes(existingTitle, attributeNames, out existingTitle, out var _);
+                            Utils.ParseElementAttributes(title, attributeNames, out title, out var _);
 
-                            matchlevel = Utils.TitleMatchLev(a0u, shm);
-                            if (matchlevel >= cmsgb.ScrubStrings.TitleMatch) // Processing logic changed v4.1.8
+                            matchlevel = Utils.TitleMatchLev(existingTitle, title);
+                            if (matchlevel >= siteGrabber.ScrubStrings.TitleMatch) // Processing logic changed v4.1.8
                             {
                                 _found = true;
                             }
@@ -2336,31 +2336,31 @@ namespace Xmltv
                                 Timings.HandleCommand("Start");
                             }
 
-                            var fgj = mmse.UrlShowPreload; //v4.3.1 site urlshowpreload setting/expansion
-                            var sht = mmse.UrlShow;     // get urlshow from header info
-                            string[] hulp;
-                            if (fgj != "")
+                            var urlShowPreload = elementProcessor.UrlShowPreload; //v4.3.1 site urlshowpreload setting/expansion
+                            var urlShow = elementProcessor.UrlShow;     // get urlshow from header info
+                            string[] detailUrls;
+                            if (urlShowPreload != "")
                             {
-                                hulp = new string[] { fgj, sht };
+                                detailUrls = new string[] { urlShowPreload, urlShow };
                             }
                             else
                             {
-                                hulp = new string[] { sht };
+                                detailUrls = new string[] { urlShow };
                             }
-                            var mxcb = mmse.IndexUrlSub; // v4.3 site urlshow sub setting, comma delimited.
+                            var indexUrlSub = elementProcessor.IndexUrlSub; // v4.3 site urlshow sub setting, comma delimited.
 
 
-                            if (mmsi.LatestTo != mmsi.EarliestFrom && mmsg.Start < mmsi.LatestTo && mmsg.Stop > mmsi.EarliestFrom)
+                            if (channelStats.LatestTo != channelStats.EarliestFrom && dateTimeParser.Start < channelStats.LatestTo && dateTimeParser.Stop > channelStats.EarliestFrom)
                             {
                                 // any shows overlapping ? 
-                                var x4 = cmsgb.XChannel.SelectNodes("/channel/programme[substring(@start,1,12) < \"" + shj.Substring(0, 12) + "\" and substring(@stop,1,12) > \"" + uar.Substring(0, 12) + "\"]");
-                                if (x4.Count > 0)
+                                var overlappingShows = siteGrabber.XChannel.SelectNodes("/channel/programme[substring(@start,1,12) < \"" + xmltvStop.Substring(0, 12) + "\" and substring(@stop,1,12) > \"" + xmltvStart.Substring(0, 12) + "\"]");
+                                if (overlappingShows.Count > 0)
                                 {
                                     // show overlap !! -> remove overlapping shows !! 
 
-                                    abb = "c"; // only show processed => CHANGED
-                                    mmsi.Shows = mmsi.Shows - x4.Count + 1;
-                                    mmsi.Changed++;
+                                    showType = "c"; // only show processed => CHANGED
+                                    channelStats.Shows = channelStats.Shows - overlappingShows.Count + 1;
+                                    channelStats.Changed++;
                                     Totals.NbrOfUpdates++;
                                     /*
 
@@ -2378,137 +2378,137 @@ namespace Xmltv
                                             */
 
                                     // remove and expand remaining shows !!
-                                    int loc2 = 0;
-                                    foreach (XmlNode xmla in x4)
+                                    int overlapIndex = 0;
+                                    foreach (XmlNode overlappingShow in overlappingShows)
                                     {
 
-                                        var durat = ((XmlNode)xmla.Attributes["start"]).InnerText;
-                                        var stop = ((XmlNode)xmla.Attributes["stop"]).InnerText;
-                                        var dur6 = Utils.ConvertToTime(durat);
-                                        var stop6 = Utils.ConvertToTime(stop);
-                                        var title6 = xmla["title"].InnerText;
+                                        var start = ((XmlNode)overlappingShow.Attributes["start"]).InnerText;
+                                        var stop = ((XmlNode)overlappingShow.Attributes["stop"]).InnerText;
+                                        var startTime = Utils.ConvertToTime(start);
+                                        var stopTime = Utils.ConvertToTime(stop);
+                                        var overlappingTitle = overlappingShow["title"].InnerText;
 
-                                        if (!cmsgb.Channel.IsCombiChannel) // v4.2.4 certain channels don't like the removal of (long) programs spanning a long period
+                                        if (!siteGrabber.Channel.IsCombiChannel) // v4.2.4 certain channels don't like the removal of (long) programs spanning a long period
                                         {
-                                            mmst.Replaces[loc2] = "Replaces ----- start = " + Utils.ConvertToTime(durat, false, cmsgb.ScrubStrings.Zone) + " stop = " + Utils.ConvertToTime(stop, false, cmsgb.ScrubStrings.Zone) + " title = " + title6;
+                                            programmeData.Replaces[overlapIndex] = "Replaces ----- start = " + Utils.ConvertToTime(start, false, siteGrabber.ScrubStrings.Zone) + " stop = " + Utils.ConvertToTime(stop, false, siteGrabber.ScrubStrings.Zone) + " title = " + overlappingTitle;
                                         }
                                         else
                                         {
-                                            if (stop6 <= mmsg.Stop && dur6 >= mmsg.Start)  // within bounds. new overrules old. (1 and 3 in drawing)
+                                            if (stopTime <= dateTimeParser.Stop && startTime >= dateTimeParser.Start)  // within bounds. new overrules old. (1 and 3 in drawing)
                                             {
-                                                xmlmmsc.RemoveProgramme(x4[loc2]); // takes care of dependant combo channels too
-                                                mmst.Replaces[loc2] = "Replaces ----- start = " + Utils.ConvertToTime(durat, false, cmsgb.ScrubStrings.Zone) + " stop = " + Utils.ConvertToTime(stop, false, cmsgb.ScrubStrings.Zone) + " title = " + title6;
+                                                xmltvWriter.RemoveProgramme(overlappingShows[overlapIndex]); // takes care of dependant combo channels too
+                                                programmeData.Replaces[overlapIndex] = "Replaces ----- start = " + Utils.ConvertToTime(start, false, siteGrabber.ScrubStrings.Zone) + " stop = " + Utils.ConvertToTime(stop, false, siteGrabber.ScrubStrings.Zone) + " title = " + overlappingTitle;
                                             }
                                             else
-                                            if (stop6 > mmsg.Start && dur6 < mmsg.Start) // overlap before. old overrules new => old end = new start. (2 and 4 in drawing)
+                                            if (stopTime > dateTimeParser.Start && startTime < dateTimeParser.Start) // overlap before. old overrules new => old end = new start. (2 and 4 in drawing)
                                             {
-                                                xmlmmsc.UpdateProgrammeTimes(xmla, "stop", uar);
-                                                mmst.Replaces[loc2] = "";
+                                                xmltvWriter.UpdateProgrammeTimes(overlappingShow, "stop", xmltvStart);
+                                                programmeData.Replaces[overlapIndex] = "";
                                             }
                                             else
-                                            if ((dur6 < mmsg.Stop && stop6 > mmsg.Stop)) // overlap after. new overrules old => new stop = old start. (5 and 8 in drawing)
+                                            if ((startTime < dateTimeParser.Stop && stopTime > dateTimeParser.Stop)) // overlap after. new overrules old => new stop = old start. (5 and 8 in drawing)
                                             {
-                                                xmlmmsc.UpdateProgrammeTimes(xmla, "start", shj);
+                                                xmltvWriter.UpdateProgrammeTimes(overlappingShow, "start", xmltvStop);
 
-                                                mmst.Replaces[loc2] = "";
-                                                ((XmlNode)xmla.Attributes["start"]).Value = shj;
+                                                programmeData.Replaces[overlapIndex] = "";
+                                                ((XmlNode)overlappingShow.Attributes["start"]).Value = xmltvStop;
                                             }
                                             else
-                                            if (((dur6 < mmsg.PrevStart && stop6 > mmsg.Stop))) // current show is matched to the end, while overlapping closes a gap. (8 in drawing)
+                                            if (((startTime < dateTimeParser.PrevStart && stopTime > dateTimeParser.Stop))) // current show is matched to the end, while overlapping closes a gap. (8 in drawing)
                                             {
-                                                mmst.Replaces[loc2] = "";
+                                                programmeData.Replaces[overlapIndex] = "";
                                             }
                                         }
-                                        loc2++;
+                                        overlapIndex++;
                                     }
 
                                     //own channel update
-                                    if (!cmsgb.Channel.IsCombiChannel)
+                                    if (!siteGrabber.Channel.IsCombiChannel)
                                     {
-                                        foreach (XmlNode xmla in x4)
+                                        foreach (XmlNode overlappingShow in overlappingShows)
                                         {
-                                            xmlmmsc.RemoveProgramme(xmla);
+                                            xmltvWriter.RemoveProgramme(overlappingShow);
                                         }
                                     }
                                 }
-                                else if (x4.Count == 0)
+                                else if (overlappingShows.Count == 0)
                                 {
                                     // show within limits but no overlaps
-                                    abb = "g"; // gab is set 
-                                    var x4a = cmsgb.XChannel.SelectNodes("//repairs/repair");
-                                    if (x4a.Count > 0)
+                                    showType = "g"; // gab is set 
+                                    var repairs = siteGrabber.XChannel.SelectNodes("//repairs/repair");
+                                    if (repairs.Count > 0)
                                     {
-                                        foreach (XmlNode xma in x4a)
+                                        foreach (XmlNode repair in repairs)
                                         {
-                                            var x4s2 = Int64.Parse(((XmlNode)xma.Attributes["start"]).Value);
-                                            var x4s3 = Int64.Parse(((XmlNode)xma.Attributes["stop"]).Value);
+                                            var repairStart = Int64.Parse(((XmlNode)repair.Attributes["start"]).Value);
+                                            var repairStop = Int64.Parse(((XmlNode)repair.Attributes["stop"]).Value);
 
-                                            if (Int64.Parse(uar.Substring(0, 12)) >= x4s2 && Int64.Parse(shj.Substring(0, 12)) <= x4s3)
+                                            if (Int64.Parse(xmltvStart.Substring(0, 12)) >= repairStart && Int64.Parse(xmltvStop.Substring(0, 12)) <= repairStop)
                                             {
-                                                abb = "r";   // found in repairlist abb = repair
+                                                showType = "r";   // found in repairlist abb = repair
                                             }
                                         }
 
                                     }
 
                                     // one can calculated the stoptime from the starttime of the next show
-                                    var xmlh = cmsgb.XChannel.SelectSingleNode("/channel/programme[substring(@start,1,12) >= \"" + shj.Substring(0, 12) + "\"]"); // alway at least one found 
+                                    var nextShow = siteGrabber.XChannel.SelectSingleNode("/channel/programme[substring(@start,1,12) >= \"" + xmltvStop.Substring(0, 12) + "\"]"); // alway at least one found 
 
-                                    var mmsc = Utils.ConvertToTime(xmlh.Attributes["start"].InnerText, false, cmsgb.ScrubStrings.Zone);
-                                    var x4t1b = mmsc.ToString();
-                                    mmsc = Utils.ConvertToTime(xmlh.Attributes["stop"].InnerText, false, cmsgb.ScrubStrings.Zone);
-                                    var x4t2b = mmsc.ToString();
-                                    var x4ts = xmlh["title"].InnerText;
-                                    mmst.Replaces[0] = "Added before - start = " + x4t1b + " stop = " + x4t2b + " title = " + x4ts;
+                                    var nextShowTime = Utils.ConvertToTime(nextShow.Attributes["start"].InnerText, false, siteGrabber.ScrubStrings.Zone);
+                                    var nextStart = nextShowTime.ToString();
+                                    nextShowTime = Utils.ConvertToTime(nextShow.Attributes["stop"].InnerText, false, siteGrabber.ScrubStrings.Zone);
+                                    var nextStop = nextShowTime.ToString();
+                                    var nextTitle = nextShow["title"].InnerText;
+                                    programmeData.Replaces[0] = "Added before - start = " + nextStart + " stop = " + nextStop + " title = " + nextTitle;
                                     Totals.NbrOfUpdates++; // add for general summary too !
-                                    mmsi.Gabs++;
-                                    mmsi.Shows++;
+                                    channelStats.Gabs++;
+                                    channelStats.Shows++;
                                 }
 
                             }
                             else
                             {
 
-                                if (cmsgb.ScrubStrings.Start != null)
+                                if (siteGrabber.ScrubStrings.Start != null)
                                 {
-                                    if (mu > 0)
+                                    if (showIndex > 0)
                                     {
-                                        mmsi.Added2Begin++;
+                                        channelStats.Added2Begin++;
                                         Totals.NbrOfNewShows++;
-                                        mmsi.Shows++;
+                                        channelStats.Shows++;
                                     }
                                 }
                                 else
                                 {
 
-                                    if (mmsg.Start >= mmsi.LatestTo)
+                                    if (dateTimeParser.Start >= channelStats.LatestTo)
                                     {
-                                        mmsi.Added2End++;
+                                        channelStats.Added2End++;
                                     }
 
-                                    if (mmsg.Stop <= mmsi.EarliestFrom)
+                                    if (dateTimeParser.Stop <= channelStats.EarliestFrom)
                                     {
-                                        mmsi.Added2Begin++;
+                                        channelStats.Added2Begin++;
                                     }
                                     // No overlaps found => show added for proper timeframe
                                     Totals.NbrOfNewShows++;
-                                    mmsi.Shows++;
+                                    channelStats.Shows++;
 
                                 }
-                                abb = "n"; // new show is      -> NEW
+                                showType = "n"; // new show is      -> NEW
 
                             }
 
                             //indien forced show update
-                            if (_timeFound) abb = "r";
+                            if (_timeFound) showType = "r";
 
                             // transfer values to channel data
-                            mmst.Programme.Channel = xchn;     
-                            mmst.Type = abb; // property used in reporting !!
+                            programmeData.Programme.Channel = channelId;     
+                            programmeData.Type = showType; // property used in reporting !!
 
                             // should we grab the detail info for show ?
                             var grabDetail = true;
-                            if (cmsgb.ScrubStrings.IndexPageOnly || sht == "")
+                            if (siteGrabber.ScrubStrings.IndexPageOnly || urlShow == "")
                             {
                                 grabDetail = false; //v4.1.3 // successfull indexpage with empty detail url
                             }
@@ -2521,12 +2521,12 @@ namespace Xmltv
                             // (OOB) detail grabbing : use settings if found, otherwise defaults.
                             if (grabDetail)
                             {
-                                string str1 = null; // showdetail page
-                                var str2 = "";
+                                string detailPage = null; // showdetail page
+                                var subdetailPage = "";
                                 // check showdelay
                                 var showTimeDelay = ChannelSettings.ShowDelay;
-                                if (cmsgb.ScrubStrings.ShowDelay != 0)
-                                { showTimeDelay = cmsgb.ScrubStrings.ShowDelay; }
+                                if (siteGrabber.ScrubStrings.ShowDelay != 0)
+                                { showTimeDelay = siteGrabber.ScrubStrings.ShowDelay; }
                                 if (Config.License.Benefits.Delay_Show > showTimeDelay)
                                 {
                                     showTimeDelay = Config.License.Benefits.Delay_Show;
@@ -2534,49 +2534,49 @@ namespace Xmltv
                                 Utils.Wait(showTimeDelay);
 
                                 // block site in case of a robots.txt block : cache test result for site : 
-                                if ((!Config.Mode.Contains("!")) && (!robotsChecked) && (cmsgb.Allowed) && (sht.StartsWith("http")) && (!sht.Contains("http://localhost")))
+                                if ((!Config.Mode.Contains("!")) && (!robotsChecked) && (siteGrabber.Allowed) && (urlShow.StartsWith("http")) && (!urlShow.Contains("http://localhost")))
                                 {
-                                    cmsgb.Allowed = cmsgb.ScrubStrings.IsAllowedByRobots(sht, ChannelSettings);
-                                    if (mxcb != "" && cmsgb.Allowed)
+                                    siteGrabber.Allowed = siteGrabber.ScrubStrings.IsAllowedByRobots(urlShow, ChannelSettings);
+                                    if (indexUrlSub != "" && siteGrabber.Allowed)
                                     {
-                                        cmsgb.Allowed = cmsgb.ScrubStrings.IsAllowedByRobots(mxcb, ChannelSettings);
+                                        siteGrabber.Allowed = siteGrabber.ScrubStrings.IsAllowedByRobots(indexUrlSub, ChannelSettings);
                                     }
                                     robotsChecked = true;
-                                    if (!cmsgb.Allowed)
+                                    if (!siteGrabber.Allowed)
                                     { // v4.1.7 suppress multiple messages for robots.txt restrictions
                                         Log.LogLine(Log.Lvl.WARNING, "", true, Log.OutputType.BOTH);
-                                        Log.LogLine(Log.Lvl.WARNING, "  !! -- WARNING : " + cmsgb.Channel.Site + " doesn't allow epg grabbing !!", true, Log.OutputType.BOTH);
+                                        Log.LogLine(Log.Lvl.WARNING, "  !! -- WARNING : " + siteGrabber.Channel.Site + " doesn't allow epg grabbing !!", true, Log.OutputType.BOTH);
                                         Log.LogLine(Log.Lvl.WARNING, "it is advised to disable this channel / site from your channel list", true, Log.OutputType.BOTH);
                                         Log.LogLine(Log.Lvl.WARNING, "", true, Log.OutputType.BOTH);
-                                        Totals.SiteIniSummaries[cmsgb.Channel.Site].RobotsDisallow = 1;
+                                        Totals.SiteIniSummaries[siteGrabber.Channel.Site].RobotsDisallow = 1;
                                     }
                                 }
 
 
                                 // get http data from the web site, using provided encoding. build url_showpreload header collection
 
-                                var ee = new Dictionary<int, string[]>();
-                                var ef = 0;
+                                var detailHeaderSets = new Dictionary<int, string[]>();
+                                var detailHeadersKey = 0;
 
 
 
-                                string[] aab = null;
-                                if (cmsgb.ScrubStrings.ShowUrlPreloadHeaders != null)
+                                string[] preloadHeaders = null;
+                                if (siteGrabber.ScrubStrings.ShowUrlPreloadHeaders != null)
                                 {
                                     // grab shows
-                                    ef = 1;
-                                    aab = new string[(cmsgb.ScrubStrings.ShowUrlPreloadHeaders.Length)];
+                                    detailHeadersKey = 1;
+                                    preloadHeaders = new string[(siteGrabber.ScrubStrings.ShowUrlPreloadHeaders.Length)];
 
 
                                     var debugmode = false;
-                                    if (cmsgb.ScrubStrings.ShowUrlPreload != null)
+                                    if (siteGrabber.ScrubStrings.ShowUrlPreload != null)
                                     {
-                                        if (cmsgb.ScrubStrings.ShowUrlPreload[0].Contains("debug"))
+                                        if (siteGrabber.ScrubStrings.ShowUrlPreload[0].Contains("debug"))
                                         {
                                             debugmode = true;
                                         }
                                     }
-                                    foreach (var element in cmsgb.ScrubStrings.Operations.Values)
+                                    foreach (var element in siteGrabber.ScrubStrings.Operations.Values)
                                     {
                                         if (element.StartsWith("index_urlshow_preload") && (element.Contains("(debug")))
                                         {
@@ -2585,25 +2585,25 @@ namespace Xmltv
                                         }
                                     }
 
-                                    for (int di = 0; di < cmsgb.ScrubStrings.ShowUrlPreloadHeaders.Length; di++)
+                                    for (int headerIndex = 0; headerIndex < siteGrabber.ScrubStrings.ShowUrlPreloadHeaders.Length; headerIndex++)
                                     {
-                                        var header = cmsgb.ScrubStrings.ShowUrlPreloadHeaders[di];
-                                        if (header.StartsWith("postdata=") && cmsgb.UrlShowPreloadPostData != null)
+                                        var header = siteGrabber.ScrubStrings.ShowUrlPreloadHeaders[headerIndex];
+                                        if (header.StartsWith("postdata=") && siteGrabber.UrlShowPreloadPostData != null)
                                         { // override standard postdata headerpost if youre not using overruleheaderpost
-                                            header = cmsgb.UrlShowPreloadPostData;
+                                            header = siteGrabber.UrlShowPreloadPostData;
                                         }
 
-                                        var lgh = false;
-                                        foreach (var element in cmsgb.Globals.GetType().GetProperties())
+                                        var usesGlobal = false;
+                                        foreach (var element in siteGrabber.Globals.GetType().GetProperties())
                                         {
                                             if (header.Contains("'global_" + element.Name + "'"))
                                             {
-                                                lgh = true;
+                                                usesGlobal = true;
                                                 break;
                                             }
                                         }
 
-                                        if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'config_credentials") | lgh == true)
+                                        if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'config_credentials") | usesGlobal == true)
                                         {
 
                                             if (debugmode == true)
@@ -2614,7 +2614,7 @@ namespace Xmltv
                                             }
 
                                             // keep in main string builder //v4.3.1
-                                            header = mmse.ResolveTemplate(header, false);
+                                            header = elementProcessor.ResolveTemplate(header, false);
 
                                             if (debugmode == true)
                                             {
@@ -2622,28 +2622,28 @@ namespace Xmltv
                                             }
                                         }
 
-                                        aab[di] = header;
+                                        preloadHeaders[headerIndex] = header;
                                     }
 
-                                    ee.Add(0, aab);
+                                    detailHeaderSets.Add(0, preloadHeaders);
                                 }
 
 
                                 // build detail headers array from url_showheaders
-                                string[] aaa = null;
-                                if (cmsgb.ScrubStrings.ShowUrlHeaders != null)
+                                string[] detailHeaders = null;
+                                if (siteGrabber.ScrubStrings.ShowUrlHeaders != null)
                                 {
-                                    aaa = new string[(cmsgb.ScrubStrings.ShowUrlHeaders.Length)];
+                                    detailHeaders = new string[(siteGrabber.ScrubStrings.ShowUrlHeaders.Length)];
 
                                     var debugmode = false;
-                                    if (cmsgb.ScrubStrings.ShowUrl != null)
+                                    if (siteGrabber.ScrubStrings.ShowUrl != null)
                                     {
-                                        if (cmsgb.ScrubStrings.ShowUrl[0].Contains("debug"))
+                                        if (siteGrabber.ScrubStrings.ShowUrl[0].Contains("debug"))
                                         {
                                             debugmode = true;
                                         }
                                     }
-                                    foreach (var element in cmsgb.ScrubStrings.Operations.Values)
+                                    foreach (var element in siteGrabber.ScrubStrings.Operations.Values)
                                     {
                                         if (element.StartsWith("index_urlshow") && !element.StartsWith("index_urlshow_preload") && (element.Contains("(debug")))
                                         {
@@ -2652,25 +2652,25 @@ namespace Xmltv
                                         }
                                     }
 
-                                    for (int di = 0; di < cmsgb.ScrubStrings.ShowUrlHeaders.Length; di++)
+                                    for (int headerIndex = 0; headerIndex < siteGrabber.ScrubStrings.ShowUrlHeaders.Length; headerIndex++)
                                     {
-                                        var header = cmsgb.ScrubStrings.ShowUrlHeaders[di];
-                                        if (header.StartsWith("postdata=") && cmsgb.UrlShowPostData != null)
+                                        var header = siteGrabber.ScrubStrings.ShowUrlHeaders[headerIndex];
+                                        if (header.StartsWith("postdata=") && siteGrabber.UrlShowPostData != null)
                                         { // override standard postdata headerpost if youre not using overruleheaderpost
-                                            header = cmsgb.UrlShowPostData;
+                                            header = siteGrabber.UrlShowPostData;
                                         }
 
-                                        var tkh = false;
-                                        foreach (var element in cmsgb.Globals.GetType().GetProperties())
+                                        var usesGlobal = false;
+                                        foreach (var element in siteGrabber.Globals.GetType().GetProperties())
                                         {
                                             if (header.Contains("'global_" + element.Name + "'"))
                                             {
-                                                tkh = true;
+                                                usesGlobal = true;
                                                 break;
                                             }
                                         }
 
-                                        if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'config_credentials") | tkh == true)
+                                        if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'config_credentials") | usesGlobal == true)
                                         {
 
                                             if (debugmode == true)
@@ -2681,7 +2681,7 @@ namespace Xmltv
                                             }
 
                                             // keep in main string builder //v4.3.1
-                                            header = mmse.ResolveTemplate(header, false);
+                                            header = elementProcessor.ResolveTemplate(header, false);
 
                                             if (debugmode == true)
                                             {
@@ -2689,33 +2689,33 @@ namespace Xmltv
                                             }
                                         }
 
-                                        aaa[di] = header;
+                                        detailHeaders[headerIndex] = header;
                                     }
 
 
-                                    ee.Add(ef, aaa);  // this dictionary is only created when 'url_showheaders' is found.
+                                    detailHeaderSets.Add(detailHeadersKey, detailHeaders);  // this dictionary is only created when 'url_showheaders' is found.
 
                                 }
-                                else if (ee.Keys.Count == 0)
+                                else if (detailHeaderSets.Keys.Count == 0)
                                 {
                                     // else add null value
-                                    ee[0] = null;
+                                    detailHeaderSets[0] = null;
                                 }
 
                                 // == build urlsubdetail headerset 4.3.8 ==
 
                                 // build subdetail headers array from index_urlsubdetail headers
-                                string[] stdt = null;
-                                var stde = new Dictionary<int, string[]>();
-                                if (cmsgb.ScrubStrings.IndexSubdetailUrlHeaders != null)
+                                string[] subdetailHeaders = null;
+                                var subdetailHeaderSets = new Dictionary<int, string[]>();
+                                if (siteGrabber.ScrubStrings.IndexSubdetailUrlHeaders != null)
                                 {
-                                    stdt = new string[(cmsgb.ScrubStrings.IndexSubdetailUrlHeaders.Length)];
+                                    subdetailHeaders = new string[(siteGrabber.ScrubStrings.IndexSubdetailUrlHeaders.Length)];
 
 
                                     var debugmode = false;
-									try { if(cmsgb.ScrubStrings.IndexSubdetailUrl[0].Contains("debug")) debugmode = true;} catch { }
+									try { if(siteGrabber.ScrubStrings.IndexSubdetailUrl[0].Contains("debug")) debugmode = true;} catch { }
                                     if(debugmode==false){
-                                        foreach (var element in cmsgb.ScrubStrings.Operations.Values)
+                                        foreach (var element in siteGrabber.ScrubStrings.Operations.Values)
                                         {
                                             if (element.StartsWith("index_urlsubdetail") && (element.Contains("(debug")))
                                             {
@@ -2725,25 +2725,25 @@ namespace Xmltv
                                         }
                                     }
 
-                                    for (var static_Suburl = 0; static_Suburl < cmsgb.ScrubStrings.IndexSubdetailUrlHeaders.Length; static_Suburl++)
+                                    for (var static_Suburl = 0; static_Suburl < siteGrabber.ScrubStrings.IndexSubdetailUrlHeaders.Length; static_Suburl++)
                                     {
-                                        var header = cmsgb.ScrubStrings.IndexSubdetailUrlHeaders[static_Suburl];
-                                        if (header.StartsWith("postdata=") && cmsgb.UrlSubdetailPostData != null)
+                                        var header = siteGrabber.ScrubStrings.IndexSubdetailUrlHeaders[static_Suburl];
+                                        if (header.StartsWith("postdata=") && siteGrabber.UrlSubdetailPostData != null)
                                         { // override standard postdata headerpost if youre not using overruleheaderpost
-                                            header = cmsgb.UrlSubdetailPostData;
+                                            header = siteGrabber.UrlSubdetailPostData;
                                         }
 
-                                        var hv2 = false;
-                                        foreach (var element in cmsgb.Globals.GetType().GetProperties())
+                                        var usesGlobal = false;
+                                        foreach (var element in siteGrabber.Globals.GetType().GetProperties())
                                         {
                                             if (header.Contains("'global_" + element.Name + "'"))
                                             {
-                                                hv2 = true;
+                                                usesGlobal = true;
                                                 break;
                                             }
                                         }
 
-                                        if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'subdetail_temp") | header.Contains("'config_credentials") | hv2 == true)
+                                        if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'subdetail_temp") | header.Contains("'config_credentials") | usesGlobal == true)
                                         {
 
                                             if (debugmode == true)
@@ -2754,28 +2754,28 @@ namespace Xmltv
                                             }
 
                                             // keep in main string builder //v4.3.1
-                                            header = mmse.ResolveTemplate(header, false);
+                                            header = elementProcessor.ResolveTemplate(header, false);
 
                                             if (debugmode == true)
                                             {
                                                 Log.LogLine(Log.Lvl.INFO, header, true, Log.OutputType.BOTH);
                                             }
                                         }
-                                        stdt[static_Suburl] = header;
+                                        subdetailHeaders[static_Suburl] = header;
                                     }
-                                    stde.Add(0, stdt);
+                                    subdetailHeaderSets.Add(0, subdetailHeaders);
 
                                 }
                                     // build subdetail headers array from urlsubdetail headers
-                                    if (cmsgb.ScrubStrings.SubdetailUrlHeaders != null)
+                                    if (siteGrabber.ScrubStrings.SubdetailUrlHeaders != null)
                                     {
-                                        stdt = new string[(cmsgb.ScrubStrings.SubdetailUrlHeaders.Length)];
+                                        subdetailHeaders = new string[(siteGrabber.ScrubStrings.SubdetailUrlHeaders.Length)];
 
 
                                         var debugmode = false;
-									    if (cmsgb.ScrubStrings.SubdetailUrl != null) if (cmsgb.ScrubStrings.SubdetailUrl[0].Contains("debug")) debugmode = true; 
+									    if (siteGrabber.ScrubStrings.SubdetailUrl != null) if (siteGrabber.ScrubStrings.SubdetailUrl[0].Contains("debug")) debugmode = true; 
                                         if(debugmode==false){
-                                            foreach (var element in cmsgb.ScrubStrings.Operations.Values)
+                                            foreach (var element in siteGrabber.ScrubStrings.Operations.Values)
                                             {
                                                 if (element.StartsWith("urlsubdetail") && (element.Contains("(debug")))
                                                 {
@@ -2785,25 +2785,25 @@ namespace Xmltv
                                             }
                                         }
 
-                                        for (var static_Suburl = 0; static_Suburl < cmsgb.ScrubStrings.SubdetailUrlHeaders.Length; static_Suburl++)
+                                        for (var static_Suburl = 0; static_Suburl < siteGrabber.ScrubStrings.SubdetailUrlHeaders.Length; static_Suburl++)
                                         {
-                                            var header = cmsgb.ScrubStrings.SubdetailUrlHeaders[static_Suburl];
-                                            if (header.StartsWith("postdata") && cmsgb.UrlSubdetailPostData != null)
+                                            var header = siteGrabber.ScrubStrings.SubdetailUrlHeaders[static_Suburl];
+                                            if (header.StartsWith("postdata") && siteGrabber.UrlSubdetailPostData != null)
                                             { // override standard postdata headerpost if youre not using overruleheaderpost
-                                                header = cmsgb.UrlSubdetailPostData;
+                                                header = siteGrabber.UrlSubdetailPostData;
                                             }
 
-                                            var hv2 = false;
-                                            foreach (var element in cmsgb.Globals.GetType().GetProperties())
+                                            var usesGlobal = false;
+                                            foreach (var element in siteGrabber.Globals.GetType().GetProperties())
                                             {
                                                 if (header.Contains("'global_" + element.Name + "'"))
                                                 {
-                                                    hv2 = true;
+                                                    usesGlobal = true;
                                                     break;
                                                 }
                                             }
 
-                                            if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'subdetail_temp") | header.Contains("'config_credentials") | hv2 == true)
+                                            if (header.Contains("'index_variable_element'") | header.Contains("'index_temp") | header.Contains("'temp") | header.Contains("'subdetail_temp") | header.Contains("'config_credentials") | usesGlobal == true)
                                             {
 
                                                 if (debugmode == true)
@@ -2814,92 +2814,92 @@ namespace Xmltv
                                                 }
 
                                                 // keep in main string builder //v4.3.1
-                                                header = mmse.ResolveTemplate(header, false);
+                                                header = elementProcessor.ResolveTemplate(header, false);
 
                                                 if (debugmode == true)
                                                 {
                                                     Log.LogLine(Log.Lvl.INFO, header, true, Log.OutputType.BOTH);
                                                 }
                                             }
-                                            stdt[static_Suburl] = header;
+                                            subdetailHeaders[static_Suburl] = header;
                                         }
-                                        stde[0] = stdt;
+                                        subdetailHeaderSets[0] = subdetailHeaders;
 
                                     }
 
-                                    if (stde.Count == 0)
+                                    if (subdetailHeaderSets.Count == 0)
                                     {
-                                        stde[0] = null;
+                                        subdetailHeaderSets[0] = null;
                                     }
 
 
 
                                 // https
 
-                                if (sht.StartsWith("http"))
+                                if (urlShow.StartsWith("http"))
                                 {
                                     // standard gettext from a website
-                                    if (cmsgb.ScrubStrings.GrabEngine == "legacy")
+                                    if (siteGrabber.ScrubStrings.GrabEngine == "legacy")
                                     {
-                                        str1 = mmsd.DownloadPages(hulp, "detail", cmsgb.ScrubStrings, ee, mmst.Type, cmsgb.Allowed);
+                                        detailPage = pageDownloader.DownloadPages(detailUrls, "detail", siteGrabber.ScrubStrings, detailHeaderSets, programmeData.Type, siteGrabber.Allowed);
                                     }
                                     else
-                                    if (cmsgb.ScrubStrings.GrabEngine == "httpclient")
+                                    if (siteGrabber.ScrubStrings.GrabEngine == "httpclient")
                                     {
-                                        var getTask = mmsd.DownloadPageAsync(hulp, "detail", cmsgb.ScrubStrings, ee, mmst.Type, cmsgb.Allowed);
+                                        var getTask = pageDownloader.DownloadPageAsync(detailUrls, "detail", siteGrabber.ScrubStrings, detailHeaderSets, programmeData.Type, siteGrabber.Allowed);
                                         getTask.Wait();
-                                        str1 = getTask.Result;
+                                        detailPage = getTask.Result;
                                     }
                                     else
-                                    if (cmsgb.ScrubStrings.GrabEngine == "experimental")
+                                    if (siteGrabber.ScrubStrings.GrabEngine == "experimental")
                                     {
-                                        var getTask = mmsd.DownloadPagesAsync(hulp, "detail", cmsgb.ScrubStrings, ee, mmst.Type, cmsgb.Allowed);
+                                        var getTask = pageDownloader.DownloadPagesAsync(detailUrls, "detail", siteGrabber.ScrubStrings, detailHeaderSets, programmeData.Type, siteGrabber.Allowed);
                                         getTask.Wait();
-                                        str1 = getTask.Result;
+                                        detailPage = getTask.Result;
                                     }
                                 }
                                 else
-                                if (sht.StartsWith("file"))
+                                if (urlShow.StartsWith("file"))
                                 { // v4.1.8
-                                    str1 = PageDownloader.LoadLocalFile(Config.Sites[cmsgb.Channel.Site].Folder, sht, cmsgb.ScrubStrings, mmst.Type);
+                                    detailPage = PageDownloader.LoadLocalFile(Config.Sites[siteGrabber.Channel.Site].Folder, urlShow, siteGrabber.ScrubStrings, programmeData.Type);
                                 }
                                 else
                                 {
                                     // local file or direct-epg text.
-                                    str1 = PageDownloader.RunExternalProgram(sht, mmst.Type); // external call to site specific procedure
+                                    detailPage = PageDownloader.RunExternalProgram(urlShow, programmeData.Type); // external call to site specific procedure
                                 }
 
 
                                 // Grab Detail SubLink sites
-                                if (str1 != null)
+                                if (detailPage != null)
                                 {
-                                    var b0a = mxcb.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
-                                    foreach (var a8a in b0a)
+                                    var indexSubUrls = indexUrlSub.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                                    foreach (var indexSubUrl in indexSubUrls)
                                     {
-                                        if (a8a.StartsWith("http"))
+                                        if (indexSubUrl.StartsWith("http"))
                                         {
                                             // standard gettext from a website
-                                            if (cmsgb.ScrubStrings.GrabEngine == "legacy")
+                                            if (siteGrabber.ScrubStrings.GrabEngine == "legacy")
                                             {
-                                                str1 = mmsd.DownloadPages(b0a, "detail", cmsgb.ScrubStrings, ee, mmst.Type, cmsgb.Allowed);
+                                                detailPage = pageDownloader.DownloadPages(indexSubUrls, "detail", siteGrabber.ScrubStrings, detailHeaderSets, programmeData.Type, siteGrabber.Allowed);
                                             }
                                             else
-                                            if (cmsgb.ScrubStrings.GrabEngine == "httpclient")
+                                            if (siteGrabber.ScrubStrings.GrabEngine == "httpclient")
                                             {
-                                                var getTask = mmsd.DownloadPageAsync(b0a, "detail", cmsgb.ScrubStrings, ee, mmst.Type, cmsgb.Allowed);
+                                                var getTask = pageDownloader.DownloadPageAsync(indexSubUrls, "detail", siteGrabber.ScrubStrings, detailHeaderSets, programmeData.Type, siteGrabber.Allowed);
                                                 getTask.Wait();
-                                                str1 = getTask.Result;
+                                                detailPage = getTask.Result;
                                             }
                                         }
                                         else
-                                        if (a8a.StartsWith("file"))
+                                        if (indexSubUrl.StartsWith("file"))
                                         { // v4.1.8
-                                            str1 = PageDownloader.LoadLocalFile(Config.Sites[cmsgb.Channel.Site].Folder, a8a, cmsgb.ScrubStrings, mmst.Type);
+                                            detailPage = PageDownloader.LoadLocalFile(Config.Sites[siteGrabber.Channel.Site].Folder, indexSubUrl, siteGrabber.ScrubStrings, programmeData.Type);
                                         }
                                         else
                                         {
                                             // local file or direct-epg text.
-                                            str1 = PageDownloader.RunExternalProgram(a8a, mmst.Type); // external call to site specific procedure
+                                            detailPage = PageDownloader.RunExternalProgram(indexSubUrl, programmeData.Type); // external call to site specific procedure
                                         }
                                     }
                                 }
@@ -2907,151 +2907,151 @@ namespace Xmltv
                                 //==========================================================
                                 // process returnresult of each separate grabbed page
 
-                                if (str1 != null)
+                                if (detailPage != null)
                                 {
                                     // v.4.2.7
-                                    if (!cmsgb.ScrubStrings.KeepTabs)
+                                    if (!siteGrabber.ScrubStrings.KeepTabs)
                                     {
-                                        str1 = Regex.Replace(str1, "\t", " ");
-                                        str2 = Regex.Replace(str2, "\t", " ");
+                                        detailPage = Regex.Replace(detailPage, "\t", " ");
+                                        subdetailPage = Regex.Replace(subdetailPage, "\t", " ");
                                     }
-                                    str1 = Regex.Replace(str1, "\\u007C", "!??!"); // v4.2.3
-                                    str2 = Regex.Replace(str2, "\\u007C", "!??!"); // v4.2.3
+                                    detailPage = Regex.Replace(detailPage, "\\u007C", "!??!"); // v4.2.3
+                                    subdetailPage = Regex.Replace(subdetailPage, "\\u007C", "!??!"); // v4.2.3
                                     
-                                    mmse.ParseDetail(str1, cmsgb.ScrubStrings);
-                                    mmse.IndexScrub = false;  // indicate processing of detail instead of index page
+                                    elementProcessor.ParseDetail(detailPage, siteGrabber.ScrubStrings);
+                                    elementProcessor.IndexScrub = false;  // indicate processing of detail instead of index page
 
 
-                                    if (mmse.UrlSub != "") // indicates availability of subdetails pages
+                                    if (elementProcessor.UrlSub != "") // indicates availability of subdetails pages
                                     {
-                                        var c0e = mmse.UrlSub.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+                                        var subdetailUrls = elementProcessor.UrlSub.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
-                                        foreach (var c2e in c0e)
+                                        foreach (var subdetailUrl in subdetailUrls)
                                         {
-                                            if (c2e.StartsWith("http"))
+                                            if (subdetailUrl.StartsWith("http"))
                                             {
                                                 // standard gettext from a website
-                                                if (cmsgb.ScrubStrings.GrabEngine == "legacy")
+                                                if (siteGrabber.ScrubStrings.GrabEngine == "legacy")
                                                 {
-                                                    str2 = str2 + mmsd.DownloadPages(new[] { c2e }, "subdetail", cmsgb.ScrubStrings, stde, "", cmsgb.Allowed);
+                                                    subdetailPage = subdetailPage + pageDownloader.DownloadPages(new[] { subdetailUrl }, "subdetail", siteGrabber.ScrubStrings, subdetailHeaderSets, "", siteGrabber.Allowed);
                                                 }
                                                 else
-                                                if (cmsgb.ScrubStrings.GrabEngine == "httpclient")
+                                                if (siteGrabber.ScrubStrings.GrabEngine == "httpclient")
                                                 {
-                                                    var getTask = mmsd.DownloadPageAsync(new[] { c2e }, "subdetail", cmsgb.ScrubStrings, stde, "", cmsgb.Allowed);
+                                                    var getTask = pageDownloader.DownloadPageAsync(new[] { subdetailUrl }, "subdetail", siteGrabber.ScrubStrings, subdetailHeaderSets, "", siteGrabber.Allowed);
                                                     getTask.Wait();
-                                                    str2 = getTask.Result;
+                                                    subdetailPage = getTask.Result;
                                                 }
                                             }
                                             else
-                                            if (c2e.StartsWith("file"))
+                                            if (subdetailUrl.StartsWith("file"))
                                             { // v4.1.8
-                                                str2 = PageDownloader.LoadLocalFile(Config.Sites[cmsgb.Channel.Site].Folder, c2e, cmsgb.ScrubStrings, mmst.Type);
+                                                subdetailPage = PageDownloader.LoadLocalFile(Config.Sites[siteGrabber.Channel.Site].Folder, subdetailUrl, siteGrabber.ScrubStrings, programmeData.Type);
                                             }
                                             else
                                             {
                                                 // local file or direct-epg text.
-                                                str2 = PageDownloader.RunExternalProgram(c2e, mmst.Type);   // external call to site specific procedure
+                                                subdetailPage = PageDownloader.RunExternalProgram(subdetailUrl, programmeData.Type);   // external call to site specific procedure
                                             }
                                         }
                                     }
-                                    if (str2 != null && str2 != "")
+                                    if (subdetailPage != null && subdetailPage != "")
                                     {
-                                        mmse.ParseSubdetail(str2, cmsgb.ScrubStrings);
+                                        elementProcessor.ParseSubdetail(subdetailPage, siteGrabber.ScrubStrings);
                                     }
                                     else
-                                        mmse.ResetSubdetails();  // don't clear display and url settings 
+                                        elementProcessor.ResetSubdetails();  // don't clear display and url settings 
                                 }
                                 else
                                 {
-                                    mmse.ResetDetails();   // clear settings when there isn't a detailpage. index-settings apply now.
+                                    elementProcessor.ResetDetails();   // clear settings when there isn't a detailpage. index-settings apply now.
                                 }
 
                             }
                             else
                             {
-                                Log.LogRaw(Log.Lvl.VERBOSE, mmst.Type, Log.OutputType.SCREEN);
+                                Log.LogRaw(Log.Lvl.VERBOSE, programmeData.Type, Log.OutputType.SCREEN);
 
                             }
                             // handle time when grabbed from secondary page
 
-                            if (cmsgb.ScrubStrings.TimesFromDetail || cmsgb.ScrubStrings.HasDetailStop)
+                            if (siteGrabber.ScrubStrings.TimesFromDetail || siteGrabber.ScrubStrings.HasDetailStop)
                             {
 
-                                if (cmsgb.ScrubStrings.HasDetailStop)
+                                if (siteGrabber.ScrubStrings.HasDetailStop)
                                 {
-                                    if (mmse.StopAlternative != "" || mmse.DurationAlternative != "")
-                                        mmsg.ApplyStopAlternative(mmse, cmsgb);
+                                    if (elementProcessor.StopAlternative != "" || elementProcessor.DurationAlternative != "")
+                                        dateTimeParser.ApplyStopAlternative(elementProcessor, siteGrabber);
                                 }
 
-                                if (cmsgb.ScrubStrings.TimesFromDetail && mmse.StartAlternative != "")
-                                    mmsg.ApplyStartAlternative(mmse, cmsgb);
+                                if (siteGrabber.ScrubStrings.TimesFromDetail && elementProcessor.StartAlternative != "")
+                                    dateTimeParser.ApplyStartAlternative(elementProcessor, siteGrabber);
 
                                 // sometime website returns detailpage in localformat instead of utc format
                                 // try to work around it now, we expect one or the other.
 
-                                if (mmsg.StartFromDetail == true)
+                                if (dateTimeParser.StartFromDetail == true)
                                 {
-                                    if (cmsgb.ScrubStrings.Dst)
+                                    if (siteGrabber.ScrubStrings.Dst)
                                     {
-                                        mmia = Utils.ConvertToTime(mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst, false, cmsgb.ScrubStrings.Zone);
+                                        detailTime = Utils.ConvertToTime(dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetDst, false, siteGrabber.ScrubStrings.Zone);
                                     }
                                     else
                                     {
-                                        mmia = Utils.ConvertToTime(mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetStd, false, cmsgb.ScrubStrings.Zone);
+                                        detailTime = Utils.ConvertToTime(dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetStd, false, siteGrabber.ScrubStrings.Zone);
                                     }
 
                                     // take into account that zone might observe DST.
-                                    if (cmsgb.ScrubStrings.Zone.IsDst(mmia))
+                                    if (siteGrabber.ScrubStrings.Zone.IsDst(detailTime))
                                     {
-                                        uar = mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst;
+                                        xmltvStart = dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetDst;
                                     }
                                     else
                                     {
-                                        uar = mmsg.Start.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetStd;
+                                        xmltvStart = dateTimeParser.Start.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetStd;
                                     }
                                 }
 
                                 // take into account that zone might observe DST.
-                                if (mmsg.StopFromDetail == true)
+                                if (dateTimeParser.StopFromDetail == true)
                                 {
-                                    if (cmsgb.ScrubStrings.Dst)
+                                    if (siteGrabber.ScrubStrings.Dst)
                                     {
-                                        mmia = Utils.ConvertToTime(mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst, false, cmsgb.ScrubStrings.Zone);
+                                        detailTime = Utils.ConvertToTime(dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetDst, false, siteGrabber.ScrubStrings.Zone);
                                     }
                                     else
                                     {
-                                        mmia = Utils.ConvertToTime(mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetStd, false, cmsgb.ScrubStrings.Zone);
+                                        detailTime = Utils.ConvertToTime(dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetStd, false, siteGrabber.ScrubStrings.Zone);
                                     }
 
-                                    if (cmsgb.ScrubStrings.Zone.IsDst(mmia))
+                                    if (siteGrabber.ScrubStrings.Zone.IsDst(detailTime))
                                     {
-                                        shj = mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetDst;
+                                        xmltvStop = dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetDst;
                                     }
                                     else
                                     {
-                                        shj = mmsg.Stop.ToString("yyyyMMddHHmmss") + cmsgb.ScrubStrings.TimeOffsetStd;
+                                        xmltvStop = dateTimeParser.Stop.ToString("yyyyMMddHHmmss") + siteGrabber.ScrubStrings.TimeOffsetStd;
                                     }
                                 }
                             }
 
-                            mmst.Programme.Start = new XmltvDateTime(uar);
-                            idx = mmsg.Date;
+                            programmeData.Programme.Start = new XmltvDateTime(xmltvStart);
+                            showDate = dateTimeParser.Date;
 
-                            if (mmsg.StartFromDetail == true && mmsg.StartOnly)
+                            if (dateTimeParser.StartFromDetail == true && dateTimeParser.StartOnly)
                             {
-                                mmsu.Programme.Stop = new XmltvDateTime(uar);  // adjust previous show end time
-                                mmst.Programme.Stop = new XmltvDateTime(uar);  // adjust this show end time
+                                previousProgrammeData.Programme.Stop = new XmltvDateTime(xmltvStart);  // adjust previous show end time
+                                programmeData.Programme.Stop = new XmltvDateTime(xmltvStart);  // adjust this show end time
                             }
-                            else if (mmsg.StartFromDetail == true && mmsg.StartOnly == false)
+                            else if (dateTimeParser.StartFromDetail == true && dateTimeParser.StartOnly == false)
                             {
-                                mmst.Programme.Stop = new XmltvDateTime(shj);
+                                programmeData.Programme.Stop = new XmltvDateTime(xmltvStop);
                                 // also adjust previous show endtime when different s/e times
                                 try
                                 {
-                                    if (mu > 0 && long.Parse(mmst.Programme.Start.ToString((TimeZones.Zone)null, null).Split()[0]) < long.Parse(mmsu.Programme.Start.ToString((TimeZones.Zone)null, null).Split()[0]))
+                                    if (showIndex > 0 && long.Parse(programmeData.Programme.Start.ToString((TimeZones.Zone)null, null).Split()[0]) < long.Parse(previousProgrammeData.Programme.Start.ToString((TimeZones.Zone)null, null).Split()[0]))
                                     {
-                                        mmsu.Programme.Stop = mmst.Programme.Start;
+                                        previousProgrammeData.Programme.Stop = programmeData.Programme.Start;
                                     }
                                 }
                                 catch (Exception)
@@ -3059,15 +3059,15 @@ namespace Xmltv
                             }
                             else
                             {
-                                mmst.Programme.Stop = new XmltvDateTime(shj);
+                                programmeData.Programme.Stop = new XmltvDateTime(xmltvStop);
                             }
 
 
                             //perform matching detailpage title to indexpage title
 
-                            var fm3 = mmse.Index.title.Trim('|').Split('|');
-                            var r8 = mmse.Detail.title.Trim('|').Split('|');
-                            var c2f = mmse.Subdetail.title.Trim('|').Split('|');
+                            var indexTitles = elementProcessor.Index.title.Trim('|').Split('|');
+                            var detailTitles = elementProcessor.Detail.title.Trim('|').Split('|');
+                            var subdetailTitles = elementProcessor.Subdetail.title.Trim('|').Split('|');
 
 
                             // no (sub)detail titles found / a (sub)detail title matches an index title
@@ -3076,44 +3076,44 @@ namespace Xmltv
 
                             if (!grabDetail)
                             {
-                                mmse.ResetDetails();  // (OOB) transfer detailpage info to indexpage info
-                                mmse.ResetSubdetails();
+                                elementProcessor.ResetDetails();  // (OOB) transfer detailpage info to indexpage info
+                                elementProcessor.ResetSubdetails();
                             }
                             else
                             {
 
-                                var c0g = new List<string>();
-                                var bji = new List<string>();
-                                var abg = "";
-                                var xmy = new Dictionary<string, string>();
+                                var parsedIndexTitles = new List<string>();
+                                var parsedDetailTitles = new List<string>();
+                                var indexTitleValue = "";
+                                var indexTitleAttributes = new Dictionary<string, string>();
 
-                                foreach (var t in fm3)
+                                foreach (var indexTitle in indexTitles)
                                 {
-                                    Utils.ParseElementAttributes(t, BaseXmltv_ElementWithLang.SupportedAttributes(), out abg, out xmy);
-                                    if (!string.IsNullOrWhiteSpace(abg))
+                                    Utils.ParseElementAttributes(indexTitle, BaseXmltv_ElementWithLang.SupportedAttributes(), out indexTitleValue, out indexTitleAttributes);
+                                    if (!string.IsNullOrWhiteSpace(indexTitleValue))
                                     {
-                                        c0g.Add(abg);
+                                        parsedIndexTitles.Add(indexTitleValue);
                                     }
                                 }
-                                foreach (var t in r8)
+                                foreach (var detailTitle in detailTitles)
                                 {
-                                    Utils.ParseElementAttributes(t, BaseXmltv_ElementWithLang.SupportedAttributes(), out var acd, out var czx);
-                                    if (!string.IsNullOrWhiteSpace(acd))
+                                    Utils.ParseElementAttributes(detailTitle, BaseXmltv_ElementWithLang.SupportedAttributes(), out var detailTitleValue, out var detailTitleAttributes);
+                                    if (!string.IsNullOrWhiteSpace(detailTitleValue))
                                     {
-                                        bji.Add(acd.Trim());
+                                        parsedDetailTitles.Add(detailTitleValue.Trim());
                                     }
                                 }
-                                foreach (var t in c2f)
+                                foreach (var subdetailTitle in subdetailTitles)
                                 {
-                                    Utils.ParseElementAttributes(t, BaseXmltv_ElementWithLang.SupportedAttributes(), out var b4h, out var b6f);
-                                    if (!string.IsNullOrWhiteSpace(b4h))
+                                    Utils.ParseElementAttributes(subdetailTitle, BaseXmltv_ElementWithLang.SupportedAttributes(), out var subdetailTitleValue, out var subdetailTitleAttributes);
+                                    if (!string.IsNullOrWhiteSpace(subdetailTitleValue))
                                     {
-                                        bji.Add(b4h.Trim());
+                                        parsedDetailTitles.Add(subdetailTitleValue.Trim());
                                     }
                                 }
 
 
-                                if (0 >= bji.Count)
+                                if (0 >= parsedDetailTitles.Count)
                                 {
                                     _noDetailTitles = true;
                                 }
@@ -3122,26 +3122,26 @@ namespace Xmltv
                                     _titlesMatch = true;
                                 }
                                 // don't check for titlematch if matchlevel is 0 !!    v4.1.8
-                                else if (cmsgb.ScrubStrings.TitleMatch <= 0)
+                                else if (siteGrabber.ScrubStrings.TitleMatch <= 0)
                                 {
                                     _titlesMatch = true;
                                 }
                                 else
                                 {
-                                    foreach (string c0h in c0g)
+                                    foreach (string parsedIndexTitle in parsedIndexTitles)
                                     {
-                                        foreach (string bjk in bji)
+                                        foreach (string parsedDetailTitle in parsedDetailTitles)
                                         {
-                                            string a0h;
-                                            if (bjk.Length > (c0h.Length + 10))
+                                            string detailTitleStart;
+                                            if (parsedDetailTitle.Length > (parsedIndexTitle.Length + 10))
                                             {
-                                                a0h = bjk.Substring(0, c0h.Length + 10);
+                                                detailTitleStart = parsedDetailTitle.Substring(0, parsedIndexTitle.Length + 10);
                                             }
                                             else
                                             {
-                                                a0h = bjk;
+                                                detailTitleStart = parsedDetailTitle;
                                             }
-                                            if (Utils.TitleMatchLev(a0h, c0h) >= cmsgb.ScrubStrings.TitleMatch)
+                                            if (Utils.TitleMatchLev(detailTitleStart, parsedIndexTitle) >= siteGrabber.ScrubStrings.TitleMatch)
                                             {
                                                 _titlesMatch = true;
                                                 break;
@@ -3159,104 +3159,104 @@ namespace Xmltv
                                     Log.LogLine(Log.Lvl.INFO, "   suspicious      title in index page", true, Log.OutputType.BOTH);
                                     Log.LogLine(Log.Lvl.INFO, "Can't match any (sub)detail title(s) with any index title(s):", true, Log.OutputType.BOTH);
                                     Log.LogLine(Log.Lvl.INFO, "       index title(s):", true, Log.OutputType.BOTH);
-                                    foreach (string bjr in c0g)
+                                    foreach (string parsedIndexTitle in parsedIndexTitles)
                                     {
-                                        Log.LogLine(Log.Lvl.INFO, $"                       \"{bjr}\"", true, Log.OutputType.BOTH);
+                                        Log.LogLine(Log.Lvl.INFO, $"                       \"{parsedIndexTitle}\"", true, Log.OutputType.BOTH);
                                     }
                                     Log.LogLine(Log.Lvl.INFO, " (sub)detail title(s):", true, Log.OutputType.BOTH);
-                                    foreach (string a0i in bji)
+                                    foreach (string parsedDetailTitle in parsedDetailTitles)
                                     {
-                                        Log.LogLine(Log.Lvl.INFO, $"                       \"{a0i}\"", true, Log.OutputType.BOTH);
+                                        Log.LogLine(Log.Lvl.INFO, $"                       \"{parsedDetailTitle}\"", true, Log.OutputType.BOTH);
                                     }
                                 }
                             }
 
                             // (OOB) Create title from all found details in order of encounter derived from Settings.ini and add attribute                    
-                            var x0a = "";
+                            var joinedValues = "";
 
                             if (grabDetail && !_noDetailTitles)
                             {
-                                x0a = mmse.Detail.title + "|" + mmse.Subdetail.title;
+                                joinedValues = elementProcessor.Detail.title + "|" + elementProcessor.Subdetail.title;
                             }
                             else
                             {
-                                x0a = mmse.Index.title + "|" + mmse.Detail.title + "|" + mmse.Subdetail.title;
+                                joinedValues = elementProcessor.Index.title + "|" + elementProcessor.Detail.title + "|" + elementProcessor.Subdetail.title;
                             }				
 
-                            foreach (var c3b in x0a.Split('|'))
+                            foreach (var titleEntry in joinedValues.Split('|'))
 
                             {
-                                if (c3b != "")
+                                if (titleEntry != "")
                                 {
-                                    Utils.ParseElementAttributes(Utils.StripNonValidXMLCharacters(c3b.Trim()).Replace("!??!", "|"),
-                                        BaseXmltv_ElementWithLang.SupportedAttributes(), out var a1a, out var a3a);
+                                    Utils.ParseElementAttributes(Utils.StripNonValidXMLCharacters(titleEntry.Trim()).Replace("!??!", "|"),
+                                        BaseXmltv_ElementWithLang.SupportedAttributes(), out var titleText, out var titleAttributes);
                                     if (_noDetailTitles)
                                     {
-                                        mmst.Programme.Titles.Add(new Title(a1a + " (?)", a3a));
+                                        programmeData.Programme.Titles.Add(new Title(titleText + " (?)", titleAttributes));
                                     }
                                     else
                                     {
-                                        mmst.Programme.Titles.Add(new Title(a1a, a3a));
+                                        programmeData.Programme.Titles.Add(new Title(titleText, titleAttributes));
                                     }
                                 }
                             }
                             // add first orinalname encountered as optional
-                            string caa1 = string.Empty;
-                            string cab1 = string.Empty;
+                            string originalTitle = string.Empty;
+                            string originalTitleLanguage = string.Empty;
                             /*
                             in priority order
                             1. Detail
                             2. Subdetail
                             3. Index
                             */
-                            if (!string.IsNullOrEmpty(mmse.Detail.titleoriginal))
+                            if (!string.IsNullOrEmpty(elementProcessor.Detail.titleoriginal))
                             {
-                                caa1 = mmse.Detail.titleoriginal;
-                                cab1 = mmse.Detail.titlelanguage;
+                                originalTitle = elementProcessor.Detail.titleoriginal;
+                                originalTitleLanguage = elementProcessor.Detail.titlelanguage;
                             }
-                            else if (!string.IsNullOrEmpty(mmse.Subdetail.titleoriginal))
+                            else if (!string.IsNullOrEmpty(elementProcessor.Subdetail.titleoriginal))
                             {
-                                caa1 = mmse.Subdetail.titleoriginal;
-                                cab1 = mmse.Subdetail.titlelanguage;
+                                originalTitle = elementProcessor.Subdetail.titleoriginal;
+                                originalTitleLanguage = elementProcessor.Subdetail.titlelanguage;
 
                             }
-                            else if (!string.IsNullOrEmpty(mmse.Index.titleoriginal))
+                            else if (!string.IsNullOrEmpty(elementProcessor.Index.titleoriginal))
                             {
-                                caa1 = mmse.Index.titleoriginal;
-                                cab1 = mmse.Index.titlelanguage;
+                                originalTitle = elementProcessor.Index.titleoriginal;
+                                originalTitleLanguage = elementProcessor.Index.titlelanguage;
                             }
 
-                            if (!string.IsNullOrEmpty(caa1))
+                            if (!string.IsNullOrEmpty(originalTitle))
                             {
                                 //guessing this is the original title.
 
-                                Utils.ParseElementAttributes(Utils.StripNonValidXMLCharacters(caa1.Replace("|", ". ").Trim()).Replace("!??!", "|"),
-                                     BaseXmltv_ElementWithLang.SupportedAttributes(), out var a1a, out var a3a);
-                                if (!a3a.ContainsKey("lang")) a3a.Add("lang", cab1);
-                                mmst.Programme.Titles.Add(new Title(a1a, a3a));
+                                Utils.ParseElementAttributes(Utils.StripNonValidXMLCharacters(originalTitle.Replace("|", ". ").Trim()).Replace("!??!", "|"),
+                                     BaseXmltv_ElementWithLang.SupportedAttributes(), out var originalTitleText, out var originalTitleAttributes);
+                                if (!originalTitleAttributes.ContainsKey("lang")) originalTitleAttributes.Add("lang", originalTitleLanguage);
+                                programmeData.Programme.Titles.Add(new Title(originalTitleText, originalTitleAttributes));
                             }
 
                             // (OOB) Create subtitle from detail if available          
 
                             if (Config.License.Benefits.Enable_Subtitle)
                             {
-                                x0a = mmse.Index.subtitle + "|" + mmse.Detail.subtitle + "|" + mmse.Subdetail.subtitle;
-                                if (x0a != "")
+                                joinedValues = elementProcessor.Index.subtitle + "|" + elementProcessor.Detail.subtitle + "|" + elementProcessor.Subdetail.subtitle;
+                                if (joinedValues != "")
                                 {
-                                    foreach (var c3c in x0a.Split('|'))
+                                    foreach (var subtitleEntry in joinedValues.Split('|'))
                                     {
-                                        if (c3c != "")
+                                        if (subtitleEntry != "")
                                         {
 
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(c3c.Trim()).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(subtitleEntry.Trim()).Replace("!??!", "|"),
                                                 BaseXmltv_ElementWithLang.SupportedAttributes(),
-                                                out var a1b, out var a3b);
-                                            mmst.Programme.SubTitles.Add(new SubTitle(a1b, a3b));
+                                                out var subtitleText, out var subtitleAttributes);
+                                            programmeData.Programme.SubTitles.Add(new SubTitle(subtitleText, subtitleAttributes));
                                         }
                                     }
-                                    mmst.Programme.ApplyDefautlLanguage(mmst.Programme.DefaultLang);
-                                    var languages = mmst.Programme.SubTitles
+                                    programmeData.Programme.ApplyDefautlLanguage(programmeData.Programme.DefaultLang);
+                                    var languages = programmeData.Programme.SubTitles
                                         .Select(x => x.Lang)
                                         .Distinct()
                                         .ToList();
@@ -3265,7 +3265,7 @@ namespace Xmltv
                                     foreach (var languageString in languages)
                                     {
                                         var language = languageString;
-                                        var newTitle = Utils.MergeElements(mmst.Programme.SubTitles
+                                        var newTitle = Utils.MergeElements(programmeData.Programme.SubTitles
                                                 .Where(t => t.Lang == language)
                                                 .Select(t => t.Value)
                                                 .ToList(), ".", " ",
@@ -3275,7 +3275,7 @@ namespace Xmltv
                                         newSubTitles.Add(element);
                                     }
 
-                                    mmst.Programme.SubTitles = newSubTitles;
+                                    programmeData.Programme.SubTitles = newSubTitles;
                                 }
 
                             }
@@ -3284,75 +3284,75 @@ namespace Xmltv
                             //(OOB) Create description from detail if present with reference to station
                             if (Config.License.Benefits.Enable_Description)
                             {
-                                x0a = mmse.Index.description + "|" + mmse.Detail.description + "|" + mmse.Subdetail.description;
-                                if (x0a != "")
+                                joinedValues = elementProcessor.Index.description + "|" + elementProcessor.Detail.description + "|" + elementProcessor.Subdetail.description;
+                                if (joinedValues != "")
                                 {
-                                    foreach (var c3d in x0a.Split('|'))
+                                    foreach (var descriptionEntry in joinedValues.Split('|'))
                                     {
-                                        if (c3d != "")
+                                        if (descriptionEntry != "")
                                         {
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(c3d.Trim()).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(descriptionEntry.Trim()).Replace("!??!", "|"),
                                                 BaseXmltv_ElementWithLang.SupportedAttributes(),
-                                                out var a1c, out var a3c);
+                                                out var descriptionText, out var descriptionAttributes);
                                             
-                                            mmst.Programme.Descriptions.Add(new Description(a1c, a3c));
+                                            programmeData.Programme.Descriptions.Add(new Description(descriptionText, descriptionAttributes));
                                         }
                                     }
 
 
-                                    var e0c = "";
-                                    var e3c = "";
-                                    mmst.Programme.ApplyDefautlLanguage((mmst.Programme.DefaultLang));
-                                    if (cmsgb.Channel.IsCombiChannel)
+                                    var sourceSuffix = "";
+                                    var typeSuffix = "";
+                                    programmeData.Programme.ApplyDefautlLanguage((programmeData.Programme.DefaultLang));
+                                    if (siteGrabber.Channel.IsCombiChannel)
                                     {
-                                        e0c = " (";
-                                        if("" != cmsgb.Channel.SiteChannel)
+                                        sourceSuffix = " (";
+                                        if("" != siteGrabber.Channel.SiteChannel)
                                         {
-                                            e0c = e0c + cmsgb.Channel.SiteChannel;
-                                            if ("" != cmsgb.ScrubStrings.SiteUrl)
+                                            sourceSuffix = sourceSuffix + siteGrabber.Channel.SiteChannel;
+                                            if ("" != siteGrabber.ScrubStrings.SiteUrl)
                                             {
-                                                e0c = e0c + "/";
+                                                sourceSuffix = sourceSuffix + "/";
                                             }
                                         }
-                                        e0c = e0c + cmsgb.ScrubStrings.SiteUrl + ")";
-                                        if (" ()" == e0c)
+                                        sourceSuffix = sourceSuffix + siteGrabber.ScrubStrings.SiteUrl + ")";
+                                        if (" ()" == sourceSuffix)
                                         {
-                                            e0c = "";
+                                            sourceSuffix = "";
                                         }
                                     }
                                     if (!Config.Mode.Contains("n"))
                                     {
-                                        e3c = "(" + mmst.Type + ")";
+                                        typeSuffix = "(" + programmeData.Type + ")";
                                     }
 
-                                    var i5 = mmst.Programme.Descriptions
+                                    var descriptionLanguages = programmeData.Programme.Descriptions
                                         .Select(x => x.Lang)
                                         .Distinct()
                                         .ToList();
-                                    var uk1 = new List<Description>();
-                                    foreach (var b in i5)
+                                    var newDescriptions = new List<Description>();
+                                    foreach (var languageString in descriptionLanguages)
                                     {
-                                        var a0d = b;
+                                        var language = languageString;
                                   
-                                        var e0d = Utils.MergeElements(mmst.Programme.Descriptions
-                                            .Where(t => t.Lang == a0d)
+                                        var mergedDescription = Utils.MergeElements(programmeData.Programme.Descriptions
+                                            .Where(t => t.Lang == language)
                                             .Select(t => t.Value)
                                             .ToList(), ".", " ",
                                             new List<string>() {"?", "!" }, true);
 
-                                        var e1 = new Description(e0d, new Dictionary<string, string>()
+                                        var description = new Description(mergedDescription, new Dictionary<string, string>()
                                         {
-                                            {"lang", a0d}                                                                                     
+                                            {"lang", language}                                                                                     
                                         });
 
-                                        e1.Value = (shd + e1.Value + e0c + e3c).
+                                        description.Value = (periodWarning + description.Value + sourceSuffix + typeSuffix).
                                             Replace("!??!", "|"); // v4.2.7 Replace the very last occurrence as a safeguard!
 
-                                        uk1.Add(e1);
+                                        newDescriptions.Add(description);
                                     }
 
-                                    mmst.Programme.Descriptions = uk1;
+                                    programmeData.Programme.Descriptions = newDescriptions;
                                 }
                             }
 
@@ -3362,16 +3362,16 @@ namespace Xmltv
                             // (OOB) Create category metadata if present from all detail's in order of encounter              
                             if (Config.License.Benefits.Enable_Others)
                             {
-                                if (mmse.Detail.category != "" || mmse.Index.category != "" || mmse.Subdetail.category != "")
+                                if (elementProcessor.Detail.category != "" || elementProcessor.Index.category != "" || elementProcessor.Subdetail.category != "")
                                 {
-                                    foreach (var cav in (mmse.Index.category + "|" + mmse.Detail.category + "|" + mmse.Subdetail.category).Split('|'))
+                                    foreach (var categoryEntry in (elementProcessor.Index.category + "|" + elementProcessor.Detail.category + "|" + elementProcessor.Subdetail.category).Split('|'))
                                     {
-                                        if (cav != "")
+                                        if (categoryEntry != "")
                                         {
-                                            Utils.ParseElementAttributes(cav.Trim().Replace("!??!", "|"),
+                                            Utils.ParseElementAttributes(categoryEntry.Trim().Replace("!??!", "|"),
                                                 BaseXmltv_ElementWithLang.SupportedAttributes(),
-                                                out var a1av, out var a3s);
-                                            mmst.Programme.Categories.Add(new Category(a1av, a3s));
+                                                out var categoryText, out var categoryAttributes);
+                                            programmeData.Programme.Categories.Add(new Category(categoryText, categoryAttributes));
                                         }
                                     }
                                 }
@@ -3379,80 +3379,80 @@ namespace Xmltv
 
                                 // (OOB) Create director credit metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.director != "" || mmse.Index.director != "" || mmse.Subdetail.director != "")
+                                if (elementProcessor.Detail.director != "" || elementProcessor.Index.director != "" || elementProcessor.Subdetail.director != "")
                                 {
-                                    foreach (var a1ae in (mmse.Index.director + "|" + mmse.Detail.director + "|" + mmse.Subdetail.director).Split('|'))
+                                    foreach (var director in (elementProcessor.Index.director + "|" + elementProcessor.Detail.director + "|" + elementProcessor.Subdetail.director).Split('|'))
                                     {
-                                        if (a1ae != "") mmst.Programme.Credits.Directors.Add(new Director(Utils.StripNonValidXMLCharacters(a1ae.Trim()).Replace("!??!", "|")));
+                                        if (director != "") programmeData.Programme.Credits.Directors.Add(new Director(Utils.StripNonValidXMLCharacters(director.Trim()).Replace("!??!", "|")));
                                     }
                                 }
 
 
                                 // (OOB) Create actor credit metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.actor != "" || mmse.Index.actor != "" || mmse.Subdetail.actor != "")
+                                if (elementProcessor.Detail.actor != "" || elementProcessor.Index.actor != "" || elementProcessor.Subdetail.actor != "")
                                 {
-                                    foreach (var a1w in (mmse.Index.actor + "|" + mmse.Detail.actor + "|" + mmse.Subdetail.actor).Split('|'))
+                                    foreach (var actorEntry in (elementProcessor.Index.actor + "|" + elementProcessor.Detail.actor + "|" + elementProcessor.Subdetail.actor).Split('|'))
                                     {
-                                        if (a1w != "")
+                                        if (actorEntry != "")
                                         {
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(a1w.Trim()).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(actorEntry.Trim()).Replace("!??!", "|"),
                                                 Actor.SupportedAttributes(),
-                                                out var a1x, out var a3t);
+                                                out var actorName, out var actorAttributes);
 
-                                            mmst.Programme.Credits.Actors.Add(new Actor(a1x, a3t));
+                                            programmeData.Programme.Credits.Actors.Add(new Actor(actorName, actorAttributes));
                                         }
                                     }
                                 }
 
                                 // (OOB) Create presenter credit metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.presenter != "" || mmse.Index.presenter != "" || mmse.Subdetail.presenter != "")
+                                if (elementProcessor.Detail.presenter != "" || elementProcessor.Index.presenter != "" || elementProcessor.Subdetail.presenter != "")
                                 {
-                                    foreach (var a1y in (mmse.Index.presenter + "|" + mmse.Detail.presenter + "|" + mmse.Subdetail.presenter).Split('|'))
+                                    foreach (var presenter in (elementProcessor.Index.presenter + "|" + elementProcessor.Detail.presenter + "|" + elementProcessor.Subdetail.presenter).Split('|'))
                                     {
-                                        if (a1y != "") mmst.Programme.Credits.Presenters.Add(new Presenter(Utils.StripNonValidXMLCharacters(a1y.Trim()).Replace("!??!", "|")));
+                                        if (presenter != "") programmeData.Programme.Credits.Presenters.Add(new Presenter(Utils.StripNonValidXMLCharacters(presenter.Trim()).Replace("!??!", "|")));
                                     }
                                 }
 
                                 // (OOB) Create producer credit metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.producer != "" || mmse.Index.producer != "" || mmse.Subdetail.producer != "")
+                                if (elementProcessor.Detail.producer != "" || elementProcessor.Index.producer != "" || elementProcessor.Subdetail.producer != "")
                                 {
-                                    foreach (var a1a1 in (mmse.Index.producer + "|" + mmse.Detail.producer + "|" + mmse.Subdetail.producer).Split('|'))
+                                    foreach (var producer in (elementProcessor.Index.producer + "|" + elementProcessor.Detail.producer + "|" + elementProcessor.Subdetail.producer).Split('|'))
                                     {
-                                        if (a1a1 != "") mmst.Programme.Credits.Producers.Add(new Producer(Utils.StripNonValidXMLCharacters(a1a1.Trim()).Replace("!??!", "|")));
+                                        if (producer != "") programmeData.Programme.Credits.Producers.Add(new Producer(Utils.StripNonValidXMLCharacters(producer.Trim()).Replace("!??!", "|")));
                                     }
                                 }
 
                                 // (OOB) Create writer credit metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.writer != "" || mmse.Index.writer != "" || mmse.Subdetail.writer != "")
+                                if (elementProcessor.Detail.writer != "" || elementProcessor.Index.writer != "" || elementProcessor.Subdetail.writer != "")
                                 {
-                                    foreach (var a1a2 in (mmse.Index.writer + "|" + mmse.Detail.writer + "|" + mmse.Subdetail.writer).Split('|'))
+                                    foreach (var writer in (elementProcessor.Index.writer + "|" + elementProcessor.Detail.writer + "|" + elementProcessor.Subdetail.writer).Split('|'))
                                     {
-                                        if (a1a2 != "") mmst.Programme.Credits.Writers.Add(new Writer(Utils.StripNonValidXMLCharacters(a1a2.Trim()).Replace("!??!", "|")));
+                                        if (writer != "") programmeData.Programme.Credits.Writers.Add(new Writer(Utils.StripNonValidXMLCharacters(writer.Trim()).Replace("!??!", "|")));
                                     }
                                 }
 
                                 // (OOB) Create composer credit metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.composer != "" || mmse.Index.composer != "" || mmse.Subdetail.composer != "")
+                                if (elementProcessor.Detail.composer != "" || elementProcessor.Index.composer != "" || elementProcessor.Subdetail.composer != "")
                                 {
-                                    foreach (var a1a3 in (mmse.Index.composer + "|" + mmse.Detail.composer + "|" + mmse.Subdetail.composer).Split('|'))
+                                    foreach (var composer in (elementProcessor.Index.composer + "|" + elementProcessor.Detail.composer + "|" + elementProcessor.Subdetail.composer).Split('|'))
                                     {
-                                        if (a1a3 != "") mmst.Programme.Credits.Composers.Add(new Composer(Utils.StripNonValidXMLCharacters(a1a3.Trim()).Replace("!??!", "|")));
+                                        if (composer != "") programmeData.Programme.Credits.Composers.Add(new Composer(Utils.StripNonValidXMLCharacters(composer.Trim()).Replace("!??!", "|")));
                                     }
                                 }
 
                                 // (OOB) Create commentator credit metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.commentator != "" || mmse.Index.commentator != "" || mmse.Subdetail.commentator != "")
+                                if (elementProcessor.Detail.commentator != "" || elementProcessor.Index.commentator != "" || elementProcessor.Subdetail.commentator != "")
                                 {
-                                    foreach (var a1a4 in (mmse.Index.commentator + "|" + mmse.Detail.commentator + "|" + mmse.Subdetail.commentator).Split('|'))
+                                    foreach (var commentator in (elementProcessor.Index.commentator + "|" + elementProcessor.Detail.commentator + "|" + elementProcessor.Subdetail.commentator).Split('|'))
                                     {
-                                        if (a1a4 != "") mmst.Programme.Credits.Commentators.Add(new Commentator(Utils.StripNonValidXMLCharacters(a1a4.Trim()).Replace("!??!", "|")));
+                                        if (commentator != "") programmeData.Programme.Credits.Commentators.Add(new Commentator(Utils.StripNonValidXMLCharacters(commentator.Trim()).Replace("!??!", "|")));
                                     }
                                 }
 
@@ -3460,47 +3460,47 @@ namespace Xmltv
 
                                 // (OOB) Create age rating metadata if present from all detail's in order of encounter   
 
-                                if (mmse.Detail.rating != "" || mmse.Index.rating != "" || mmse.Subdetail.rating != "")
+                                if (elementProcessor.Detail.rating != "" || elementProcessor.Index.rating != "" || elementProcessor.Subdetail.rating != "")
                                 {
-                                    var a1a5 =
-                                        (mmse.Index.rating + "|" + mmse.Detail.rating + "|" + mmse.Subdetail.rating)
+                                    var ratings =
+                                        (elementProcessor.Index.rating + "|" + elementProcessor.Detail.rating + "|" + elementProcessor.Subdetail.rating)
                                         .Split('|');
-                                    string[] a1a6 = null;
-                                    if (mmse.Detail.ratingicon != "" || mmse.Index.ratingicon != "" || mmse.Subdetail.ratingicon != "")
+                                    string[] ratingIcons = null;
+                                    if (elementProcessor.Detail.ratingicon != "" || elementProcessor.Index.ratingicon != "" || elementProcessor.Subdetail.ratingicon != "")
                                     {
-                                        a1a6 = (mmse.Index.ratingicon + "|" + mmse.Detail.ratingicon + "|" + mmse.Subdetail.ratingicon).Split('|');
+                                        ratingIcons = (elementProcessor.Index.ratingicon + "|" + elementProcessor.Detail.ratingicon + "|" + elementProcessor.Subdetail.ratingicon).Split('|');
                                     }
 
                                     var database = 0;
-                                    foreach (var a1a7 in a1a5)
+                                    foreach (var ratingEntry in ratings)
                                     {
-                                        if (a1a7 != "")
+                                        if (ratingEntry != "")
                                         {
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(a1a7.Trim()).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(ratingEntry.Trim()).Replace("!??!", "|"),
                                                 RatingGeneric.SupportedAttributes(),
-                                                out var a1a8, out var a3aa);
+                                                out var ratingValue, out var ratingAttributes);
 
-                                            var r1 = new Rating(a1a8, a3aa);
-                                            if (a3aa == null || !a3aa.ContainsKey("system"))
+                                            var rating = new Rating(ratingValue, ratingAttributes);
+                                            if (ratingAttributes == null || !ratingAttributes.ContainsKey("system"))
                                             {
-                                                if (mmst.RatingSystem != null)
+                                                if (programmeData.RatingSystem != null)
                                                 {
-                                                    r1.System = mmst.RatingSystem;
+                                                    rating.System = programmeData.RatingSystem;
                                                 }
                                             }
 
-                                            if (a1a6 != null && database < a1a6.Length)
+                                            if (ratingIcons != null && database < ratingIcons.Length)
                                             {
 
                                                 Utils.ParseElementAttributes(
-                                                    Utils.StripNonValidXMLCharacters(a1a6[database].Trim()),
-                                                    Icon.SupportedAttributes(), out var a1a9, out var a3ab);
+                                                    Utils.StripNonValidXMLCharacters(ratingIcons[database].Trim()),
+                                                    Icon.SupportedAttributes(), out var iconSource, out var iconAttributes);
 
-                                                r1.Icons.Add(new Icon(a1a9, a3ab));
+                                                rating.Icons.Add(new Icon(iconSource, iconAttributes));
                                             }
 
-                                            mmst.Programme.Ratings.Add(r1);
+                                            programmeData.Programme.Ratings.Add(rating);
                                         }
 
                                         database++;
@@ -3509,60 +3509,60 @@ namespace Xmltv
 
                                 //productondate, select first occurrance
 
-                                if (mmse.Detail.productiondate != "") mmst.Programme.date = new date(mmse.Detail.productiondate);
-                                else if (mmse.Subdetail.productiondate != "") mmst.Programme.date = new date(mmse.Subdetail.productiondate);
-                                else if (mmse.Index.productiondate != "") mmst.Programme.date = new date(mmse.Index.productiondate);
+                                if (elementProcessor.Detail.productiondate != "") programmeData.Programme.date = new date(elementProcessor.Detail.productiondate);
+                                else if (elementProcessor.Subdetail.productiondate != "") programmeData.Programme.date = new date(elementProcessor.Subdetail.productiondate);
+                                else if (elementProcessor.Index.productiondate != "") programmeData.Programme.date = new date(elementProcessor.Index.productiondate);
 
                                 // (OOB) Create starrating metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.starrating != "" || mmse.Index.starrating != "" || mmse.Subdetail.starrating != "")
+                                if (elementProcessor.Detail.starrating != "" || elementProcessor.Index.starrating != "" || elementProcessor.Subdetail.starrating != "")
                                 {
-                                    var a1y9 =
-                                        (mmse.Index.starrating + "|" + mmse.Detail.starrating + "|" +
-                                         mmse.Subdetail.starrating).Split('|');
-                                    var a1z0 = 0;
-                                    foreach (var a1z1 in a1y9)
+                                    var starRatings =
+                                        (elementProcessor.Index.starrating + "|" + elementProcessor.Detail.starrating + "|" +
+                                         elementProcessor.Subdetail.starrating).Split('|');
+                                    var starRatingIndex = 0;
+                                    foreach (var starRatingEntry in starRatings)
                                     {
-                                        if (a1z1 != "")
+                                        if (starRatingEntry != "")
                                         {
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(a1z1.Trim()).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(starRatingEntry.Trim()).Replace("!??!", "|"),
                                                 RatingGeneric.SupportedAttributes(),
-                                                out var a1z2, out var a3d2);
+                                                out var starRatingValue, out var starRatingAttributes);
 
 
 
-                                            var d3b = new StarRating(a1z2, a3d2);
-                                            if (a3d2 == null || !a3d2.ContainsKey("system"))
+                                            var starRating = new StarRating(starRatingValue, starRatingAttributes);
+                                            if (starRatingAttributes == null || !starRatingAttributes.ContainsKey("system"))
                                             {
-                                                if (mmst.RatingSystem != null)
+                                                if (programmeData.RatingSystem != null)
                                                 {
-                                                    d3b.System = mmst.RatingSystem;
+                                                    starRating.System = programmeData.RatingSystem;
                                                 }
                                             }
 
-                                            mmst.Programme.StarRatings.Add(d3b);
+                                            programmeData.Programme.StarRatings.Add(starRating);
 
                                         }
 
-                                        a1z0++;
+                                        starRatingIndex++;
                                     }
                                 }
 
                                 // (OOB) Create episode-num metadata if present from all detail's in order of encounter
 
-                                if (mmse.Detail.episode != "" || mmse.Index.episode != "" || mmse.Subdetail.episode != "")
+                                if (elementProcessor.Detail.episode != "" || elementProcessor.Index.episode != "" || elementProcessor.Subdetail.episode != "")
                                 {
-                                    foreach (var a1z3 in (mmse.Index.episode + "|" + mmse.Detail.episode + "|" + mmse.Subdetail.episode).Split('|'))
+                                    foreach (var episodeEntry in (elementProcessor.Index.episode + "|" + elementProcessor.Detail.episode + "|" + elementProcessor.Subdetail.episode).Split('|'))
                                     {
-                                        if ("" != a1z3)
+                                        if ("" != episodeEntry)
                                         {
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(a1z3).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(episodeEntry).Replace("!??!", "|"),
                                                 EpisodeNum.SupportedAttributes(),
-                                                out var a1z4, out var a3d3);
+                                                out var episodeValue, out var episodeAttributes);
 
-                                            mmst.Programme.EpisodeNums.Add(new EpisodeNum(a1z4, a3d3));
+                                            programmeData.Programme.EpisodeNums.Add(new EpisodeNum(episodeValue, episodeAttributes));
                                         }
                                     }
                                 }
@@ -3571,230 +3571,230 @@ namespace Xmltv
 
                                 // (OOB) Show icon, if present
 
-                                if (mmse.Detail.showicon != "" || mmse.Index.showicon != "" || mmse.Subdetail.showicon != "")
+                                if (elementProcessor.Detail.showicon != "" || elementProcessor.Index.showicon != "" || elementProcessor.Subdetail.showicon != "")
                                 {
-                                    foreach (var a1ac in (mmse.Index.showicon + "|" + mmse.Detail.showicon + "|" + mmse.Subdetail.showicon).Split('|'))
+                                    foreach (var showIconEntry in (elementProcessor.Index.showicon + "|" + elementProcessor.Detail.showicon + "|" + elementProcessor.Subdetail.showicon).Split('|'))
                                     {
-                                        if ("" != a1ac)
+                                        if ("" != showIconEntry)
                                         {
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(a1ac).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(showIconEntry).Replace("!??!", "|"),
                                                 Icon.SupportedAttributes(),
-                                                out var a1ad, out var a3ae);
+                                                out var showIconSource, out var showIconAttributes);
 
-                                            mmst.Programme.Icons.Add(new Icon(a1ad, a3ae));
+                                            programmeData.Programme.Icons.Add(new Icon(showIconSource, showIconAttributes));
                                         }
                                     }
                                 }
 
                                 // (OOB) Includes extra Urls in detail
 
-                                if (mmse.Detail.Url != "" || mmse.Index.Url != "" || mmse.Subdetail.Url != "")
+                                if (elementProcessor.Detail.Url != "" || elementProcessor.Index.Url != "" || elementProcessor.Subdetail.Url != "")
                                 {
-                                    foreach (var a1af in (mmse.Index.Url + "|" + mmse.Detail.Url + "|" + mmse.Subdetail.Url).Split('|'))
+                                    foreach (var url in (elementProcessor.Index.Url + "|" + elementProcessor.Detail.Url + "|" + elementProcessor.Subdetail.Url).Split('|'))
                                     {
-                                        if ("" != a1af) mmst.Programme.Urls.Add(new Url(Utils.StripNonValidXMLCharacters(a1af.Trim()).Replace("!??!", "|")));
+                                        if ("" != url) programmeData.Programme.Urls.Add(new Url(Utils.StripNonValidXMLCharacters(url.Trim()).Replace("!??!", "|")));
                                     }
                                 }
 
                                 // (OOB) Includes extra country in detail
 
-                                if (mmse.Detail.country != "" || mmse.Index.country != "" || mmse.Subdetail.country != "")
+                                if (elementProcessor.Detail.country != "" || elementProcessor.Index.country != "" || elementProcessor.Subdetail.country != "")
                                 {
-                                    foreach (var a1ag in (mmse.Index.country + "|" + mmse.Detail.country + "|" + mmse.Subdetail.country).Split('|'))
+                                    foreach (var countryEntry in (elementProcessor.Index.country + "|" + elementProcessor.Detail.country + "|" + elementProcessor.Subdetail.country).Split('|'))
                                     {
-                                        var tf = ElementProcessor.ApplyOperation(a1ag, @"\A(\(.+?=.*?\))", "", ElementProcessor.CaptureGroup.Sub, ElementProcessor.CaseMode.NoReverse, false, "|");
-                                        if ("" != a1ag && "" == tf)
+                                        var leadingAttributes = ElementProcessor.ApplyOperation(countryEntry, @"\A(\(.+?=.*?\))", "", ElementProcessor.CaptureGroup.Sub, ElementProcessor.CaseMode.NoReverse, false, "|");
+                                        if ("" != countryEntry && "" == leadingAttributes)
                                         {
                                             Utils.ParseElementAttributes(
-                                                Utils.StripNonValidXMLCharacters(a1ag.Trim()).Replace("!??!", "|"),
+                                                Utils.StripNonValidXMLCharacters(countryEntry.Trim()).Replace("!??!", "|"),
                                                 BaseXmltv_ElementWithLang.SupportedAttributes(),
-                                                out var a1ah, out var a3as);
-                                            mmst.Programme.Countries.Add(new Country(a1ah, a3as));
+                                                out var countryName, out var countryAttributes);
+                                            programmeData.Programme.Countries.Add(new Country(countryName, countryAttributes));
                                         }
                                     }
                                 }
 
                                 // (OOB) Video format element
 
-                                var a3e = new Video(null);
-                                var agq = "";
-                                var a3g = "";
-                                var a3h = "";
-                                var agk = "";
-                                var agl = "";
+                                var video = new Video(null);
+                                var videoAspect = "";
+                                var aspect = "";
+                                var videoQuality = "";
+                                var quality = "";
+                                var subtitles = "";
 
-                                if (mmse.Detail.videoaspect != "")
+                                if (elementProcessor.Detail.videoaspect != "")
                                 {
-                                    agq = mmse.Detail.videoaspect;
+                                    videoAspect = elementProcessor.Detail.videoaspect;
                                 }
                                 else
-                                if (mmse.Subdetail.videoaspect != "")
+                                if (elementProcessor.Subdetail.videoaspect != "")
                                 {
-                                    agq = mmse.Subdetail.videoaspect;
+                                    videoAspect = elementProcessor.Subdetail.videoaspect;
                                 }
                                 else
-                                if (mmse.Index.videoaspect != "")
+                                if (elementProcessor.Index.videoaspect != "")
                                 {
-                                    agq = mmse.Index.videoaspect;
+                                    videoAspect = elementProcessor.Index.videoaspect;
                                 }
 
-                                var b1ai = agq.Split('|');
-                                foreach (var i in b1ai)
+                                var aspectValues = videoAspect.Split('|');
+                                foreach (var aspectValue in aspectValues)
                                 {
-                                    if (!string.IsNullOrWhiteSpace(i))
+                                    if (!string.IsNullOrWhiteSpace(aspectValue))
                                     {
-                                        a3g = Utils.StripNonValidXMLCharacters(i.Replace("!??!", "|"));
+                                        aspect = Utils.StripNonValidXMLCharacters(aspectValue.Replace("!??!", "|"));
                                         break;
                                     }
                                 }
-                                a3e.Aspect = new Aspect(a3g);  // first non-empty value only
+                                video.Aspect = new Aspect(aspect);  // first non-empty value only
 
-                                if (mmse.Detail.videoquality != "")
+                                if (elementProcessor.Detail.videoquality != "")
                                 {
-                                    a3h = mmse.Detail.videoquality;
+                                    videoQuality = elementProcessor.Detail.videoquality;
                                 }
                                 else
-                                if (mmse.Subdetail.videoquality != "")
+                                if (elementProcessor.Subdetail.videoquality != "")
                                 {
-                                    a3h = mmse.Subdetail.videoquality;
+                                    videoQuality = elementProcessor.Subdetail.videoquality;
                                 }
                                 else
-                                if (mmse.Index.videoquality != "")
+                                if (elementProcessor.Index.videoquality != "")
                                 {
-                                    a3h = mmse.Index.videoquality;
+                                    videoQuality = elementProcessor.Index.videoquality;
                                 }
 
-                                var c2q = a3h.Split('|');
-                                foreach (var b2q in c2q)
+                                var qualityValues = videoQuality.Split('|');
+                                foreach (var qualityValue in qualityValues)
                                 {
-                                    if (!string.IsNullOrWhiteSpace(b2q))
+                                    if (!string.IsNullOrWhiteSpace(qualityValue))
                                     {
-                                        agk = Utils.StripNonValidXMLCharacters(b2q.Replace("!??!", "|"));
+                                        quality = Utils.StripNonValidXMLCharacters(qualityValue.Replace("!??!", "|"));
                                         break;
                                     }
                                 }
-                                a3e.Quality = new Quality(agk);
+                                video.Quality = new Quality(quality);
 
-                                mmst.Programme.Video = a3e;
+                                programmeData.Programme.Video = video;
 
 
                                 // (OOB) subtitles
 
-                                agl = "";
+                                subtitles = "";
 
-                                if (mmse.Detail.subtitles != "")
+                                if (elementProcessor.Detail.subtitles != "")
                                 {
-                                    agl = mmse.Detail.subtitles;
+                                    subtitles = elementProcessor.Detail.subtitles;
                                 }
-                                else if (mmse.Subdetail.subtitles != "")
+                                else if (elementProcessor.Subdetail.subtitles != "")
                                 {
-                                    agl = mmse.Subdetail.subtitles;
+                                    subtitles = elementProcessor.Subdetail.subtitles;
 
                                 }
-                                else if (mmse.Index.subtitles != "")
+                                else if (elementProcessor.Index.subtitles != "")
                                 {
-                                    agl = mmse.Index.subtitles;
+                                    subtitles = elementProcessor.Index.subtitles;
                                 }
 
-                                if (agl != "")
+                                if (subtitles != "")
                                 {
-                                    Utils.ParseElementAttributes(agl, Subtitles.SupportedAttributes(), out var sv1, out var sv3);
-                                    if (sv1 == "true")
+                                    Utils.ParseElementAttributes(subtitles, Subtitles.SupportedAttributes(), out var subtitlesFlag, out var subtitlesAttributes);
+                                    if (subtitlesFlag == "true")
                                     {
-                                        var ml3 = new Subtitles(sv3);
-                                        if ((sv3 == null || !sv3.ContainsKey("type")))
+                                        var subtitlesElement = new Subtitles(subtitlesAttributes);
+                                        if ((subtitlesAttributes == null || !subtitlesAttributes.ContainsKey("type")))
                                         {
-                                            ml3.Type = mmst.SubtitlesType;
+                                            subtitlesElement.Type = programmeData.SubtitlesType;
                                         }
 
-                                        mmst.Programme.Subtitles.Add(ml3);
+                                        programmeData.Programme.Subtitles.Add(subtitlesElement);
                                     }
                                 }
 
                                 // (OOB) premiere
 
-                                var agm = "";
+                                var premiere = "";
 
-                                if (mmse.Detail.premiere != "")
+                                if (elementProcessor.Detail.premiere != "")
                                 {
-                                    agm = mmse.Detail.premiere;
+                                    premiere = elementProcessor.Detail.premiere;
                                 }
                                 else
-                                if (mmse.Subdetail.premiere != "")
+                                if (elementProcessor.Subdetail.premiere != "")
                                 {
-                                    agm = mmse.Subdetail.premiere;
+                                    premiere = elementProcessor.Subdetail.premiere;
                                 }
                                 else
-                                if (mmse.Index.premiere != "")
+                                if (elementProcessor.Index.premiere != "")
                                 {
-                                    agm = mmse.Index.premiere;
+                                    premiere = elementProcessor.Index.premiere;
                                 }
 
-                                if (agm != "")
+                                if (premiere != "")
                                 {
 
-                                    Utils.ParseElementAttributes(agm, BaseXmltv_ElementWithLang.SupportedAttributes(), out var mv1, out var mv3);
-                                    if (mv1 == "true")
+                                    Utils.ParseElementAttributes(premiere, BaseXmltv_ElementWithLang.SupportedAttributes(), out var premiereFlag, out var premiereAttributes);
+                                    if (premiereFlag == "true")
                                     {
-                                        mmst.Programme.Premiere = new Premiere(null, mv3);
+                                        programmeData.Programme.Premiere = new Premiere(null, premiereAttributes);
                                     }
                                     else
                                     {
-                                        mmst.Programme.Premiere = null;
+                                        programmeData.Programme.Premiere = null;
                                     }
                                 }
 
                                 // (OOB) previously shown
 
-                                var agn = "";
-                                if (mmse.Detail.previousshown != "")
+                                var previouslyShown = "";
+                                if (elementProcessor.Detail.previousshown != "")
                                 {
-                                    agn = mmse.Detail.previousshown;
+                                    previouslyShown = elementProcessor.Detail.previousshown;
                                 }
                                 else
-                                if (mmse.Subdetail.previousshown != "")
+                                if (elementProcessor.Subdetail.previousshown != "")
                                 {
-                                    agn = mmse.Subdetail.previousshown;
+                                    previouslyShown = elementProcessor.Subdetail.previousshown;
                                 }
                                 else
-                                if (mmse.Index.previousshown != "")
+                                if (elementProcessor.Index.previousshown != "")
                                 {
-                                    agn = mmse.Index.previousshown;
+                                    previouslyShown = elementProcessor.Index.previousshown;
                                 }
 
-                                if (agn != "")
+                                if (previouslyShown != "")
                                 {
 
-                                    Utils.ParseElementAttributes(agn, PreviouslyShown.SupportedAttributes(), out var nv1, out var nv3);
-                                    if (nv1 == "true")
+                                    Utils.ParseElementAttributes(previouslyShown, PreviouslyShown.SupportedAttributes(), out var previouslyShownFlag, out var previouslyShownAttributes);
+                                    if (previouslyShownFlag == "true")
                                     {
-                                        mmst.Programme.PreviouslyShown = new PreviouslyShown(nv3);
+                                        programmeData.Programme.PreviouslyShown = new PreviouslyShown(previouslyShownAttributes);
                                     }
                                     else
                                     {
-                                        mmst.Programme.PreviouslyShown = null;
+                                        programmeData.Programme.PreviouslyShown = null;
                                     }
                                 }
 
                             }
 
                             // title placeholder when it is empty
-                            if (mmst.Programme.Titles.Count == 0)
-                                mmst.Programme.Titles.Add(new Title("??", new Dictionary<string, string>()));
+                            if (programmeData.Programme.Titles.Count == 0)
+                                programmeData.Programme.Titles.Add(new Title("??", new Dictionary<string, string>()));
 
                             // Schrijf data weg in de buffers !!
-                            if (mmsg.StartFromDetail == true)
+                            if (dateTimeParser.StartFromDetail == true)
                             {
-                                if (mu > 0 && mmsu.Programme.Start != null)
-                                    xmlmmsc.InsertProgramme(mmsu);
+                                if (showIndex > 0 && previousProgrammeData.Programme.Start != null)
+                                    xmltvWriter.InsertProgramme(previousProgrammeData);
 
-                                if (!mmsg.StartOnly && mu == yey.Length - 1)
-                                    xmlmmsc.InsertProgramme(mmst);
+                                if (!dateTimeParser.StartOnly && showIndex == shows.Length - 1)
+                                    xmltvWriter.InsertProgramme(programmeData);
                             }
                             else
                             {
-                                xmlmmsc.InsertProgramme(mmst);
+                                xmltvWriter.InsertProgramme(programmeData);
                             }
 
 
@@ -3805,9 +3805,9 @@ namespace Xmltv
                             }
 
                             // show inserted, but not from the source file
-                            if (mmst.Type != "n" && !_timeFound)
+                            if (programmeData.Type != "n" && !_timeFound)
                             {
-                                LogProgrammeChange(mmst, "epg correction : ");
+                                LogProgrammeChange(programmeData, "epg correction : ");
                             }
 
                             // forced show update
@@ -3815,19 +3815,19 @@ namespace Xmltv
                             {
                                 if (DateTime.MinValue != ChannelSettings.TimeOneShowOnly)
                                 {
-                                    LogProgrammeChange(mmst, "forced update, one-show-only mode : ");
+                                    LogProgrammeChange(programmeData, "forced update, one-show-only mode : ");
                                 }
                                 else
                                 {
 
-                                    LogProgrammeChange(mmst, "forced update : ");
+                                    LogProgrammeChange(programmeData, "forced update : ");
                                 }
                             }
                         }
                         else
                         {
                             Log.LogRaw(Log.Lvl.VERBOSE, ".", Log.OutputType.SCREEN);
-                            mmsi.UnChanged++;
+                            channelStats.UnChanged++;
                         }
 
                     }
@@ -3841,29 +3841,29 @@ namespace Xmltv
             }
 
             // Transfers text logo data 
-            if (!string.IsNullOrEmpty(mmsi.Logo))
+            if (!string.IsNullOrEmpty(channelStats.Logo))
             {
-                Utils.ParseElementAttributes(mmsi.Logo, Icon.SupportedAttributes(), out var osh1, out var osh2);
-                xmlmmsc.AddChannelIcon(mmsi.Name, new Icon(osh1, osh2)); // v4.1.3
+                Utils.ParseElementAttributes(channelStats.Logo, Icon.SupportedAttributes(), out var logoSource, out var logoAttributes);
+                xmltvWriter.AddChannelIcon(channelStats.Name, new Icon(logoSource, logoAttributes)); // v4.1.3
             }
             
             // Show update summary
 
-            XmlNodeList xee;
-            if (mmsi.Name.Contains("\""))
+            XmlNodeList channelProgrammes;
+            if (channelStats.Name.Contains("\""))
             {
                 //chanvalue with " delimited string, use single quotes
-                xee = xmlmmsc.XTarget.SelectNodes("/tv/programme[@channel = '" + mmsi.Name + "']");
+                channelProgrammes = xmltvWriter.XTarget.SelectNodes("/tv/programme[@channel = '" + channelStats.Name + "']");
             }
             else
             {
-                xee = xmlmmsc.XTarget.SelectNodes("/tv/programme[@channel = \"" + mmsi.Name + "\"]");
+                channelProgrammes = xmltvWriter.XTarget.SelectNodes("/tv/programme[@channel = \"" + channelStats.Name + "\"]");
             }
 
-            mmsi.Shows = xee.Count;
+            channelStats.Shows = channelProgrammes.Count;
             if ((Config.Mode.Contains('m')) && (!Log.Enable)) // ongeldige configuratiesituatie, vang af
             {
-                if (Timings.TimeSpanPerUpdate.TotalSeconds > 0 && (mmsi.Added2Begin + mmsi.Added2End + mmsi.Gabs + mmsi.Changed) > 0)
+                if (Timings.TimeSpanPerUpdate.TotalSeconds > 0 && (channelStats.Added2Begin + channelStats.Added2End + channelStats.Gabs + channelStats.Changed) > 0)
                 {
                     Log.LogLine(Log.Lvl.VERBOSE, Timings.TimeSpanPerUpdate.TotalSeconds.ToString().Substring(0, 4) + " sec/update", true, Log.OutputType.BOTH);
                     Timings.HandleCommand("Reset");
@@ -3879,61 +3879,61 @@ namespace Xmltv
             }
 
             //Output summary for whole channel update
-            LogChannelSummary(mmsi, "   Summary for update of       ", Timings.TimeSpanPerUpdate);
+            LogChannelSummary(channelStats, "   Summary for update of       ", Timings.TimeSpanPerUpdate);
 
             // Channel not updated but present in the channel list
-            if ((mmsi.Shows == 0) || yey == null)
+            if ((channelStats.Shows == 0) || shows == null)
             {
-                Totals.SiteIniSummaries[cmsgb.Channel.Site].ChannelsInactive++;
+                Totals.SiteIniSummaries[siteGrabber.Channel.Site].ChannelsInactive++;
             }
 
-            return mmsi.Gabs + mmsi.Changed + mmsi.Added2Begin + mmsi.Added2End > 0;
+            return channelStats.Gabs + channelStats.Changed + channelStats.Added2Begin + channelStats.Added2End > 0;
         }
 
         /// <summary>
         /// Show log to console and LogViewer file.
         /// </summary>
-        /// <param name="mmsk"></param>
-        /// <param name="titel"></param>
-        public static void LogProgrammeChange(ProgrammeData mmsk, string titel)
+        /// <param name="programmeData"></param>
+        /// <param name="title"></param>
+        public static void LogProgrammeChange(ProgrammeData programmeData, string title)
         {
             var outtype = Log.OutputType.BOTH;
             if (Config.Logging == false) outtype = Log.OutputType.FILE;
 
             if (Log.Enable)
             {
-                if (titel != null)
+                if (title != null)
                 {
-                    Log.LogLine(Log.Lvl.VERBOSE, "   " + titel, outtype);
+                    Log.LogLine(Log.Lvl.VERBOSE, "   " + title, outtype);
                 }
 
-                if (mmsk.Type == "g")
+                if (programmeData.Type == "g")
                 {
                     Log.LogLine(Log.Lvl.VERBOSE, " MISSING show added,", outtype);
                 }
 
-                if (mmsk.Type == "r")
+                if (programmeData.Type == "r")
                 {
                     Log.LogLine(Log.Lvl.VERBOSE, " show REPLACED (forced update / overlap or timeorder error in EPG", outtype);
                 }
 
-                if (mmsk.Type == "c")
+                if (programmeData.Type == "c")
                 {
                     Log.LogLine(Log.Lvl.VERBOSE, " CHANGED show corrected,", outtype);
                 }
 
-                if (mmsk.Type == "n")
+                if (programmeData.Type == "n")
                 {
                     Log.LogLine(Log.Lvl.VERBOSE, " NEW show added,", outtype);
                 }
 
-                Log.LogLine(Log.Lvl.VERBOSE, "      show with ---- start = " + Utils.ConvertToTime(mmsk.Programme.Start.ToString((TimeZones.Zone)null, null)) + " stop = " + Utils.ConvertToTime(mmsk.Programme.Stop.ToString((TimeZones.Zone)null, null)) + " title = " + mmsk.Programme.Titles.First(), outtype);
+                Log.LogLine(Log.Lvl.VERBOSE, "      show with ---- start = " + Utils.ConvertToTime(programmeData.Programme.Start.ToString((TimeZones.Zone)null, null)) + " stop = " + Utils.ConvertToTime(programmeData.Programme.Stop.ToString((TimeZones.Zone)null, null)) + " title = " + programmeData.Programme.Titles.First(), outtype);
 
-                for (int xhj = 0; xhj < mmsk.Replaces.Count; xhj++)
+                for (int i = 0; i < programmeData.Replaces.Count; i++)
                 {
-                    if (mmsk.Replaces[xhj] != "")
+                    if (programmeData.Replaces[i] != "")
                     {
-                        Log.LogLine(Log.Lvl.VERBOSE, "      " + mmsk.Replaces[xhj], outtype);
+                        Log.LogLine(Log.Lvl.VERBOSE, "      " + programmeData.Replaces[i], outtype);
                     }
                 }
             }
@@ -3942,31 +3942,31 @@ namespace Xmltv
         /// <summary>
         /// Logging helper
         /// </summary>
-        /// <param name="mmsl"></param>
-        /// <param name="s"></param>
+        /// <param name="stats"></param>
+        /// <param name="caption"></param>
         /// <param name="time"></param>
-        public static void LogChannelSummary(ChannelStats mmsl, string s, TimeSpan time)
+        public static void LogChannelSummary(ChannelStats stats, string caption, TimeSpan time)
         {
             if (Log.Enable)
             {
-                Log.LogLine(Log.Lvl.VERBOSE, s + mmsl.Name, true, Log.OutputType.BOTH);
-                if (mmsl.Gabs + mmsl.Changed + mmsl.Added2Begin + mmsl.Added2End == 0)
+                Log.LogLine(Log.Lvl.VERBOSE, caption + stats.Name, true, Log.OutputType.BOTH);
+                if (stats.Gabs + stats.Changed + stats.Added2Begin + stats.Added2End == 0)
                 {
                     Log.LogLine(Log.Lvl.VERBOSE, "     no changes, no update necessary !", true, Log.OutputType.BOTH);
                 }
                 else
                 {
-                    Log.LogLine(Log.Lvl.VERBOSE, "     missing shows added       " + mmsl.Gabs, true, Log.OutputType.BOTH);
-                    Log.LogLine(Log.Lvl.VERBOSE, "     changed shows updated     " + mmsl.Changed, true, Log.OutputType.BOTH);
-                    Log.LogLine(Log.Lvl.VERBOSE, "     new shows added           " + (mmsl.Added2Begin + mmsl.Added2End), true, Log.OutputType.BOTH);
+                    Log.LogLine(Log.Lvl.VERBOSE, "     missing shows added       " + stats.Gabs, true, Log.OutputType.BOTH);
+                    Log.LogLine(Log.Lvl.VERBOSE, "     changed shows updated     " + stats.Changed, true, Log.OutputType.BOTH);
+                    Log.LogLine(Log.Lvl.VERBOSE, "     new shows added           " + (stats.Added2Begin + stats.Added2End), true, Log.OutputType.BOTH);
                 }
-                Log.LogLine(Log.Lvl.VERBOSE, "     unchanged shows inspected " + mmsl.UnChanged, true, Log.OutputType.BOTH);
-                Log.LogLine(Log.Lvl.VERBOSE, "     total after update        " + mmsl.Shows + "\n", true, Log.OutputType.BOTH);
-                if ((mmsl.Added2Begin + mmsl.Added2End + mmsl.Changed + mmsl.Gabs) > 0 && time.TotalSeconds > 0)
+                Log.LogLine(Log.Lvl.VERBOSE, "     unchanged shows inspected " + stats.UnChanged, true, Log.OutputType.BOTH);
+                Log.LogLine(Log.Lvl.VERBOSE, "     total after update        " + stats.Shows + "\n", true, Log.OutputType.BOTH);
+                if ((stats.Added2Begin + stats.Added2End + stats.Changed + stats.Gabs) > 0 && time.TotalSeconds > 0)
                 {
 
-                    string agv = time.TotalSeconds.ToString("F2"); // v5.1.9 Two measurements only.
-                    Log.LogLine(Log.Lvl.VERBOSE, "     elapstime / updated show  " + agv + " seconds", true, Log.OutputType.BOTH);
+                    string elapsedSeconds = time.TotalSeconds.ToString("F2"); // v5.1.9 Two measurements only.
+                    Log.LogLine(Log.Lvl.VERBOSE, "     elapstime / updated show  " + elapsedSeconds + " seconds", true, Log.OutputType.BOTH);
                 }
             }
         }
