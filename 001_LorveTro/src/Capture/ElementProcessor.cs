@@ -492,36 +492,36 @@ namespace Xmltv
         {
         }
 
-        public ElementProcessor(SiteGrabber a, Encoding b, CultureInfo l)
+        public ElementProcessor(SiteGrabber siteGrabber, Encoding encoding, CultureInfo culture)
         {
             this.htmlSourcePath = Path.Combine(Grabber.Config.ConfigFolder, "html.source.htm");
             ElementProcessor.fileEncodings = new Encoding[]
             {
-                b
+                encoding
             };
-            ElementProcessor.cultureInfo = l;
-            this.channel = a;
+            ElementProcessor.cultureInfo = culture;
+            this.channel = siteGrabber;
         }
         
-        public ElementProcessor(SiteGrabber a, bool b)
+        public ElementProcessor(SiteGrabber siteGrabber, bool isSilent)
         {
-            if (a.UrlIndex != null)
+            if (siteGrabber.UrlIndex != null)
             {
-                foreach (string text in a.UrlIndex)
+                foreach (string url in siteGrabber.UrlIndex)
                 {
-                    this.urlIndex = this.urlIndex + "|" + text;
+                    this.urlIndex = this.urlIndex + "|" + url;
                 }
                 this.urlIndex = this.urlIndex.Trim(new char[]
                 {
                     '|'
                 });
             }
-            this.silent = b;
+            this.silent = isSilent;
             this.htmlSourcePath = Path.Combine(Grabber.Config.ConfigFolder, "html.source.htm");
-            ElementProcessor.fileEncodings = a.ScrubStrings.Encoder;
-            ElementProcessor.cultureInfo = a.ScrubStrings.SiteIniCultureInfo;
-            ElementProcessor.utcOffset = a.ScrubStrings.Offset;
-            this.channel = a;
+            ElementProcessor.fileEncodings = siteGrabber.ScrubStrings.Encoder;
+            ElementProcessor.cultureInfo = siteGrabber.ScrubStrings.SiteIniCultureInfo;
+            ElementProcessor.utcOffset = siteGrabber.ScrubStrings.Offset;
+            this.channel = siteGrabber;
             this.PreviousStart = "0:00";
             this.PreviousStop = "0:00";
             this.PreviousDuration = "0:00";
@@ -530,7 +530,7 @@ namespace Xmltv
             this.subdetailElements.ClearValues();
         }
         
-        public void CopyPreviousValues(ElementProcessor a)
+        public void CopyPreviousValues(ElementProcessor previousProcessor)
         {
             foreach (PropertyInfo propertyInfo in this.indexData.GetType().GetProperties())
             {
@@ -539,9 +539,9 @@ namespace Xmltv
                     if (attribute is WGconsole.EnablePrevious)
                     {
 
-                        this.indexData.StoreValue("previous_index_" + propertyInfo.Name, typeof(IShowInfo<string>).GetProperty(propertyInfo.Name).GetValue(a.Index, null).ToString());
-                        this.detailElements.StoreValue("previous_detail_" + propertyInfo.Name, typeof(IShowInfo<string>).GetProperty(propertyInfo.Name).GetValue(a.Detail, null).ToString());
-                        this.subdetailElements.StoreValue("previous_subdetail_" + propertyInfo.Name, typeof(IShowInfo<string>).GetProperty(propertyInfo.Name).GetValue(a.Subdetail, null).ToString());
+                        this.indexData.StoreValue("previous_index_" + propertyInfo.Name, typeof(IShowInfo<string>).GetProperty(propertyInfo.Name).GetValue(previousProcessor.Index, null).ToString());
+                        this.detailElements.StoreValue("previous_detail_" + propertyInfo.Name, typeof(IShowInfo<string>).GetProperty(propertyInfo.Name).GetValue(previousProcessor.Detail, null).ToString());
+                        this.subdetailElements.StoreValue("previous_subdetail_" + propertyInfo.Name, typeof(IShowInfo<string>).GetProperty(propertyInfo.Name).GetValue(previousProcessor.Subdetail, null).ToString());
                         break;
                     }
                 }
@@ -567,258 +567,258 @@ namespace Xmltv
             }
         }
 
-        public string CombineSelections(string a, Dictionary<int, string[]> b)
+        public string CombineSelections(string source, Dictionary<int, string[]> scrubStrings)
         {
-            string text = "";
-            if (b != null)
+            string combined = "";
+            if (scrubStrings != null)
             {
-                foreach (KeyValuePair<int, string[]> keyValuePair in b)
+                foreach (KeyValuePair<int, string[]> keyValuePair in scrubStrings)
                 {
-                    string text2 = this.ComposeString(a, keyValuePair.Value, true);
-                    if (text2 != "")
+                    string value = this.ComposeString(source, keyValuePair.Value, true);
+                    if (value != "")
                     {
-                        if (text == "")
+                        if (combined == "")
                         {
-                            text = text2;
+                            combined = value;
                         }
                         else
                         {
-                            text = text + '|' + text2;
+                            combined = combined + '|' + value;
                         }
                     }
                 }
             }
-            return text;
+            return combined;
         }
 
-        public void ParseSubdetail(string a, SiteIniConfig b)
+        public void ParseSubdetail(string subdetailPage, SiteIniConfig siteIniConfig)
         {
-            this.indexSource = a;
+            this.indexSource = subdetailPage;
             this.currentSource = this.indexSource;
             this.IndexScrub = false;
-            foreach (PropertyInfo propertyInfo in b.Subdetail.GetType().GetProperties())
+            foreach (PropertyInfo propertyInfo in siteIniConfig.Subdetail.GetType().GetProperties())
             {
                 this.ElementName = propertyInfo.Name;
-                object value = this.CombineSelections(a, (Dictionary<int, string[]>)propertyInfo.GetValue(b.Subdetail, null));
+                object value = this.CombineSelections(subdetailPage, (Dictionary<int, string[]>)propertyInfo.GetValue(siteIniConfig.Subdetail, null));
                 typeof(ProgramInfo2).GetProperty(propertyInfo.Name).SetValue(this.subdetailElements, value, null);
             }
             if (this.subdetailElements.titleoriginal != "")
             {
                 this.subdetailElements.titlelanguage = "xx";
-                string text = b.Subdetail.titleoriginal[0][0];
-                if (text.Contains("lang="))
+                string titleOriginalScrub = siteIniConfig.Subdetail.titleoriginal[0][0];
+                if (titleOriginalScrub.Contains("lang="))
                 {
-                    this.subdetailElements.titlelanguage = text.Substring(text.IndexOf("lang=") + 5, 2);
+                    this.subdetailElements.titlelanguage = titleOriginalScrub.Substring(titleOriginalScrub.IndexOf("lang=") + 5, 2);
                 }
             }
             this.subdetailElements.productiondate = ElementProcessor.ExtractProductionDate(this.Subdetail.productiondate, this.debugEnabled && !this.Silent);
-            if (b.Operations.Count > 0)
+            if (siteIniConfig.Operations.Count > 0)
             {
-                Dictionary<int, string> dictionary = this.CombineSelections("showsubdetails", b.Operations);
-                this.RunScript(dictionary, "subdetail", false);
+                Dictionary<int, string> operations = this.CombineSelections("showsubdetails", siteIniConfig.Operations);
+                this.RunScript(operations, "subdetail", false);
             }
-            this.subdetailElements.episode = this.MatchEpisodeNumber(this.subdetailElements.episode, b.EpisodePatterns, b.EpisodePatternNumberFormat, b.EpisodeNumSystem, b.DebugEpisodePattern);
+            this.subdetailElements.episode = this.MatchEpisodeNumber(this.subdetailElements.episode, siteIniConfig.EpisodePatterns, siteIniConfig.EpisodePatternNumberFormat, siteIniConfig.EpisodeNumSystem, siteIniConfig.DebugEpisodePattern);
         }
 
-        public void ParseDetail(string a, SiteIniConfig b)
+        public void ParseDetail(string detailPage, SiteIniConfig siteIniConfig)
         {
-            this.detailSource = a;
+            this.detailSource = detailPage;
             this.currentSource = this.detailSource;
             this.IndexScrub = false;
             this.ElementName = "urlsubdetail";
-            this.urlSubdetail = this.ComposeString(a, b.SubdetailUrl, true);
+            this.urlSubdetail = this.ComposeString(detailPage, siteIniConfig.SubdetailUrl, true);
             this.ElementName = "startfromdetail";
-            this.start = this.ComposeString(a, b.Start, true);
+            this.start = this.ComposeString(detailPage, siteIniConfig.Start, true);
             this.ElementName = "stopfromdetail";
-            this.stop = this.ComposeString(a, b.Stop, true);
+            this.stop = this.ComposeString(detailPage, siteIniConfig.Stop, true);
             this.ElementName = "durationfromdetail";
-            this.duration = this.ComposeString(a, b.Duration, true);
-            foreach (PropertyInfo propertyInfo in b.Detail.GetType().GetProperties())
+            this.duration = this.ComposeString(detailPage, siteIniConfig.Duration, true);
+            foreach (PropertyInfo propertyInfo in siteIniConfig.Detail.GetType().GetProperties())
             {
                 this.ElementName = propertyInfo.Name;
-                object value = this.CombineSelections(a, (Dictionary<int, string[]>)propertyInfo.GetValue(b.Detail, null));
+                object value = this.CombineSelections(detailPage, (Dictionary<int, string[]>)propertyInfo.GetValue(siteIniConfig.Detail, null));
                 typeof(ProgramInfo2).GetProperty(propertyInfo.Name).SetValue(this.detailElements, value, null);
             }
             if (this.detailElements.titleoriginal != "")
             {
                 this.detailElements.titlelanguage = "xx";
-                string text = b.Detail.titleoriginal[0][0];
-                if (text.Contains("lang="))
+                string titleOriginalScrub = siteIniConfig.Detail.titleoriginal[0][0];
+                if (titleOriginalScrub.Contains("lang="))
                 {
-                    this.detailElements.titlelanguage = text.Substring(text.IndexOf("lang=") + 5, 2);
+                    this.detailElements.titlelanguage = titleOriginalScrub.Substring(titleOriginalScrub.IndexOf("lang=") + 5, 2);
                 }
             }
             this.detailElements.productiondate = ElementProcessor.ExtractProductionDate(this.Detail.productiondate, this.debugEnabled && !this.Silent);
-            if (b.Operations.Count > 0)
+            if (siteIniConfig.Operations.Count > 0)
             {
-                Dictionary<int, string> dictionary = this.CombineSelections("showdetails", b.Operations);
-                this.RunScript(dictionary, "detail", false);
+                Dictionary<int, string> operations = this.CombineSelections("showdetails", siteIniConfig.Operations);
+                this.RunScript(operations, "detail", false);
             }
-            this.detailElements.episode = this.MatchEpisodeNumber(this.detailElements.episode, b.EpisodePatterns, b.EpisodePatternNumberFormat, b.EpisodeNumSystem, b.DebugEpisodePattern);
+            this.detailElements.episode = this.MatchEpisodeNumber(this.detailElements.episode, siteIniConfig.EpisodePatterns, siteIniConfig.EpisodePatternNumberFormat, siteIniConfig.EpisodeNumSystem, siteIniConfig.DebugEpisodePattern);
         }
 
-        public static string ExtractProductionDate(string a, bool b)
+        public static string ExtractProductionDate(string productionDate, bool logResult)
         {
             string result = "";
-            string[] array = a.Split(new char[]
+            string[] productionDates = productionDate.Split(new char[]
             {
                 '|'
             });
-            bool flag = false;
+            bool found = false;
             result = "";
-            foreach (string input in array)
+            foreach (string input in productionDates)
             {
-                foreach (string text in ElementProcessor.NonDigitRegex.Split(input))
+                foreach (string digits in ElementProcessor.NonDigitRegex.Split(input))
                 {
-                    int num;
-                    if (4 == text.Length && int.TryParse(text, out num) && num >= 1900 && num <= Grabber.jobStart.Year + 1)
+                    int year;
+                    if (4 == digits.Length && int.TryParse(digits, out year) && year >= 1900 && year <= Grabber.jobStart.Year + 1)
                     {
-                        result = text;
-                        flag = true;
+                        result = digits;
+                        found = true;
                         break;
                     }
                 }
             }
-            if (b)
+            if (logResult)
             {
-                if (flag)
+                if (found)
                 {
                     Log.LogLine(Log.Lvl.info, "Production date found = " + result, true, Log.OutputType.console);
                 }
-                else if (a != "")
+                else if (productionDate != "")
                 {
-                    Log.LogLine(Log.Lvl.info, "No Production date found in:\n" + a, true, Log.OutputType.console);
+                    Log.LogLine(Log.Lvl.info, "No Production date found in:\n" + productionDate, true, Log.OutputType.console);
                 }
             }
             return result;
         }
 
-        public void RunScript(Dictionary<int, string> a, string b, bool l)
+        public void RunScript(Dictionary<int, string> operations, string scope, bool isChannelList)
         {
             this.addDayOffset = false;
-            bool flag = false;
-            bool flag2 = true;
-            int num = 100;
-            int num2 = 0;
-            int num3 = 0;
-            int num4 = 0;
-            bool flag3 = false;
-            string text = "";
-            int num5 = -2;
-            bool flag4 = false;
-            string text2 = "";
-            int num6 = -2;
-            bool flag5 = true;
-            int num7 = -1;
-            bool flag6 = false;
-            int num8 = -2;
-            bool flag7 = true;
-            string text3 = "";
-            bool flag8 = false;
-            bool flag9 = false;
-            bool flag10 = false;
-            for (int num9 = 0; num9 < a.Keys.Count; num9++)
+            bool inLoop = false;
+            bool loopConditionMet = true;
+            int loopMax = 100;
+            int loopIndex = 0;
+            int loopLineCount = 0;
+            int loopEnd = 0;
+            bool debugLoop = false;
+            string loopTag = "";
+            int loopStart = -2;
+            bool loopValid = false;
+            string ifTag = "";
+            int ifStart = -2;
+            bool ifConditionMet = true;
+            int ifEnd = -1;
+            bool debugIf = false;
+            int elseStart = -2;
+            bool elseConditionMet = true;
+            string elseArguments = "";
+            bool debugElse = false;
+            bool ifValid = false;
+            bool isControlLine = false;
+            for (int lineIndex = 0; lineIndex < operations.Keys.Count; lineIndex++)
             {
                 this.debugEnabled = false;
-                flag6 = false;
-                flag10 = false;
+                debugIf = false;
+                isControlLine = false;
                 this.addDayOffset = false;
-                string text4 = a[num9];
-                if (flag7)
+                string operationLine = operations[lineIndex];
+                if (elseConditionMet)
                 {
-                    flag5 = true;
+                    ifConditionMet = true;
                 }
-                int num10 = 0;
-                if (!flag9 && num9 == num6 + 1)
+                int skipCount = 0;
+                if (!ifValid && lineIndex == ifStart + 1)
                 {
-                    for (int i = num9; i < num7; i++)
+                    for (int i = lineIndex; i < ifEnd; i++)
                     {
-                        if (a.Keys.Count <= i)
+                        if (operations.Keys.Count <= i)
                         {
                             break;
                         }
-                        if (a[i].Contains(text2))
+                        if (operations[i].Contains(ifTag))
                         {
-                            num10++;
+                            skipCount++;
                         }
                     }
-                    if (num10 != 0)
+                    if (skipCount != 0)
                     {
-                        num9 += num10 - 1;
+                        lineIndex += skipCount - 1;
                         continue;
                     }
                 }
-                if (!flag4 && num9 == num5 + 1)
+                if (!loopValid && lineIndex == loopStart + 1)
                 {
-                    for (int j = num9; j < num4; j++)
+                    for (int j = lineIndex; j < loopEnd; j++)
                     {
-                        if (a.Keys.Count <= j)
+                        if (operations.Keys.Count <= j)
                         {
                             break;
                         }
-                        if (a[j].Contains(text))
+                        if (operations[j].Contains(loopTag))
                         {
-                            num10++;
+                            skipCount++;
                         }
                     }
-                    if (num10 != 0)
+                    if (skipCount != 0)
                     {
-                        num9 += num10 - 1;
+                        lineIndex += skipCount - 1;
                         continue;
                     }
                 }
-                if (!flag7 && num9 <= num7)
+                if (!elseConditionMet && lineIndex <= ifEnd)
                 {
-                    if (text4.Contains(text2))
+                    if (operationLine.Contains(ifTag))
                     {
                         continue;
                     }
                 }
-                else if (!flag5 && num9 <= num7 && text4.Contains(text2))
+                else if (!ifConditionMet && lineIndex <= ifEnd && operationLine.Contains(ifTag))
                 {
                     continue;
                 }
-                if (!flag2 && num9 <= num4 && text4.Contains(text))
+                if (!loopConditionMet && lineIndex <= loopEnd && operationLine.Contains(loopTag))
                 {
                     continue;
                 }
-                text4 = text4.Replace("\\n", "\n");
-                text4 = text4.Replace("\\t", "\t");
-                text4 = text4.Replace("\\r", "\r");
-                text4 = text4.Replace("\\b", "\b");
-                text4 = text4.Replace("\\'", "!?single!?");
-                text4 = text4.Replace("\\\"", "!?double!?");
-                text4 = text4.Replace("\\{", "!?curll!?");
-                text4 = text4.Replace("\\}", "!?curlr!?");
-                if (!text4.Contains("\\\\|"))
+                operationLine = operationLine.Replace("\\n", "\n");
+                operationLine = operationLine.Replace("\\t", "\t");
+                operationLine = operationLine.Replace("\\r", "\r");
+                operationLine = operationLine.Replace("\\b", "\b");
+                operationLine = operationLine.Replace("\\'", "!?single!?");
+                operationLine = operationLine.Replace("\\\"", "!?double!?");
+                operationLine = operationLine.Replace("\\{", "!?curll!?");
+                operationLine = operationLine.Replace("\\}", "!?curlr!?");
+                if (!operationLine.Contains("\\\\|"))
                 {
-                    text4 = text4.Replace("\\|", "!??!");
+                    operationLine = operationLine.Replace("\\|", "!??!");
                 }
-                if (text4.Contains("format="))
+                if (operationLine.Contains("format="))
                 {
-                    if (text4.Contains("format=time,\"") || text4.Contains("format=date,\"") || text4.Contains("format=utctime,\"") || text4.Contains("format=utcdate,\""))
+                    if (operationLine.Contains("format=time,\"") || operationLine.Contains("format=date,\"") || operationLine.Contains("format=utctime,\"") || operationLine.Contains("format=utcdate,\""))
                     {
-                        int num11 = text4.IndexOf("\"");
-                        int num12 = text4.LastIndexOf("\"");
-                        string text5 = text4.Substring(num11 + 1, num12 - num11);
-                        text4 = text4.Replace(text5, text5.Replace(" ", "!?space!?"));
+                        int firstQuote = operationLine.IndexOf("\"");
+                        int lastQuote = operationLine.LastIndexOf("\"");
+                        string quotedFormat = operationLine.Substring(firstQuote + 1, lastQuote - firstQuote);
+                        operationLine = operationLine.Replace(quotedFormat, quotedFormat.Replace(" ", "!?space!?"));
                     }
                 }
-                if (text4.StartsWith("loop"))
+                if (operationLine.StartsWith("loop"))
                 {
-                    if (num2 == 0)
+                    if (loopIndex == 0)
                     {
-                        flag4 = true;
-                        flag = true;
+                        loopValid = true;
+                        inLoop = true;
                         string[] separator = new string[]
                         {
                             "max="
                         };
-                        num5 = num9;
-                        string[] array = null;
-                        if (text4.Contains('{'))
+                        loopStart = lineIndex;
+                        string[] loopArguments = null;
+                        if (operationLine.Contains('{'))
                         {
-                            array = text4.Split(new char[]
+                            loopArguments = operationLine.Split(new char[]
                             {
                                 '{'
                             })[1].Split(new char[]
@@ -826,81 +826,81 @@ namespace Xmltv
                                 '|'
                             });
                         }
-                        num3 = int.Parse(array[1]);
-                        num4 = num9 + num3;
-                        if (array[0].Contains("loop="))
+                        loopLineCount = int.Parse(loopArguments[1]);
+                        loopEnd = lineIndex + loopLineCount;
+                        if (loopArguments[0].Contains("loop="))
                         {
-                            if (num4 > a.Count - 1)
+                            if (loopEnd > operations.Count - 1)
                             {
-                                flag4 = false;
+                                loopValid = false;
                             }
-                            text = Regex.Match(text4, "(loop=\\d+?)\\s").Groups[1].Value;
-                            if (!flag4)
+                            loopTag = Regex.Match(operationLine, "(loop=\\d+?)\\s").Groups[1].Value;
+                            if (!loopValid)
                             {
                                 break;
                             }
-                            for (int k = num5 + 1; k <= num4; k++)
+                            for (int k = loopStart + 1; k <= loopEnd; k++)
                             {
-                                if (!a[k].Contains(text))
+                                if (!operations[k].Contains(loopTag))
                                 {
-                                    flag4 = false;
-                                    num9 = num4;
+                                    loopValid = false;
+                                    lineIndex = loopEnd;
                                     break;
                                 }
                             }
                         }
-                        if (flag4)
+                        if (loopValid)
                         {
-                            if (text4.Contains("debug"))
+                            if (operationLine.Contains("debug"))
                             {
-                                flag3 = true;
+                                debugLoop = true;
                             }
                             else
                             {
-                                flag3 = false;
+                                debugLoop = false;
                             }
-                            if (array[0].Contains("max="))
+                            if (loopArguments[0].Contains("max="))
                             {
-                                string text6 = array[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1];
+                                string maxValue = loopArguments[0].Split(separator, StringSplitOptions.RemoveEmptyEntries)[1];
                                 separator = new string[]
                                 {
                                     ")",
                                     " "
                                 };
-                                text6 = text6.Split(separator, StringSplitOptions.RemoveEmptyEntries)[0].Trim(new char[]
+                                maxValue = maxValue.Split(separator, StringSplitOptions.RemoveEmptyEntries)[0].Trim(new char[]
                                 {
                                     '\''
                                 });
-                                text6 = this.ResolveToken(text6);
-                                if (!int.TryParse(text6, out num))
+                                maxValue = this.ResolveToken(maxValue);
+                                if (!int.TryParse(maxValue, out loopMax))
                                 {
-                                    num = 0;
+                                    loopMax = 0;
                                     Log.LogLine(Log.Lvl.info, "Error in loop: max value is not an integer! max=0 assumed", true, Log.OutputType.console);
                                 }
                             }
-                            else if (array[0].Contains("each"))
+                            else if (loopArguments[0].Contains("each"))
                             {
-                                num = 10000;
+                                loopMax = 10000;
                             }
                         }
                     }
-                    if (flag3)
+                    if (debugLoop)
                     {
-                        if (num2 == 0)
+                        if (loopIndex == 0)
                         {
                             Log.LogLine(Log.Lvl.info, "Loop start:", true, Log.OutputType.console);
                         }
-                        Log.LogLine(Log.Lvl.info, "Loop with index: " + num2.ToString(), true, Log.OutputType.console);
+                        Log.LogLine(Log.Lvl.info, "Loop with index: " + loopIndex.ToString(), true, Log.OutputType.console);
                     }
                 }
-                if (text4.StartsWith("if"))
+                if (operationLine.StartsWith("if"))
                 {
-                    num6 = num9;
-                    string[] array2 = null;
-                    flag9 = true;
-                    if (text4.Contains('{'))
+                    ifStart = lineIndex;
+                    string[] ifArguments = null;
+                    ifValid = true;
+                    if (operationLine.Contains('{'))
                     {
-                        array2 = text4.Split(new char[]
+                        ifArguments = operationLine.Split(new char[]
                         {
                             '{'
                         })[1].Split(new char[]
@@ -908,223 +908,223 @@ namespace Xmltv
                             '|'
                         });
                     }
-                    int num13 = int.Parse(array2[1]);
-                    num7 = num9 + num13;
-                    if (array2[0].Contains("if="))
+                    int ifLineCount = int.Parse(ifArguments[1]);
+                    ifEnd = lineIndex + ifLineCount;
+                    if (ifArguments[0].Contains("if="))
                     {
-                        if (num7 > a.Count - 1)
+                        if (ifEnd > operations.Count - 1)
                         {
-                            flag9 = false;
+                            ifValid = false;
                         }
-                        text2 = Regex.Match(text4, "(if=\\d+?)\\s").Groups[1].Value;
-                        if (flag9)
+                        ifTag = Regex.Match(operationLine, "(if=\\d+?)\\s").Groups[1].Value;
+                        if (ifValid)
                         {
-                            for (int n = num6 + 1; n <= num7; n++)
+                            for (int n = ifStart + 1; n <= ifEnd; n++)
                             {
-                                if (!a[n].Contains(text2))
+                                if (!operations[n].Contains(ifTag))
                                 {
-                                    flag9 = false;
+                                    ifValid = false;
                                     break;
                                 }
                             }
                         }
                     }
-                    if (!flag9)
+                    if (!ifValid)
                     {
                         continue;
                     }
-                    if (text4.Contains("debug"))
+                    if (operationLine.Contains("debug"))
                     {
-                        flag6 = true;
+                        debugIf = true;
                         this.Silent = false;
                     }
                     else
                     {
-                        flag6 = false;
+                        debugIf = false;
                     }
-                    if (num7 > a.Count - 1)
+                    if (ifEnd > operations.Count - 1)
                     {
-                        num7 = a.Count - 1;
+                        ifEnd = operations.Count - 1;
                     }
-                    if (flag6)
+                    if (debugIf)
                     {
                         Log.LogLine(Log.Lvl.info, "If operation start:", true, Log.OutputType.console);
                     }
-                    for (int m = num9; m < num7; m++)
+                    for (int m = lineIndex; m < ifEnd; m++)
                     {
-                        if (a[m].StartsWith("else"))
+                        if (operations[m].StartsWith("else"))
                         {
-                            if (text2 == null || a[m].Contains(text2))
+                            if (ifTag == null || operations[m].Contains(ifTag))
                             {
-                                num8 = m;
-                                if (a[m].Contains("debug") || flag6)
+                                elseStart = m;
+                                if (operations[m].Contains("debug") || debugIf)
                                 {
-                                    flag8 = true;
+                                    debugElse = true;
                                 }
-                                if (a[m].Contains('{'))
+                                if (operations[m].Contains('{'))
                                 {
-                                    text3 = a[m].Split(new char[]
+                                    elseArguments = operations[m].Split(new char[]
                                     {
                                         '{'
                                     })[1];
                                 }
                                 else
                                 {
-                                    text3 = "(" + a[m].Split(new char[]
+                                    elseArguments = "(" + operations[m].Split(new char[]
                                     {
                                         '('
                                     })[1];
                                 }
-                                text3 = text3.Replace(text2 + " ", "");
+                                elseArguments = elseArguments.Replace(ifTag + " ", "");
                             }
                         }
                     }
                 }
-                if (num9 == num8 & flag5)
+                if (lineIndex == elseStart & ifConditionMet)
                 {
-                    num9 = num7;
+                    lineIndex = ifEnd;
                 }
-                bool flag11 = false;
-                string[] array3 = text4.Split(new char[]
+                bool elementInScope = false;
+                string[] braceParts = operationLine.Split(new char[]
                 {
                     '{'
                 });
-                string[] array4 = array3[0].Split(new char[]
+                string[] nameParts = braceParts[0].Split(new char[]
                 {
                     '.'
                 });
-                string text7 = array4[0].Trim();
-                this.elementNameValue = text7;
-                switch (b)
+                string elementName = nameParts[0].Trim();
+                this.elementNameValue = elementName;
+                switch (scope)
                 {
                 case "splitindex":
-                    if (text7.StartsWith("index"))
+                    if (elementName.StartsWith("index"))
                     {
-                        if (text7.Contains("showsplit") || text7.Contains("temp") || text7.Contains("variable"))
+                        if (elementName.Contains("showsplit") || elementName.Contains("temp") || elementName.Contains("variable"))
                         {
-                            flag11 = true;
+                            elementInScope = true;
                         }
                     }
-                    if (!flag11)
+                    if (!elementInScope)
                     {
                         foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                         {
-                            if (text7.Contains("global_" + propertyInfo.Name))
+                            if (elementName.Contains("global_" + propertyInfo.Name))
                             {
-                                flag11 = true;
+                                elementInScope = true;
                                 break;
                             }
                         }
                     }
                     break;
                 case "index":
-                    if (text7.StartsWith("index") && !text7.Contains("showsplit"))
+                    if (elementName.StartsWith("index") && !elementName.Contains("showsplit"))
                     {
-                        flag11 = true;
+                        elementInScope = true;
                     }
-                    if (!flag11)
+                    if (!elementInScope)
                     {
-                        foreach (PropertyInfo propertyInfo2 in typeof(ExtraStringInfo).GetProperties())
+                        foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                         {
-                            if (text7.Contains("global_" + propertyInfo2.Name))
+                            if (elementName.Contains("global_" + propertyInfo.Name))
                             {
-                                flag11 = true;
+                                elementInScope = true;
                                 break;
                             }
                         }
                     }
                     break;
                 case "postback":
-                    if (text7.StartsWith("index_temp") || text7.Contains("variable") || text7.Contains("url_index"))
+                    if (elementName.StartsWith("index_temp") || elementName.Contains("variable") || elementName.Contains("url_index"))
                     {
-                        flag11 = true;
+                        elementInScope = true;
                     }
-                    if (text7.StartsWith("url_index"))
+                    if (elementName.StartsWith("url_index"))
                     {
-                        text4 = text4.Replace("'urldate'", "'urldate_formatted'");
-                        text4 = text4.Replace("'subpage'", "'subpage_formatted'");
+                        operationLine = operationLine.Replace("'urldate'", "'urldate_formatted'");
+                        operationLine = operationLine.Replace("'subpage'", "'subpage_formatted'");
                     }
-                    if (!flag11)
+                    if (!elementInScope)
                     {
-                        foreach (PropertyInfo propertyInfo3 in typeof(ExtraStringInfo).GetProperties())
+                        foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                         {
-                            if (text7.Contains("global_" + propertyInfo3.Name))
+                            if (elementName.Contains("global_" + propertyInfo.Name))
                             {
-                                flag11 = true;
+                                elementInScope = true;
                                 break;
                             }
                         }
                     }
                     break;
                 case "detail":
-                    if (!text7.Contains("index"))
+                    if (!elementName.Contains("index"))
                     {
-                        flag11 = true;
+                        elementInScope = true;
                     }
                     break;
                 case "subdetail":
-                    if (text7.StartsWith("subdetail"))
+                    if (elementName.StartsWith("subdetail"))
                     {
-                        flag11 = true;
+                        elementInScope = true;
                     }
                     break;
                 case "urlindex":
                 {
-                    bool flag12 = false;
-                    foreach (PropertyInfo propertyInfo4 in typeof(ExtraStringInfo).GetProperties())
+                    bool isGlobalElement = false;
+                    foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                     {
-                        if (text7.Contains("global_" + propertyInfo4.Name))
+                        if (elementName.Contains("global_" + propertyInfo.Name))
                         {
-                            flag12 = true;
+                            isGlobalElement = true;
                             break;
                         }
                     }
-                    if ((text7 == "url_index" || text7.StartsWith("index_temp") || text7.Contains("variable")) | flag12)
+                    if ((elementName == "url_index" || elementName.StartsWith("index_temp") || elementName.Contains("variable")) | isGlobalElement)
                     {
-                        flag11 = true;
+                        elementInScope = true;
                     }
                     break;
                 }
                 case "subpage":
                 {
-                    bool flag13 = false;
-                    foreach (PropertyInfo propertyInfo5 in typeof(ExtraStringInfo).GetProperties())
+                    bool isGlobalElement = false;
+                    foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                     {
-                        if (text7 == "global_" + propertyInfo5.Name)
+                        if (elementName == "global_" + propertyInfo.Name)
                         {
-                            flag13 = true;
+                            isGlobalElement = true;
                             break;
                         }
                     }
-                    if (text7 == "index_variable_element" | flag13)
+                    if (elementName == "index_variable_element" | isGlobalElement)
                     {
-                        flag11 = true;
+                        elementInScope = true;
                     }
                     break;
                 }
                 case "Mdb":
-                    flag11 = true;
+                    elementInScope = true;
                     break;
                 case "sort":
-                    flag11 = true;
+                    elementInScope = true;
                     break;
                 default:
                     break;
                 }
-                if (text7 == "if" || text7 == "else" || text7 == "loop")
+                if (elementName == "if" || elementName == "else" || elementName == "loop")
                 {
-                    flag11 = true;
-                    flag10 = true;
+                    elementInScope = true;
+                    isControlLine = true;
                 }
-                if (flag11)
+                if (elementInScope)
                 {
-                    this.ElementName = text7;
-                    string text8 = "anycase";
-                    bool flag14 = false;
-                    string[] array11 = null;
-                    if (text4.Contains('{'))
+                    this.ElementName = elementName;
+                    string applyMode = "anycase";
+                    bool conditionMet = false;
+                    string[] rawArguments = null;
+                    if (operationLine.Contains('{'))
                     {
-                        array11 = text4.Split(new char[]
+                        rawArguments = operationLine.Split(new char[]
                         {
                             '{'
                         })[1].Split(new char[]
@@ -1132,120 +1132,120 @@ namespace Xmltv
                             '|'
                         });
                     }
-                    if (array11[0].IndexOf("(") != -1)
+                    if (rawArguments[0].IndexOf("(") != -1)
                     {
-                        if (array11[0].Contains("null") && !array11[0].Contains("notnull"))
+                        if (rawArguments[0].Contains("null") && !rawArguments[0].Contains("notnull"))
                         {
-                            text8 = "null";
+                            applyMode = "null";
                         }
-                        if (array11[0].Contains("notnull"))
+                        if (rawArguments[0].Contains("notnull"))
                         {
-                            text8 = "notnull";
+                            applyMode = "notnull";
                         }
-                        if (array11[0].Contains("anycase"))
+                        if (rawArguments[0].Contains("anycase"))
                         {
-                            if (array11[0].Contains("add"))
+                            if (rawArguments[0].Contains("add"))
                             {
-                                text8 = "anycase";
+                                applyMode = "anycase";
                             }
-                            if (array11[0].Contains("remove") || array11[0].Contains("replace"))
+                            if (rawArguments[0].Contains("remove") || rawArguments[0].Contains("replace"))
                             {
-                                text8 = "null";
+                                applyMode = "null";
                             }
                         }
-                        if (array11[0].Contains("debug"))
+                        if (rawArguments[0].Contains("debug"))
                         {
                             this.debugEnabled = true;
-                            if (array11[0].Contains("debug."))
+                            if (rawArguments[0].Contains("debug."))
                             {
                                 string[] separator = new string[]
                                 {
                                     "debug.",
                                     ")"
                                 };
-                                int num15 = Convert.ToInt32(Utils.ConvertToDouble(array11[0].Split(separator, StringSplitOptions.None)[1]));
-                                if (this.IndexScrub && num15 != this.DebugIndex)
+                                int debugIndex = Convert.ToInt32(Utils.ConvertToDouble(rawArguments[0].Split(separator, StringSplitOptions.None)[1]));
+                                if (this.IndexScrub && debugIndex != this.DebugIndex)
                                 {
                                     this.debugEnabled = false;
                                 }
                             }
                         }
                     }
-                    string text9 = text4;
-                    int num16 = text4.IndexOf("{") + 1;
-                    string text10 = text9.Substring(num16, text9.Length - num16);
-                    string[] array12;
-                    if (!text10.Contains('{') || !text10.Contains('}'))
+                    string operationCopy = operationLine;
+                    int argumentsStart = operationLine.IndexOf("{") + 1;
+                    string argumentsText = operationCopy.Substring(argumentsStart, operationCopy.Length - argumentsStart);
+                    string[] commandParts;
+                    if (!argumentsText.Contains('{') || !argumentsText.Contains('}'))
                     {
-                        array12 = text10.Split(new char[]
+                        commandParts = argumentsText.Split(new char[]
                         {
                             '|'
                         });
                     }
                     else
                     {
-                        string text11 = text10.Substring(text10.IndexOf("{"), text10.IndexOf("}") - text10.IndexOf("{") + 1);
-                        text10 = text10.Replace(text11, "scrubs");
-                        array12 = text10.Split(new char[]
+                        string scrubBlock = argumentsText.Substring(argumentsText.IndexOf("{"), argumentsText.IndexOf("}") - argumentsText.IndexOf("{") + 1);
+                        argumentsText = argumentsText.Replace(scrubBlock, "scrubs");
+                        commandParts = argumentsText.Split(new char[]
                         {
                             '|'
                         });
-                        int num19 = 0;
-                        string[] array13 = array12;
-                        int num17 = 0;
-                        while (num17 < array13.Length)
+                        int partIndex = 0;
+                        string[] partsToScan = commandParts;
+                        int scanIndex = 0;
+                        while (scanIndex < partsToScan.Length)
                         {
-                            if (array13[num17].Contains("scrubs"))
+                            if (partsToScan[scanIndex].Contains("scrubs"))
                             {
-                                array12[num19] = array12[num19].Replace("scrubs", text11);
+                                commandParts[partIndex] = commandParts[partIndex].Replace("scrubs", scrubBlock);
                             }
-                            num19++;
-                            num17++;
+                            partIndex++;
+                            scanIndex++;
                         }
                     }
-                    if (this.debugEnabled && !this.Silent && !flag10)
+                    if (this.debugEnabled && !this.Silent && !isControlLine)
                     {
                         Log.LogLine(Log.Lvl.info, "Debugging information SiteIni", true, Log.OutputType.console);
                         Log.LogLine(Log.Lvl.info, "Element:  " + this.ElementName.ToUpper(), true, Log.OutputType.console);
                         Log.LogLine(Log.Lvl.info, "Modify", true, Log.OutputType.console);
-                        Log.LogLine(Log.Lvl.info, "     command & arguments : " + array12[0].Replace("!?vert!?", "|").Replace("!??!", "|").Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?amp!?", "'").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t").Replace("!?space!?", " "), true, Log.OutputType.console);
-                        if (array12.Length > 1)
+                        Log.LogLine(Log.Lvl.info, "     command & arguments : " + commandParts[0].Replace("!?vert!?", "|").Replace("!??!", "|").Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?amp!?", "'").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t").Replace("!?space!?", " "), true, Log.OutputType.console);
+                        if (commandParts.Length > 1)
                         {
-                            Log.LogLine(Log.Lvl.info, "     Expression-1            : " + array12[1].Replace("!?vert!?", "|").Replace("!??!", "|").Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?amp!?", "'").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t").Replace("!?space!?", " "), true, Log.OutputType.console);
+                            Log.LogLine(Log.Lvl.info, "     Expression-1            : " + commandParts[1].Replace("!?vert!?", "|").Replace("!??!", "|").Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?amp!?", "'").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t").Replace("!?space!?", " "), true, Log.OutputType.console);
                         }
-                        if (array12.Length == 3)
+                        if (commandParts.Length == 3)
                         {
-                            Log.LogLine(Log.Lvl.info, "     Expression-2            : " + array12[2].Replace("!?vert!?", "|").Replace("!??!", "|").Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?amp!?", "'").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t").Replace("!?space!?", " "), true, Log.OutputType.console);
+                            Log.LogLine(Log.Lvl.info, "     Expression-2            : " + commandParts[2].Replace("!?vert!?", "|").Replace("!??!", "|").Replace("!?single!?", "'").Replace("!?double!?", "\"").Replace("!?amp!?", "'").Replace("!?curll!?", "{").Replace("!?curlr!?", "}").Replace("!?line!?", "\n").Replace("!?tab!?", "\t").Replace("!?space!?", " "), true, Log.OutputType.console);
                         }
                     }
-                    string text12 = this.ExtractOptions(array11[0]);
-                    if (text12 != "")
+                    string condition = this.ExtractOptions(rawArguments[0]);
+                    if (condition != "")
                     {
-                        array12[0] = array12[0].Replace(text12, "");
+                        commandParts[0] = commandParts[0].Replace(condition, "");
                     }
-                    if (num9 == num6)
+                    if (lineIndex == ifStart)
                     {
-                        if (flag6)
+                        if (debugIf)
                         {
-                            Log.LogLine(Log.Lvl.info, "     'if' condition: " + text12, true, Log.OutputType.console);
+                            Log.LogLine(Log.Lvl.info, "     'if' condition: " + condition, true, Log.OutputType.console);
                         }
-                        flag5 = this.EvaluateCondition(text7, text12, flag6);
+                        ifConditionMet = this.EvaluateCondition(elementName, condition, debugIf);
                     }
-                    else if (num9 == num8)
+                    else if (lineIndex == elseStart)
                     {
-                        if (flag8)
+                        if (debugElse)
                         {
-                            Log.LogLine(Log.Lvl.info, "     'else' condition: " + text12, true, Log.OutputType.console);
+                            Log.LogLine(Log.Lvl.info, "     'else' condition: " + condition, true, Log.OutputType.console);
                         }
-                        flag7 = this.EvaluateCondition(text7, text12, flag8);
+                        elseConditionMet = this.EvaluateCondition(elementName, condition, debugElse);
                     }
-                    else if (num9 == num5)
+                    else if (lineIndex == loopStart)
                     {
-                        if (flag3)
+                        if (debugLoop)
                         {
-                            if (text12 != "")
+                            if (condition != "")
                             {
-                                Log.LogLine(Log.Lvl.info, "     'loop' condition: " + text12, true, Log.OutputType.console);
+                                Log.LogLine(Log.Lvl.info, "     'loop' condition: " + condition, true, Log.OutputType.console);
                             }
                             else
                             {
@@ -1253,111 +1253,111 @@ namespace Xmltv
                             }
                         }
                         this.Silent = false;
-                        if (!text12.StartsWith("each"))
+                        if (!condition.StartsWith("each"))
                         {
-                            flag2 = this.EvaluateCondition(text7, text12, flag3);
+                            loopConditionMet = this.EvaluateCondition(elementName, condition, debugLoop);
                         }
                         else
                         {
-                            flag2 = this.TryApplyElementValue(text12, num2, num, this.debugEnabled | flag3);
+                            loopConditionMet = this.TryApplyElementValue(condition, loopIndex, loopMax, this.debugEnabled | debugLoop);
                         }
                     }
                     else
                     {
-                        flag14 = this.EvaluateCondition(text7, text12, this.debugEnabled);
+                        conditionMet = this.EvaluateCondition(elementName, condition, this.debugEnabled);
                     }
-                    if (flag14 && !flag10)
+                    if (conditionMet && !isControlLine)
                     {
-                        this.ApplyElementUpdates(text7, array12, text8, l);
+                        this.ApplyElementUpdates(elementName, commandParts, applyMode, isChannelList);
                     }
                 }
-                if (flag)
+                if (inLoop)
                 {
-                    if (flag2 && num2 < num)
+                    if (loopConditionMet && loopIndex < loopMax)
                     {
-                        if (num9 == num4)
+                        if (lineIndex == loopEnd)
                         {
-                            num9 = num5 - 1;
-                            num2++;
+                            lineIndex = loopStart - 1;
+                            loopIndex++;
                         }
                     }
                     else
                     {
-                        if (flag3)
+                        if (debugLoop)
                         {
-                            if (flag2 && num2 >= num)
+                            if (loopConditionMet && loopIndex >= loopMax)
                             {
-                                Log.LogLine(Log.Lvl.info, "     index of value max = " + num.ToString() + " reached", true, Log.OutputType.console);
+                                Log.LogLine(Log.Lvl.info, "     index of value max = " + loopMax.ToString() + " reached", true, Log.OutputType.console);
                             }
                             Log.LogLine(Log.Lvl.info, "End_loop", true, Log.OutputType.console);
                         }
-                        flag = false;
-                        num2 = 0;
-                        num9 = num4;
+                        inLoop = false;
+                        loopIndex = 0;
+                        lineIndex = loopEnd;
                     }
                 }
-                if (num9 == num6)
+                if (lineIndex == ifStart)
                 {
-                    if (!flag5)
+                    if (!ifConditionMet)
                     {
-                        if (num8 != -2)
+                        if (elseStart != -2)
                         {
-                            num9 = num8;
+                            lineIndex = elseStart;
                         }
                         else
                         {
-                            num9 = num7;
+                            lineIndex = ifEnd;
                         }
                     }
-                    else if (flag6)
+                    else if (debugIf)
                     {
                         Log.LogLine(Log.Lvl.info, "If operation applied", true, Log.OutputType.console);
                     }
                 }
-                if (num9 == num8 && !flag)
+                if (lineIndex == elseStart && !inLoop)
                 {
-                    if (flag8)
+                    if (debugElse)
                     {
                         Log.LogLine(Log.Lvl.info, "Else operation start:", true, Log.OutputType.console);
                     }
-                    string text13 = this.ExtractOptions(text3);
-                    if (text13 != "")
+                    string elseCondition = this.ExtractOptions(elseArguments);
+                    if (elseCondition != "")
                     {
-                        if (flag8)
+                        if (debugElse)
                         {
-                            Log.LogLine(Log.Lvl.info, "     'else' condition: " + text13, true, Log.OutputType.console);
+                            Log.LogLine(Log.Lvl.info, "     'else' condition: " + elseCondition, true, Log.OutputType.console);
                         }
-                        flag7 = this.EvaluateCondition("", this.ExtractOptions(text3), this.debugEnabled | flag8);
-                        if (flag7 & flag8)
+                        elseConditionMet = this.EvaluateCondition("", this.ExtractOptions(elseArguments), this.debugEnabled | debugElse);
+                        if (elseConditionMet & debugElse)
                         {
                             Log.LogLine(Log.Lvl.info, "Else operation applied", true, Log.OutputType.console);
                         }
                     }
                     else
                     {
-                        flag7 = !flag5;
-                        if (flag8)
+                        elseConditionMet = !ifConditionMet;
+                        if (debugElse)
                         {
-                            Log.LogLine(Log.Lvl.info, "     no 'else' condition specified, value : " + flag7.ToString(), true, Log.OutputType.console);
+                            Log.LogLine(Log.Lvl.info, "     no 'else' condition specified, value : " + elseConditionMet.ToString(), true, Log.OutputType.console);
                         }
                     }
-                    if (!flag7)
+                    if (!elseConditionMet)
                     {
-                        num9 = num7;
+                        lineIndex = ifEnd;
                     }
                 }
-                if (num9 == num7)
+                if (lineIndex == ifEnd)
                 {
-                    num7 = -1;
-                    num8 = -2;
-                    if (flag6 | flag8)
+                    ifEnd = -1;
+                    elseStart = -2;
+                    if (debugIf | debugElse)
                     {
                         Log.LogLine(Log.Lvl.info, "End_if", true, Log.OutputType.console);
                     }
-                    if (flag2 && num2 < num && num9 == num4)
+                    if (loopConditionMet && loopIndex < loopMax && lineIndex == loopEnd)
                     {
-                        num9 -= num3 + 1;
-                        num2++;
+                        lineIndex -= loopLineCount + 1;
+                        loopIndex++;
                     }
                 }
             }
