@@ -6,265 +6,265 @@ namespace Xmltv
 {
     internal partial class ElementProcessor
     {
-        private string EvaluateExpression(string a, string b, string l, string p, bool s)
+        private string EvaluateExpression(string value, string b, string l, string valueType, bool debug)
         {
-            string @as = "";
-            double by = 0.0;
-            double ci = 0.0;
-            bool @do = false;
-            bool @if = false;
-            bool @in = false;
-            bool @is = false;
-            string on = "";
-            DateTime @or = new DateTime().AddDays(1.0);
-            DateTime @add = new DateTime();
-            TimeSpan @and = new TimeSpan(0L);
+            string result = "";
+            double numericResult = 0.0;
+            double operand = 0.0;
+            bool isDateTime = false;
+            bool isTimeSpan = false;
+            bool hasDateComponents = false;
+            bool hasTimeComponents = false;
+            string dateFormat = "";
+            DateTime dateTimeValue = new DateTime().AddDays(1.0);
+            DateTime operandDateTime = new DateTime();
+            TimeSpan timeSpanValue = new TimeSpan(0L);
             TimeSpan bda = TimeSpan.FromHours(0.0);
-            string text = channel.LocalDate.ToString("yyyy/MM/dd");
-            string bdb = "";
+            string localDateText = channel.LocalDate.ToString("yyyy/MM/dd");
+            string formatPattern = "";
             if (l.Contains("time") && !l.Contains("timespan"))
             {
-                bdb = "HH:mm";
+                formatPattern = "HH:mm";
             }
             if (l.Contains("timespan"))
             {
-                bdb = "days";
+                formatPattern = "days";
             }
             if (l.Contains("date") && l != "productiondate")
             {
-                bdb = "yyyy/MM/dd";
+                formatPattern = "yyyy/MM/dd";
             }
             if (l.Contains("time,") && !l.Contains("timespan") && !l.Contains("utctime"))
             {
-                bdb = l.Replace("time,", "").Trim();
+                formatPattern = l.Replace("time,", "").Trim();
                 l = "time";
             }
             if (l.Contains("utctime,"))
             {
-                bdb = l.Replace("utctime,", "").Trim();
+                formatPattern = l.Replace("utctime,", "").Trim();
                 l = "utctime";
             }
             if (l.Contains("date,") && !l.Contains("utcdate"))
             {
-                bdb = l.Replace("date,", "").Trim();
+                formatPattern = l.Replace("date,", "").Trim();
                 l = "date";
             }
             if (l.Contains("utcdate,"))
             {
-                bdb = l.Replace("utcdate,", "").Trim();
+                formatPattern = l.Replace("utcdate,", "").Trim();
                 l = "utcdate";
             }
             if (l.Contains("timespan,"))
             {
-                bdb = l.Replace("timespan,", "").Trim();
+                formatPattern = l.Replace("timespan,", "").Trim();
                 l = "timespan";
             }
-            bdb = bdb.Replace("!?space!?", " ");
-            bdb = bdb.Replace("\"", "");
-            bool bdc = false;
+            formatPattern = formatPattern.Replace("!?space!?", " ");
+            formatPattern = formatPattern.Replace("\"", "");
+            bool isIntegerValue = false;
             if (b != "")
             {
                 if (l.Contains("date"))
                 {
-                    on = DetectDateFormat(b.Split(new string[]
+                    dateFormat = DetectDateFormat(b.Split(new string[]
                     {
                         ">>"
                     }, StringSplitOptions.None)[0]);
-                    bool flag;
-                    ValidateDateFormat(on, out @in, out @is, out flag);
+                    bool validFormat;
+                    ValidateDateFormat(dateFormat, out hasDateComponents, out hasTimeComponents, out validFormat);
                 }
                 if (l.Contains("time") || l.Contains("date"))
                 {
                     if (addDayOffset)
                     {
-                        text = channel.LocalDate.Add(TimeSpan.FromDays(channel.Day)).ToString("yyyy/MM/dd");
+                        localDateText = channel.LocalDate.Add(TimeSpan.FromDays(channel.Day)).ToString("yyyy/MM/dd");
                     }
                 }
                 if (b.Trim().LastIndexOf('#') != b.Trim().Length - 1 && b.Trim().LastIndexOf('@') != b.Trim().Length - 1)
                 {
                     if (b.Contains(">> "))
                     {
-                        string[] array = new string[]
+                        string[] valueSeparator = new string[]
                         {
                             ">> "
                         };
                         if (l.Contains("time") && l != "timespan" && b.Contains(":"))
                         {
-                            b = text + " " + b;
-                            if (!DateTime.TryParse(b.Split(array, StringSplitOptions.None)[0], out @or))
+                            b = localDateText + " " + b;
+                            if (!DateTime.TryParse(b.Split(valueSeparator, StringSplitOptions.None)[0], out dateTimeValue))
                             {
-                                @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Substring(text.Length + 1).Split(array, StringSplitOptions.None)[0]), l, "HH:mm"));
+                                dateTimeValue = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Substring(localDateText.Length + 1).Split(valueSeparator, StringSplitOptions.None)[0]), l, "HH:mm"));
                             }
-                            @do = true;
+                            isDateTime = true;
                         }
                         else if (l.Contains("timespan"))
                         {
-                            string[] array2 = b.Split(array, StringSplitOptions.RemoveEmptyEntries);
-                            @if = true;
+                            string[] expressionParts = b.Split(valueSeparator, StringSplitOptions.RemoveEmptyEntries);
+                            isTimeSpan = true;
                             if (ChannelToUpdate.ScrubStrings.Format_Timespan_New)
                             {
-                                string text2 = array2[0];
+                                string timeSpanText = expressionParts[0];
                                 if (hasPreload)
                                 {
-                                    int num = (int.Parse(array2[0]) + 1) * 1440;
-                                    text2 = num.ToString();
-                                    if (s)
+                                    int totalMinutes = (int.Parse(expressionParts[0]) + 1) * 1440;
+                                    timeSpanText = totalMinutes.ToString();
+                                    if (debug)
                                     {
                                         WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.DEBUG, "Special timespan mode for 'config_timespan_days'", WG.common.logger.Log.OutputType.LOGFILE);
                                         WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.DEBUG, "Its value is considered 'days' and 1 day is added", WG.common.logger.Log.OutputType.LOGFILE);
                                     }
                                 }
-                                @and = ParseTimeSpanText(text2, bdb);
+                                timeSpanValue = ParseTimeSpanText(timeSpanText, formatPattern);
                             }
-                            else if (array2[0].Contains(":"))
+                            else if (expressionParts[0].Contains(":"))
                             {
-                                @and = ParseTimeSpan(array2[0], bdb);
+                                timeSpanValue = ParseTimeSpan(expressionParts[0], formatPattern);
                             }
-                            else if (!array2[0].Contains(".") && !array2[0].Contains(","))
+                            else if (!expressionParts[0].Contains(".") && !expressionParts[0].Contains(","))
                             {
-                                bdc = true;
-                                if (long.Parse(array2[0]) > 10000000L)
+                                isIntegerValue = true;
+                                if (long.Parse(expressionParts[0]) > 10000000L)
                                 {
-                                    @do = true;
-                                    @if = false;
-                                    @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(array, StringSplitOptions.None)[0]), "date", ""));
+                                    isDateTime = true;
+                                    isTimeSpan = false;
+                                    dateTimeValue = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(valueSeparator, StringSplitOptions.None)[0]), "date", ""));
                                 }
                                 else
                                 {
                                     l += "/minutes";
-                                    @and = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(array, StringSplitOptions.None)[0]), l, bdb));
+                                    timeSpanValue = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(valueSeparator, StringSplitOptions.None)[0]), l, formatPattern));
                                 }
                             }
                             else
                             {
-                                @and = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(array, StringSplitOptions.None)[0]), l, bdb));
+                                timeSpanValue = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(valueSeparator, StringSplitOptions.None)[0]), l, formatPattern));
                             }
-                            if (array2.Length == 1)
+                            if (expressionParts.Length == 1)
                             {
                                 b += "00:00:00 +";
                             }
                         }
-                        else if ((l.Contains("date") && l != "productiondate") && @in && b.Contains(":"))
+                        else if ((l.Contains("date") && l != "productiondate") && hasDateComponents && b.Contains(":"))
                         {
-                            if (!DateTime.TryParse(b.Split(array, StringSplitOptions.None)[0], out @or))
+                            if (!DateTime.TryParse(b.Split(valueSeparator, StringSplitOptions.None)[0], out dateTimeValue))
                             {
-                                @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(array, StringSplitOptions.None)[0]), l, "yyyy/MM/dd HH:mm"));
+                                dateTimeValue = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(valueSeparator, StringSplitOptions.None)[0]), l, "yyyy/MM/dd HH:mm"));
                             }
-                            @do = true;
+                            isDateTime = true;
                         }
-                        else if ((l.Contains("date") && l != "productiondate") && @in)
+                        else if ((l.Contains("date") && l != "productiondate") && hasDateComponents)
                         {
-                            string[] array3 = b.Split(array, StringSplitOptions.RemoveEmptyEntries);
-                            if (!DateTime.TryParse(array3[0], out @or))
+                            string[] expressionParts = b.Split(valueSeparator, StringSplitOptions.RemoveEmptyEntries);
+                            if (!DateTime.TryParse(expressionParts[0], out dateTimeValue))
                             {
-                                @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(array, StringSplitOptions.None)[0]), l, "yyyy/MM/dd HH:mm"));
+                                dateTimeValue = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(valueSeparator, StringSplitOptions.None)[0]), l, "yyyy/MM/dd HH:mm"));
                             }
-                            @do = true;
-                            if (array3.Length == 1)
+                            isDateTime = true;
+                            if (expressionParts.Length == 1)
                             {
                                 b += "00:00:00 +";
                             }
                         }
                         else if (l == "productiondate")
                         {
-                            @as = ElementProcessor.ExtractProductionDate(b, s && !Silent);
+                            result = ElementProcessor.ExtractProductionDate(b, debug && !Silent);
                         }
                         else if (l == "chartodec")
                         {
-                            @as = "";
-                            string text3 = b.Split(array, StringSplitOptions.None)[0];
-                            char[] array4 = text3.ToCharArray();
-                            byte[] array5 = new byte[text3.Length];
-                            for (int i = 0; i < array4.Length; i++)
+                            result = "";
+                            string charText = b.Split(valueSeparator, StringSplitOptions.None)[0];
+                            char[] chars = charText.ToCharArray();
+                            byte[] charBytes = new byte[charText.Length];
+                            for (int i = 0; i < chars.Length; i++)
                             {
-                                array5[i] = (byte)(array4[i] & 255);
+                                charBytes[i] = (byte)(chars[i] & 255);
                             }
-                            byte[] array6 = array5;
-                            for (int j = 0; j < array6.Length; j++)
+                            byte[] bytes = charBytes;
+                            for (int j = 0; j < bytes.Length; j++)
                             {
-                                byte b2 = array6[j];
-                                @as += $"{b2.ToString("D3")}";
+                                byte byteValue = bytes[j];
+                                result += $"{byteValue.ToString("D3")}";
                             }
                         }
                         else
                         {
-                            by = WG.Common.Utils.ConvertToDouble(b.Split(array, StringSplitOptions.None)[0]);
+                            numericResult = WG.Common.Utils.ConvertToDouble(b.Split(valueSeparator, StringSplitOptions.None)[0]);
                         }
-                        b = b.Split(array, StringSplitOptions.None)[1];
-                        if (bdc && @do)
+                        b = b.Split(valueSeparator, StringSplitOptions.None)[1];
+                        if (isIntegerValue && isDateTime)
                         {
-                            @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(new char[0])[0]), "date", ""));
-                            b = @or.ToString() + " " + b.Split(new char[0])[1];
+                            dateTimeValue = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(new char[0])[0]), "date", ""));
+                            b = dateTimeValue.ToString() + " " + b.Split(new char[0])[1];
                         }
                     }
-                    else if (l.Contains("time") && l != "timespan" && b.Contains(":") && a != "")
+                    else if (l.Contains("time") && l != "timespan" && b.Contains(":") && value != "")
                     {
-                        a = text + " " + a;
-                        if (!DateTime.TryParse(a, out @or))
+                        value = localDateText + " " + value;
+                        if (!DateTime.TryParse(value, out dateTimeValue))
                         {
-                            @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(a.Substring(text.Length + 1)), l, "HH:mm"));
+                            dateTimeValue = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(value.Substring(localDateText.Length + 1)), l, "HH:mm"));
                         }
-                        @do = true;
+                        isDateTime = true;
                     }
-                    else if (l.Contains("date") && b.Contains(":") && a != "")
+                    else if (l.Contains("date") && b.Contains(":") && value != "")
                     {
-                        if (!DateTime.TryParse(a, out @or))
+                        if (!DateTime.TryParse(value, out dateTimeValue))
                         {
-                            @or = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(a), l, "yyyy/MM/dd HH:mm"));
+                            dateTimeValue = DateTime.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(value), l, "yyyy/MM/dd HH:mm"));
                         }
-                        @do = true;
+                        isDateTime = true;
                     }
-                    else if (l.Contains("timespan") && a != "")
+                    else if (l.Contains("timespan") && value != "")
                     {
-                        if (a.Contains(":"))
+                        if (value.Contains(":"))
                         {
-                            @and = ParseTimeSpan(a, bdb);
+                            timeSpanValue = ParseTimeSpan(value, formatPattern);
                         }
-                        else if (!a.Contains(".") && !a.Contains(","))
+                        else if (!value.Contains(".") && !value.Contains(","))
                         {
                             l += "/minutes";
-                            @and = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(a), l, bdb));
+                            timeSpanValue = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(value), l, formatPattern));
                         }
                         else
                         {
-                            @and = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(a), l, bdb));
+                            timeSpanValue = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(value), l, formatPattern));
                         }
                         if (!b.Contains(".") && !b.Contains(","))
                         {
                             l += "/minutes";
                             string format = "";
-                            if (bdb == "hours")
+                            if (formatPattern == "hours")
                             {
                                 format = "h\\:m";
                             }
-                            else if (bdb == "days")
+                            else if (formatPattern == "days")
                             {
                                 format = "d\\:h\\:m";
                             }
-                            TimeSpan timeSpan = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(new char[0])[0]), l, bdb));
+                            TimeSpan timeSpan = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(new char[0])[0]), l, formatPattern));
                             b = timeSpan.ToString(format) + " " + b.Split(new char[0])[1];
                         }
                         else
                         {
                             string format2 = "";
-                            if (bdb == "hours")
+                            if (formatPattern == "hours")
                             {
                                 format2 = "h\\:m";
                             }
-                            else if (bdb == "days")
+                            else if (formatPattern == "days")
                             {
                                 format2 = "d\\:h\\:m";
                             }
-                            TimeSpan timeSpan = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(new char[0])[0]), l, bdb));
+                            TimeSpan timeSpan = TimeSpan.Parse(FormatTimeValue(WG.Common.Utils.ConvertToDouble(b.Split(new char[0])[0]), l, formatPattern));
                             b = timeSpan.ToString(format2) + " " + b.Split(new char[0])[1];
                         }
-                        @if = true;
+                        isTimeSpan = true;
                     }
                     else
                     {
-                        by = WG.Common.Utils.ConvertToDouble(a);
+                        numericResult = WG.Common.Utils.ConvertToDouble(value);
                     }
-                    string[] array7 = new string[]
+                    string[] operators = new string[]
                     {
                         " +",
                         " -",
@@ -277,681 +277,681 @@ namespace Xmltv
                         " shiftr",
                         "shiftl"
                     };
-                    char[] array8 = new char[]
+                    char[] markerChars = new char[]
                     {
                         '@'
                     };
-                    foreach (string text4 in array7)
+                    foreach (string operatorToken in operators)
                     {
-                        if (b.Contains(text4))
+                        if (b.Contains(operatorToken))
                         {
-                            int num2 = 0;
-                            string text5 = b;
-                            while (text5.Contains(text4))
+                            int operatorIndex = 0;
+                            string remainingText = b;
+                            while (remainingText.Contains(operatorToken))
                             {
-                                num2 = text5.LastIndexOf(text4);
-                                b = b.Insert(num2 + text4.Length, "@");
-                                text5 = text5.Substring(0, num2);
+                                operatorIndex = remainingText.LastIndexOf(operatorToken);
+                                b = b.Insert(operatorIndex + operatorToken.Length, "@");
+                                remainingText = remainingText.Substring(0, operatorIndex);
                             }
                         }
                     }
-                    string[] array9 = b.Split(array8, StringSplitOptions.RemoveEmptyEntries);
-                    string text6 = "";
-                    string[] array10 = array9;
-                    for (int i = 0; i < array10.Length; i++)
+                    string[] splitTerms = b.Split(markerChars, StringSplitOptions.RemoveEmptyEntries);
+                    string errorMessage = "";
+                    string[] terms = splitTerms;
+                    for (int i = 0; i < terms.Length; i++)
                     {
-                        string text7 = array10[i];
-                        if (((l.Contains("time") && l != "timespan") && @do))
+                        string term = terms[i];
+                        if (((l.Contains("time") && l != "timespan") && isDateTime))
                         {
-                            int num3 = 0;
-                            int num4 = 0;
+                            int hours = 0;
+                            int minutes = 0;
                             if (ChannelToUpdate.ScrubStrings.Format_Timespan_New)
                             {
-                                bda = ParseTimeSpanText(text7.Substring(0, text7.Length - 1).Trim(), bdb);
+                                bda = ParseTimeSpanText(term.Substring(0, term.Length - 1).Trim(), formatPattern);
                             }
                             else
                             {
-                                string text8;
-                                if (!text7.Contains(":"))
+                                string operandText;
+                                if (!term.Contains(":"))
                                 {
-                                    text8 = FormatTimeValue(WG.Common.Utils.ConvertToDouble(text7), l, "HH:mm");
+                                    operandText = FormatTimeValue(WG.Common.Utils.ConvertToDouble(term), l, "HH:mm");
                                 }
                                 else
                                 {
-                                    text8 = text7.Substring(0, text7.Length - 1);
+                                    operandText = term.Substring(0, term.Length - 1);
                                 }
-                                num3 = int.Parse(text8.Split(new char[]
+                                hours = int.Parse(operandText.Split(new char[]
                                 {
                                     ':'
                                 }, StringSplitOptions.None)[0]);
-                                num4 = int.Parse(text8.Split(new char[]
+                                minutes = int.Parse(operandText.Split(new char[]
                                 {
                                     ':'
                                 }, StringSplitOptions.None)[1]);
-                                bda = new TimeSpan(num3, num4, 0);
+                                bda = new TimeSpan(hours, minutes, 0);
                             }
                         }
-                        else if (l.Contains("date") && @do)
+                        else if (l.Contains("date") && isDateTime)
                         {
-                            int num3 = 0;
-                            int num4 = 0;
-                            int num5 = 0;
+                            int days = 0;
+                            int hours = 0;
+                            int minutes = 0;
                             if (ChannelToUpdate.ScrubStrings.Format_Timespan_New)
                             {
-                                bda = ParseTimeSpanText(text7.Substring(0, text7.Length - 1).Trim(), bdb);
+                                bda = ParseTimeSpanText(term.Substring(0, term.Length - 1).Trim(), formatPattern);
                             }
                             else
                             {
-                                string text9;
-                                if (!text7.Contains(":"))
+                                string operandText;
+                                if (!term.Contains(":"))
                                 {
-                                    text9 = FormatTimeValue(WG.Common.Utils.ConvertToDouble(text7), l, "dd:HH:mm");
+                                    operandText = FormatTimeValue(WG.Common.Utils.ConvertToDouble(term), l, "dd:HH:mm");
                                 }
                                 else
                                 {
-                                    text9 = text7.Substring(0, text7.Length - 1);
+                                    operandText = term.Substring(0, term.Length - 1);
                                 }
-                                num3 = int.Parse(text9.Split(new char[]
+                                days = int.Parse(operandText.Split(new char[]
                                 {
                                     ':'
                                 }, StringSplitOptions.None)[0]);
-                                num4 = int.Parse(text9.Split(new char[]
+                                hours = int.Parse(operandText.Split(new char[]
                                 {
                                     ':'
                                 }, StringSplitOptions.None)[1]);
-                                if (text9.Split(new char[]
+                                if (operandText.Split(new char[]
                                 {
                                     ':'
                                 }, StringSplitOptions.None).Length == 3)
                                 {
-                                    num5 = int.Parse(text9.Split(new char[]
+                                    minutes = int.Parse(operandText.Split(new char[]
                                     {
                                         ':'
                                     }, StringSplitOptions.None)[2]);
                                 }
-                                bda = new TimeSpan(num3, num4, num5, 0);
+                                bda = new TimeSpan(days, hours, minutes, 0);
                             }
                         }
                         else if (l.Contains("timespan"))
                         {
-                            if (@if)
+                            if (isTimeSpan)
                             {
-                                string text10 = "";
+                                string operandText = "";
                                 if (ChannelToUpdate.ScrubStrings.Format_Timespan_New)
                                 {
-                                    text10 = text7.Substring(0, text7.Length - 1).Trim();
-                                    bda = ParseTimeSpanText(text10, bdb);
+                                    operandText = term.Substring(0, term.Length - 1).Trim();
+                                    bda = ParseTimeSpanText(operandText, formatPattern);
                                 }
                                 else
                                 {
-                                    int num6 = 0;
-                                    int num7 = 0;
-                                    int num8 = 0;
-                                    if (!text7.Contains(":"))
+                                    int days = 0;
+                                    int hours = 0;
+                                    int minutes = 0;
+                                    if (!term.Contains(":"))
                                     {
-                                        text10 = FormatTimeValue(WG.Common.Utils.ConvertToDouble(text7), l, "dd:HH:mm");
+                                        operandText = FormatTimeValue(WG.Common.Utils.ConvertToDouble(term), l, "dd:HH:mm");
                                     }
                                     else
                                     {
-                                        text10 = text7.Substring(0, text7.Length - 1);
+                                        operandText = term.Substring(0, term.Length - 1);
                                     }
-                                    if (text10.Split(new char[]
+                                    if (operandText.Split(new char[]
                                     {
                                         ':'
                                     }, StringSplitOptions.None).Length == 3)
                                     {
-                                        if (bdb == "days")
+                                        if (formatPattern == "days")
                                         {
-                                            num6 = int.Parse(text10.Split(new char[]
+                                            days = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[0]);
-                                            num7 = int.Parse(text10.Split(new char[]
+                                            hours = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[1]);
-                                            num8 = int.Parse(text10.Split(new char[]
+                                            minutes = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[2]);
                                         }
                                         else
                                         {
-                                            num7 = int.Parse(text10.Split(new char[]
+                                            hours = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[0]);
-                                            num8 = int.Parse(text10.Split(new char[]
+                                            minutes = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[1]);
                                         }
                                     }
-                                    if (text10.Split(new char[]
+                                    if (operandText.Split(new char[]
                                     {
                                         ':'
                                     }, StringSplitOptions.None).Length == 2)
                                     {
-                                        if (bdb == "days")
+                                        if (formatPattern == "days")
                                         {
-                                            num6 = int.Parse(text10.Split(new char[]
+                                            days = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[0]);
-                                            num7 = int.Parse(text10.Split(new char[]
+                                            hours = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[1]);
                                         }
                                         else
                                         {
-                                            num7 = int.Parse(text10.Split(new char[]
+                                            hours = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[0]);
-                                            num8 = int.Parse(text10.Split(new char[]
+                                            minutes = int.Parse(operandText.Split(new char[]
                                             {
                                                 ':'
                                             }, StringSplitOptions.None)[1]);
                                         }
                                     }
-                                    bda = new TimeSpan(num6, num7, num8, 0);
+                                    bda = new TimeSpan(days, hours, minutes, 0);
                                 }
                             }
-                            else if (@do)
+                            else if (isDateTime)
                             {
-                                @add = DateTime.Parse(text7.Substring(0, text7.LastIndexOf(" ")));
+                                operandDateTime = DateTime.Parse(term.Substring(0, term.LastIndexOf(" ")));
                             }
                         }
                         else
                         {
-                            ci = WG.Common.Utils.ConvertToDouble(text7.Substring(0, text7.Length - 1));
+                            operand = WG.Common.Utils.ConvertToDouble(term.Substring(0, term.Length - 1));
                         }
-                        if (text7.EndsWith("-") && !text7.Contains(">>"))
+                        if (term.EndsWith("-") && !term.Contains(">>"))
                         {
-                            if (@do)
+                            if (isDateTime)
                             {
                                 if (l.Contains("timespan"))
                                 {
-                                    @and = @or.Subtract(@add);
+                                    timeSpanValue = dateTimeValue.Subtract(operandDateTime);
                                 }
                                 else
                                 {
-                                    @or -= bda;
+                                    dateTimeValue -= bda;
                                 }
                             }
-                            else if (@if)
+                            else if (isTimeSpan)
                             {
-                                @and -= bda;
-                                if (@and < new TimeSpan(0L))
+                                timeSpanValue -= bda;
+                                if (timeSpanValue < new TimeSpan(0L))
                                 {
-                                    @and = new TimeSpan(0L);
+                                    timeSpanValue = new TimeSpan(0L);
                                 }
                             }
                             else
                             {
-                                by -= ci;
+                                numericResult -= operand;
                             }
                         }
-                        if (text7.EndsWith("+") && !text7.Contains(">>"))
+                        if (term.EndsWith("+") && !term.Contains(">>"))
                         {
-                            if (@do)
+                            if (isDateTime)
                             {
-                                @or += bda;
+                                dateTimeValue += bda;
                             }
-                            else if (@if)
+                            else if (isTimeSpan)
                             {
-                                @and += bda;
+                                timeSpanValue += bda;
                             }
                             else
                             {
-                                by += ci;
+                                numericResult += operand;
                             }
                         }
-                        if (text7.Contains("*") && !text7.Contains(">>"))
+                        if (term.Contains("*") && !term.Contains(">>"))
                         {
-                            by *= ci;
+                            numericResult *= operand;
                         }
-                        if (text7.Contains("/") && !text7.Contains(">>") && ci != 0.0)
+                        if (term.Contains("/") && !term.Contains(">>") && operand != 0.0)
                         {
-                            by /= ci;
+                            numericResult /= operand;
                         }
-                        if (text7.Contains("and") && !text7.Contains(">>"))
-                        {
-                            try
-                            {
-                                by = int.Parse(by.ToString()) & int.Parse(ci.ToString());
-                            }
-                            catch
-                            {
-                                text6 = "Cannot perform \"and\" operation on " + by + " with " + ci;
-                            }
-                        }
-                        if (text7.Contains("or") && !text7.Contains("xor") && !text7.Contains(">>"))
+                        if (term.Contains("and") && !term.Contains(">>"))
                         {
                             try
                             {
-                                by = int.Parse(by.ToString()) | int.Parse(ci.ToString());
+                                numericResult = int.Parse(numericResult.ToString()) & int.Parse(operand.ToString());
                             }
                             catch
                             {
-                                text6 = "Cannot perform \"or\" operation on " + by + " with " + ci;
+                                errorMessage = "Cannot perform \"and\" operation on " + numericResult + " with " + operand;
                             }
                         }
-                        if (text7.Contains("xor") && !text7.Contains(">>"))
+                        if (term.Contains("or") && !term.Contains("xor") && !term.Contains(">>"))
                         {
                             try
                             {
-                                by = int.Parse(by.ToString()) ^ int.Parse(ci.ToString());
+                                numericResult = int.Parse(numericResult.ToString()) | int.Parse(operand.ToString());
                             }
                             catch
                             {
-                                text6 = "Cannot perform \"xor\" operation on " + by + " with " + ci;
+                                errorMessage = "Cannot perform \"or\" operation on " + numericResult + " with " + operand;
                             }
                         }
-                        if (text7.Contains("not") && !text7.Contains(">>"))
+                        if (term.Contains("xor") && !term.Contains(">>"))
                         {
                             try
                             {
-                                by = (float)(byte)~byte.Parse(by.ToString());
+                                numericResult = int.Parse(numericResult.ToString()) ^ int.Parse(operand.ToString());
                             }
                             catch
                             {
-                                text6 = "Cannot perform \"not\" operation on " + by;
+                                errorMessage = "Cannot perform \"xor\" operation on " + numericResult + " with " + operand;
                             }
                         }
-                        if (text7.Contains("shiftl") && !text7.Contains(">>"))
+                        if (term.Contains("not") && !term.Contains(">>"))
                         {
                             try
                             {
-                                by = int.Parse(by.ToString()) << int.Parse(ci.ToString());
+                                numericResult = (float)(byte)~byte.Parse(numericResult.ToString());
                             }
                             catch
                             {
-                                text6 = "Cannot perform \"shiftl\" operation on " + by + " with " + ci;
+                                errorMessage = "Cannot perform \"not\" operation on " + numericResult;
                             }
                         }
-                        if (text7.Contains("shiftr") && !text7.Contains(">>"))
+                        if (term.Contains("shiftl") && !term.Contains(">>"))
                         {
                             try
                             {
-                                by = int.Parse(by.ToString()) >> int.Parse(ci.ToString());
+                                numericResult = int.Parse(numericResult.ToString()) << int.Parse(operand.ToString());
                             }
                             catch
                             {
-                                text6 = "Cannot perform \"shiftr\" operation on " + by + " with " + ci;
+                                errorMessage = "Cannot perform \"shiftl\" operation on " + numericResult + " with " + operand;
                             }
                         }
-                        if (s && !Silent)
+                        if (term.Contains("shiftr") && !term.Contains(">>"))
                         {
-                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Calculate " + text7, true, WG.common.logger.Log.OutputType.GUI);
-                            if (text6 != "")
+                            try
                             {
-                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     !! " + text6 + " !!", true, WG.common.logger.Log.OutputType.GUI);
+                                numericResult = int.Parse(numericResult.ToString()) >> int.Parse(operand.ToString());
                             }
-                            if (@do)
+                            catch
+                            {
+                                errorMessage = "Cannot perform \"shiftr\" operation on " + numericResult + " with " + operand;
+                            }
+                        }
+                        if (debug && !Silent)
+                        {
+                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Calculate " + term, true, WG.common.logger.Log.OutputType.GUI);
+                            if (errorMessage != "")
+                            {
+                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     !! " + errorMessage + " !!", true, WG.common.logger.Log.OutputType.GUI);
+                            }
+                            if (isDateTime)
                             {
                                 if (!l.Contains("timespan"))
                                 {
-                                    WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatDate(@or, l, bdb), true, WG.common.logger.Log.OutputType.GUI);
+                                    WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatDate(dateTimeValue, l, formatPattern), true, WG.common.logger.Log.OutputType.GUI);
                                 }
                                 else
                                 {
-                                    WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeSpan(@and, bdb), true, WG.common.logger.Log.OutputType.GUI);
+                                    WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeSpan(timeSpanValue, formatPattern), true, WG.common.logger.Log.OutputType.GUI);
                                 }
                             }
-                            else if (@if)
+                            else if (isTimeSpan)
                             {
-                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeSpan(@and, bdb), true, WG.common.logger.Log.OutputType.GUI);
+                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeSpan(timeSpanValue, formatPattern), true, WG.common.logger.Log.OutputType.GUI);
                             }
                             else
                             {
-                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(by, l, bdb), true, WG.common.logger.Log.OutputType.GUI);
+                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(numericResult, l, formatPattern), true, WG.common.logger.Log.OutputType.GUI);
                             }
                         }
                     }
                 }
                 else
                 {
-                    string[] array11 = new string[]
+                    string[] valueSeparator = new string[]
                     {
                         ">> "
                     };
-                    string[] array12 = b.Split(array11, StringSplitOptions.RemoveEmptyEntries);
-                    string[] array13 = new string[1];
-                    if (p == "string")
+                    string[] expressionParts = b.Split(valueSeparator, StringSplitOptions.RemoveEmptyEntries);
+                    string[] searchStrings = new string[1];
+                    if (valueType == "string")
                     {
                         if (b.Trim().LastIndexOf('#') == b.Trim().Length - 1)
                         {
-                            array13[0] = array12[0].Replace("#", "").Trim();
-                            if (array12.Length > 1)
+                            searchStrings[0] = expressionParts[0].Replace("#", "").Trim();
+                            if (expressionParts.Length > 1)
                             {
-                                array13[0] = array12[1].Replace("#", "").Trim();
-                                a = array12[0].Substring(0, array12[0].Length);
+                                searchStrings[0] = expressionParts[1].Replace("#", "").Trim();
+                                value = expressionParts[0].Substring(0, expressionParts[0].Length);
                             }
-                            array13[0] = array13[0].Substring(1, array13[0].Length - 2);
-                            by = (double)(a.Split(array13, StringSplitOptions.None).Length - 1);
-                            if (s && !Silent)
+                            searchStrings[0] = searchStrings[0].Substring(1, searchStrings[0].Length - 2);
+                            numericResult = (double)(value.Split(searchStrings, StringSplitOptions.None).Length - 1);
+                            if (debug && !Silent)
                             {
-                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Calculate \"" + array13[0].Replace("!?double!?", "\"").Replace("!?single!?", "'") + "\" # (count)", true, WG.common.logger.Log.OutputType.GUI);
-                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(by, l, bdb), true, WG.common.logger.Log.OutputType.GUI);
+                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Calculate \"" + searchStrings[0].Replace("!?double!?", "\"").Replace("!?single!?", "'") + "\" # (count)", true, WG.common.logger.Log.OutputType.GUI);
+                                WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(numericResult, l, formatPattern), true, WG.common.logger.Log.OutputType.GUI);
                             }
                         }
                     }
                     else if (b.Trim().LastIndexOf('#') == b.Trim().Length - 1)
                     {
-                        if (array12.Length > 1)
+                        if (expressionParts.Length > 1)
                         {
-                            a = array12[0].Substring(0, array12[0].Length);
+                            value = expressionParts[0].Substring(0, expressionParts[0].Length);
                         }
-                        string[] array14;
-                        switch (p)
+                        string[] segments;
+                        switch (valueType)
                         {
                             case "char":
-                                by = (double)a.Length;
+                                numericResult = (double)value.Length;
                                 break;
                             case "word":
-                                a = a.Replace("|", " ");
-                                by = (double)a.Split(new char[]
+                                value = value.Replace("|", " ");
+                                numericResult = (double)value.Split(new char[]
                                 {
                                     ' '
                                 }, StringSplitOptions.None).Length;
                                 break;
                             case "sentence":
-                                array14 = a.Split(new char[]
+                                segments = value.Split(new char[]
                                 {
                                     '.',
                                     '?',
                                     '!',
                                     '|'
                                 }, StringSplitOptions.RemoveEmptyEntries);
-                                by = (double)array14.Length;
+                                numericResult = (double)segments.Length;
                                 break;
                             case "paragraph":
-                                a = a.Replace("\\a", "##a##").Replace("\n\r", "\a").Replace("\r\n", "\a");
-                                array14 = a.Split(new char[]
+                                value = value.Replace("\\a", "##a##").Replace("\n\r", "\a").Replace("\r\n", "\a");
+                                segments = value.Split(new char[]
                                 {
                                     '\n',
                                     '\r',
                                     '\a'
                                 }, StringSplitOptions.RemoveEmptyEntries);
-                                by = (double)array14.Length;
+                                numericResult = (double)segments.Length;
                                 break;
                             case "element":
-                                array14 = a.Split(new char[]
+                                segments = value.Split(new char[]
                                 {
                                     '|'
                                 }, StringSplitOptions.None);
-                                by = (double)array14.Length;
+                                numericResult = (double)segments.Length;
                                 break;
                         }
-                        if (s && !Silent)
+                        if (debug && !Silent)
                         {
-                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Calculate  # , type=" + p + " ; length", true, WG.common.logger.Log.OutputType.GUI);
-                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(by, l, bdb), true, WG.common.logger.Log.OutputType.GUI);
+                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Calculate  # , type=" + valueType + " ; length", true, WG.common.logger.Log.OutputType.GUI);
+                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(numericResult, l, formatPattern), true, WG.common.logger.Log.OutputType.GUI);
                         }
                     }
                     if (b.Trim().LastIndexOf('@') == b.Trim().Length - 1)
                     {
-                        array13[0] = array12[0].Replace("-@", "").Replace("@", "").Trim();
-                        if (array12.Length > 1)
+                        searchStrings[0] = expressionParts[0].Replace("-@", "").Replace("@", "").Trim();
+                        if (expressionParts.Length > 1)
                         {
-                            array13[0] = array12[1].Replace("-@", "").Replace("@", "").Trim();
-                            a = array12[0].Substring(0, array12[0].Length);
+                            searchStrings[0] = expressionParts[1].Replace("-@", "").Replace("@", "").Trim();
+                            value = expressionParts[0].Substring(0, expressionParts[0].Length);
                         }
-                        if (array13[0] != "" && array13[0].Length > 1)
+                        if (searchStrings[0] != "" && searchStrings[0].Length > 1)
                         {
-                            array13[0] = array13[0].Trim('"');
+                            searchStrings[0] = searchStrings[0].Trim('"');
                         }
-                        string text11 = "@ (index-of)";
+                        string searchMode = "@ (index-of)";
                         if (b.Trim().EndsWith("-@"))
                         {
-                            text11 = "-@ (last-index-of)";
+                            searchMode = "-@ (last-index-of)";
                         }
-                        string[] array15;
+                        string[] segments;
                         int i;
-                        switch (p)
+                        switch (valueType)
                         {
                             case "char":
-                                by = (double)a.IndexOf(array13[0]);
-                                if (text11 == "-@ (last-index-of)")
+                                numericResult = (double)value.IndexOf(searchStrings[0]);
+                                if (searchMode == "-@ (last-index-of)")
                                 {
-                                    by = (double)a.LastIndexOf(array13[0]);
+                                    numericResult = (double)value.LastIndexOf(searchStrings[0]);
                                     break;
                                 }
                                 break;
                             case "word":
                                 {
-                                    a = a.Replace("|", " ");
-                                    array15 = a.Split(new char[]
+                                    value = value.Replace("|", " ");
+                                    segments = value.Split(new char[]
                                     {
                                         ' '
                                     }, StringSplitOptions.None);
-                                    if (text11 == "@ (index-of)")
+                                    if (searchMode == "@ (index-of)")
                                     {
                                         int j = 0;
-                                        while (j < array15.Length && !array15[j].Contains(array13[0]))
+                                        while (j < segments.Length && !segments[j].Contains(searchStrings[0]))
                                         {
                                             j++;
                                         }
-                                        if (j == array15.Length)
+                                        if (j == segments.Length)
                                         {
                                             j = -1;
                                         }
-                                        by = (double)j;
+                                        numericResult = (double)j;
                                         break;
                                     }
-                                    for (i = array15.Length - 1; i > -1; i--)
+                                    for (i = segments.Length - 1; i > -1; i--)
                                     {
-                                        if (array15[i].Contains(array13[0]))
+                                        if (segments[i].Contains(searchStrings[0]))
                                         {
                                             break;
                                         }
                                     }
-                                    by = (double)i;
+                                    numericResult = (double)i;
                                     break;
                                 }
                             case "sentence":
                                 {
-                                    array15 = a.Split(new char[]
+                                    segments = value.Split(new char[]
                                     {
                                         '.',
                                         '?',
                                         '!',
                                         '|'
                                     }, StringSplitOptions.RemoveEmptyEntries);
-                                    if (text11 == "@ (index-of)")
+                                    if (searchMode == "@ (index-of)")
                                     {
                                         int k = 0;
-                                        while (k < array15.Length && !array15[k].Contains(array13[0]))
+                                        while (k < segments.Length && !segments[k].Contains(searchStrings[0]))
                                         {
                                             k++;
                                         }
-                                        if (k == array15.Length)
+                                        if (k == segments.Length)
                                         {
                                             k = -1;
                                         }
-                                        by = (double)k;
+                                        numericResult = (double)k;
                                         break;
                                     }
-                                    for (i = array15.Length - 1; i > -1; i--)
+                                    for (i = segments.Length - 1; i > -1; i--)
                                     {
-                                        if (array15[i].Contains(array13[0]))
+                                        if (segments[i].Contains(searchStrings[0]))
                                         {
                                             break;
                                         }
                                     }
-                                    by = (double)i;
+                                    numericResult = (double)i;
                                     break;
                                 }
                             case "paragraph":
                                 {
-                                    a = a.Replace("\\a", "##a##").Replace("\n\r", "\a").Replace("\r\n", "\a");
-                                    array15 = a.Split(new char[]
+                                    value = value.Replace("\\a", "##a##").Replace("\n\r", "\a").Replace("\r\n", "\a");
+                                    segments = value.Split(new char[]
                                     {
                                         '\n',
                                         '\r',
                                         '\a'
                                     }, StringSplitOptions.RemoveEmptyEntries);
-                                    if (text11 == "@ (index-of)")
+                                    if (searchMode == "@ (index-of)")
                                     {
-                                        array13[0] = array13[0].Replace("\\a", "##a##");
-                                        int l2 = 0;
-                                        while (l2 < array15.Length && !array15[l2].Contains(array13[0]))
+                                        searchStrings[0] = searchStrings[0].Replace("\\a", "##a##");
+                                        int index = 0;
+                                        while (index < segments.Length && !segments[index].Contains(searchStrings[0]))
                                         {
-                                            l2++;
+                                            index++;
                                         }
-                                        if (l2 == array15.Length)
+                                        if (index == segments.Length)
                                         {
-                                            l2 = -1;
+                                            index = -1;
                                         }
-                                        by = (double)l2;
+                                        numericResult = (double)index;
                                         break;
                                     }
-                                    array13[0] = array13[0].Replace("\\a", "##a##");
-                                    for (i = array15.Length - 1; i > -1; i--)
+                                    searchStrings[0] = searchStrings[0].Replace("\\a", "##a##");
+                                    for (i = segments.Length - 1; i > -1; i--)
                                     {
-                                        if (array15[i].Contains(array13[0]))
+                                        if (segments[i].Contains(searchStrings[0]))
                                         {
                                             break;
                                         }
                                     }
-                                    by = (double)i;
+                                    numericResult = (double)i;
                                     break;
                                 }
                             case "element":
                                 {
-                                    array15 = a.Split(new char[]
+                                    segments = value.Split(new char[]
                                     {
                                         '|'
                                     }, StringSplitOptions.RemoveEmptyEntries);
-                                    if (text11 == "@ (index-of)")
+                                    if (searchMode == "@ (index-of)")
                                     {
-                                        int l2 = 0;
-                                        while (l2 < array15.Length && !array15[l2].Contains(array13[0]))
+                                        int index = 0;
+                                        while (index < segments.Length && !segments[index].Contains(searchStrings[0]))
                                         {
-                                            l2++;
+                                            index++;
                                         }
-                                        if (l2 == array15.Length)
+                                        if (index == segments.Length)
                                         {
-                                            l2 = -1;
+                                            index = -1;
                                         }
-                                        by = (double)l2;
+                                        numericResult = (double)index;
                                         break;
                                     }
-                                    for (i = array15.Length - 1; i > -1; i--)
+                                    for (i = segments.Length - 1; i > -1; i--)
                                     {
-                                        if (array15[i].Contains(array13[0]))
+                                        if (segments[i].Contains(searchStrings[0]))
                                         {
                                             break;
                                         }
                                     }
-                                    by = (double)i;
+                                    numericResult = (double)i;
                                     break;
                                 }
                             default:
-                                by = (double)a.IndexOf(array13[0]);
-                                if (text11 == "-@ (last-index-of)")
+                                numericResult = (double)value.IndexOf(searchStrings[0]);
+                                if (searchMode == "-@ (last-index-of)")
                                 {
-                                    by = (double)a.LastIndexOf(array13[0]);
+                                    numericResult = (double)value.LastIndexOf(searchStrings[0]);
                                 }
                                 break;
                         }
-                        if (s && !Silent)
+                        if (debug && !Silent)
                         {
                             WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, string.Concat(new string[]
                             {
                                 "     Calculate \"",
-                                array13[0].Replace("!?double!?", "\"").Replace("!?single!?", "'"),
+                                searchStrings[0].Replace("!?double!?", "\"").Replace("!?single!?", "'"),
                                 "\" ",
-                                text11
+                                searchMode
                             }), true, WG.common.logger.Log.OutputType.GUI);
-                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(by, l, bdb), true, WG.common.logger.Log.OutputType.GUI);
+                            WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Result = " + FormatTimeValue(numericResult, l, formatPattern), true, WG.common.logger.Log.OutputType.GUI);
                         }
                     }
                 }
             }
             else
             {
-                by = WG.Common.Utils.ConvertToDouble(a);
+                numericResult = WG.Common.Utils.ConvertToDouble(value);
             }
             if (l != "productiondate" && l != "chartodec")
             {
-                if (@do)
+                if (isDateTime)
                 {
                     if (!l.Contains("timespan"))
                     {
-                        @as = FormatDate(@or, l, bdb);
+                        result = FormatDate(dateTimeValue, l, formatPattern);
                     }
                     else
                     {
-                        @as = FormatTimeSpan(@and, bdb);
+                        result = FormatTimeSpan(timeSpanValue, formatPattern);
                     }
                 }
-                else if (@if)
+                else if (isTimeSpan)
                 {
-                    @as = FormatTimeSpan(@and, bdb);
+                    result = FormatTimeSpan(timeSpanValue, formatPattern);
                 }
                 else
                 {
-                    @as = FormatTimeValue(by, l, bdb);
+                    result = FormatTimeValue(numericResult, l, formatPattern);
                 }
             }
-            return @as;
+            return result;
         }
 
-        private string FormatEpoch(DateTime a, string b)
+        private string FormatEpoch(DateTime dateTime, string epochType)
         {
             string result = "";
-            switch (b)
+            switch (epochType)
             {
                 case "vba":
-                    result = (a - new DateTime(1899, 12, 30)).Days.ToString();
+                    result = (dateTime - new DateTime(1899, 12, 30)).Days.ToString();
                     break;
                 case "unix":
-                    result = ((a.Ticks - 621355968000000000L) / 10000000L).ToString();
+                    result = ((dateTime.Ticks - 621355968000000000L) / 10000000L).ToString();
                     break;
                 case "java":
-                    result = ((a.Ticks - 621355968000000000L) / 10000L).ToString();
+                    result = ((dateTime.Ticks - 621355968000000000L) / 10000L).ToString();
                     break;
                 case "ticks":
-                    result = a.Ticks.ToString();
+                    result = dateTime.Ticks.ToString();
                     break;
             }
             return result;
         }
 
-        private string FormatDate(DateTime a, string b, string l)
+        private string FormatDate(DateTime dateTime, string conversion, string formatPattern)
         {
-            if (b.Contains("utc"))
+            if (conversion.Contains("utc"))
             {
-                a = a.Add(utcOffset);
+                dateTime = dateTime.Add(utcOffset);
             }
             string result;
-            if (l != "vba" && l != "unix" && l != "java" && l != "ticks")
+            if (formatPattern != "vba" && formatPattern != "unix" && formatPattern != "java" && formatPattern != "ticks")
             {
-                result = a.ToString(l, CultureInfo.CurrentCulture);
+                result = dateTime.ToString(formatPattern, CultureInfo.CurrentCulture);
             }
             else
             {
-                result = FormatEpoch(a, l);
+                result = FormatEpoch(dateTime, formatPattern);
             }
             return result;
         }
 
-        private string FormatTimeSpan(TimeSpan a, string b)
+        private string FormatTimeSpan(TimeSpan timeSpan, string formatPattern)
         {
             string result = "";
-            int num = a.Days;
-            int num2 = a.Hours;
-            int num3 = a.Minutes;
-            if (b == "days")
+            int days = timeSpan.Days;
+            int hours = timeSpan.Hours;
+            int minutes = timeSpan.Minutes;
+            if (formatPattern == "days")
             {
-                result = num + ":" + num2 + ":" + num3;
+                result = days + ":" + hours + ":" + minutes;
             }
-            if (b == "hours")
+            if (formatPattern == "hours")
             {
-                result = num2 + ":" + num3;
+                result = hours + ":" + minutes;
             }
             return result;
         }

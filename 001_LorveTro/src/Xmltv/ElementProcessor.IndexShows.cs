@@ -24,30 +24,30 @@ namespace Xmltv
         /// Available instructions: date, time, and timespan, time and timespan are converted to type DateTime,
         /// date is then converted in one of several formats (VBA, UNIX, Java, Ticks and regular format). Unparsed data returned in unchanged.
         /// </summary>
-        /// <param name="s">cell value to convert</param>
-        /// <param name="c">conversioncommand: date, time, timespan, hh:mm, hours or days</param>
+        /// <param name="value">cell value to convert</param>
+        /// <param name="conversion">conversioncommand: date, time, timespan, hh:mm, hours or days</param>
         /// <returns>converted string</returns>
-        public string FormatTimeValue(double s, string c, string k)
+        public string FormatTimeValue(double value, string conversion, string formatPattern)
         {
-            var r = "";
+            var formatted = "";
             bool utc = false, minutes = false;
             //Remove zone info, this gets appended to the string afterwards.
-            if (c.StartsWith("utc"))
+            if (conversion.StartsWith("utc"))
             {
-                c = c.Remove(0, 3);
+                conversion = conversion.Remove(0, 3);
                 utc = true;
             }
-            if (c.Contains("/minutes"))
+            if (conversion.Contains("/minutes"))
             {
-                c = c.Replace("/minutes", "");
+                conversion = conversion.Replace("/minutes", "");
                 minutes = true;
             }
-            if (k.StartsWith("\"") && k.EndsWith("\""))
+            if (formatPattern.StartsWith("\"") && formatPattern.EndsWith("\""))
             {
-                k = k.Trim('"').Replace("!?space!?", " ");
+                formatPattern = formatPattern.Trim('"').Replace("!?space!?", " ");
             }
 
-            switch (c)
+            switch (conversion)
             {
                 //Process s, output ToString(k)
                 case "time":
@@ -55,19 +55,19 @@ namespace Xmltv
                     {
                         DateTime dt = DateTime.Parse("1900/01/01 00:00");
 
-                        if (s < 100)
+                        if (value < 100)
                         {
                             //Time (value < 100)
-                            if (s >= 24)
+                            if (value >= 24)
                             {
-                                while (s >= 24)
+                                while (value >= 24)
                                 {
-                                    s -= 24;
+                                    value -= 24;
                                 }
                             }
 
-                            long ms = Convert.ToInt64(s * 60 * 60 * 10000000);
-                            TimeSpan ts = new TimeSpan(ms);
+                            long ticks = Convert.ToInt64(value * 60 * 60 * 10000000);
+                            TimeSpan ts = new TimeSpan(ticks);
                             //Remove excess time on the time and add a minute to 'round' to full minutes
                             if (ts.Seconds < 30)
                             {
@@ -83,102 +83,102 @@ namespace Xmltv
                             sn = sn.Date;
                             dt = sn.Add(ts);
                         }
-                        else if (s < 100000 && s > 15000)
+                        else if (value < 100000 && value > 15000)
                         {
                             //Excel Date (value > 15000 && value < 100000
-                            var d = DateTime.Parse("1900/01/01 00:00");
-                            dt = d.AddDays(s - 2);
+                            var excelEpoch = DateTime.Parse("1900/01/01 00:00");
+                            dt = excelEpoch.AddDays(value - 2);
                         }
-                        else if (s < 2000000000 && s > 1000000000)
+                        else if (value < 2000000000 && value > 1000000000)
                         {
                             //Unix Date (1000000000 < Value < 2000000000)
-                            s *= 10000000;
-                            s += 621355968000000000;
-                            dt = DateTime.FromBinary(Convert.ToInt64(s));
+                            value *= 10000000;
+                            value += 621355968000000000;
+                            dt = DateTime.FromBinary(Convert.ToInt64(value));
                         }
-                        else if (s < 2000000000000 && s > 1000000000000)
+                        else if (value < 2000000000000 && value > 1000000000000)
                         {
                             //Java Date (1000000000000 < Value < 2000000000000)
-                            s *= 10000;
-                            s += 621355968000000000;
-                            dt = DateTime.FromBinary(Convert.ToInt64(s));
+                            value *= 10000;
+                            value += 621355968000000000;
+                            dt = DateTime.FromBinary(Convert.ToInt64(value));
                         }
-                        else if (s > 599266080000000000)
+                        else if (value > 599266080000000000)
                         {
                             //Special Ticks date (Value > 599266080000000000, .NET DateTime.Tick count for 2010-01-01)
-                            dt = DateTime.FromBinary(Convert.ToInt64(s));
+                            dt = DateTime.FromBinary(Convert.ToInt64(value));
                         }
 
-                        if ((c == "time") & (utc))
+                        if ((conversion == "time") & (utc))
                         {
                             dt = dt.Add(utcOffset);
                         }
-                        r = dt.ToString(k, CultureInfo.InvariantCulture);
-                        if ((c == "date") & ((k == "vba") || (k == "unix") || (k == "java") || (k == "ticks")))
+                        formatted = dt.ToString(formatPattern, CultureInfo.InvariantCulture);
+                        if ((conversion == "date") & ((formatPattern == "vba") || (formatPattern == "unix") || (formatPattern == "java") || (formatPattern == "ticks")))
                         {
-                            r = FormatEpoch(dt, k);
+                            formatted = FormatEpoch(dt, formatPattern);
                         }
                     }
                     break;
                 case "timespan":
-                    if (k == "days")
+                    if (formatPattern == "days")
                     {
                         double result;
                         if (minutes)
                         {
-                            result = 600000000.0 * s; // 1 minute to ticks
+                            result = 600000000.0 * value; // 1 minute to ticks
                         }
                         else
                         {
-                            result = 864000000000.0 * s; // 1 day to ticks
+                            result = 864000000000.0 * value; // 1 day to ticks
                         }
                         TimeSpan ts = new TimeSpan((long)result);
-                        r = ts.Days + ":" + ts.Hours + ":" + ts.Minutes + ":0";
+                        formatted = ts.Days + ":" + ts.Hours + ":" + ts.Minutes + ":0";
                     }
-                    if (k == "hours")
+                    if (formatPattern == "hours")
                     {
                         double result;
                         if (minutes)
                         {
-                            result = 600000000.0 * s; // 1 minute to ticks
+                            result = 600000000.0 * value; // 1 minute to ticks
                         }
                         else
                         {
-                            result = 36000000000.0 * s; // 1 hour to ticks
+                            result = 36000000000.0 * value; // 1 hour to ticks
                         }
                         TimeSpan ts = new TimeSpan((long)result);
-                        r = ts.Days + ":" + ts.Hours + ":" + ts.Minutes + ":0";
+                        formatted = ts.Days + ":" + ts.Hours + ":" + ts.Minutes + ":0";
                     }
                     break;
                 default:
 
                     {
                         // should be numeric
-                        Int64 l = Int64.Parse(s.ToString("F0"));
-                        if (c.Contains("D")) // decimals/rounded
+                        Int64 rounded = Int64.Parse(value.ToString("F0"));
+                        if (conversion.Contains("D")) // decimals/rounded
                         {
-                            r = l.ToString(c);
+                            formatted = rounded.ToString(conversion);
                         }
                         else // round number
                         {
-                            r = s.ToString(c);
+                            formatted = value.ToString(conversion);
                         }
                     }
                     break;
             }
 
-            if (r.ToString() == "1900/01/01 00:00")
-                Log.LogLine(Log.Lvl.WARNING, "Result of datetime calculation " + r.ToString() + " might be wrong!");
-            return r;
+            if (formatted.ToString() == "1900/01/01 00:00")
+                Log.LogLine(Log.Lvl.WARNING, "Result of datetime calculation " + formatted.ToString() + " might be wrong!");
+            return formatted;
         }
 
         /// <summary>
         /// Overload to convert a cell element value read to a well-formed timespan value
         /// </summary>
-        /// <param name="a"></param>
-        /// <param name="b"></param>
+        /// <param name="timeSpanText"></param>
+        /// <param name="formatPattern"></param>
         /// <returns>well-formed timespan</returns>
-        private TimeSpan ParseTimeSpan(string a, string b)
+        private TimeSpan ParseTimeSpan(string timeSpanText, string formatPattern)
         {
             TimeSpan ts = new TimeSpan(0);
             if (ChannelToUpdate.ScrubStrings.Format_Timespan_New)
@@ -186,22 +186,22 @@ namespace Xmltv
                 return ts;
             }
             int d, h, m = 0;
-            string[] x = a.Split(':');
-            if (b == "days")
+            string[] parts = timeSpanText.Split(':');
+            if (formatPattern == "days")
             {
                 // format: dd:hh:mm
-                d = int.Parse(x[0]);
-                h = int.Parse(x[1]);
-                if (x.Length == 3)
+                d = int.Parse(parts[0]);
+                h = int.Parse(parts[1]);
+                if (parts.Length == 3)
                 {
-                    m = int.Parse(x[2]);
+                    m = int.Parse(parts[2]);
                 }
                 ts = new TimeSpan(d, h, m, 0);
             }
-            else if (b == "hours") // format: hh:mm
+            else if (formatPattern == "hours") // format: hh:mm
             {
-                h = int.Parse(x[0]);
-                m = int.Parse(x[1]);
+                h = int.Parse(parts[0]);
+                m = int.Parse(parts[1]);
                 ts = new TimeSpan(h, m, 0);
             }
             return ts;
@@ -210,18 +210,18 @@ namespace Xmltv
         /// <summary>
         /// Overload to convert a cell element value read to a well-formed timespan value
         /// </summary>
-        /// <param name="a"></param>
-        /// <param name="b"></param>
+        /// <param name="timeSpanText"></param>
+        /// <param name="formatPattern"></param>
         /// <returns>well-formed timespan</returns>
-        private TimeSpan ParseTimeSpanText(string a, string b)
+        private TimeSpan ParseTimeSpanText(string timeSpanText, string formatPattern)
         {
             int d = 0, h = 0, m = 0;
 
             TimeSpan ts = new TimeSpan(0);
             var regex = @"^-?\d+:\d+(:\d+)?$"; // hh:mm or dd:hh:mm
-            if (Regex.IsMatch(a, regex))
+            if (Regex.IsMatch(timeSpanText, regex))
             {
-                var timespanSplit = a.Split(':');
+                var timespanSplit = timeSpanText.Split(':');
                 if (timespanSplit.Length == 2)
                 {
                     h = int.Parse(timespanSplit[0]);
@@ -245,15 +245,15 @@ namespace Xmltv
             }
 
             regex = @"\d+\.|,\d+"; //Dot or Comma inclusive Regex 
-            if (Regex.IsMatch(a, regex))
+            if (Regex.IsMatch(timeSpanText, regex))
             {
-                return TimeSpan.Parse(FormatTimeValue(Utils.ConvertToDouble(a), "timespan", b));
+                return TimeSpan.Parse(FormatTimeValue(Utils.ConvertToDouble(timeSpanText), "timespan", formatPattern));
             }
 
             regex = @"\A\d+$"; //Nummeric - Non-inclusive Regex
-            if (Regex.IsMatch(a, regex))
+            if (Regex.IsMatch(timeSpanText, regex))
             {
-                return TimeSpan.Parse(FormatTimeValue(Utils.ConvertToDouble(a), "timespan/minutes", "days"));
+                return TimeSpan.Parse(FormatTimeValue(Utils.ConvertToDouble(timeSpanText), "timespan/minutes", "days"));
             }
             return ts;
         }
@@ -261,10 +261,10 @@ namespace Xmltv
         /// <summary>
         /// Overload to process index values 
         /// </summary>
-        /// <param name="a">value string (probably html page)</param>
-        /// <param name="b">list of index parsing instructions</param>
+        /// <param name="indexPage">value string (probably html page)</param>
+        /// <param name="siteIni">list of index parsing instructions</param>
         /// <returns>array of individual AND scope related (show) starttimes</returns>
-        public string[] SplitIndexShows(string a, SiteIniConfig b)
+        public string[] SplitIndexShows(string indexPage, SiteIniConfig siteIni)
         {
             ElementName = "index_showsplit";
             string[] bsSorted = null;
@@ -273,15 +273,15 @@ namespace Xmltv
             var lineSplit = new Dictionary<int, string>();
             var sdArray = new Dictionary<int, string[]>();
 
-            if (b.IndexShowSplit != null)
+            if (siteIni.IndexShowSplit != null)
             {
                 //Parse show starts from strings specified in index_showsplit commands
-                foreach (var i in b.IndexShowSplit.Keys)
+                foreach (var i in siteIni.IndexShowSplit.Keys)
                 {
                     //cleaning
                     GC.Collect();
 
-                    lineSplit[i] = ComposeString(a, b.IndexShowSplit[i], true);
+                    lineSplit[i] = ComposeString(indexPage, siteIni.IndexShowSplit[i], true);
                     if (lineSplit[i] != "")
                         sdArray[i] = lineSplit[i].Split(splitter, StringSplitOptions.RemoveEmptyEntries);
                     else
@@ -294,30 +294,30 @@ namespace Xmltv
                 }
                 if (sdArray.Keys.Count > 1)
                 {
-                    bsSorted = MergeIndexSections(sdArray, b);
+                    bsSorted = MergeIndexSections(sdArray, siteIni);
                 }
                 else if (sdArray.Keys.Count == 1)
                 {
                     var onlyKey = new List<int>(sdArray.Keys)[0];
                     bsSorted = sdArray[onlyKey];
-                    if (b.IndexShowSplit[onlyKey][0].Contains("sort"))
+                    if (siteIni.IndexShowSplit[onlyKey][0].Contains("sort"))
                     {
-                        bsSorted = SortStartTimes(bsSorted, b.IndexShowSplit[onlyKey][0], b.IndexStart, debugEnabled);
+                        bsSorted = SortStartTimes(bsSorted, siteIni.IndexShowSplit[onlyKey][0], siteIni.IndexStart, debugEnabled);
                     }
                 }
             }
             // now resort after fetching both indexpage and indexshowsplit_operations results , if so requested
-            if (b.Operations.Count > 0)
+            if (siteIni.Operations.Count > 0)
             {
-                var eleops = CombineSelections("splitindex", b.Operations);
+                var eleops = CombineSelections("splitindex", siteIni.Operations);
                 if (bsSorted != null)
                 {
                     // add sorted list of entries
                     StringBuilder sb = new StringBuilder(accumulatedShows);
 
-                    foreach (string t in bsSorted)
+                    foreach (string show in bsSorted)
                     {
-                        sb.Append(t);
+                        sb.Append(show);
                         sb.Append('|');
                     }
                     accumulatedShows = sb.ToString();
@@ -331,35 +331,35 @@ namespace Xmltv
         /// <summary>
         /// remove all calculations that would parse the indexpage for possibly different scopes and its elements
         /// </summary>
-        /// <param name="c"></param>
-        /// <param name="d"></param>
+        /// <param name="scope"></param>
+        /// <param name="operations"></param>
         /// <returns></returns>
-        public Dictionary<int, string> CombineSelections(string c, Dictionary<int, string> d)
+        public Dictionary<int, string> CombineSelections(string scope, Dictionary<int, string> operations)
         {
             var lineSplitScope = new Dictionary<int, string>();
             var idx = 0;
-            for (var i = 0; i < d.Keys.Count; i++)
+            for (var i = 0; i < operations.Keys.Count; i++)
             {
-                var g = d[i];
-                if (g.Contains("scope="))
+                var operation = operations[i];
+                if (operation.Contains("scope="))
                 {
-                    var l = g.Replace(")", " )");
-                    var p = l.IndexOf("scope=");
-                    l = l.Substring(p, l.IndexOf(" ", p) - p);
-                    var t = l.Split('=');
-                    var v = t[1];
-                    if (v == c)
+                    var scopeText = operation.Replace(")", " )");
+                    var scopeStart = scopeText.IndexOf("scope=");
+                    scopeText = scopeText.Substring(scopeStart, scopeText.IndexOf(" ", scopeStart) - scopeStart);
+                    var scopeParts = scopeText.Split('=');
+                    var scopeName = scopeParts[1];
+                    if (scopeName == scope)
                     {
-                        lineSplitScope.Add(idx, g.Replace("scope=" + c, ""));
+                        lineSplitScope.Add(idx, operation.Replace("scope=" + scope, ""));
                         idx++;
                     }
                 }
                 else
                 {
                     // no scope, must be indexpage related range command
-                    if (!g.StartsWith("scope.range"))
+                    if (!operation.StartsWith("scope.range"))
                     {
-                        lineSplitScope.Add(idx, g);
+                        lineSplitScope.Add(idx, operation);
                         idx++;
                     }
                 }
@@ -372,11 +372,11 @@ namespace Xmltv
             Dictionary<int, TimeSpan> arOffsets = new Dictionary<int, TimeSpan>(); // to save best match offsets for each ini split
             var arSpans = new TimeSpan[sdArray.Count];
             DateTime olddt;
-            var mx = DateTime.Now.AddDays(14);
-            var mn = DateTime.Now.AddDays(-14);
+            var earliest = DateTime.Now.AddDays(14);
+            var latest = DateTime.Now.AddDays(-14);
             DateTime startutc;
             var ts = TimeSpan.FromDays(1);
-            TimeSpan z, tTotalSpan;
+            TimeSpan overlap, tTotalSpan;
             var tMaximum = TimeSpan.FromDays(3);
             var tSlide = TimeSpan.FromHours(0.5);
             var xOffset = TimeSpan.FromDays(0);
@@ -385,7 +385,7 @@ namespace Xmltv
             {
 
                 tTotalSpan = TimeSpan.FromDays(0);
-                z = TimeSpan.FromDays(1);
+                overlap = TimeSpan.FromDays(1);
                 foreach (int key in sdArray.Keys)
                 {
                     //Startupcheck
@@ -400,24 +400,24 @@ namespace Xmltv
                             startutc += new TimeSpan(24, 0, 0);
                         }
                         // biggest timestamp
-                        if (startutc > mn)
+                        if (startutc > latest)
                         {
-                            mn = startutc;
+                            latest = startutc;
                         }
                         // lowest timestamp
-                        if (startutc < mx)
+                        if (startutc < earliest)
                         {
-                            mx = startutc;
+                            earliest = startutc;
                         }
                         olddt = startutc;
                     }
 
                     // resulting span for the source range
-                    arSpans[key] = mn - mx;
+                    arSpans[key] = latest - earliest;
                     // reinitialize for next round
-                    mx = DateTime.Now.AddDays(14);
-                    mn = DateTime.Now.AddDays(-14);
-                    z -= arSpans[key];
+                    earliest = DateTime.Now.AddDays(14);
+                    latest = DateTime.Now.AddDays(-14);
+                    overlap -= arSpans[key];
                     tTotalSpan += arSpans[key];
                 }
                 // find minimum overall spansize after applying current offset, but not smaller than the old span
@@ -429,7 +429,7 @@ namespace Xmltv
                     }
                     arOffsets[sdArray.Keys.Count] = xOffset; // and for merged shows list too
                     tMaximum = tTotalSpan; //new maximum found
-                    ts = z; //save the smalles overlap found
+                    ts = overlap; //save the smalles overlap found
                 }
                 // if we dont beat the 36hrs apart ranges test we also cannot get equal ot less than 24hrs apart 
                 bySequence = tMaximum > TimeSpan.FromHours(36);
@@ -457,10 +457,10 @@ namespace Xmltv
             return arOffsets;
         }
 
-        private DateTime ParseStartTime(string a, DateTime b, SiteIniConfig l)
+        private DateTime ParseStartTime(string showText, DateTime previousStartTime, SiteIniConfig siteIni)
         {
-            var dt = b;
-            var starttime = ComposeString(a, l.IndexStart, true);
+            var dt = previousStartTime;
+            var starttime = ComposeString(showText, siteIni.IndexStart, true);
             starttime = starttime.Replace(".", ":").Replace(",", ":").Replace("'", ":");
             var instruction = true;
 
@@ -481,7 +481,7 @@ namespace Xmltv
 
         private string[] MergeIndexSections(Dictionary<int, string[]> sdArray, SiteIniConfig al)
         {
-            string[] r = null;
+            string[] mergedShows = null;
             var totalNumber = 0;
 
             foreach (int i in sdArray.Keys)
@@ -495,7 +495,7 @@ namespace Xmltv
                 DateTime[] dtArray2;
                 bool head, fhead, debug;
                 TimeSpan ts;
-                Dictionary<int, TimeSpan> z;
+                Dictionary<int, TimeSpan> sectionOffsets;
                 
                 foreach (var key in sdArray.Keys)
                 {
@@ -532,15 +532,15 @@ namespace Xmltv
                         ts = TimeSpan.FromHours(0);
                         
                         {
-                            z = ComputeSectionOffsets(idtArray);
-                            foreach (int i in z.Keys)
+                            sectionOffsets = ComputeSectionOffsets(idtArray);
+                            foreach (int i in sectionOffsets.Keys)
                             {
-                                ts = ts.Add(z[i]);
+                                ts = ts.Add(sectionOffsets[i]);
                             }
                             head = ts == TimeSpan.FromHours(0);
                             if (!head || fhead)
                             {
-                                r = new string[totalNumber];
+                                mergedShows = new string[totalNumber];
                                 var splitsep = new string[al.IndexShowSplit.Keys.Count];
                                 var diffTimes = new TimeSpan[al.IndexShowSplit.Keys.Count];
                                 TimeSpan tmpDtDiff2 = TimeSpan.FromHours(0);
@@ -568,7 +568,7 @@ namespace Xmltv
                                     }
                                     else
                                     {
-                                        diffTimes[i] = z[i];
+                                        diffTimes[i] = sectionOffsets[i];
                                     }
                                 }
                                 TimeSpan tmpDtDiff = TimeSpan.FromHours(0);
@@ -579,7 +579,7 @@ namespace Xmltv
                                 else
                                 {
                                     // calculate divider for list positions for default calculation
-                                    tmpDtDiff = z[z.Keys.Count-1];
+                                    tmpDtDiff = sectionOffsets[sectionOffsets.Keys.Count-1];
                                 }
 
                                 var reflist = 0;
@@ -591,7 +591,7 @@ namespace Xmltv
                                 bool forward;
 
                                 forward = false;
-                                r[0] = sdArray[0][0];
+                                mergedShows[0] = sdArray[0][0];
                                 sdArray[0][0] = null;
                                 {
                                     while (forced < totalNumber)
@@ -612,7 +612,7 @@ namespace Xmltv
                                             while (!forward && curr < sdArray[reflist].Length)
                                             {
                                                 startutc = idtArray[reflist][curr] + offset;
-                                                r[forced] = sdArray[reflist][curr];
+                                                mergedShows[forced] = sdArray[reflist][curr];
                                                 referenceSort[forced] = startutc;
                                                 sdArray[reflist][curr] = null;
                                                 curr++;
@@ -656,7 +656,7 @@ namespace Xmltv
                             }
                             else
                             {
-                                r = null;
+                                mergedShows = null;
                                 Log.LogLine(Log.Lvl.ERROR, "No suitable time structure found to merge the indexpage pages!!");
                                 Log.LogLine(Log.Lvl.ERROR, "Unable to update Channel, try again later");
                             }
@@ -706,21 +706,21 @@ namespace Xmltv
                 }
 
             }
-            return r;
+            return mergedShows;
         }
 
-        private string[] SortStartTimes(string[] a, string b, string[] l, bool p)
+        private string[] SortStartTimes(string[] shows, string sortCommand, string[] startInstructions, bool debug)
         {
-            var result = new string[a.Length];
-            var unsortedTimes = new string[a.Length];
-            var resultTimes = new string[a.Length];
+            var result = new string[shows.Length];
+            var unsortedTimes = new string[shows.Length];
+            var resultTimes = new string[shows.Length];
 
             for (var i = 0; i < result.Length; i++)
             {
                 result[i] = "";
             }
 
-            if (p && !Silent)
+            if (debug && !Silent)
             {
                 for (var i = 0; i < resultTimes.Length; i++)
                 {
@@ -735,12 +735,12 @@ namespace Xmltv
             string[] stepsource = null;
             string type;
 
-            if (b.Contains("@"))
+            if (sortCommand.Contains("@"))
             {
                 string[] atsign = { "@" };
                 string[] sep = {" ", ")"};
                 string[] param = { "," };
-                stepsource = b.Split(atsign, StringSplitOptions.RemoveEmptyEntries)[1].Split(sep,StringSplitOptions.RemoveEmptyEntries)[0].Split(param,StringSplitOptions.RemoveEmptyEntries);
+                stepsource = sortCommand.Split(atsign, StringSplitOptions.RemoveEmptyEntries)[1].Split(sep,StringSplitOptions.RemoveEmptyEntries)[0].Split(param,StringSplitOptions.RemoveEmptyEntries);
                 type = stepsource[0];
                 switch (type)
                 {
@@ -762,22 +762,22 @@ namespace Xmltv
                 }
             }
 
-            double step1 = Utils.ConvertToDouble(ComposeString(a[0], l, true).Replace(".", ":"));
-            result[0] = a[0];
+            double step1 = Utils.ConvertToDouble(ComposeString(shows[0], startInstructions, true).Replace(".", ":"));
+            result[0] = shows[0];
 
-            if (p && !Silent)
+            if (debug && !Silent)
             {
-                resultTimes[0] = ComposeString(a[0], l, true).Replace(".", ":");
+                resultTimes[0] = ComposeString(shows[0], startInstructions, true).Replace(".", ":");
                 unsortedTimes[0] = resultTimes[0];
             }
 
-            a[0] = "";
+            shows[0] = "";
             var i1 = 1;
             var nextDay = false;
             var forced = 0;
-            for (var i = 1; i < a.Length; i++)
+            for (var i = 1; i < shows.Length; i++)
             {
-                string holder2 = ComposeString(a[i], l, true).Replace(".", ":");
+                string holder2 = ComposeString(shows[i], startInstructions, true).Replace(".", ":");
 
                 if (holder2 != "")
                 {
@@ -789,14 +789,14 @@ namespace Xmltv
                     }
                     if (step2 > step1 - maxstep)
                     {
-                        result[i1] = a[i];
-                        if (p && !Silent)
+                        result[i1] = shows[i];
+                        if (debug && !Silent)
                         {
                             resultTimes[i1] = holder2;
                             unsortedTimes[i] = holder2;
                         }
                         step1 = step2;
-                        a[i] = "";
+                        shows[i] = "";
                         i1++;
                     }
                     else
@@ -825,16 +825,16 @@ namespace Xmltv
                         }
 
 
-                        while (stepControl > step2 && i < a.Length - 1)
+                        while (stepControl > step2 && i < shows.Length - 1)
                         {
                             i++;
-                            step2 = Utils.ConvertToDouble(ComposeString(a[i], l, true).Replace(".", ":"));
+                            step2 = Utils.ConvertToDouble(ComposeString(shows[i], startInstructions, true).Replace(".", ":"));
                         }
                         forced++;
-                        if (forced == maxforced + 1 || nextDay || i == a.Length - 1)
+                        if (forced == maxforced + 1 || nextDay || i == shows.Length - 1)
                         {
                             i = 0;
-                            while (a[i] == "")
+                            while (shows[i] == "")
                             {
                                 i++;
                             }
@@ -848,13 +848,13 @@ namespace Xmltv
                 }
                 else
                 {
-                    a[i] = "";
+                    shows[i] = "";
                 }
             }
 
-            if (p && !Silent)
+            if (debug && !Silent)
             {
-                Log.LogLine(Log.Lvl.INFO, "index_showsplit sorting command: " + b.Split('(')[1].Replace(")", "").Replace("debug ", ""));
+                Log.LogLine(Log.Lvl.INFO, "index_showsplit sorting command: " + sortCommand.Split('(')[1].Replace(")", "").Replace("debug ", ""));
                 Log.LogLine(Log.Lvl.INFO, "unsorted startimes:");
                 var tmp = "";
                 for (var i = 0; i < unsortedTimes.Length; i++)
@@ -890,39 +890,39 @@ namespace Xmltv
         /// <summary>
         /// Parse index_site_channel and index_site_id fields.
         /// </summary>
-        /// <param name="f">indexpage</param>
-        /// <param name="c">site ini configuration</param>
-        public void ApplyIndexValues(string f, SiteIniConfig c)
+        /// <param name="indexPage">indexpage</param>
+        /// <param name="siteIni">site ini configuration</param>
+        public void ApplyIndexValues(string indexPage, SiteIniConfig siteIni)
         {
-            pageSource = f;
+            pageSource = indexPage;
             currentSource = pageSource;
             IndexScrub = false;
 
             ElementName = "index_site_channel";
-            indexSiteChannel = CombineSelections(pageSource, c.IndexSiteChannel);
+            indexSiteChannel = CombineSelections(pageSource, siteIni.IndexSiteChannel);
             ElementName = "index_site_id";
-            indexSiteId = CombineSelections(pageSource, c.IndexSiteId);
+            indexSiteId = CombineSelections(pageSource, siteIni.IndexSiteId);
 
-            foreach (var pi in c.Index.GetType().GetProperties())
+            foreach (var pi in siteIni.Index.GetType().GetProperties())
             {
-                var pp = pi.GetPublicCustomAttributes(false);
+                var attributes = pi.GetPublicCustomAttributes(false);
 
-                foreach (var indexstream in pp)
+                foreach (var indexstream in attributes)
                 {
                     if (indexstream is TempElement)
                     {
                         ElementName = "index_" + pi.Name;
-                        var t = CombineSelections(pageSource, (Dictionary<int, string[]>)pi.GetValue(c.Index, null));
+                        var selection = CombineSelections(pageSource, (Dictionary<int, string[]>)pi.GetValue(siteIni.Index, null));
                         // ReSharper disable once AssignNullToNotNullAttribute
-                        typeof(ProgramInfo2).GetProperty(pi.Name).SetValue(indexData, t, null);
+                        typeof(ProgramInfo2).GetProperty(pi.Name).SetValue(indexData, selection, null);
                         break;
                     }
                 }
             }
 
-            if (c.Operations.Count > 0)
+            if (siteIni.Operations.Count > 0)
             {
-                var eleops = CombineSelections("channellist", c.Operations);
+                var eleops = CombineSelections("channellist", siteIni.Operations);
                 RunScript(eleops, "index", true);
             }
         }
@@ -931,14 +931,14 @@ namespace Xmltv
         /// <summary>
         /// Parse urlindex.
         /// </summary>
-        /// <param name="c">site ini configuration</param>
-        public string ProcessUrlIndex(SiteIniConfig c)
+        /// <param name="siteIni">site ini configuration</param>
+        public string ProcessUrlIndex(SiteIniConfig siteIni)
         {
             IndexScrub = false;
 
             // only has an effect when uses siteini_pack
             var urlindeP = false;
-            foreach (var op in c.Operations)
+            foreach (var op in siteIni.Operations)
             {
                 if (op.Value.StartsWith("url_index") ||
                     op.Value.Contains("scope=urlindex"))
@@ -950,7 +950,7 @@ namespace Xmltv
 
             if (urlindeP)
             {
-                var ops = CombineSelections("urlindex", c.Operations);
+                var ops = CombineSelections("urlindex", siteIni.Operations);
                 RunScript(ops, "urlindex", false);
             }
 
@@ -962,13 +962,13 @@ namespace Xmltv
         /// <summary>
         /// Parse urlindex for special siteini.pack guides.
         /// </summary>
-        /// <param name="c">site ini configuration</param>
-        public void ProcessSubpages(SiteIniConfig c)
+        /// <param name="siteIni">site ini configuration</param>
+        public void ProcessSubpages(SiteIniConfig siteIni)
         {
 
             // only has an effect when uses siteini_pack and smart scraping
             var urlsubP = false;
-            foreach (var op in c.Operations)
+            foreach (var op in siteIni.Operations)
             {
                 if (op.Value.Contains("scope=urlindex"))
                 {
@@ -991,7 +991,7 @@ namespace Xmltv
 
             if (urlsubP)
             {
-                var ops = CombineSelections("urlindex", c.Operations);
+                var ops = CombineSelections("urlindex", siteIni.Operations);
                 RunScript(ops, "subpage", false);
             }
         }
@@ -1000,9 +1000,9 @@ namespace Xmltv
         /// <summary>
         /// Parse all remaining fields of index.
         /// </summary>
-        /// <param name="f">indexpage</param>
-        /// <param name="c">site ini configuration</param>
-        public void ApplyGlobalsAndVariables(string f, SiteIniConfig c)
+        /// <param name="indexPage">indexpage</param>
+        /// <param name="siteIni">site ini configuration</param>
+        public void ApplyGlobalsAndVariables(string indexPage, SiteIniConfig siteIni)
         {
             IndexScrub = false;
 
@@ -1010,7 +1010,7 @@ namespace Xmltv
             {
                 ElementName = "global_" + pi.Name;
                 // ReSharper disable once AssignNullToNotNullAttribute
-                pi.SetValue(globalData, ComposeString(f, ((List<string>)typeof(ExtraListInfo).GetProperty(pi.Name).GetValue(c.IndexGlobals, null)).ToArray(), true), null);
+                pi.SetValue(globalData, ComposeString(indexPage, ((List<string>)typeof(ExtraListInfo).GetProperty(pi.Name).GetValue(siteIni.IndexGlobals, null)).ToArray(), true), null);
                 if (pi.GetValue(globalData, null).ToString() != "")
                 {
                     pi.SetValue(ChannelToUpdate.Globals, pi.GetValue(globalData, null), null);
@@ -1018,38 +1018,38 @@ namespace Xmltv
             }
 
             ElementName = "index_variable_element";
-            indexVariableElement = ComposeString(f, c.IndexVariableElement, true);
+            indexVariableElement = ComposeString(indexPage, siteIni.IndexVariableElement, true);
             ChannelToUpdate.VariableElement = indexVariableElement;
 
-            foreach (var pi in c.Index.GetType().GetProperties())
+            foreach (var pi in siteIni.Index.GetType().GetProperties())
             {
-                var pp = pi.GetPublicCustomAttributes(false);
+                var attributes = pi.GetPublicCustomAttributes(false);
 
-                foreach (var attr in pp)
+                foreach (var attr in attributes)
                 {
                     if (attr is TempElement)
                     {
-                        var t = CombineSelections(f, (Dictionary<int, string[]>)pi.GetValue(c.Index, null));
+                        var selection = CombineSelections(indexPage, (Dictionary<int, string[]>)pi.GetValue(siteIni.Index, null));
                         // ReSharper disable once AssignNullToNotNullAttribute
-                        typeof(ProgramInfo2).GetProperty(pi.Name).SetValue(indexData, t, null);
+                        typeof(ProgramInfo2).GetProperty(pi.Name).SetValue(indexData, selection, null);
                         break;
                     }
                 }
             }
 
-            if (c.Operations.Count > 0)
+            if (siteIni.Operations.Count > 0)
             {
 
                 var ops2 = new Dictionary<int, string>();
                 if ((ConsoleVersion)ChannelToUpdate.ScrubStrings.Header.MinSw < (ConsoleVersion)"1.1.1.532") // before 1.1.1.532
                 {
-                    ops2 = CombineSelections("urlindex", c.Operations);
+                    ops2 = CombineSelections("urlindex", siteIni.Operations);
                     RunScript(ops2, "index", false);
 
                 }
                 else
                 {
-                    ops2 = CombineSelections("postback", c.Operations);
+                    ops2 = CombineSelections("postback", siteIni.Operations);
                     RunScript(ops2, "postback", false);
 
                 }
@@ -1061,24 +1061,24 @@ namespace Xmltv
         /// <summary>
         /// Parse index_urlchannellogo, index_date and all other index_ fields.
         /// </summary>
-        /// <param name="f">indexpage</param>
-        /// <param name="c">site ini configuration</param>
-        public void ApplyDateAndLogo(string f, SiteIniConfig c)
+        /// <param name="indexPage">indexpage</param>
+        /// <param name="siteIni">site ini configuration</param>
+        public void ApplyDateAndLogo(string indexPage, SiteIniConfig siteIni)
         {
-            pageSource = f;
+            pageSource = indexPage;
             currentSource = pageSource;
             IndexScrub = false;
 
             ElementName = "index_date";
-            dateValue = ComposeString(f, c.IndexDate, true);
+            dateValue = ComposeString(indexPage, siteIni.IndexDate, true);
             ElementName = "index_urlchannellogo";
-            urlChannelLogo = ComposeString(f, c.UrlChannelLogo, true);
+            urlChannelLogo = ComposeString(indexPage, siteIni.UrlChannelLogo, true);
 
             foreach (var pi in typeof(ExtraStringInfo).GetProperties())
             {
                 ElementName = "global_" + pi.Name;
                 // ReSharper disable once AssignNullToNotNullAttribute
-                pi.SetValue(globalData, ComposeString(f, ((List<string>)typeof(ExtraListInfo).GetProperty(pi.Name).GetValue(c.IndexGlobals, null)).ToArray(), true), null);
+                pi.SetValue(globalData, ComposeString(indexPage, ((List<string>)typeof(ExtraListInfo).GetProperty(pi.Name).GetValue(siteIni.IndexGlobals, null)).ToArray(), true), null);
                 if (pi.GetValue(globalData, null).ToString() != "")
                 {
                     pi.SetValue(ChannelToUpdate.Globals, pi.GetValue(globalData, null), null);
@@ -1086,15 +1086,15 @@ namespace Xmltv
             }
 
             ElementName = "index_variable_element";
-            indexVariableElement = ComposeString(f, c.IndexVariableElement, true);
+            indexVariableElement = ComposeString(indexPage, siteIni.IndexVariableElement, true);
             if (indexVariableElement != "")
             {
                 ChannelToUpdate.VariableElement = indexVariableElement;
             }
 
-            if (c.Operations.Count > 0)
+            if (siteIni.Operations.Count > 0)
             {
-                var datelogo = CombineSelections("datelogo", c.Operations);
+                var datelogo = CombineSelections("datelogo", siteIni.Operations);
                 RunScript(datelogo, "index", false);
             }
         }
