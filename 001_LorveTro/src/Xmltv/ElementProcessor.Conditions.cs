@@ -392,8 +392,8 @@ namespace Xmltv
                                     Tpieces.Add(pieces[i]);
                                 else
                                 {
-                                    var Ac = pieces[i].Split();
-                                    foreach (var s in Ac)
+                                    var operatorTokens = pieces[i].Split();
+                                    foreach (var s in operatorTokens)
                                     {
                                         Tpieces.Add(s);
                                     }

@@ -25,8 +25,8 @@ namespace Xmltv
         if(input!="")
 {string[] parts=input.Split('|');
 
-        for(int s=0;s<parts.Length;s++)
-{string part=parts[s];
+        for(int partIndex=0;partIndex<parts.Length;partIndex++)
+{string part=parts[partIndex];
 
             string operation=filter.ToLower();
         if(operation=="none")
@@ -190,7 +190,7 @@ part=part.ToUpper(cultureInfo);
 break;
 
 case"regex":
-part=Regex.Escape(parts[s]);
+part=Regex.Escape(parts[partIndex]);
             part=part.Replace("\"","\\\"").Replace("}","\\}").Replace("]","\\]");
             break;
 
@@ -457,7 +457,7 @@ break;
 
                 }
 
-if(s==0)
+if(partIndex==0)
 {input=part;
                 }
 

@@ -37,17 +37,17 @@ namespace Xmltv
                 {
                     if (attr is SingleElement) { isSingleElement = true; break; }
                 }
-                object a;
+                object elementValue;
                 if (isSingleElement)
                 {
                     Dictionary<int, string[]> sc = (Dictionary<int, string[]>)property.GetValue(siteDefinition.Index, null);
                     if (sc.Count < 1)
                     {
-                        a = this.ComposeString(iIndexIn, null, true);
+                        elementValue = this.ComposeString(iIndexIn, null, true);
                     }
                     else
                     {
-                        a = this.ComposeString(iIndexIn, sc[0], true);
+                        elementValue = this.ComposeString(iIndexIn, sc[0], true);
                     }
                 }
                 else
@@ -55,14 +55,14 @@ namespace Xmltv
                     Dictionary<int, string[]> sc = (Dictionary<int, string[]>)property.GetValue(siteDefinition.Index, null);
                     if (sc.Count < 1)
                     {
-                        a = this.CombineSelections(iIndexIn, (Dictionary<int, string[]>)null);
+                        elementValue = this.CombineSelections(iIndexIn, (Dictionary<int, string[]>)null);
                     }
                     else
                     {
-                        a = this.CombineSelections(iIndexIn, sc);
+                        elementValue = this.CombineSelections(iIndexIn, sc);
                     }
                 }
-                typeof(ProgramInfo2).GetProperty(property.Name).SetValue(indexData, a, null);
+                typeof(ProgramInfo2).GetProperty(property.Name).SetValue(indexData, elementValue, null);
             }
 
             this.ElementName = "index_urlshow_preload";
@@ -89,10 +89,10 @@ namespace Xmltv
             if (this.indexData.titleoriginal != "")
             {
                 this.indexData.titlelanguage = "xx";
-                string s = siteDefinition.Index.titleoriginal[0][0];
-                if (s.Contains("lang="))
+                string titleOriginalArguments = siteDefinition.Index.titleoriginal[0][0];
+                if (titleOriginalArguments.Contains("lang="))
                 {
-                    this.indexData.titlelanguage = s.Substring(s.IndexOf("lang=") + 5, 2);
+                    this.indexData.titlelanguage = titleOriginalArguments.Substring(titleOriginalArguments.IndexOf("lang=") + 5, 2);
                 }
             }
 
@@ -101,10 +101,10 @@ namespace Xmltv
             if (siteDefinition.Operations.Count > 0)
             {
                 //scrub show details page
-                Dictionary<int, string> ds = this.CombineSelections("indexshowdetails", siteDefinition.Operations);
+                Dictionary<int, string> scriptLines = this.CombineSelections("indexshowdetails", siteDefinition.Operations);
 
                 //do the xmltv mapping
-                this.RunScript(ds, "index", aHasSubdetailScripts);
+                this.RunScript(scriptLines, "index", aHasSubdetailScripts);
             }
 
             this.indexData.episode = this.MatchEpisodeNumber(this.indexData.episode,
@@ -459,22 +459,22 @@ namespace Xmltv
                     string[] sep = { "\"\"", "\" \"", "\"?\"" };
                     string[] sep2 = { "\"&\"", "\" & \"", "\"^\"" };
                     string[] rules = blockListing.Split(sep, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string b in rules)
+                    foreach (string rule in rules)
                     {
-                        if (b.Contains("&") || b.Contains("^"))
+                        if (rule.Contains("&") || rule.Contains("^"))
                         {
-                            excrulestemp = b.Split(sep2, StringSplitOptions.RemoveEmptyEntries);
+                            excrulestemp = rule.Split(sep2, StringSplitOptions.RemoveEmptyEntries);
 
                         }
                         else
                         {
                             if (include == null)
                             {
-                                include = b;
+                                include = rule;
                             }
                             else
                             {
-                                include += "|" + b;
+                                include += "|" + rule;
                             }
                         }
                     }
@@ -508,9 +508,9 @@ namespace Xmltv
                         bool OK = false, added = false;
                         if (incrulestmp != null)
                         {
-                            foreach (string b in incrulestmp)
+                            foreach (string rule in incrulestmp)
                             {
-                                if (Utils.Match(blocks[i], b, "contains"))
+                                if (Utils.Match(blocks[i], rule, "contains"))
                                 {
                                     include += "|" + blocks[i];
                                     added = true;
@@ -522,9 +522,9 @@ namespace Xmltv
                         if (!added && excrulestemp != null)
                         {
                             bool contains = true;
-                            foreach (string b in excrulestemp)
+                            foreach (string rule in excrulestemp)
                             {
-                                if (!Utils.Match(blocks[i], b, "contains"))
+                                if (!Utils.Match(blocks[i], rule, "contains"))
                                 {
                                     contains = false;
                                 }
@@ -628,15 +628,15 @@ namespace Xmltv
 
             if (aScrubString.Length < 5 || aScrubString[2] == "" || aScrubString[1] != "" || aScrubString[3] != "" || aScrubString[4] != "")
             {
-                var lmsg = new LogMessageList();
-                lmsg.LogLine(Log.Lvl.error, @"Incorrect Regex Scrubstring ending with :");
+                var messages = new LogMessageList();
+                messages.LogLine(Log.Lvl.error, @"Incorrect Regex Scrubstring ending with :");
                 string aScrub = "{";
                 foreach (string s in aScrubString)
                 {
                     aScrub += s + "|";
                 };
-                lmsg.LogLine(Log.Lvl.error, @"...." + aScrub.Substring(0, aScrub.LastIndexOf("|")) + "}");
-                throw new InvalidSiteIniSyntaxException(lmsg);
+                messages.LogLine(Log.Lvl.error, @"...." + aScrub.Substring(0, aScrub.LastIndexOf("|")) + "}");
+                throw new InvalidSiteIniSyntaxException(messages);
             }
 
             string type = "";

@@ -50,7 +50,7 @@ namespace Xmltv
 
         }
 
-        private string SortElements(string[] all_elements, SiteIniConfig chc, string modus)
+        private string SortElements(string[] all_elements, SiteIniConfig siteDefinition, string modus)
         {
             string newelement = "";
             string oconf = "ascending";
@@ -61,9 +61,9 @@ namespace Xmltv
             string[] before_splits = null;
             Dictionary<int, string> splitoperations = new Dictionary<int, string>();
             int splitcount = 0;
-            if (chc.Sort_By != null) { foreach (KeyValuePair<int, string[]> kvp in chc.Sort_By) { if (kvp.Value[0].Contains("target=\"" + this.ElementName + "\"") == true) { before_splits = kvp.Value; } } }
+            if (siteDefinition.Sort_By != null) { foreach (KeyValuePair<int, string[]> kvp in siteDefinition.Sort_By) { if (kvp.Value[0].Contains("target=\"" + this.ElementName + "\"") == true) { before_splits = kvp.Value; } } }
 
-            foreach (KeyValuePair<int, string> kvp in chc.Operations)
+            foreach (KeyValuePair<int, string> kvp in siteDefinition.Operations)
             {
                 if (kvp.Value.StartsWith("sort_by") & kvp.Value.Contains("target=\"" + this.ElementName + "\""))
                 {
@@ -325,9 +325,9 @@ namespace Xmltv
             {
                 if (!(all_elements.Length == 1 && all_elements[0] == ""))
                 {
-                    foreach (string e in all_elements)
+                    foreach (string element in all_elements)
                     {
-                        if (e != "" && e != null)
+                        if (element != "" && element != null)
                         {
                             has_content = true;
                             break;
@@ -425,7 +425,7 @@ namespace Xmltv
             return newelement;
         }
 
-        public static string JoinNested<T>(IList<T> ilist, string WG_Framework_del_out) { String ToStringCompressString = ""; for (int i = 0; i < ilist.Count; i++) { if (ilist[i] is IList<T>) { ToStringCompressString += JoinNested((IList<T>)ilist[i], WG_Framework_del_out); } else { ToStringCompressString += ilist[i]?.ToString(); } if (i != ilist.Count - 1) ToStringCompressString += WG_Framework_del_out; } return ToStringCompressString; }
+        public static string JoinNested<T>(IList<T> ilist, string delimiter) { String joined = ""; for (int i = 0; i < ilist.Count; i++) { if (ilist[i] is IList<T>) { joined += JoinNested((IList<T>)ilist[i], delimiter); } else { joined += ilist[i]?.ToString(); } if (i != ilist.Count - 1) joined += delimiter; } return joined; }
 
         #region Scrub methods and variabels
         #region sort parameters
@@ -508,7 +508,7 @@ namespace Xmltv
                         val = numb;
                     }
 
-                    for (int sk = 0; sk * skipnumber <= numelements; sk++)
+                    for (int setIndex = 0; setIndex * skipnumber <= numelements; setIndex++)
                     {
                         if (val <= numelements)
                         {
@@ -603,16 +603,16 @@ namespace Xmltv
         public string ApplyNamedOperation(string old_string, string what, string replacement, string pattern, string mymodus, bool pad, string OutputDelimiter = "|")
         {
 
-            CaptureGroup srm;
+            CaptureGroup captureGroup;
             CaseMode md;
             if (scrubUnits.ContainsKey(pattern))
             {
-                srm = scrubUnits[pattern];
+                captureGroup = scrubUnits[pattern];
             }
             else
             {
                 Log.LogLine(Log.Lvl.errors, string.Format("Unknown type: {0}", pattern));
-                srm = 0;
+                captureGroup = 0;
             }
 
             if (modeByName.ContainsKey(mymodus))
@@ -624,7 +624,7 @@ namespace Xmltv
                 Log.LogLine(Log.Lvl.errors, string.Format("Unknown mode: {0}", mymodus));
                 md = 0;
             }
-            return ApplyOperation(old_string, what, replacement, srm, md, pad, OutputDelimiter);
+            return ApplyOperation(old_string, what, replacement, captureGroup, md, pad, OutputDelimiter);
         }
 
         public static string ApplyOperation(string regMatchString, string what, string replacement, CaptureGroup pattern, CaseMode md, bool pad = false, string OutputDelimiter = "|")

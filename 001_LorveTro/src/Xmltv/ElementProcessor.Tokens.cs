@@ -677,41 +677,41 @@ namespace Xmltv
 		/// <summary>
 		/// parses the string to see if it contains a variable to read
 		/// </summary>
-		/// <param name="Str"></param>
+		/// <param name="template"></param>
 		/// <param name="Test2"></param>
 		/// <returns></returns>
 
-		public string ResolveTemplate(string Str, bool Test2)
+		public string ResolveTemplate(string template, bool Test2)
 		{
-			if (!Str.StartsWith("postdata"))
+			if (!template.StartsWith("postdata"))
 			{
-				if (Str.Contains('\\'))
+				if (template.Contains('\\'))
 				{
-					Str = Str.Replace("\\", "!?esc!?");
+					template = template.Replace("\\", "!?esc!?");
 				}
-				if (Str.Contains("\\n"))
+				if (template.Contains("\\n"))
 				{
-					Str = Str.Replace("\\n", "!?line!?");
+					template = template.Replace("\\n", "!?line!?");
 				}
-				if (Str.Contains("\\r"))
+				if (template.Contains("\\r"))
 				{
-					Str = Str.Replace("\\r", "!?cr!?");
+					template = template.Replace("\\r", "!?cr!?");
 				}
-				if (Str.Contains("\\t"))
+				if (template.Contains("\\t"))
 				{
-					Str = Str.Replace("\\t", "!?tab!?");
+					template = template.Replace("\\t", "!?tab!?");
 				}
 			}
 			int sf = 0;
-			foreach (char c in Str)
+			foreach (char c in template)
 			{
 				if (c == '\'') sf++;
 			}
 			if (sf > 1)
 			{
-				Str = Str.Replace("\\'", "!?single!?");
-				string[] strArray = Str.Split(new char[1] { '\'' }, StringSplitOptions.RemoveEmptyEntries);
-				Str = "";
+				template = template.Replace("\\'", "!?single!?");
+				string[] strArray = template.Split(new char[1] { '\'' }, StringSplitOptions.RemoveEmptyEntries);
+				template = "";
 				for (int i = 0; i < strArray.Length; i++)
 				{
 					string s2 = strArray[i];
@@ -724,8 +724,8 @@ namespace Xmltv
 						{
 							if (s2.Contains("single") || s2.Contains("multi") || s2.Contains("regex"))
 							{
-								string s = s2.Replace("!?single!?", "'").Split('}', StringSplitOptions.None)[0];
-								string[] arr = s.Substring(1, (s.Length - 1)).Split('|', StringSplitOptions.None);
+								string composerText = s2.Replace("!?single!?", "'").Split('}', StringSplitOptions.None)[0];
+								string[] arr = composerText.Substring(1, (composerText.Length - 1)).Split('|', StringSplitOptions.None);
 								strArray[i] = ComposeString(currentSource, arr, false);
 								Composed = true;
 							}
@@ -744,10 +744,10 @@ namespace Xmltv
 							}
 						}
 					}
-					Str += strArray[i];
+					template += strArray[i];
 				}
 			}
-			return Str;
+			return template;
 		}
 	}
 }

@@ -562,11 +562,11 @@ namespace Xmltv
                                         value = process.StandardOutput.ReadToEnd();
                                         process.WaitForExit();
                                         if (process.ExitCode != 0) {
-                                            WG.common.logger.LogMessageList lml = new WG.common.logger.LogMessageList();
-                                            lml.LogLine(WG.common.logger.Log.Lvl.Error, string.Format("External program had exit code {0}", process.ExitCode));
-                                            lml.LogLine(WG.common.logger.Log.Lvl.Error, string.Format("  Program: {0}", filename));
-                                            lml.LogLine(WG.common.logger.Log.Lvl.Error, string.Format("  Params : {0}", expression2));
-                                            WG.common.logger.Log.LogMessages(lml);
+                                            WG.common.logger.LogMessageList messages = new WG.common.logger.LogMessageList();
+                                            messages.LogLine(WG.common.logger.Log.Lvl.Error, string.Format("External program had exit code {0}", process.ExitCode));
+                                            messages.LogLine(WG.common.logger.Log.Lvl.Error, string.Format("  Program: {0}", filename));
+                                            messages.LogLine(WG.common.logger.Log.Lvl.Error, string.Format("  Params : {0}", expression2));
+                                            WG.common.logger.Log.LogMessages(messages);
 
                                             value = "";
                                         }
