@@ -33,7 +33,7 @@ namespace Xmltv
                 // clean before use
                 siteIniHeader = new SiteIniHeader();
 
-                var s = File.ReadAllText(iniPath);
+                var iniText = File.ReadAllText(iniPath);
                 var primaryHeader = "";
                 var mdbHeader = "";
                 var loopstart = "";
@@ -41,7 +41,7 @@ namespace Xmltv
                 grabEngine = "httpclient";
                 var section = "";
                 string line;
-                var sr = new StringReader(s);
+                var sr = new StringReader(iniText);
                 try
                 {
                     var lineNumber = 0;
@@ -133,8 +133,8 @@ namespace Xmltv
 
                                             if (line.StartsWith("url_primarysearch.headers"))
                                             {
-                                                foreach (var z in ar)
-                                                    primaryHeader = primaryHeader + z + "|";
+                                                foreach (var header in ar)
+                                                    primaryHeader = primaryHeader + header + "|";
 
                                                 primarySearchHeaders = primaryHeader.Split(new[] { '|' },
                                                     StringSplitOptions.RemoveEmptyEntries);
@@ -145,8 +145,8 @@ namespace Xmltv
                                         {
                                             if (line.StartsWith("url_mdb.headers"))
                                             {
-                                                foreach (var z in ar)
-                                                    mdbHeader = mdbHeader + z + "|";
+                                                foreach (var header in ar)
+                                                    mdbHeader = mdbHeader + header + "|";
 
                                                 mdbHeaders = mdbHeader.Split(new[] { '|' },
                                                     StringSplitOptions.RemoveEmptyEntries);
@@ -381,9 +381,9 @@ namespace Xmltv
                                                                                                 ".modify"))
                                                                                             {
                                                                                                 var enabled = true;
-                                                                                                foreach (var a in pProperty.GetPublicCustomAttributes(false).Cast<Attribute>())
+                                                                                                foreach (var attribute in pProperty.GetPublicCustomAttributes(false).Cast<Attribute>())
                                                                                                 {
-                                                                                                    if (!(a is WGconsole
+                                                                                                    if (!(attribute is WGconsole
                                                                                                             .DisableGenericIniModify))
                                                                                                         continue;
                                                                                                     enabled = false;
@@ -734,24 +734,24 @@ namespace Xmltv
                         var ar2 = xmlTv.Split('<');
                         if (ar2.Length > 1)
                         {
-                            foreach (var t in ar2)
+                            foreach (var tagPart in ar2)
                             {
-                                var x = "";
-                                var index = t.IndexOf(">", StringComparison.Ordinal);
-                                if (index == -1) index = t.IndexOf("<", StringComparison.Ordinal);
+                                var tag = "";
+                                var index = tagPart.IndexOf(">", StringComparison.Ordinal);
+                                if (index == -1) index = tagPart.IndexOf("<", StringComparison.Ordinal);
                                 if (index != -1)
                                 {
-                                    x = "<" + t.Substring(0, index + 1);
-                                    if (x.Length < 50)
-                                        xmlTv = xmlTv.Replace(x, " ");
-                                    if (x.StartsWith("<title"))
-                                        title = title + ("<" + t).Replace(x, "") + " ";
-                                    if (x.StartsWith("<sub-title"))
-                                        subtitle = subtitle + ("<" + t).Replace(x, "") + " ";
-                                    if (x.StartsWith("<desc"))
-                                        desc = desc + ("<" + t).Replace(x, "") + " ";
-                                    if (x.StartsWith("<category"))
-                                        category = category + ("<" + t).Replace(x, "") + " ";
+                                    tag = "<" + tagPart.Substring(0, index + 1);
+                                    if (tag.Length < 50)
+                                        xmlTv = xmlTv.Replace(tag, " ");
+                                    if (tag.StartsWith("<title"))
+                                        title = title + ("<" + tagPart).Replace(tag, "") + " ";
+                                    if (tag.StartsWith("<sub-title"))
+                                        subtitle = subtitle + ("<" + tagPart).Replace(tag, "") + " ";
+                                    if (tag.StartsWith("<desc"))
+                                        desc = desc + ("<" + tagPart).Replace(tag, "") + " ";
+                                    if (tag.StartsWith("<category"))
+                                        category = category + ("<" + tagPart).Replace(tag, "") + " ";
                                 }
 
                                 title = title.TrimEnd().ToLowerInvariant();
@@ -812,9 +812,9 @@ namespace Xmltv
 
                             if (flagmovie)
                             {
-                                foreach (var t in mustHaveList)
+                                foreach (var requiredElement in mustHaveList)
                                 {
-                                    if (allNodes.SelectSingleNode(t) == null)
+                                    if (allNodes.SelectSingleNode(requiredElement) == null)
                                     {
                                         flagmovie = false;
                                     }
@@ -945,9 +945,9 @@ namespace Xmltv
 
                             if (flagseries)
                             {
-                                foreach (var t in mustHaveList2)
+                                foreach (var requiredElement in mustHaveList2)
                                 {
-                                    if (allNodes.SelectSingleNode(t) == null)
+                                    if (allNodes.SelectSingleNode(requiredElement) == null)
                                     {
                                         flagseries = false;
                                     }

@@ -53,7 +53,7 @@ namespace Xmltv
                 {
                     StringMatch = 70
                 };
-                var num = 0;
+                var progressCount = 0;
                 episodeNumPatterns = ApplyEpisodePatterns(null, activeConfig.Episodenum_Pattern, episodeNumPatterns);
                 XmlNodeList programmeNodes = xmltvDocument.SelectNodes("//tv/programme");
                 int count = programmeNodes.Count;
@@ -68,15 +68,15 @@ namespace Xmltv
                 {
                     if (showProgress)
                     {
-                        if (num == 1000)
+                        if (progressCount == 1000)
                         {
-                            num = 0;
+                            progressCount = 0;
                             Log.LogRaw(Log.Lvl.INFO, ".");
                         }
                     }
 
                     new ElementRules().Apply(node, null, activeConfig);
-                    num++;
+                    progressCount++;
                 }
 
                 if (fileSaver.SaveDocumentTo(activeConfig.XmltvFile, xmltvDocument, false))

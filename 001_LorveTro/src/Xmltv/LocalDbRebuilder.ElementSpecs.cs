@@ -26,20 +26,20 @@ namespace Xmltv
                 layout = spec;
                 options = null;
                 separator = "|";
-                string[] array = spec.Substring(spec.IndexOf("[") + 1).Replace("]", "").Split(',');
-                options = new string[array.Length];
-                for (int i = 0; i < array.Length; i++)
+                string[] rawOptions = spec.Substring(spec.IndexOf("[") + 1).Replace("]", "").Split(',');
+                options = new string[rawOptions.Length];
+                for (int i = 0; i < rawOptions.Length; i++)
                 {
-                    if (array[i].Contains("max_elements"))
+                    if (rawOptions[i].Contains("max_elements"))
                     {
                         hasMaxElements = true;
-                        options[0] = array[i];
+                        options[0] = rawOptions[i];
                         break;
                     }
                 }
                 if (hasMaxElements)
                 {
-                    int num = 1;
+                    int nextOptionIndex = 1;
                     spec = spec.Replace("\n", "\r");
                     Match match = Regex.Match(spec, "\\((.+?)\\)\\s??\\[");
                     if (match.Success && match.Groups.Count > 1)
@@ -53,12 +53,12 @@ namespace Xmltv
                     }
                     if (options.Length > 1)
                     {
-                        for (int j = 0; j < array.Length; j++)
+                        for (int j = 0; j < rawOptions.Length; j++)
                         {
-                            if (!array[j].Contains("max_elements"))
+                            if (!rawOptions[j].Contains("max_elements"))
                             {
-                                options[num] = array[j];
-                                num++;
+                                options[nextOptionIndex] = rawOptions[j];
+                                nextOptionIndex++;
                             }
                         }
                         return;
@@ -66,7 +66,7 @@ namespace Xmltv
                 }
                 else
                 {
-                    options = array;
+                    options = rawOptions;
                 }
             }
 
@@ -121,15 +121,15 @@ namespace Xmltv
             private void ReadProgrammeNode(XmlNode programme)
             {
                 ReplaceInTextNodes(programme, "|", "!??!");
-                XmlNode xmlNode;
-                bool flag = false;
-                foreach (XmlNode item in programme.SelectNodes("./title"))
+                XmlNode childNode;
+                bool includeDefaultedSystem = false;
+                foreach (XmlNode titleNode in programme.SelectNodes("./title"))
                 {
-                    titleText = titleText + item.InnerText + "|";
-                    XmlAttribute xmlAttribute = item.Attributes["lang"];
-                    if (xmlAttribute != null)
+                    titleText = titleText + titleNode.InnerText + "|";
+                    XmlAttribute langAttribute = titleNode.Attributes["lang"];
+                    if (langAttribute != null)
                     {
-                        presenterName = presenterName + xmlAttribute.Value + "|";
+                        presenterName = presenterName + langAttribute.Value + "|";
                     }
                     else
                     {
@@ -138,13 +138,13 @@ namespace Xmltv
                 }
                 titleText = TrimSuffixChar(titleText, '|');
                 presenterName = TrimSuffixChar(presenterName, '|');
-                foreach (XmlNode item2 in programme.SelectNodes("./sub-title"))
+                foreach (XmlNode subTitleNode in programme.SelectNodes("./sub-title"))
                 {
-                    composerName = composerName + item2.InnerText + "|";
-                    XmlAttribute xmlAttribute2 = item2.Attributes["lang"];
-                    if (xmlAttribute2 != null)
+                    composerName = composerName + subTitleNode.InnerText + "|";
+                    XmlAttribute langAttribute = subTitleNode.Attributes["lang"];
+                    if (langAttribute != null)
                     {
-                        commentatorName = commentatorName + xmlAttribute2.Value + "|";
+                        commentatorName = commentatorName + langAttribute.Value + "|";
                     }
                     else
                     {
@@ -153,13 +153,13 @@ namespace Xmltv
                 }
                 composerName = TrimSuffixChar(composerName, '|');
                 commentatorName = TrimSuffixChar(commentatorName, '|');
-                foreach (XmlNode item3 in programme.SelectNodes("./desc"))
+                foreach (XmlNode descNode in programme.SelectNodes("./desc"))
                 {
-                    descText = descText + item3.InnerText + "|";
-                    XmlAttribute xmlAttribute3 = item3.Attributes["lang"];
-                    if (xmlAttribute3 != null)
+                    descText = descText + descNode.InnerText + "|";
+                    XmlAttribute langAttribute = descNode.Attributes["lang"];
+                    if (langAttribute != null)
                     {
-                        descTextSeparated = descTextSeparated + xmlAttribute3.Value + "|";
+                        descTextSeparated = descTextSeparated + langAttribute.Value + "|";
                     }
                     else
                     {
@@ -168,27 +168,27 @@ namespace Xmltv
                 }
                 descText = TrimSuffixChar(descText, '|');
                 descTextSeparated = TrimSuffixChar(descTextSeparated, '|');
-                xmlNode = programme.SelectSingleNode("./credits");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./credits");
+                if (childNode != null)
                 {
-                    credits = xmlNode.InnerText;
-                    if (xmlNode.SelectSingleNode("./director") != null)
+                    credits = childNode.InnerText;
+                    if (childNode.SelectSingleNode("./director") != null)
                     {
-                        foreach (XmlNode item4 in xmlNode.SelectNodes("./director"))
+                        foreach (XmlNode directorNode in childNode.SelectNodes("./director"))
                         {
-                            directorText = directorText + item4.InnerText + "|";
+                            directorText = directorText + directorNode.InnerText + "|";
                         }
                         directorText = TrimSuffixChar(directorText, '|');
                     }
-                    if (xmlNode.SelectSingleNode("./actor") != null)
+                    if (childNode.SelectSingleNode("./actor") != null)
                     {
-                        foreach (XmlNode item5 in xmlNode.SelectNodes("./actor"))
+                        foreach (XmlNode actorNode in childNode.SelectNodes("./actor"))
                         {
-                            age = age + item5.InnerText + "|";
-                            XmlAttribute xmlAttribute4 = item5.Attributes["role"];
-                            if (xmlAttribute4 != null)
+                            age = age + actorNode.InnerText + "|";
+                            XmlAttribute roleAttribute = actorNode.Attributes["role"];
+                            if (roleAttribute != null)
                             {
-                                actorRoleText = actorRoleText + xmlAttribute4.Value + "|";
+                                actorRoleText = actorRoleText + roleAttribute.Value + "|";
                             }
                             else
                             {
@@ -198,54 +198,54 @@ namespace Xmltv
                         age = TrimSuffixChar(age, '|');
                         actorRoleText = TrimSuffixChar(actorRoleText, '|');
                     }
-                    if (xmlNode.SelectSingleNode("./presenter") != null)
+                    if (childNode.SelectSingleNode("./presenter") != null)
                     {
-                        foreach (XmlNode item6 in xmlNode.SelectNodes("./presenter"))
+                        foreach (XmlNode presenterNode in childNode.SelectNodes("./presenter"))
                         {
-                            presenter = presenter + item6.InnerText + "|";
+                            presenter = presenter + presenterNode.InnerText + "|";
                         }
                         presenter = TrimSuffixChar(presenter, '|');
                     }
-                    if (xmlNode.SelectSingleNode("./writer") != null)
+                    if (childNode.SelectSingleNode("./writer") != null)
                     {
-                        foreach (XmlNode item7 in xmlNode.SelectNodes("./writer"))
+                        foreach (XmlNode writerNode in childNode.SelectNodes("./writer"))
                         {
-                            aspectRatio = aspectRatio + item7.InnerText + "|";
+                            aspectRatio = aspectRatio + writerNode.InnerText + "|";
                         }
                         aspectRatio = TrimSuffixChar(aspectRatio, '|');
                     }
-                    if (xmlNode.SelectSingleNode("./composer") != null)
+                    if (childNode.SelectSingleNode("./composer") != null)
                     {
-                        foreach (XmlNode item8 in xmlNode.SelectNodes("./composer"))
+                        foreach (XmlNode composerNode in childNode.SelectNodes("./composer"))
                         {
-                            composer = composer + item8.InnerText + "|";
+                            composer = composer + composerNode.InnerText + "|";
                         }
                         composer = TrimSuffixChar(composer, '|');
                     }
-                    if (xmlNode.SelectSingleNode("./commentator") != null)
+                    if (childNode.SelectSingleNode("./commentator") != null)
                     {
-                        foreach (XmlNode item9 in xmlNode.SelectNodes("./commentator"))
+                        foreach (XmlNode commentatorNode in childNode.SelectNodes("./commentator"))
                         {
-                            commentator = commentator + item9.InnerText + "|";
+                            commentator = commentator + commentatorNode.InnerText + "|";
                         }
                         commentator = TrimSuffixChar(commentator, '|');
                     }
-                    if (xmlNode.SelectSingleNode("./producer") != null)
+                    if (childNode.SelectSingleNode("./producer") != null)
                     {
-                        foreach (XmlNode item10 in xmlNode.SelectNodes("./producer"))
+                        foreach (XmlNode producerNode in childNode.SelectNodes("./producer"))
                         {
-                            countryText = countryText + item10.InnerText + "|";
+                            countryText = countryText + producerNode.InnerText + "|";
                         }
                         countryText = TrimSuffixChar(countryText, '|');
                     }
                 }
-                foreach (XmlNode item11 in programme.SelectNodes("./category"))
+                foreach (XmlNode categoryNode in programme.SelectNodes("./category"))
                 {
-                    categoryText = categoryText + item11.InnerText + "|";
-                    XmlAttribute xmlAttribute5 = item11.Attributes["lang"];
-                    if (xmlAttribute5 != null)
+                    categoryText = categoryText + categoryNode.InnerText + "|";
+                    XmlAttribute langAttribute = categoryNode.Attributes["lang"];
+                    if (langAttribute != null)
                     {
-                        categoryTextSeparated = categoryTextSeparated + xmlAttribute5.Value + "|";
+                        categoryTextSeparated = categoryTextSeparated + langAttribute.Value + "|";
                     }
                     else
                     {
@@ -254,42 +254,42 @@ namespace Xmltv
                 }
                 categoryText = TrimSuffixChar(categoryText, '|');
                 categoryTextSeparated = TrimSuffixChar(categoryTextSeparated, '|');
-                foreach (XmlNode item12 in programme.SelectNodes("./rating"))
+                foreach (XmlNode ratingNode in programme.SelectNodes("./rating"))
                 {
-                    previouslyShownText = previouslyShownText + item12.InnerText + "|";
-                    XmlAttribute xmlAttribute6 = item12.Attributes["system"];
-                    if (xmlAttribute6 != null)
+                    previouslyShownText = previouslyShownText + ratingNode.InnerText + "|";
+                    XmlAttribute systemAttribute = ratingNode.Attributes["system"];
+                    if (systemAttribute != null)
                     {
-                        audioText = audioText + xmlAttribute6.Value + "|";
+                        audioText = audioText + systemAttribute.Value + "|";
                     }
                 }
                 previouslyShownText = TrimSuffixChar(previouslyShownText, '|');
                 audioText = TrimSuffixChar(audioText, '|');
-                foreach (XmlNode item13 in programme.SelectNodes("./star-rating"))
+                foreach (XmlNode starRatingNode in programme.SelectNodes("./star-rating"))
                 {
-                    starRatingList = starRatingList + item13.InnerText + "|";
-                    XmlAttribute xmlAttribute7 = item13.Attributes["system"];
-                    if (xmlAttribute7 != null)
+                    starRatingList = starRatingList + starRatingNode.InnerText + "|";
+                    XmlAttribute systemAttribute = starRatingNode.Attributes["system"];
+                    if (systemAttribute != null)
                     {
-                        actorList = actorList + xmlAttribute7.Value + "|";
+                        actorList = actorList + systemAttribute.Value + "|";
                     }
                 }
                 starRatingList = TrimSuffixChar(starRatingList, '|');
                 actorList = TrimSuffixChar(actorList, '|');
-                xmlNode = programme.SelectSingleNode("./icon");
-                if (xmlNode != null && xmlNode.Attributes["src"] != null)
+                childNode = programme.SelectSingleNode("./icon");
+                if (childNode != null && childNode.Attributes["src"] != null)
                 {
-                    showIconSource = xmlNode.Attributes["src"].Value;
+                    showIconSource = childNode.Attributes["src"].Value;
                 }
-                foreach (XmlNode item14 in programme.SelectNodes("./episode-num"))
+                foreach (XmlNode episodeNumNode in programme.SelectNodes("./episode-num"))
                 {
-                    directorList = directorList + item14.InnerText + "|";
-                    XmlAttribute xmlAttribute8 = item14.Attributes["system"];
-                    if (xmlAttribute8 != null)
+                    directorList = directorList + episodeNumNode.InnerText + "|";
+                    XmlAttribute systemAttribute = episodeNumNode.Attributes["system"];
+                    if (systemAttribute != null)
                     {
-                        if ((item14.OuterXml.Contains("system=")) || flag)
+                        if ((episodeNumNode.OuterXml.Contains("system=")) || includeDefaultedSystem)
                         {
-                            episodeNumSystem = episodeNumSystem + xmlAttribute8.Value + "|";
+                            episodeNumSystem = episodeNumSystem + systemAttribute.Value + "|";
                         }
                         else
                         {
@@ -299,61 +299,61 @@ namespace Xmltv
                 }
                 directorList = TrimSuffixChar(directorList, '|');
                 episodeNumSystem = TrimSuffixChar(episodeNumSystem, '|');
-                xmlNode = programme.SelectSingleNode("./date");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./date");
+                if (childNode != null)
                 {
-                    date = xmlNode.InnerText;
+                    date = childNode.InnerText;
                 }
-                foreach (XmlNode item15 in programme.SelectNodes("./review"))
+                foreach (XmlNode reviewNode in programme.SelectNodes("./review"))
                 {
-                    countryList = countryList + item15.InnerText + "|";
-                    XmlAttribute xmlAttribute9 = item15.Attributes["type"];
-                    if (xmlAttribute9 != null)
+                    countryList = countryList + reviewNode.InnerText + "|";
+                    XmlAttribute typeAttribute = reviewNode.Attributes["type"];
+                    if (typeAttribute != null)
                     {
-                        reviewType = reviewType + xmlAttribute9.Value + "|";
+                        reviewType = reviewType + typeAttribute.Value + "|";
                     }
                 }
                 countryList = TrimSuffixChar(countryList, '|');
                 reviewType = TrimSuffixChar(reviewType, '|');
-                xmlNode = programme.SelectSingleNode("./subtitles");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./subtitles");
+                if (childNode != null)
                 {
-                    if (xmlNode.Attributes["type"] != null)
+                    if (childNode.Attributes["type"] != null)
                     {
-                        ratingList = xmlNode.Attributes["type"].Value;
+                        ratingList = childNode.Attributes["type"].Value;
                     }
                     else
                     {
                         ratingList = "subtitled";
                     }
                 }
-                xmlNode = programme.SelectSingleNode("./premiere");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./premiere");
+                if (childNode != null)
                 {
                     categoryList = "premiere";
                 }
-                xmlNode = programme.SelectSingleNode("./previously-shown");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./previously-shown");
+                if (childNode != null)
                 {
                     dateList = "previously-shown";
                 }
-                xmlNode = programme.SelectSingleNode("./video//aspect");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./video//aspect");
+                if (childNode != null)
                 {
-                    aspect = xmlNode.InnerText;
+                    aspect = childNode.InnerText;
                 }
-                xmlNode = programme.SelectSingleNode("./video//quality");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./video//quality");
+                if (childNode != null)
                 {
-                    iconList = xmlNode.InnerText;
+                    iconList = childNode.InnerText;
                 }
-                foreach (XmlNode item16 in programme.SelectNodes("./country"))
+                foreach (XmlNode countryNode in programme.SelectNodes("./country"))
                 {
-                    countryText2 = countryText2 + item16.InnerText + "|";
-                    XmlAttribute xmlAttribute10 = item16.Attributes["lang"];
-                    if (xmlAttribute10 != null)
+                    countryText2 = countryText2 + countryNode.InnerText + "|";
+                    XmlAttribute langAttribute = countryNode.Attributes["lang"];
+                    if (langAttribute != null)
                     {
-                        composerList = composerList + xmlAttribute10.Value + "|";
+                        composerList = composerList + langAttribute.Value + "|";
                     }
                     else
                     {
@@ -362,25 +362,25 @@ namespace Xmltv
                 }
                 countryText2 = TrimSuffixChar(countryText2, '|');
                 composerList = TrimSuffixChar(composerList, '|');
-                xmlNode = programme.SelectSingleNode("./url");
-                if (xmlNode != null)
+                childNode = programme.SelectSingleNode("./url");
+                if (childNode != null)
                 {
-                    commentatorList = xmlNode.InnerText;
+                    commentatorList = childNode.InnerText;
                 }
             }
 
             private void SplitRoleNames(string value, out string names, out string roles)
             {
                 List<string> elements = value.Split('|').ToList();
-                List<string> list = new List<string>();
+                List<string> roleList = new List<string>();
                 string pattern = "\\s*?\\((?:role=)*\\s*(.+?)\\)";
-                for (int num = 0; num < elements.Count; num++)
+                for (int index = 0; index < elements.Count; index++)
                 {
-                    string role = Regex.Match(elements[num], pattern).Groups[1].Value;
-                    list.Add(role);
-                    elements[num] = Regex.Replace(elements[num], pattern, "");
+                    string role = Regex.Match(elements[index], pattern).Groups[1].Value;
+                    roleList.Add(role);
+                    elements[index] = Regex.Replace(elements[index], pattern, "");
                 }
-                roles = string.Join("|", list);
+                roles = string.Join("|", roleList);
                 names = string.Join("|", elements);
             }
 
@@ -394,23 +394,23 @@ namespace Xmltv
             {
                 string[] result = new string[2];
                 string value = spec;
-                string text = "";
+                string attributeText = "";
                 string separator = "|";
-                string[] array2 = spec.Replace("'", "").Split('(');
-                if (array2.Length == 2)
+                string[] specParts = spec.Replace("'", "").Split('(');
+                if (specParts.Length == 2)
                 {
-                    separator = WrapMarker(array2[1].Replace(")", ""));
+                    separator = WrapMarker(specParts[1].Replace(")", ""));
                 }
                 currentSeparator = separator;
                 bool withAttribute = false;
                 bool openEnded = false;
-                if (array2[0].Contains("/a"))
+                if (specParts[0].Contains("/a"))
                 {
                     withAttribute = true;
-                    openEnded = array2[0].Split('/')[1].EndsWith("+");
-                    array2[0] = array2[0].Split('/')[0];
+                    openEnded = specParts[0].Split('/')[1].EndsWith("+");
+                    specParts[0] = specParts[0].Split('/')[0];
                 }
-                kind = array2[0];
+                kind = specParts[0];
 
                 string BuildLookupValue(string values, string attributes, string attributeName)
                 {
@@ -453,7 +453,7 @@ namespace Xmltv
                     return joined;
                 }
 
-                switch (array2[0])
+                switch (specParts[0])
                 {
                     case "mdb-showid":
                         value = showId;
@@ -466,7 +466,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = episodeNum.Replace("|", separator);
-                            text = episodeNumSeparated.Replace("|", separator);
+                            attributeText = episodeNumSeparated.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(episodeNum, episodeNumSeparated, EpisodeNum.SupportedAttributes()[0]);
@@ -475,7 +475,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = title.Replace("|", separator);
-                            text = originalTitle.Replace("|", separator);
+                            attributeText = originalTitle.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(title, originalTitle, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -484,7 +484,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = subTitle.Replace("|", separator);
-                            text = alternateSubTitle.Replace("|", separator);
+                            attributeText = alternateSubTitle.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(subTitle, alternateSubTitle, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -493,7 +493,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = starRating.Replace("|", separator);
-                            text = starRatingMaxText.Replace("|", separator);
+                            attributeText = starRatingMaxText.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(starRating, starRatingMaxText, RatingGeneric.SupportedAttributes()[0]);
@@ -508,7 +508,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = review.Replace("|", separator);
-                            text = previewText.Replace("|", separator);
+                            attributeText = previewText.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(review, previewText, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -520,20 +520,20 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = description.Replace("|", separator);
-                            text = descriptionSeparated.Replace("|", separator);
+                            attributeText = descriptionSeparated.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(description, descriptionSeparated, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
                         break;
                     case "mdb-showicon":
                         value = showIcon.Replace("|", separator);
-                        text = extraDescription.Replace("|", separator);
+                        attributeText = extraDescription.Replace("|", separator);
                         break;
                     case "mdb-category":
                         if (!withAttribute)
                         {
                             value = category.Replace("|", separator);
-                            text = categoryJoined.Replace("|", separator);
+                            attributeText = categoryJoined.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(category, categoryJoined, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -552,7 +552,7 @@ namespace Xmltv
                             {
                                 actorRole = Regex.Replace(actor, "[^|]", "");
                             }
-                            text = actorRole.Replace("|", separator);
+                            attributeText = actorRole.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(actor, actorRole, Actor.SupportedAttributes()[0]);
@@ -561,7 +561,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = country.Replace("|", separator);
-                            text = countrySeparated.Replace("|", separator);
+                            attributeText = countrySeparated.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(country, countrySeparated, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -573,7 +573,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = titleText.Replace("|", separator);
-                            text = presenterName.Replace("|", separator);
+                            attributeText = presenterName.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(titleText, presenterName, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -583,7 +583,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = composerName.Replace("|", separator);
-                            text = commentatorName.Replace("|", separator);
+                            attributeText = commentatorName.Replace("|", separator);
                         }
                         else
                         {
@@ -596,7 +596,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = descText.Replace("|", separator);
-                            text = descTextSeparated.Replace("|", separator);
+                            attributeText = descTextSeparated.Replace("|", separator);
                         }
                         else
                         {
@@ -614,7 +614,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = age.Replace("|", separator);
-                            text = actorRoleText.Replace("|", separator);
+                            attributeText = actorRoleText.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(age, actorRoleText, Actor.SupportedAttributes()[0]);
@@ -638,7 +638,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = categoryText.Replace("|", separator);
-                            text = categoryTextSeparated.Replace("|", separator);
+                            attributeText = categoryTextSeparated.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(categoryText, categoryTextSeparated, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -647,7 +647,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = previouslyShownText.Replace("|", separator);
-                            text = audioText.Replace("|", separator);
+                            attributeText = audioText.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(previouslyShownText, audioText, RatingGeneric.SupportedAttributes()[0]);
@@ -661,7 +661,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = starRatingList.Replace("|", separator);
-                            text = actorList.Replace("|", separator);
+                            attributeText = actorList.Replace("|", separator);
                         }
                         else
                         {
@@ -675,7 +675,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = directorList.Replace("|", separator);
-                            text = episodeNumSystem.Replace("|", separator);
+                            attributeText = episodeNumSystem.Replace("|", separator);
                         }
                         else
                         {
@@ -687,7 +687,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = placeholderValue.Replace("|", separator);
-                            text = showIconSource.Replace("|", separator);
+                            attributeText = showIconSource.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(placeholderValue, showIconSource, Icon.SupportedAttributes()[0]);
@@ -696,7 +696,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = countryList.Replace("|", separator);
-                            text = reviewType.Replace("|", separator);
+                            attributeText = reviewType.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(countryList, reviewType, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -711,7 +711,7 @@ namespace Xmltv
                         if (!withAttribute)
                         {
                             value = countryText2.Replace("|", separator);
-                            text = composerList.Replace("|", separator);
+                            attributeText = composerList.Replace("|", separator);
                             break;
                         }
                         value = BuildLookupValue(countryText2, composerList, BaseXmltv_ElementWithLang.SupportedAttributes()[0]);
@@ -733,7 +733,7 @@ namespace Xmltv
                 }
 
                 result[0] = value;
-                result[1] = text;
+                result[1] = attributeText;
                 return result;
             }
 

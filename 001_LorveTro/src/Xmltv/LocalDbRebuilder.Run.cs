@@ -55,39 +55,39 @@ namespace Xmltv
 
         public LocalDbRebuilder(string[] tok)
         {
-            string[] array = new string[tok.Length];
+            string[] orderedTokens = new string[tok.Length];
             List<string> tokL = tok.ToList();
             string FirstMatchType = tokL.Where(p => p.Contains("|matchtype=series")).FirstOrDefault();
             string SecondMatchType = tokL.Where(p => p.Contains("|matchtype=movies")).FirstOrDefault();
             int i = 0;
             if (FirstMatchType != null)
             {
-                array[0] = FirstMatchType;
+                orderedTokens[0] = FirstMatchType;
                 tokL.Remove(FirstMatchType);
                 i = 1;
                 if (SecondMatchType != null)
                 {
-                    array[1] = SecondMatchType;
+                    orderedTokens[1] = SecondMatchType;
                     tokL.Remove(SecondMatchType);
                     i = 2;
                 }
             }
             else if (SecondMatchType != null)
             {
-                array[0] = SecondMatchType;
+                orderedTokens[0] = SecondMatchType;
                 tokL.Remove(SecondMatchType);
                 i = 1;
             }
             foreach (String item in tokL)
             {
-                array[i] = item;
+                orderedTokens[i] = item;
                 i++;
             }
-            foreach (String current in array)
+            foreach (String token in orderedTokens)
             {
-                if (current.Contains("|run=true"))
+                if (token.Contains("|run=true"))
                 {
-                    SchemaPrefix = current.Split(new char[] { ',', '|' })[0].Trim();
+                    SchemaPrefix = token.Split(new char[] { ',', '|' })[0].Trim();
                     DateTime now = DateTime.Now;
                     if (SchemaPrefix.ToUpper() == "MDB" || SchemaPrefix.ToUpper() == "REX")
                     {
@@ -98,12 +98,12 @@ namespace Xmltv
                         Log.LogLine(Log.Lvl.MINIMAL, string.Format("Job ({1}) started at {0}", now.ToString(), SchemaPrefix));
                     }
                     LoadEmbeddedSchemas(CustomSchemaResource, BaseSchemaResource);
-                    string text = SchemaPrefix.ToUpper();
-                    if (text == "MDB")
+                    string postprocessName = SchemaPrefix.ToUpper();
+                    if (postprocessName == "MDB")
                     {
                         this.RunMdbPostprocess();
                     }
-                    else if (text == "REX")
+                    else if (postprocessName == "REX")
                     {
                         this.RunPostprocess();
 
@@ -202,12 +202,12 @@ namespace Xmltv
                 result.SelectedMovies = xmltvStats.SelectedMovies.Count;
                 result.SelectedSeries = xmltvStats.SelectedSeries.Count;
                 Grabber.Timings.HandleCommand("Reset");
-                int num = 5;
-                int num2 = 0;
-                bool flag = true;
-                foreach (string current in xmltvStats.Selections.Keys)
+                int saveInterval = 5;
+                int unsavedCount = 0;
+                bool recalculateSaveInterval = true;
+                foreach (string matchType in xmltvStats.Selections.Keys)
                 {
-                    if (current == "movies")
+                    if (matchType == "movies")
                     {
                         if (!mdbConfig.Movies2Select || !mdbConfig.Movies2Match)
                         {
@@ -222,7 +222,7 @@ namespace Xmltv
                             continue;
                         }
                     }
-                    if (current == "series")
+                    if (matchType == "series")
                     {
                         if (!mdbConfig.Series2Select || !mdbConfig.Series2Match)
                         {
@@ -238,48 +238,48 @@ namespace Xmltv
                         }
                     }
                     
-                    bool flag2 = false;
-                    bool flag3 = false;
-                    List<ShowRequest> list = new List<ShowRequest>();
-                    bool flag4 = false;
-                    using (Dictionary<int, XmlNode>.KeyCollection.Enumerator enumerator2 = xmltvStats.Selections[current].Keys.GetEnumerator())
+                    bool seriesSitesLoaded = false;
+                    bool movieSitesLoaded = false;
+                    List<ShowRequest> mdbSites = new List<ShowRequest>();
+                    bool skipMatching = false;
+                    using (Dictionary<int, XmlNode>.KeyCollection.Enumerator indexEnumerator = xmltvStats.Selections[matchType].Keys.GetEnumerator())
                     {
-                        while (enumerator2.MoveNext())
+                        while (indexEnumerator.MoveNext())
                         {
-                            int current2 = enumerator2.Current;
-                            if (flag4)
+                            int programmeIndex = indexEnumerator.Current;
+                            if (skipMatching)
                             {
                                 break;
                             }
                             Grabber.Timings.HandleCommand("Start");
                             config.ChannelCookieJar = new CookieContainer();
                             channelCache = new PageDownloader(config);
-                            if (flag)
+                            if (recalculateSaveInterval)
                             {
-                                flag = false;
+                                recalculateSaveInterval = false;
                                 int length = localDb.InnerText.Length;
                                 if (length > 5000 && length < 50000)
                                 {
-                                    num = 10;
+                                    saveInterval = 10;
                                 }
                                 if (length >= 50000)
                                 {
-                                    num = 20;
+                                    saveInterval = 20;
                                 }
                             }
-                            string text = "";
-                            int num3 = 0;
-                            int num4;
+                            string showTypeLabel = "";
+                            int matchMinimum = 0;
+                            int matchScore;
                             string value;
-                            string[] array2;
-                            switch (current)
+                            string[] showIds;
+                            switch (matchType)
                             {
                                 case "movies":
                                     {
-                                        flag2 = false;
-                                        text = "Movie";
-                                        num3 = mdbConfig.MovieMatchMinimum;
-                                        if (!flag3)
+                                        seriesSitesLoaded = false;
+                                        showTypeLabel = "Movie";
+                                        matchMinimum = mdbConfig.MovieMatchMinimum;
+                                        if (!movieSitesLoaded)
                                         {
                                             for (int i = 0; i < mdbConfig.MdbSiteMovies.Length; i++)
                                             {
@@ -296,14 +296,14 @@ namespace Xmltv
                                                         Log.LogLine(Log.Lvl.WARNING, mdbConfig.MdbSiteMovies[i] + ".ini will not be used, select another!!\n");
                                                         break;
                                                     case "movie":
-                                                        list.Add(movieSite);
-                                                        flag3 = true;
+                                                        mdbSites.Add(movieSite);
+                                                        movieSitesLoaded = true;
                                                         break;
                                                     case "":
                                                         Log.LogLine(Log.Lvl.WARNING, mdbConfig.MdbSiteMovies[i] + ".ini, doesn't contain a mdbini type value,");
                                                         Log.LogLine(Log.Lvl.WARNING, "results may contain errors, upgrade to one of the latest mdbini's!!\n");
-                                                        list.Add(movieSite);
-                                                        flag3 = true;
+                                                        mdbSites.Add(movieSite);
+                                                        movieSitesLoaded = true;
                                                         break;
                                                     default:
                                                         Log.LogLine(Log.Lvl.WARNING, mdbConfig.MdbSiteMovies[i] + ".ini, not suitable for movie matching!!");
@@ -316,25 +316,25 @@ namespace Xmltv
                                     }
                                 case "series":
                                     {
-                                        flag3 = false;
-                                        text = "Serie";
-                                        num3 = mdbConfig.SerieMatchMinimum;
-                                        bool flag5 = false;
+                                        movieSitesLoaded = false;
+                                        showTypeLabel = "Serie";
+                                        matchMinimum = mdbConfig.SerieMatchMinimum;
+                                        bool matchEpisodeNum = false;
                                         string[] serieMatchMust = mdbConfig.SerieMatchMust;
                                         for (int j = 0; j < serieMatchMust.Length; j++)
                                         {
                                             string matchMust = serieMatchMust[j];
                                             if (matchMust == "episode-num")
                                             {
-                                                flag5 = true;
+                                                matchEpisodeNum = true;
                                                 break;
                                             }
                                         }
-                                        if (flag5)
+                                        if (matchEpisodeNum)
                                         {
-                                            episodeNumPatterns = ApplyEpisodePatterns(xmltvStats.SelectedSeries[current2], mdbConfig.Episodenum_Pattern, episodeNumPatterns);
+                                            episodeNumPatterns = ApplyEpisodePatterns(xmltvStats.SelectedSeries[programmeIndex], mdbConfig.Episodenum_Pattern, episodeNumPatterns);
                                         }
-                                        if (!flag2)
+                                        if (!seriesSitesLoaded)
                                         {
                                             for (int k = 0; k < mdbConfig.MdbSiteSeries.Length; k++)
                                             {
@@ -347,8 +347,8 @@ namespace Xmltv
                                                 switch (value)
                                                 {
                                                     case "serie":
-                                                        list.Add(seriesSite);
-                                                        flag2 = true;
+                                                        mdbSites.Add(seriesSite);
+                                                        seriesSitesLoaded = true;
                                                         break;
                                                     case "movie":
                                                         Log.LogLine(Log.Lvl.WARNING, mdbConfig.MdbSiteSeries[k] + ".ini, not suitable for serie matching!!");
@@ -357,8 +357,8 @@ namespace Xmltv
                                                     case "":
                                                         Log.LogLine(Log.Lvl.WARNING, mdbConfig.MdbSiteSeries[k] + ".ini, doesn't contain a mdbini type value,");
                                                         Log.LogLine(Log.Lvl.WARNING, "results may contain errors, upgrade to one of the latest mdbini's!!\n");
-                                                        list.Add(seriesSite);
-                                                        flag2 = true;
+                                                        mdbSites.Add(seriesSite);
+                                                        seriesSitesLoaded = true;
                                                         break;
                                                     default:
                                                         Log.LogLine(Log.Lvl.WARNING, mdbConfig.MdbSiteSeries[k] + ".ini, not suitable for series matching!!");
@@ -372,15 +372,15 @@ namespace Xmltv
                                 default:
                                     break;
                             }
-                            if (list.Count == 0)
+                            if (mdbSites.Count == 0)
                             {
-                                Log.LogLine(Log.Lvl.WARNING, "no suitable mdbini for " + current + ", matching skipped!!\n");
-                                flag4 = true;
+                                Log.LogLine(Log.Lvl.WARNING, "no suitable mdbini for " + matchType + ", matching skipped!!\n");
+                                skipMatching = true;
                             }
                             else
                             {
                                 currentMatch = new ShowRecord();
-                                currentSite = list[0];
+                                currentSite = mdbSites[0];
                                 for (int j = 0; j < currentSite.Operations.Count; j++)
                                 {
                                     currentSite.Operations[j] = currentSite.Operations[j].TrimStart(new char[]
@@ -388,64 +388,64 @@ namespace Xmltv
                                         '*'
                                     });
                                 }
-                                bool flag6 = false;
-                                int num5 = 0;
-                                bool flag7 = false;
-                                bool flag8 = false;
-                                string[] array = null;
+                                bool matched = false;
+                                int noMatchCount = 0;
+                                bool allShowIdsTried = false;
+                                bool foundInLocalDb = false;
+                                string[] firstSiteShowIds = null;
                                 ProgrammeInfo programmeInfo = new ProgrammeInfo();
-                                XmlNode programme = xmltvStats.Selections[current][current2];
+                                XmlNode programme = xmltvStats.Selections[matchType][programmeIndex];
                                 string title = programmeInfo.ParseEntry(programme);
-                                string str = Utils.RemoveDiacritics(programmeInfo.Title);
-                                string str2 = Utils.RemoveDiacritics(programmeInfo.Subtitle);
-                                string str3 = Utils.RemoveDiacritics(programmeInfo.EpisodeNum);
-                                Log.LogLine(Log.Lvl.MINIMAL, text + ": " + (current2 + 1) + "/" + xmltvStats.Selections[current].Count + " ..  " + str);
-                                if (current == "series" && str2 != "")
+                                string cleanTitle = Utils.RemoveDiacritics(programmeInfo.Title);
+                                string cleanSubtitle = Utils.RemoveDiacritics(programmeInfo.Subtitle);
+                                string cleanEpisodeNum = Utils.RemoveDiacritics(programmeInfo.EpisodeNum);
+                                Log.LogLine(Log.Lvl.MINIMAL, showTypeLabel + ": " + (programmeIndex + 1) + "/" + xmltvStats.Selections[matchType].Count + " ..  " + cleanTitle);
+                                if (matchType == "series" && cleanSubtitle != "")
                                 {
-                                    Log.LogLine(Log.Lvl.MINIMAL, "          Episode Name  : " + str2);
+                                    Log.LogLine(Log.Lvl.MINIMAL, "          Episode Name  : " + cleanSubtitle);
                                 }
-                                if (current == "series" && str3 != "" && episodeNumPatterns != null)
+                                if (matchType == "series" && cleanEpisodeNum != "" && episodeNumPatterns != null)
                                 {
                                     if (!episodeNumPatterns.ToList<string>().Contains("absolute"))
                                     {
-                                        Log.LogLine(Log.Lvl.MINIMAL, "          Episode Number: " + str3);
+                                        Log.LogLine(Log.Lvl.MINIMAL, "          Episode Number: " + cleanEpisodeNum);
                                     }
                                     else
                                     {
-                                        Log.LogLine(Log.Lvl.MINIMAL, "          Episode Number: " + str3 + " (\'absolute\'!!)");
+                                        Log.LogLine(Log.Lvl.MINIMAL, "          Episode Number: " + cleanEpisodeNum + " (\'absolute\'!!)");
                                     }
                                 }
                                 if (mdbConfig.LdbFile != "" && localDb != null)
                                 {
-                                    num4 = programmeInfo.FindBestShowMatch(localDb, null, current);
-                                    if (num4 >= num3)
+                                    matchScore = programmeInfo.FindBestShowMatch(localDb, null, matchType);
+                                    if (matchScore >= matchMinimum)
                                     {
-                                        flag8 = true;
+                                        foundInLocalDb = true;
                                     }
-                                    num5 = ProgrammeInfo.GetNoMatchCount(localDb, title);
+                                    noMatchCount = ProgrammeInfo.GetNoMatchCount(localDb, title);
                                 }
-                                if (num5 < 2)
+                                if (noMatchCount < 2)
                                 {
-                                    if (flag8)
+                                    if (foundInLocalDb)
                                     {
                                         Log.LogLine(Log.Lvl.NOTICE, title + " .. found Show_id " + programmeInfo.ShowId + "?");
                                         Log.LogLine(Log.Lvl.MINIMAL, "Match in local MDB, show_id = " + programmeInfo.ShowId);
                                         currentMatch.ParseShowXml(programmeInfo.LmdbNode);
-                                        flag6 = true;
+                                        matched = true;
                                     }
                                     else
                                     {
-                                        for (int l = 0; l < list.Count; l++)
+                                        for (int siteIndex = 0; siteIndex < mdbSites.Count; siteIndex++)
                                         {
-                                            if (l > 0)
+                                            if (siteIndex > 0)
                                             {
-                                                currentSite = list[l];
+                                                currentSite = mdbSites[siteIndex];
                                             }
-                                            if (l == 1)
+                                            if (siteIndex == 1)
                                             {
                                                 currentMatch.ResetUrls();
                                             }
-                                            flag7 = false;
+                                            allShowIdsTried = false;
                                             encoderSettings.Encoder[1] = currentSite.Encoder[0];
                                             currentMatch.UrlPrimary = programmeInfo.BuildUrl(currentSite.UrlPrimarySearch);
                                             if (currentSite.GrabEngine == "legacy")
@@ -468,19 +468,19 @@ namespace Xmltv
                                             }
                                             currentMatch.PrimaryPage = currentMatch.PrimaryPage.Replace("|", "!?!?!");
                                             currentMatch.ResolveShowId(currentSite);
-                                            if (l == 0)
+                                            if (siteIndex == 0)
                                             {
-                                                array = currentMatch.ShowIds;
+                                                firstSiteShowIds = currentMatch.ShowIds;
                                             }
-                                            else if (l == 1)
+                                            else if (siteIndex == 1)
                                             {
-                                                array2 = array;
-                                                for (int j = 0; j < array2.Length; j++)
+                                                showIds = firstSiteShowIds;
+                                                for (int j = 0; j < showIds.Length; j++)
                                                 {
-                                                    string text2 = array2[j];
-                                                    if (text2 != "")
+                                                    string previousShowId = showIds[j];
+                                                    if (previousShowId != "")
                                                     {
-                                                        currentMatch.ShowId = currentMatch.ShowId.Replace(text2, "").Replace("||", "|");
+                                                        currentMatch.ShowId = currentMatch.ShowId.Replace(previousShowId, "").Replace("||", "|");
                                                     }
                                                 }
                                                 if (currentMatch.ShowId.StartsWith("|"))
@@ -501,116 +501,116 @@ namespace Xmltv
                                             }
                                             if (currentMatch.ShowId != "")
                                             {
-                                                flag6 = true;
+                                                matched = true;
                                             }
-                                            if (!flag6 && l == 0 && mdbConfig.MdbSite.Length == 2)
+                                            if (!matched && siteIndex == 0 && mdbConfig.MdbSite.Length == 2)
                                             {
                                                 Log.LogLine(Log.Lvl.NOTICE, title);
                                                 Log.LogLine(Log.Lvl.MINIMAL, "No showid found with " + mdbConfig.MdbSite[0]);
                                                 Log.LogLine(Log.Lvl.NOTICE, "retry started with " + mdbConfig.MdbSite[1]);
                                             }
-                                            if (flag6)
+                                            if (matched)
                                             {
-                                                string str4 = "";
-                                                array2 = currentMatch.ShowIds;
-                                                for (int j = 0; j < array2.Length; j++)
+                                                string showIdList = "";
+                                                showIds = currentMatch.ShowIds;
+                                                for (int j = 0; j < showIds.Length; j++)
                                                 {
-                                                    string str5 = array2[j];
-                                                    str4 = str4 + ", " + str5;
+                                                    string showId = showIds[j];
+                                                    showIdList = showIdList + ", " + showId;
                                                 }
-                                                Log.LogLine(Log.Lvl.MINIMAL, title + " .. found Show_id " + str4 + "?");
+                                                Log.LogLine(Log.Lvl.MINIMAL, title + " .. found Show_id " + showIdList + "?");
 
-                                                int num6 = 0;
+                                                int showIdIndex = 0;
                                                 if (mdbConfig.LdbFile != "" && localDb != null)
                                                 {
                                                     do
                                                     {
-                                                        num4 = 0;
-                                                        num4 = programmeInfo.FindBestShowMatch(localDb, currentMatch.ShowIds[num6], current);
-                                                        num6++;
+                                                        matchScore = 0;
+                                                        matchScore = programmeInfo.FindBestShowMatch(localDb, currentMatch.ShowIds[showIdIndex], matchType);
+                                                        showIdIndex++;
                                                     }
-                                                    while (num6 < currentMatch.ShowIds.Length && num4 < num3);
-                                                    if (num4 >= num3)
+                                                    while (showIdIndex < currentMatch.ShowIds.Length && matchScore < matchMinimum);
+                                                    if (matchScore >= matchMinimum)
                                                     {
-                                                        flag8 = true;
-                                                        if (l == 0)
+                                                        foundInLocalDb = true;
+                                                        if (siteIndex == 0)
                                                         {
-                                                            l = 1;
+                                                            siteIndex = 1;
                                                         }
                                                     }
                                                 }
-                                                if (flag8)
+                                                if (foundInLocalDb)
                                                 {
-                                                    Log.LogLine(Log.Lvl.MINIMAL, "Matching entry found in local MDB, showid = " + currentMatch.ShowIds[num6 - 1]);
+                                                    Log.LogLine(Log.Lvl.MINIMAL, "Matching entry found in local MDB, showid = " + currentMatch.ShowIds[showIdIndex - 1]);
                                                     currentMatch.ParseShowXml(programmeInfo.LmdbNode);
-                                                    flag6 = true;
+                                                    matched = true;
                                                 }
                                                 else
                                                 {
-                                                    num6 = 0;
+                                                    showIdIndex = 0;
                                                     do
                                                     {
                                                         currentMatch.MdbVariablesByName = new Dictionary<string, Dictionary<int, string>>();
                                                         currentSite.Operations = ShowRequest.MergeOperations(currentSite.Operations, "#");
-                                                        num4 = 0;
-                                                        if (num6 > 0)
+                                                        matchScore = 0;
+                                                        if (showIdIndex > 0)
                                                         {
                                                             currentMatch.ResetUrls();
                                                         }
-                                                        currentMatch.MdbRun = num6;
+                                                        currentMatch.MdbRun = showIdIndex;
                                                         currentMatch.LoadAllPages(currentSite);
-                                                        num4 += currentMatch.MatchShowNode(currentSite, programme, current);
-                                                        if (num4 > 0)
+                                                        matchScore += currentMatch.MatchShowNode(currentSite, programme, matchType);
+                                                        if (matchScore > 0)
                                                         {
-                                                            num4 += currentMatch.MatchOptionalFields(currentSite, programme, current);
+                                                            matchScore += currentMatch.MatchOptionalFields(currentSite, programme, matchType);
                                                         }
-                                                        num6++;
-                                                        if (num6 == currentMatch.ShowIds.Length)
+                                                        showIdIndex++;
+                                                        if (showIdIndex == currentMatch.ShowIds.Length)
                                                         {
-                                                            flag7 = true;
+                                                            allShowIdsTried = true;
                                                         }
                                                     }
-                                                    while (num4 < num3 && !flag7);
-                                                    if (!flag7 || num4 >= num3)
+                                                    while (matchScore < matchMinimum && !allShowIdsTried);
+                                                    if (!allShowIdsTried || matchScore >= matchMinimum)
                                                     {
                                                         currentSite.Operations = ShowRequest.MergeOperations(currentSite.Operations, "#");
-                                                        foreach (KeyValuePair<string, Dictionary<int, string>> current3 in currentMatch.MdbVariablesByName)
+                                                        foreach (KeyValuePair<string, Dictionary<int, string>> mdbVariables in currentMatch.MdbVariablesByName)
                                                         {
-                                                            currentSite.Operations = ShowRequest.MergeOperations(current3.Value, currentSite.Operations);
+                                                            currentSite.Operations = ShowRequest.MergeOperations(mdbVariables.Value, currentSite.Operations);
                                                         }
-                                                        Log.LogLine(Log.Lvl.MINIMAL, "Matching in " + currentSite.SiteUrl + ", showid = " + currentMatch.ShowIds[num6 - 1]);
-                                                        l = 1;
-                                                        if (current == "series" & currentMatch.CurrentShow.episode_id == "")
+                                                        Log.LogLine(Log.Lvl.MINIMAL, "Matching in " + currentSite.SiteUrl + ", showid = " + currentMatch.ShowIds[showIdIndex - 1]);
+                                                        siteIndex = 1;
+                                                        if (matchType == "series" & currentMatch.CurrentShow.episode_id == "")
                                                         {
                                                             currentMatch.ResolveEpisodeId(currentSite);
                                                             currentMatch.LoadAllPages(currentSite);
                                                         }
-                                                        if (currentMatch.FillAndReport(currentSite, current))
+                                                        if (currentMatch.FillAndReport(currentSite, matchType))
                                                         {
-                                                            flag6 = true;
+                                                            matched = true;
                                                         }
                                                         else
                                                         {
-                                                            flag6 = false;
+                                                            matched = false;
                                                         }
                                                     }
                                                     else
                                                     {
                                                         Log.LogLine(Log.Lvl.MINIMAL, "No match in " + currentSite.SiteUrl + " !!");
-                                                        if (l == 0 && mdbConfig.MdbSite.Length == 2)
+                                                        if (siteIndex == 0 && mdbConfig.MdbSite.Length == 2)
                                                         {
                                                             Log.LogLine(Log.Lvl.NOTICE, "Retry started with " + mdbConfig.MdbSite[1]);
                                                         }
-                                                        flag6 = false;
+                                                        matched = false;
                                                     }
                                                 }
                                             }
                                         }
                                     }
                                 }
-                                if (flag6)
+                                if (matched)
                                 {
-                                    switch (current)
+                                    switch (matchType)
                                     {
                                         case "movies":
                                             result.MatchedMovies++;
@@ -620,20 +620,20 @@ namespace Xmltv
                                             break;
                                     }
                                     ElementRules rules = new ElementRules(currentSite);
-                                    bool flag10 = true;
-                                    if (current == "movies" && currentMatch.MovieIsInLdbAsSerie)
+                                    bool applyRules = true;
+                                    if (matchType == "movies" && currentMatch.MovieIsInLdbAsSerie)
                                     {
-                                        flag10 = false;
+                                        applyRules = false;
                                     }
-                                    if (flag10)
+                                    if (applyRules)
                                     {
                                         rules.Apply(programme, currentMatch, outputConfig);
                                     }
-                                    if (mdbConfig.LdbFile != "" && mdbConfig.LdbUpdate != "" && mdbConfig.LdbUpdate != "n" && !flag8)
+                                    if (mdbConfig.LdbFile != "" && mdbConfig.LdbUpdate != "" && mdbConfig.LdbUpdate != "n" && !foundInLocalDb)
                                     {
-                                        LocalDb.AddLocalShow(localDb, currentMatch, current);
-                                        num2++;
-                                        if (num2 >= num)
+                                        LocalDb.AddLocalShow(localDb, currentMatch, matchType);
+                                        unsavedCount++;
+                                        if (unsavedCount >= saveInterval)
                                         {
                                             if (fileSaver.SaveDocumentTo(mdbConfig.LdbFile, localDb, false))
                                             {
@@ -643,13 +643,13 @@ namespace Xmltv
                                             }
                                             else
                                             {
-                                                flag = true;
-                                                num2 = 0;
+                                                recalculateSaveInterval = true;
+                                                unsavedCount = 0;
                                                 Log.LogLine(Log.Lvl.MINIMAL, "--> Local MDB saved");
                                             }
                                         }
                                     }
-                                    if (num5 > 0)
+                                    if (noMatchCount > 0)
                                     {
                                         LocalDb.RemoveNoMatch(localDb, title);
                                     }
@@ -657,12 +657,12 @@ namespace Xmltv
                                 else
                                 {
                                     xmltvStats.NotSelected.Add(xmltvStats.NotSelected.Count, programme);
-                                    result.AddNoMatch(current, title);
+                                    result.AddNoMatch(matchType, title);
                                     if (mdbConfig.LdbFile != "" && mdbConfig.LdbUpdate != "" && mdbConfig.LdbUpdate != "n" && mdbConfig.LdbAddNomatch)
                                     {
                                         LocalDb.RecordNoMatch(localDb, title);
-                                        num2++;
-                                        if (num2 >= num)
+                                        unsavedCount++;
+                                        if (unsavedCount >= saveInterval)
                                         {
                                             if (fileSaver.SaveDocumentTo(mdbConfig.LdbFile, localDb, false))
                                             {
@@ -672,8 +672,8 @@ namespace Xmltv
                                             }
                                             else
                                             {
-                                                flag = true;
-                                                num2 = 0;
+                                                recalculateSaveInterval = true;
+                                                unsavedCount = 0;
                                                 Log.LogLine(Log.Lvl.MINIMAL, "--> Local MDB saved");
                                             }
                                         }
@@ -691,7 +691,7 @@ namespace Xmltv
                         }
                     }
                 }
-                if (num2 > 0)
+                if (unsavedCount > 0)
                 {
                     if (fileSaver.SaveDocumentTo(mdbConfig.LdbFile, localDb, false))
                     {
@@ -705,11 +705,11 @@ namespace Xmltv
                         Log.LogLine(Log.Lvl.MINIMAL, mdbConfig.LdbFile);
                     }
                 }
-                foreach (int current2 in xmltvStats.NotSelected.Keys)
+                foreach (int notSelectedIndex in xmltvStats.NotSelected.Keys)
                 {
                     currentMatch = new ShowRecord();
                     ElementRules rules = new ElementRules();
-                    XmlNode programme = xmltvStats.NotSelected[current2];
+                    XmlNode programme = xmltvStats.NotSelected[notSelectedIndex];
                     rules.Apply(programme, null, outputConfig);
                 }
                 if (fileSaver.SaveDocumentTo(outputConfig.XmltvFile, xmltvDocument, false))

@@ -102,62 +102,62 @@ namespace Xmltv
                 XmlDocument pDoc = new XmlDocument();
                 pDoc.PreserveWhitespace = true;
 
-                XmlNode bnode;
+                XmlNode sourceNode;
                 XmlNode pcopyProgramme = pDoc.CreateElement("programme");
                 pDoc.AppendChild(pcopyProgramme);
 
                 XmlNode pcopyTitle = pDoc.CreateElement("title");
-                bnode = show.SelectSingleNode("titles/title");
-                pcopyTitle.InnerText = bnode.InnerText;
+                sourceNode = show.SelectSingleNode("titles/title");
+                pcopyTitle.InnerText = sourceNode.InnerText;
                 pcopyProgramme.AppendChild(pcopyTitle);
 
-                bnode = show.SelectSingleNode("sub-title");
-                if (bnode != null)
+                sourceNode = show.SelectSingleNode("sub-title");
+                if (sourceNode != null)
                 {
                     XmlNode pcopySubTitle = pDoc.CreateElement("sub-title");
-                    pcopySubTitle.InnerText = bnode.InnerText;
+                    pcopySubTitle.InnerText = sourceNode.InnerText;
                     pcopyProgramme.AppendChild(pcopySubTitle);
                 }
 
-                bnode = show.SelectSingleNode("episode-num");
-                if (bnode != null)
+                sourceNode = show.SelectSingleNode("episode-num");
+                if (sourceNode != null)
                 {
                     XmlNode pcopyEpisodeNum = pDoc.CreateElement("episode-num");
-                    pcopyEpisodeNum.InnerText = bnode.InnerText;
+                    pcopyEpisodeNum.InnerText = sourceNode.InnerText;
                     pcopyProgramme.AppendChild(pcopyEpisodeNum);
                 }
 
-                bnode = show.SelectSingleNode("credits");
-                if (bnode != null)
+                sourceNode = show.SelectSingleNode("credits");
+                if (sourceNode != null)
                 {
                     XmlNode pcopyCredits = pDoc.CreateElement("credits");
                     pcopyProgramme.AppendChild(pcopyCredits);
 
-                    bnode = show.SelectSingleNode("credits/actor");
-                    if (bnode != null)
+                    sourceNode = show.SelectSingleNode("credits/actor");
+                    if (sourceNode != null)
                     {
                         // actors
                         XmlNode pcopyActor = pDoc.CreateElement("actor");
-                        pcopyActor.InnerText = bnode.InnerText;
+                        pcopyActor.InnerText = sourceNode.InnerText;
                         pcopyCredits.AppendChild(pcopyActor);
                     }
 
-                    bnode = show.SelectSingleNode("credits/director");
-                    if (bnode != null)
+                    sourceNode = show.SelectSingleNode("credits/director");
+                    if (sourceNode != null)
                     {
                         // directors
                         XmlNode pcopyDirector = pDoc.CreateElement("director");
-                        pcopyDirector.InnerText = bnode.InnerText;
+                        pcopyDirector.InnerText = sourceNode.InnerText;
                         pcopyCredits.AppendChild(pcopyDirector);
                     }
                 }
 
 
-                bnode = show.SelectSingleNode("date");
-                if (bnode != null)
+                sourceNode = show.SelectSingleNode("date");
+                if (sourceNode != null)
                 {
                     XmlNode pcopyDate = pDoc.CreateElement("date");
-                    pcopyDate.InnerText = bnode.InnerText;
+                    pcopyDate.InnerText = sourceNode.InnerText;
                     pcopyProgramme.AppendChild(pcopyDate);
                 }
 
@@ -180,7 +180,7 @@ namespace Xmltv
                     File.Delete(ldbRebuildFile);
                 }
                 XmlDocument dstedoc = LoadOrCreateDocument(ldbRebuildFile, mdbConfig.LdbUpdate);
-                XmltvWriter xfer_rebld = new XmltvWriter();
+                XmltvWriter rebuildWriter = new XmltvWriter();
 
                 // database update settings
                 int saveCountEvery = 5;
@@ -277,9 +277,9 @@ namespace Xmltv
                             channelCache = new PageDownloader(grabber);
                             pgSrcNode = BuildProgramme(srcnode).SelectSingleNode("programme");
                             string srcShowID = srcnode.SelectSingleNode("showid").InnerText;
-                            foreach (XmlNode sndtitle in srcnode.SelectNodes("titles/title"))
+                            foreach (XmlNode titleNode in srcnode.SelectNodes("titles/title"))
                             {
-                                string cleanTitle = sndtitle.InnerText;
+                                string cleanTitle = titleNode.InnerText;
                                 cleanTitle = Regex.Replace(cleanTitle, @"\(.+\)", "").Trim();
                                 showTitles.Add(cleanTitle);
                             }// srcNodeTitles
@@ -489,7 +489,7 @@ namespace Xmltv
                     // write to destination file
                     if (counter >= saveCountEvery)
                     {
-                        if (xfer_rebld.SaveDocumentTo(ldbRebuildFile, dstedoc, false))
+                        if (rebuildWriter.SaveDocumentTo(ldbRebuildFile, dstedoc, false))
                         {
                             Log.LogLine(Log.Lvl.DEBUG, "\n     Unable to write to " + ldbRebuildFile, true, Log.OutputType.BOTH);
                             Log.LogLine(Log.Lvl.DEBUG, "     File in use by other process? corrupt?", true, Log.OutputType.BOTH);
@@ -508,7 +508,7 @@ namespace Xmltv
                 // save any dataleft
                 if (counter > 0)
                 {
-                    if (xfer_rebld.SaveDocumentTo(ldbRebuildFile, dstedoc, false))
+                    if (rebuildWriter.SaveDocumentTo(ldbRebuildFile, dstedoc, false))
                     {
                         Log.LogLine(Log.Lvl.DEBUG, "\n     Unable to write to " + ldbRebuildFile, true, Log.OutputType.BOTH);
                         Log.LogLine(Log.Lvl.DEBUG, "     File in use by other process? corrupt?", true, Log.OutputType.BOTH);
@@ -624,10 +624,10 @@ namespace Xmltv
             {
                 int program_id = 0;
                 searchString = searchString.Replace("\"", "");
-                XmlNode bnode = ldb.SelectSingleNode(string.Format("/shows/no-match[searchstring=\"{0}\"]", searchString));
-                if (bnode != null)
+                XmlNode noMatchNode = ldb.SelectSingleNode(string.Format("/shows/no-match[searchstring=\"{0}\"]", searchString));
+                if (noMatchNode != null)
                 {
-                    program_id = int.Parse(bnode.ChildNodes[1].InnerText);
+                    program_id = int.Parse(noMatchNode.ChildNodes[1].InnerText);
                 }
                 return program_id;
             }// GetNoMatchCount
@@ -636,7 +636,7 @@ namespace Xmltv
             /// <summary>
             /// use mdb params to match ShowID of local database
             /// </summary>
-            public int FindBestShowMatch(XmlDocument dvar, string showId, string matchType)
+            public int FindBestShowMatch(XmlDocument localDatabase, string showId, string matchType)
             {
                 int matchResultPercent = 0;
                 // if showid param supplied from source header, find show match in LDB
@@ -656,11 +656,11 @@ namespace Xmltv
                     // if showid param is empty - all shows must be searched
                     if (matchType == "series")
                     {
-                        xndbShows = dvar.SelectNodes("/shows/show[episodeid]");
+                        xndbShows = localDatabase.SelectNodes("/shows/show[episodeid]");
                     }
                     if (matchType == "movies")
                     {
-                        xndbShows = dvar.SelectNodes("/shows/show[not(descendant::episodeid)]");
+                        xndbShows = localDatabase.SelectNodes("/shows/show[not(descendant::episodeid)]");
                     }
                 }
                 else
@@ -677,11 +677,11 @@ namespace Xmltv
                         {
                             if (matchType == "series")
                             {
-                                xndbShows = dvar.SelectNodes(string.Format("/shows/show[showid={0} and episodeid]", showId));
+                                xndbShows = localDatabase.SelectNodes(string.Format("/shows/show[showid={0} and episodeid]", showId));
                             }
                             if (matchType == "movies")
                             {
-                                xndbShows = dvar.SelectNodes(string.Format("/shows/show[showid={0} and not(descendant::episodeid)]", showId));
+                                xndbShows = localDatabase.SelectNodes(string.Format("/shows/show[showid={0} and not(descendant::episodeid)]", showId));
                             }
                         }
                         catch

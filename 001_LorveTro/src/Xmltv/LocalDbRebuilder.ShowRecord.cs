@@ -43,8 +43,8 @@ namespace Xmltv {
 				currentShow.title = "";
 				xml_node = xm_node.SelectNodes("titles/title");
 				if (xml_node.Count != 0) {
-					foreach (XmlNode ether_title in xml_node) {
-						currentShow.title += "|" + ether_title.InnerText;
+					foreach (XmlNode titleNode in xml_node) {
+						currentShow.title += "|" + titleNode.InnerText;
 					}
 
 					if (currentShow.title.StartsWith("|")) {
@@ -77,14 +77,14 @@ namespace Xmltv {
 				xml_node = xm_node.SelectNodes("description");
 				if (xml_node.Count != 0) {
 					currentShow.description = xml_node[0].InnerText;
-					int l = currentShow.description.Length;
+					int previewLength = currentShow.description.Length;
 					string dummy = "";
-					if (l > 60) {
-						l = 60;
+					if (previewLength > 60) {
+						previewLength = 60;
 						dummy = " ....";
 					}
 					Log.LogRaw(Log.Lvl.Info, ".");
-					Log.LogLine(Log.Lvl.Verbose, "Description = " + currentShow.description.Substring(0, l) + dummy);
+					Log.LogLine(Log.Lvl.Verbose, "Description = " + currentShow.description.Substring(0, previewLength) + dummy);
 				}
 
 				xml_node = xm_node.SelectNodes("credits//director");
@@ -175,41 +175,41 @@ namespace Xmltv {
 				xml_node = xm_node.SelectNodes("review");
 				if (xml_node.Count != 0) {
 					currentShow.review = xml_node[0].InnerText;
-					int l = currentShow.review.Length;
+					int previewLength = currentShow.review.Length;
 					string dummy = "";
-					if (l > 60) {
-						l = 60;
+					if (previewLength > 60) {
+						previewLength = 60;
 						dummy = " ....";
 					}
 					Log.LogRaw(Log.Lvl.Info, ".");
-					Log.LogLine(Log.Lvl.Verbose, "Review = " + currentShow.review.Substring(0, l) + dummy);
+					Log.LogLine(Log.Lvl.Verbose, "Review = " + currentShow.review.Substring(0, previewLength) + dummy);
 				}
 
 				xml_node = xm_node.SelectNodes("plot");
 				if (xml_node.Count != 0) {
 					currentShow.Plot = xml_node[0].InnerText;
-					int l = currentShow.Plot.Length;
+					int previewLength = currentShow.Plot.Length;
 					string dummy = "";
-					if (l > 60) {
-						l = 60;
+					if (previewLength > 60) {
+						previewLength = 60;
 						dummy = " ....";
 					}
 					Log.LogRaw(Log.Lvl.Info, ".");
-					Log.LogLine(Log.Lvl.Verbose, "Plot = " + currentShow.Plot.Substring(0, l) + dummy);
+					Log.LogLine(Log.Lvl.Verbose, "Plot = " + currentShow.Plot.Substring(0, previewLength) + dummy);
 				}
 
 				xml_node = xm_node.SelectNodes("icon");
 				if (xml_node.Count != 0) {
 					if (xml_node[0].Attributes["src"] != null) {
 						currentShow.showicon = xml_node[0].Attributes["src"].Value;
-						int l = currentShow.showicon.Length;
+						int previewLength = currentShow.showicon.Length;
 						string dummy = "";
-						if (l > 60) {
-							l = 60;
+						if (previewLength > 60) {
+							previewLength = 60;
 							dummy = " ....";
 						}
 						Log.LogRaw(Log.Lvl.Info, ".");
-						Log.LogLine(Log.Lvl.Verbose, "Show Icon = " + currentShow.showicon.Substring(0, l) + dummy);
+						Log.LogLine(Log.Lvl.Verbose, "Show Icon = " + currentShow.showicon.Substring(0, previewLength) + dummy);
 					}
 				}
 
@@ -225,14 +225,14 @@ namespace Xmltv {
 				}
 
 			}
-			public bool FillFromMdb(ShowRequest xn, string site) {
-				bool mh = false;
+			public bool FillFromMdb(ShowRequest request, string site) {
+				bool hasData = false;
 				foreach (var info in typeof(IEpisodeInfo<string>).GetProperties()) {
-					var info_ether = currentShow.GetType().GetProperty(info.Name);
-					var Mdb_info = xn.Mdb.GetType().GetProperty(info.Name);
-					Dictionary<int, string[]> Mdb_info_dic = (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null);
-					if (Mdb_info_dic != null) {
-						if (Mdb_info_dic.Count > 0) {
+					var showProperty = currentShow.GetType().GetProperty(info.Name);
+					var mdbProperty = request.Mdb.GetType().GetProperty(info.Name);
+					Dictionary<int, string[]> mdbEntries = (Dictionary<int, string[]>) mdbProperty.GetValue(request.Mdb, null);
+					if (mdbEntries != null) {
+						if (mdbEntries.Count > 0) {
 							bool TempElement = false;
 							foreach (var custom_attri in info.GetPublicCustomAttributes(false).Cast<Attribute>()) {
 								if (custom_attri is WGconsole.TempElement) {
@@ -242,36 +242,36 @@ namespace Xmltv {
 							}
 
 							if (TempElement) {
-								foreach (var dic in (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null)) {
+								foreach (var dic in (Dictionary<int, string[]>) mdbProperty.GetValue(request.Mdb, null)) {
 									ConvertedScrubParts = ResolveUrls(dic.Value);
 									if (ActualPage != "") {
 										programFilter.ElementName = "mdb_" + info.Name;
-										string ether_value = info_ether.GetValue(currentShow, null).ToString();
+										string currentValue = showProperty.GetValue(currentShow, null).ToString();
 										string new_element_value = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
-										if (ether_value != new_element_value) {
-											info_ether.SetValue(currentShow, ether_value + "|" + new_element_value, null);
+										if (currentValue != new_element_value) {
+											showProperty.SetValue(currentShow, currentValue + "|" + new_element_value, null);
 										} else {
-											info_ether.SetValue(currentShow, new_element_value, null);
+											showProperty.SetValue(currentShow, new_element_value, null);
 										}
 
-										if (info_ether.GetValue(currentShow, null).ToString().StartsWith("|")) {
-											info_ether.SetValue(currentShow, info_ether.GetValue(currentShow, null).ToString().Substring(1, info_ether.GetValue(currentShow, null).ToString().Length - 1), null);
+										if (showProperty.GetValue(currentShow, null).ToString().StartsWith("|")) {
+											showProperty.SetValue(currentShow, showProperty.GetValue(currentShow, null).ToString().Substring(1, showProperty.GetValue(currentShow, null).ToString().Length - 1), null);
 										}
 
 										if (currentSite.Operations.Count > 0) {
 											Dictionary<int, string> urlstoget = FetchElements(typeof(IEpisodeInfo<string>).GetProperties().Select(xc => xc.Name).ToList(), site, "");
 											if (urlstoget.Count != 0) {
-												Dictionary<int, string> dummy_getting_url = new Dictionary<int, string>();
-												int dumbcount = 0;
+												Dictionary<int, string> propertyOperations = new Dictionary<int, string>();
+												int propertyOperationCount = 0;
 												foreach (var element in urlstoget) {
 													if (element.Value.StartsWith("mdb_" + info.Name)) {
-														dummy_getting_url[dumbcount] = element.Value;
-														dumbcount++;
+														propertyOperations[propertyOperationCount] = element.Value;
+														propertyOperationCount++;
 													}
 												}
 
-												programFilter.RunScript(dummy_getting_url, "Mdb", false);
-												currentSite.Operations = ShowRequest.MergeOperations(dummy_getting_url, currentSite.Operations);
+												programFilter.RunScript(propertyOperations, "Mdb", false);
+												currentSite.Operations = ShowRequest.MergeOperations(propertyOperations, currentSite.Operations);
 											}
 										}
 									}
@@ -281,18 +281,18 @@ namespace Xmltv {
 					}
 				}
 
-				return mh;
+				return hasData;
 			}
-			public bool FillAndReport(ShowRequest xn, string site) {
-				bool mh = false;
-				List<string> ung = new List<string>();
+			public bool FillAndReport(ShowRequest request, string site) {
+				bool hasData = false;
+				List<string> alreadySetNames = new List<string>();
 
 				foreach (var info in typeof(IEpisodeInfo<string>).GetProperties()) {
-					var info_ether = currentShow.GetType().GetProperty(info.Name);
-					var Mdb_info = xn.Mdb.GetType().GetProperty(info.Name);
-					Dictionary<int, string[]> Mdb_info_dic = (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null);
-					if (Mdb_info_dic != null) {
-						if (Mdb_info_dic.Count > 0) {
+					var showProperty = currentShow.GetType().GetProperty(info.Name);
+					var mdbProperty = request.Mdb.GetType().GetProperty(info.Name);
+					Dictionary<int, string[]> mdbEntries = (Dictionary<int, string[]>) mdbProperty.GetValue(request.Mdb, null);
+					if (mdbEntries != null) {
+						if (mdbEntries.Count > 0) {
 							bool OnlyScrubIfNotSet = false;
 							bool IsElist = false;
 							foreach (var custom_attri in info.GetPublicCustomAttributes(false).Cast<Attribute>()) {
@@ -305,22 +305,22 @@ namespace Xmltv {
 								}
 							}
 
-							if (OnlyScrubIfNotSet && info_ether.GetValue(currentShow, null).ToString() != "") {
-								ung.Add(info.Name);
+							if (OnlyScrubIfNotSet && showProperty.GetValue(currentShow, null).ToString() != "") {
+								alreadySetNames.Add(info.Name);
 							} else if (!IsElist) {
-								foreach (var dic in (Dictionary<int, string[]>) Mdb_info.GetValue(xn.Mdb, null)) {
+								foreach (var dic in (Dictionary<int, string[]>) mdbProperty.GetValue(request.Mdb, null)) {
 									ConvertedScrubParts = ResolveUrls(dic.Value);
 									programFilter.ElementName = "mdb_" + info.Name;
-									string ether_value = info_ether.GetValue(currentShow, null).ToString();
+									string currentValue = showProperty.GetValue(currentShow, null).ToString();
 									string new_element_value = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
-									if (ether_value != new_element_value) {
-										info_ether.SetValue(currentShow, ether_value + "|" + new_element_value, null);
+									if (currentValue != new_element_value) {
+										showProperty.SetValue(currentShow, currentValue + "|" + new_element_value, null);
 									} else {
-										info_ether.SetValue(currentShow, new_element_value, null);
+										showProperty.SetValue(currentShow, new_element_value, null);
 									}
 
-									if (info_ether.GetValue(currentShow, null).ToString().StartsWith("|")) {
-										info_ether.SetValue(currentShow, info_ether.GetValue(currentShow, null).ToString().Substring(1, info_ether.GetValue(currentShow, null).ToString().Length - 1), null);
+									if (showProperty.GetValue(currentShow, null).ToString().StartsWith("|")) {
+										showProperty.SetValue(currentShow, showProperty.GetValue(currentShow, null).ToString().Substring(1, showProperty.GetValue(currentShow, null).ToString().Length - 1), null);
 									}
 								}
 							}
@@ -330,35 +330,35 @@ namespace Xmltv {
 				}
 				currentShow.review = programFilter.ApplyFilterChain(currentShow.review, "", null);
 				if (currentSite.Operations.Count > 0) {
-					List<string> getting_urls_ee = typeof(IEpisodeInfo<string>).GetProperties().Select(xc => xc.Name).ToList();
-					foreach (var xn_stuff in ung) {
-						getting_urls_ee.Remove("mdb_" + xn_stuff);
+					List<string> elementNames = typeof(IEpisodeInfo<string>).GetProperties().Select(xc => xc.Name).ToList();
+					foreach (var setName in alreadySetNames) {
+						elementNames.Remove("mdb_" + setName);
 					}
 
-					Dictionary<int, string> urlstoget = FetchElements(getting_urls_ee, "getelements", "");
+					Dictionary<int, string> urlstoget = FetchElements(elementNames, "getelements", "");
 					if (urlstoget.Count != 0) {
-						FillFromMdb(xn, "getelements");
+						FillFromMdb(request, "getelements");
 						programFilter.RunScript(urlstoget, "Mdb", false);
 					}
 
 					currentSite.Operations = ShowRequest.MergeOperations(urlstoget, currentSite.Operations);
 				}
 
-				if (xn.EpisodeSystem == "onscreen" || xn.EpisodeSystem == "xmltv_ns") {
-					var dfgg = EpisodeNum.Parse("xmltv_ns", currentShow.episode);
-					string fed = "";
-					if (dfgg.Episode > 0 || dfgg.Series > 0) {
-						fed = "xmltv_ns";
+				if (request.EpisodeSystem == "onscreen" || request.EpisodeSystem == "xmltv_ns") {
+					var parsedEpisode = EpisodeNum.Parse("xmltv_ns", currentShow.episode);
+					string detectedSystem = "";
+					if (parsedEpisode.Episode > 0 || parsedEpisode.Series > 0) {
+						detectedSystem = "xmltv_ns";
 					} else {
-						dfgg = EpisodeNum.Parse("onscreen", currentShow.episode);
-						if (dfgg.Episode > 0 || dfgg.Series > 0) {
-							fed = "onscreen";
+						parsedEpisode = EpisodeNum.Parse("onscreen", currentShow.episode);
+						if (parsedEpisode.Episode > 0 || parsedEpisode.Series > 0) {
+							detectedSystem = "onscreen";
 						}
 					}
 
-					if (fed != xn.EpisodeSystem) {
-						dfgg = EpisodeNum.Parse(fed, currentShow.episode);
-						currentShow.episode = dfgg.ToString(xn.EpisodeSystem);
+					if (detectedSystem != request.EpisodeSystem) {
+						parsedEpisode = EpisodeNum.Parse(detectedSystem, currentShow.episode);
+						currentShow.episode = parsedEpisode.ToString(request.EpisodeSystem);
 					}
 				}
 
@@ -368,161 +368,161 @@ namespace Xmltv {
 
 				if (currentShow.episode_id != "") {
 					Log.LogLine(Log.Lvl.Verbose, "EpisodeId = " + currentShow.episode_id);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.episode != "") {
 					Log.LogLine(Log.Lvl.Verbose, "Episode = " + currentShow.episode);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.episodeabsolute != "") {
 					Log.LogLine(Log.Lvl.Verbose, "EpisodeAbsolute = " + currentShow.episodeabsolute);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.title != "") {
-					int l = currentShow.title.Length;
+					int previewLength = currentShow.title.Length;
 					string dummy = "";
-					if (l > 120) {
-						l = 120;
+					if (previewLength > 120) {
+						previewLength = 120;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "Title(s) = " + currentShow.title.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "Title(s) = " + currentShow.title.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
 				if (currentShow.subtitle != "") {
 					Log.LogLine(Log.Lvl.Verbose, "Subtitle = " + currentShow.subtitle);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.starrating != "") {
 					Log.LogLine(Log.Lvl.Verbose, "Starrating = " + currentShow.starrating);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.description != "") {
-					int l = currentShow.description.Length;
+					int previewLength = currentShow.description.Length;
 					string dummy = "";
-					if (l > 120) {
-						l = 120;
+					if (previewLength > 120) {
+						previewLength = 120;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "Description = " + currentShow.description.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "Description = " + currentShow.description.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
 				if (currentShow.actor != "") {
-					int l = currentShow.actor.Length;
+					int previewLength = currentShow.actor.Length;
 					string dummy = "";
-					if (l > 120) {
-						l = 120;
+					if (previewLength > 120) {
+						previewLength = 120;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "Actor(s) = " + currentShow.actor.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "Actor(s) = " + currentShow.actor.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
 				if (currentShow.director != "") {
-					int l = currentShow.director.Length;
+					int previewLength = currentShow.director.Length;
 					string dummy = "";
-					if (l > 120) {
-						l = 120;
+					if (previewLength > 120) {
+						previewLength = 120;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "Director(s) = " + currentShow.director.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "Director(s) = " + currentShow.director.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
 				if (currentShow.producer != "") {
-					int l = currentShow.producer.Length;
+					int previewLength = currentShow.producer.Length;
 					string dummy = "";
-					if (l > 120) {
-						l = 120;
+					if (previewLength > 120) {
+						previewLength = 120;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "Producer(s) = " + currentShow.producer.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "Producer(s) = " + currentShow.producer.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
 				if (currentShow.category != "") {
 					Log.LogLine(Log.Lvl.Verbose, "Category = " + currentShow.category);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.productiondate != "") {
 					Log.LogLine(Log.Lvl.Verbose, "Productiondate = " + currentShow.productiondate);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.starratingvotes != "") {
 					Log.LogLine(Log.Lvl.Verbose, "Starratingvotes = " + currentShow.starratingvotes);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.commentsummary != "") {
 					string first_commentsummary = currentShow.commentsummary.Split('|')[0];
 					Log.LogLine(Log.Lvl.Verbose, "First CommentSummary = " + first_commentsummary);
-					mh = true;
+					hasData = true;
 				}
 
 				if (currentShow.review != "") {
-					int l = currentShow.review.Length;
+					int previewLength = currentShow.review.Length;
 					string dummy = "";
-					if (l > 60) {
-						l = 60;
+					if (previewLength > 60) {
+						previewLength = 60;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "Review = " + currentShow.review.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "Review = " + currentShow.review.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
 				if (currentShow.Plot != "") {
-					int l = currentShow.Plot.Length;
+					int previewLength = currentShow.Plot.Length;
 					string dummy = "";
-					if (l > 120) {
-						l = 120;
+					if (previewLength > 120) {
+						previewLength = 120;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "Plot = " + currentShow.Plot.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "Plot = " + currentShow.Plot.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
 				if (currentShow.showicon != "") {
-					int l = currentShow.showicon.Length;
+					int previewLength = currentShow.showicon.Length;
 					string dummy = "";
-					if (l > 120) {
-						l = 120;
+					if (previewLength > 120) {
+						previewLength = 120;
 						dummy = " ....";
 					}
 
-					Log.LogLine(Log.Lvl.Verbose, "ShowIcon = " + currentShow.showicon.Substring(0, l) + dummy);
-					mh = true;
+					Log.LogLine(Log.Lvl.Verbose, "ShowIcon = " + currentShow.showicon.Substring(0, previewLength) + dummy);
+					hasData = true;
 				}
 
-				if (!mh) {
+				if (!hasData) {
 					Log.LogLine(Log.Lvl.Info, "No usefull data in MDB site!!");
 				}
 
-				return mh;
+				return hasData;
 			}
-			private void FillEpisodeLists(ShowRequest xn, out bool matched) {
-				if (xn.Mdb.episodetitlelist != null) {
-					if (xn.Mdb.episodetitlelist.Count == 0) {
-						xn.Mdb.episodetitlelist.Add(0, new string[] {
+			private void FillEpisodeLists(ShowRequest request, out bool matched) {
+				if (request.Mdb.episodetitlelist != null) {
+					if (request.Mdb.episodetitlelist.Count == 0) {
+						request.Mdb.episodetitlelist.Add(0, new string[] {
 							"",
 							""
 						});
 					}
-					foreach (var dic in xn.Mdb.episodetitlelist) {
+					foreach (var dic in request.Mdb.episodetitlelist) {
 						ConvertedScrubParts = ResolveUrls(dic.Value);
 						if (LastError == "The remote server returned a ProtocolError") {
 							Log.LogLine(Log.Lvl.Verbose, "--> " + currentMatch.ShowIds[MdbRun] + " not a valid ShowId!");
@@ -540,7 +540,7 @@ namespace Xmltv {
 							.Select(x => x.Name)).ToList(), "match", "#", "mdb_episodetitlelist");
 
 						if (urlstoget.Count != 0) {
-							FillFromMdb(xn, "match");
+							FillFromMdb(request, "match");
 							programFilter.RunScript(urlstoget, "Mdb", false);
 						}
 
@@ -550,14 +550,14 @@ namespace Xmltv {
 
 				matched = false;
 
-				if (xn.Mdb.episodenumlist != null) {
-					if (xn.Mdb.episodenumlist.Count == 0) {
-						xn.Mdb.episodenumlist.Add(0, new string[] {
+				if (request.Mdb.episodenumlist != null) {
+					if (request.Mdb.episodenumlist.Count == 0) {
+						request.Mdb.episodenumlist.Add(0, new string[] {
 							"",
 							""
 						});
 					}
-					foreach (var dic in xn.Mdb.episodenumlist) {
+					foreach (var dic in request.Mdb.episodenumlist) {
 						ConvertedScrubParts = ResolveUrls(dic.Value);
 						if (LastError == "The remote server returned a ProtocolError") {
 							Log.LogLine(Log.Lvl.Verbose, "--> " + currentMatch.ShowIds[MdbRun] + " not a valid ShowId!");
@@ -567,14 +567,14 @@ namespace Xmltv {
 						programFilter.ElementName = "MdbEpisodeNumList";
 						currentShow.episodenumlist = programFilter.ComposeString(LastError, ConvertedScrubParts, true);
 					}
-					string[] src = ConvertedScrubParts;
+					string[] episodeListParts = ConvertedScrubParts;
 					if (currentSite.Operations.Count > 0) {
 						Dictionary<int, string> urlstoget = FetchElements(
 							new List<string> { "mdb_episodenumlist" }.Concat(typeof(IEpisodeInfo<string>).GetProperties().Where(x => x.Name == "episodenumlist")
 							.Select(x => x.Name)).ToList(), "match", "mdb_episodenumlist");
 
 						if (urlstoget.Count != 0) {
-							FillFromMdb(xn, "match");
+							FillFromMdb(request, "match");
 							programFilter.RunScript(urlstoget, "Mdb", false);
 						}
 
@@ -582,30 +582,30 @@ namespace Xmltv {
 					}
 
 					if (currentShow.episodenumlist != "") {
-						string scr;
-						if (src[0].Contains("pattern")) {
-							scr = ElementProcessor.ApplyOperation(src[0], "pattern=\"(.*)\"", "", ElementProcessor.CaptureGroup.SingleText, ElementProcessor.CaseMode.Singleline, false, "|");
+						string episodePattern;
+						if (episodeListParts[0].Contains("pattern")) {
+							episodePattern = ElementProcessor.ApplyOperation(episodeListParts[0], "pattern=\"(.*)\"", "", ElementProcessor.CaptureGroup.SingleText, ElementProcessor.CaseMode.Singleline, false, "|");
 						} else {
-							scr = "S'S1'.Ep'E1'";
+							episodePattern = "S'S1'.Ep'E1'";
 						}
-						if (scr != "") {
-							string url_fixing = null;
-							string retu_url = "";
-							foreach (string url_fix_episum in currentShow.episodenumlist.Split('|')) {
+						if (episodePattern != "") {
+							string normalizedEpisodes = null;
+							string normalizedEpisode = "";
+							foreach (string listedEpisode in currentShow.episodenumlist.Split('|')) {
 								try {
-									var luls = EpisodeNum.Parse("onscreen", url_fix_episum.Trim(), scr);
-									retu_url = luls.ToString("onscreen");
-									if (luls.Series >= 0) {
+									var parsedEpisode = EpisodeNum.Parse("onscreen", listedEpisode.Trim(), episodePattern);
+									normalizedEpisode = parsedEpisode.ToString("onscreen");
+									if (parsedEpisode.Series >= 0) {
 										matched = true;
 									}
 								} catch (Exception) {
-									retu_url = "..";
+									normalizedEpisode = "..";
 								}
-								if (retu_url != "") {
-									url_fixing = url_fixing + retu_url + "|";
+								if (normalizedEpisode != "") {
+									normalizedEpisodes = normalizedEpisodes + normalizedEpisode + "|";
 								}
 							}
-							currentShow.episodenumlist = url_fixing;
+							currentShow.episodenumlist = normalizedEpisodes;
 							if (currentShow.episodenumlist == null) {
 								currentShow.episodenumlist = "";
 							}

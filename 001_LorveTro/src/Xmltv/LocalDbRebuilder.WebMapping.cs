@@ -11,20 +11,20 @@ namespace Xmltv
 			/// <summary>
 			/// resolves the url parameters and loads the mdb pages
 			/// </summary>
-			public string[] ResolveUrls(string[] o)
+			public string[] ResolveUrls(string[] parts)
 			{
 				encoderSettings.Encoder[1] = currentSite.Encoder[1];
 
 				string[] res = null;
-				if (o != null)
+				if (parts != null)
 				{
-					res = new string[o.Length];
+					res = new string[parts.Length];
 					int pos = 0;
-					for (int i = 0; i < o.Length; ++i)
+					for (int i = 0; i < parts.Length; ++i)
 					{
-						if (i == 1 && (o[1] == "primary" || o[1].Length == 2 && o[1][0] == 'p' && char.IsDigit(o[1][1]))) // scrub lines: the page to scrub; url lines: a part of the url
+						if (i == 1 && (parts[1] == "primary" || parts[1].Length == 2 && parts[1][0] == 'p' && char.IsDigit(parts[1][1]))) // scrub lines: the page to scrub; url lines: a part of the url
 						{
-							switch (o[1])
+							switch (parts[1])
 							{
 								case "primary": LastError = primaryPage; break;
 								case "p1":
@@ -35,23 +35,23 @@ namespace Xmltv
 										{
 											if (UrlP1.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb1_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb1_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb1_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb1_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb1_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP1Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb1_Spl.Format);
 													string Url_p1_tmp = currentMatch.UrlP1.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP1[0].Contains("debug"))
@@ -64,19 +64,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p1_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP1Text += tmp;
+													mdbP1Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -88,9 +88,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP1Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP1 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP1Text = downloadTask.Result;
 												}
 											}
 										}
@@ -107,23 +107,23 @@ namespace Xmltv
 										{
 											if (UrlP2.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb2_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb2_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb2_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb2_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb2_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP2Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb2_Spl.Format);
 													string Url_p2_tmp = currentMatch.UrlP2.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP2[0].Contains("debug"))
@@ -136,19 +136,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p2_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP2Text += tmp;
+													mdbP2Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -160,9 +160,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP2Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP2 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP2Text = downloadTask.Result;
 												}
 											}
 										}
@@ -179,23 +179,23 @@ namespace Xmltv
 										{
 											if (UrlP3.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb3_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb3_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb3_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb3_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb3_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP3Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb3_Spl.Format);
 													string Url_p3_tmp = currentMatch.UrlP3.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP3[0].Contains("debug"))
@@ -208,19 +208,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p3_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP3Text += tmp;
+													mdbP3Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -232,9 +232,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP3Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP3 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP3Text = downloadTask.Result;
 												}
 											}
 										}
@@ -251,23 +251,23 @@ namespace Xmltv
 										{
 											if (UrlP4.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb4_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb4_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb4_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb4_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb4_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP4Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb4_Spl.Format);
 													string Url_p4_tmp = currentMatch.UrlP4.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP4[0].Contains("debug"))
@@ -280,19 +280,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p4_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP4Text += tmp;
+													mdbP4Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -304,9 +304,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP4Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP4 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP4Text = downloadTask.Result;
 												}
 											}
 										}
@@ -323,23 +323,23 @@ namespace Xmltv
 										{
 											if (UrlP5.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb5_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb5_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb5_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb5_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb5_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP5Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb5_Spl.Format);
 													string Url_p5_tmp = currentMatch.UrlP5.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP5[0].Contains("debug"))
@@ -352,19 +352,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p5_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP5Text += tmp;
+													mdbP5Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -376,9 +376,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP5Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP5 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP5Text = downloadTask.Result;
 												}
 											}
 										}
@@ -395,23 +395,23 @@ namespace Xmltv
 										{
 											if (UrlP6.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb6_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb6_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb6_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb6_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb6_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP6Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb6_Spl.Format);
 													string Url_p6_tmp = currentMatch.UrlP6.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP6[0].Contains("debug"))
@@ -424,19 +424,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p6_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP6Text += tmp;
+													mdbP6Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -448,9 +448,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP6Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP6 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP6Text = downloadTask.Result;
 												}
 											}
 										}
@@ -467,23 +467,23 @@ namespace Xmltv
 										{
 											if (UrlP7.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb7_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb7_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb7_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb7_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb7_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP7Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb7_Spl.Format);
 													string Url_p7_tmp = currentMatch.UrlP7.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP7[0].Contains("debug"))
@@ -496,19 +496,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p7_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP7Text += tmp;
+													mdbP7Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -520,9 +520,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP7Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP7 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP7Text = downloadTask.Result;
 												}
 											}
 										}
@@ -539,23 +539,23 @@ namespace Xmltv
 										{
 											if (UrlP8.Contains("'subpage'"))
 											{
-												int i_first_page = 0;
+												int subpageCount = 0;
 												if (currentSite.UrlMdb8_Spl.CountText != "")
 												{
-													int.TryParse(ResolveParameter(currentSite.UrlMdb8_Spl.CountText), out i_first_page);
+													int.TryParse(ResolveParameter(currentSite.UrlMdb8_Spl.CountText), out subpageCount);
 												}
-												else { i_first_page = currentSite.UrlMdb8_Spl.Count; }
-												if (i_first_page > 60)
+												else { subpageCount = currentSite.UrlMdb8_Spl.Count; }
+												if (subpageCount > 60)
 												{
-													Log.LogLine(Log.Lvl.Warning, "" + i_first_page + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
-													i_first_page = 60;
+													Log.LogLine(Log.Lvl.Warning, "" + subpageCount + " seasons detected !! Limited to 60", Log.OutputType.FileAndConsole);
+													subpageCount = 60;
 												}
 												mdbP8Text = "";
-												string tmp;
+												string subpageContent;
 												int ISubPage = 1;
-												while (ISubPage <= i_first_page)
+												while (ISubPage <= subpageCount)
 												{
-													tmp = "";
+													subpageContent = "";
 													string ISubPagef = ISubPage.ToString(currentSite.UrlMdb8_Spl.Format);
 													string Url_p8_tmp = currentMatch.UrlP8.Replace("'subpage'", ISubPagef);
 													if (currentSite.UrlMdbP8[0].Contains("debug"))
@@ -568,19 +568,19 @@ namespace Xmltv
 													}
 													if (currentSite.GrabEngine == "legacy")
 													{
-														tmp = channelCache.DownloadPages(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														subpageContent = channelCache.DownloadPages(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
 													}
 													else if (currentSite.GrabEngine == "httpclient")
 													{
-														Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-														taskNg_d.Wait();
-														tmp = taskNg_d.Result;
+														Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { Url_p8_tmp }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+														downloadTask.Wait();
+														subpageContent = downloadTask.Result;
 													}
-													if (tmp.Contains("The remote server returned a ProtocolError"))
+													if (subpageContent.Contains("The remote server returned a ProtocolError"))
 													{
 														Log.LogLine(Log.Lvl.Warning, "Seasons webpage doesn't exist, process interrupted!", Log.OutputType.FileAndConsole); break;
 													}
-													mdbP8Text += tmp;
+													mdbP8Text += subpageContent;
 													++ISubPage;
 												}
 											}
@@ -592,9 +592,9 @@ namespace Xmltv
 												}
 												else if (currentSite.GrabEngine == "httpclient")
 												{
-													Task<string> taskNg_d = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
-													taskNg_d.Wait();
-													mdbP8Text = taskNg_d.Result;
+													Task<string> downloadTask = channelCache.DownloadPageAsync(new string[] { currentMatch.UrlP8 }, "mdb", encoderSettings, currentSite.Dict_UrlMdbHeaders, ".", true);
+													downloadTask.Wait();
+													mdbP8Text = downloadTask.Result;
 												}
 											}
 										}
@@ -607,7 +607,7 @@ namespace Xmltv
 						}
 						else
 						{
-							res[pos] = ResolveParameter(o[i]);
+							res[pos] = ResolveParameter(parts[i]);
 							pos++;
 						}
 					}
@@ -616,12 +616,12 @@ namespace Xmltv
 				return res;
 			}
 
-			private string ResolveParameter(string s)
+			private string ResolveParameter(string parameter)
 			{
-				string res = s;
+				string res = parameter;
 				bool isTranslated = false;
-				s = s.Trim(new char[] { '\'' });
-				switch (s)
+				parameter = parameter.Trim(new char[] { '\'' });
+				switch (parameter)
 				{
 					case "mdb_show_id":
 					case "show_id": res = ShowIds == null ? "" : ShowIds[ShowIndex]; isTranslated = true; break;
@@ -641,8 +641,8 @@ namespace Xmltv
 				}
 				if (res == "")
 				{
-					if (!isTranslated) { res = s; }
-					else if (s != "") { res = "'" + s + "'"; }
+					if (!isTranslated) { res = parameter; }
+					else if (parameter != "") { res = "'" + parameter + "'"; }
 				}
 				return res;
 			}

@@ -713,12 +713,12 @@ namespace Xmltv
                             {
                                 Log.LogLine(Log.Lvl.WAR, "Irregular episode-num pattern \"" + pattern + "\" uneven number of char ' ", Log.OutputType.LOG);
                             }
-                            List<string> list = pattern.Split(new string[3] { "\",\"", "\"\"", "\" \"" }, StringSplitOptions.None).ToList();
+                            List<string> patternList = pattern.Split(new string[3] { "\",\"", "\"\"", "\" \"" }, StringSplitOptions.None).ToList();
                             if (enumMode != "relative")
                             {
-                                list.Add(enumMode);
+                                patternList.Add(enumMode);
                             }
-                            episodeNumPatterns[key] = list.ToArray();
+                            episodeNumPatterns[key] = patternList.ToArray();
                         }
                     }
                     LoadSettings(settingsNode);
