@@ -70,17 +70,17 @@ namespace Xmltv {
         }
 
         //<credentials user=".." password="..">site or ftp url</credentials>
-        foreach (XmlElement cred in root.SelectNodes("credentials")) {
-          Credentials[cred.InnerText.Trim()] = new[] { cred.GetAttribute("user"), cred.GetAttribute("password") };
+        foreach (XmlElement credential in root.SelectNodes("credentials")) {
+          Credentials[credential.InnerText.Trim()] = new[] { credential.GetAttribute("user"), credential.GetAttribute("password") };
         }
 
         //<postprocess grab="y" run="y">name</postprocess>  -->  name|run=true|grab=true
-        XmlNodeList pp = root.SelectNodes("postprocess");
-        if (pp.Count > 0) {
-          PostProcess = new string[pp.Count];
+        XmlNodeList postProcessNodes = root.SelectNodes("postprocess");
+        if (postProcessNodes.Count > 0) {
+          PostProcess = new string[postProcessNodes.Count];
         }
-        for (int i = 0; i < pp.Count; i++) {
-          var post = (XmlElement)pp[i];
+        for (int i = 0; i < postProcessNodes.Count; i++) {
+          var post = (XmlElement)postProcessNodes[i];
           string name = post.InnerText.Trim();
           PostProcess[i] = name + "|run=" + Flag(post, "run", true).ToString().ToLower() + "|grab=" + Flag(post, "grab", false).ToString().ToLower() + (post.HasAttribute("matchtype") ? "|matchtype=" + post.GetAttribute("matchtype") : "");
         }
@@ -157,8 +157,8 @@ namespace Xmltv {
 
     //y(es), true or on : true ; absent : the default (no grab attribute : no grab)
     private static bool Flag(XmlElement element, string name, bool absent) {
-      string v = element.GetAttribute(name).ToLower();
-      return element.HasAttribute(name) ? v.StartsWith("y") || v == "true" || v == "on" : absent;
+      string value = element.GetAttribute(name).ToLower();
+      return element.HasAttribute(name) ? value.StartsWith("y") || value == "true" || value == "on" : absent;
     }
   }
 }

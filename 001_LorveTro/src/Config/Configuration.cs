@@ -287,14 +287,14 @@ namespace Xmltv {
         _updateT = ParseUpdateType(n.InnerText);
 
         if (_updateT == ConfigFile.UpdateType.channellist) {
-          Match m = Regex.Match(n.Value.ToLowerInvariant(), @"c(\d).*");
-          if (m.Success) {
-            _userGroupNumber = Int32.Parse(m.Groups[1].Value);
+          Match match = Regex.Match(n.Value.ToLowerInvariant(), @"c(\d).*");
+          if (match.Success) {
+            _userGroupNumber = Int32.Parse(match.Groups[1].Value);
           }
 
-          m = Regex.Match(n.Value, @"c\d-(.+?)\z", RegexOptions.IgnoreCase);
-          if (m.Success) {
-            _userGroupName = m.Groups[1].Value;
+          match = Regex.Match(n.Value, @"c\d-(.+?)\z", RegexOptions.IgnoreCase);
+          if (match.Success) {
+            _userGroupName = match.Groups[1].Value;
           }
         }
       }
@@ -316,40 +316,40 @@ namespace Xmltv {
       if (ut.StartsWith("c")) {
         ut = "c";
       }
-      ConfigFile.UpdateType u = ConfigFile.UpdateType.empty;
+      ConfigFile.UpdateType updateType = ConfigFile.UpdateType.empty;
       switch (ut) {
         case "none":
         case "":
-          u = ConfigFile.UpdateType.none;
+          updateType = ConfigFile.UpdateType.none;
           break;
         case "incremental":
         case "i":
-          u = ConfigFile.UpdateType.incremental;
+          updateType = ConfigFile.UpdateType.incremental;
           break;
         case "light":
         case "l":
-          u = ConfigFile.UpdateType.light;
+          updateType = ConfigFile.UpdateType.light;
           break;
         case "smart":
         case "s":
-          u = ConfigFile.UpdateType.smart;
+          updateType = ConfigFile.UpdateType.smart;
           break;
         case "full":
         case "force":
         case "f":
-          u = ConfigFile.UpdateType.full;
+          updateType = ConfigFile.UpdateType.full;
           break;
         case "channellist":
         case "ch":
         case "channel":
         case "c":
-          u = ConfigFile.UpdateType.channellist;
+          updateType = ConfigFile.UpdateType.channellist;
           break;
         default:
-          u = ConfigFile.UpdateType.empty;
+          updateType = ConfigFile.UpdateType.empty;
           break;
       }
-      return u;
+      return updateType;
     }
   }
   #endregion ChannelConfig
@@ -452,19 +452,19 @@ namespace Xmltv {
       //check and correct update type if SameAs is used
       foreach (ChannelConfig chan in _channels) {
         if (chan.SameAs != null) {
-          bool nmf = false;//no match found
+          bool matchFound = false;//no match found
           foreach (ChannelConfig chan2 in _channels) {
             if (chan2.XmltvId == chan.SameAs) {
               if (chan2.SameAs == null) {//test against recursive referring
                 chan.SetSite(chan2.Site);
                 chan.SetUpdateType(chan2.UpdateT);
-                nmf = true;
+                matchFound = true;
                 break;
               }
             }
           }
 
-          if (!nmf) {
+          if (!matchFound) {
             Log.LogLine(Log.Lvl.ERROR, string.Format("The xmltv_id={0} for this same_as channel xmltv_id={1} could not be found!", chan.SameAs, chan.XmltvId));
             Log.LogLine(Log.Lvl.ERROR, string.Format("Skipping this channel"));
             chan.SetUpdateType(ConfigFile.UpdateType.none);
@@ -473,7 +473,7 @@ namespace Xmltv {
       }
 
       // Create ordered groups if response combi channel(s) and mark appropriately
-      foreach (var myGroup in _channels.GroupBy(item => item.XmltvId).Where(xmj => xmj.Count() > 1)) {
+      foreach (var myGroup in _channels.GroupBy(item => item.XmltvId).Where(grouping => grouping.Count() > 1)) {
         string _lastXmlId = "";
         foreach (var myChan in myGroup) {
           if ((!String.IsNullOrEmpty(myChan.Period) || !String.IsNullOrEmpty(myChan.Include) || !String.IsNullOrEmpty(myChan.Exclude))) {
@@ -492,9 +492,9 @@ namespace Xmltv {
     public ChannelConfig FindChannelByXmltvId(string testId) {
       ChannelConfig myChan = null;
       if (_channels.Count() > 0) {
-        foreach (ChannelConfig t in _channels) {
-          if (t.XmltvId == testId) {
-            myChan = t;
+        foreach (ChannelConfig channel in _channels) {
+          if (channel.XmltvId == testId) {
+            myChan = channel;
             break;
           }
         }
@@ -506,10 +506,10 @@ namespace Xmltv {
     public ChannelConfig GetChannelAt(int testNumber) {
       ChannelConfig myChan = null;
       int parserNumber = -1;
-      foreach (ChannelConfig t in _channels) {
+      foreach (ChannelConfig channel in _channels) {
         parserNumber++;
         if (testNumber == parserNumber) {
-          myChan = t;
+          myChan = channel;
           break;
         }
       }
@@ -661,14 +661,14 @@ namespace Xmltv {
         ConfigFile.UpdateType updateT = ChannelConfig.ParseUpdateType(update.InnerText);
 
         //decode c attribute of u node
-        Match m = Regex.Match(update.InnerText.ToLowerInvariant(), @"c(\d).*");
-        if (m.Success) {
-          _userGroupNumber = Int32.Parse(m.Groups[1].Value);
+        Match match = Regex.Match(update.InnerText.ToLowerInvariant(), @"c(\d).*");
+        if (match.Success) {
+          _userGroupNumber = Int32.Parse(match.Groups[1].Value);
         }
 
-        m = Regex.Match(update.InnerText, @"c\d-(.+?)\z", RegexOptions.IgnoreCase);
-        if (m.Success) {
-          _userGroupName = m.Groups[1].Value;
+        match = Regex.Match(update.InnerText, @"c\d-(.+?)\z", RegexOptions.IgnoreCase);
+        if (match.Success) {
+          _userGroupName = match.Groups[1].Value;
         }
 
         if (updateT != ConfigFile.UpdateType.empty) {
@@ -690,13 +690,13 @@ namespace Xmltv {
       if (ua == null) {
         return;
       }
-      string u = ua.InnerText;
-      if (u == "random") {
-        u = Utils.RandomWord(12, 24).Trim();
+      string userAgent = ua.InnerText;
+      if (userAgent == "random") {
+        userAgent = Utils.RandomWord(12, 24).Trim();
         //remove line breaks
-        u = Regex.Replace(u, @"[\r\n]*", "", RegexOptions.Multiline);
+        userAgent = Regex.Replace(userAgent, @"[\r\n]*", "", RegexOptions.Multiline);
       }
-      _settings.UserAgent = u;
+      _settings.UserAgent = userAgent;
     }
 
     private void DecodeRetry(XmlElement retry) {

@@ -28,8 +28,8 @@ namespace Xmltv
         public void LogExceptionDetails(Log.Lvl level)
         {
             Log.LogLine(level, GetType().Name + (File != null ? " in " + File : "") + (Line > 0 ? " at line " + Line : ""), true, Log.OutputType.BOTH);
-            foreach (var m in Messages)
-                Log.LogLine(level, "   " + m.Message, true, Log.OutputType.BOTH);
+            foreach (var message in Messages)
+                Log.LogLine(level, "   " + message.Message, true, Log.OutputType.BOTH);
         }
     }
 

@@ -45,7 +45,7 @@ namespace Xmltv
             siteGrabber = cfgThisSite;
         }
 
-        public static bool ValidateServerCertificate(object obj, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslErr)
+        public static bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, System.Net.Security.SslPolicyErrors sslErr)
         {
             if (sslErr == System.Net.Security.SslPolicyErrors.None) return true;
 
@@ -55,7 +55,7 @@ namespace Xmltv
 
         public static string LoadLocalFile(string folder, string url, SiteIniConfig siteIni, string progress)
         {
-            string x = "";
+            string content = "";
             if (url.StartsWith(@"file:\\"))
             {
                 Log.LogLine(Log.Lvl.Fatal, "Replace: file:\\\\ -> file:// in " + url, true, Log.OutputType.ScreenOnly);
@@ -83,7 +83,7 @@ namespace Xmltv
                         Encoding urlIndexEncode = null;
                         urlIndexEncode = siteIni.Encoder[0];
                         Log.LogRaw(Log.Lvl.Verbose, progress);
-                        x = File.ReadAllText(tmpUri.LocalPath, urlIndexEncode);
+                        content = File.ReadAllText(tmpUri.LocalPath, urlIndexEncode);
                     }
                     else
                     {
@@ -95,14 +95,14 @@ namespace Xmltv
                     Log.LogLine(Log.Lvl.Fatal, "Invalid URI path: " + url, true, Log.OutputType.ScreenOnly);
                 }
             }
-            return x;
+            return content;
         }
 
         public static string DownloadFtpPage(string url, SiteGrabber site, ConfigFile configFile)
         {
-            string x = "";
-            int num = Grabber.ChannelSettings.Retry;
-            if (site.ScrubStrings.Retry != 0) num = site.ScrubStrings.Retry;
+            string content = "";
+            int retryCount = Grabber.ChannelSettings.Retry;
+            if (site.ScrubStrings.Retry != 0) retryCount = site.ScrubStrings.Retry;
             Log.LogRaw(Log.Lvl.Verbose, "i");
 
             string usr = "anonymous";
@@ -117,16 +117,16 @@ namespace Xmltv
             else
             {
                 //look in url_index[].header & find anything with 'credentials='
-                foreach (string hdr in site.ScrubStrings.UrlIndexHeaders ?? Array.Empty<string>())
+                foreach (string header in site.ScrubStrings.UrlIndexHeaders ?? Array.Empty<string>())
                 {
-                    if (hdr.StartsWith("credentials=") &&
-                         hdr.Split('=')[1] != "")
+                    if (header.StartsWith("credentials=") &&
+                         header.Split('=')[1] != "")
                     {
-                        usr = hdr.Split('=')[1].Split(new char[] { ',', ':' })[0];
+                        usr = header.Split('=')[1].Split(new char[] { ',', ':' })[0];
 
                         //look for specified password
-                        if (hdr.Contains(',') || hdr.Contains(':'))
-                            pass = hdr.Split('=')[1].Split(new char[] { ',', ':' })[1];
+                        if (header.Contains(',') || header.Contains(':'))
+                            pass = header.Split('=')[1].Split(new char[] { ',', ':' })[1];
                     }
                 }
             }
@@ -149,31 +149,31 @@ namespace Xmltv
                     ftpconfig.ConnectTimeout = intTimeOut;
                     ftpconfig.DataConnectionReadTimeout = intTimeOut;
                     ftpconfig.ReadTimeout = intTimeOut;
-                    ftpconfig.RetryAttempts = num;
+                    ftpconfig.RetryAttempts = retryCount;
                     client.Connect();
                     client.DownloadBytes(out byte[] dest, site.Channel.SiteId);
-                    x = Encoding.UTF8.GetString(dest);
+                    content = Encoding.UTF8.GetString(dest);
                 }
                 catch (FluentFTP.Exceptions.FtpCommandException ex)
                 {
                     Log.LogLine(Log.Lvl.Fatal, "I/O error downloading page: " + ex.Message, true, Log.OutputType.ScreenOnly);
                     Log.LogLine(Log.Lvl.Fatal, "Ftp download interrupted", true, Log.OutputType.ScreenOnly);
-                    attempts = num;
+                    attempts = retryCount;
                 }
                 catch (FluentFTP.Exceptions.FtpException ex)
                 {
                     Log.LogLine(Log.Lvl.Fatal, "Ftp error downloading page: " + ex.Message, true, Log.OutputType.ScreenOnly);
                     Log.LogLine(Log.Lvl.Fatal, "Ftp download interrupted", true, Log.OutputType.ScreenOnly);
-                    attempts = num;
+                    attempts = retryCount;
                 }
                 catch (Exception fex)
                 {
                     Log.LogLine(Log.Lvl.Fatal, "Ftp timeout error downloading page: \n" + fex.Message + " (" + attempts * intTimeOut / 1000 + "sec)", true, Log.OutputType.ScreenOnly);
-                    Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + num + " times", true, Log.OutputType.ScreenOnly);
+                    Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + retryCount + " times", true, Log.OutputType.ScreenOnly);
                 }
             }
-            while (x == "" && attempts < num);
-            return x;
+            while (content == "" && attempts < retryCount);
+            return content;
         }
 
         public static CookieCollection GetCookieCollection(CookieContainer cookies)
@@ -316,11 +316,11 @@ namespace Xmltv
                         process.WaitForExit();
                         if (process.ExitCode != 0)
                         {
-                            var ms2 = new LogMessageList();
-                            ms2.LogLine(Log.Lvl.Fatal, string.Format("External program had exit code {0}", process.ExitCode));
-                            ms2.LogLine(Log.Lvl.Fatal, string.Format("  Program: {0}", mscript));
-                            ms2.LogLine(Log.Lvl.Fatal, string.Format("  Params : {0}", params1));
-                            Log.LogMessages(ms2, Log.OutputType.ScreenOnly);
+                            var messages = new LogMessageList();
+                            messages.LogLine(Log.Lvl.Fatal, string.Format("External program had exit code {0}", process.ExitCode));
+                            messages.LogLine(Log.Lvl.Fatal, string.Format("  Program: {0}", mscript));
+                            messages.LogLine(Log.Lvl.Fatal, string.Format("  Params : {0}", params1));
+                            Log.LogMessages(messages, Log.OutputType.ScreenOnly);
                             returnFromScript = "";
                         }
                         else Log.LogRaw(Log.Lvl.Verbose, msg);
@@ -375,31 +375,31 @@ namespace Xmltv
             }
         }
 
-        private static void SetSslProtocols(string value, HttpClientHandler h)
+        private static void SetSslProtocols(string value, HttpClientHandler handler)
         {
-            System.Security.Authentication.SslProtocols p;
+            System.Security.Authentication.SslProtocols protocols;
             switch (value.ToLower().Replace(".", ""))
             {
                 case "tls":
-                    p = System.Security.Authentication.SslProtocols.Tls;
+                    protocols = System.Security.Authentication.SslProtocols.Tls;
                     break;
                 case "tls11":
-                    p = System.Security.Authentication.SslProtocols.Tls11;
+                    protocols = System.Security.Authentication.SslProtocols.Tls11;
                     break;
                 case "tls12":
-                    p = System.Security.Authentication.SslProtocols.Tls12;
+                    protocols = System.Security.Authentication.SslProtocols.Tls12;
                     break;
                 case "tls13":
-                    p = System.Security.Authentication.SslProtocols.Tls13;
+                    protocols = System.Security.Authentication.SslProtocols.Tls13;
                     break;
                 case "default":
-                    p = System.Security.Authentication.SslProtocols.None;
+                    protocols = System.Security.Authentication.SslProtocols.None;
                     break;
                 default:
-                    p = System.Security.Authentication.SslProtocols.None;
+                    protocols = System.Security.Authentication.SslProtocols.None;
                     break;
             }
-            h.SslProtocols = p;
+            handler.SslProtocols = protocols;
         }
 
         private static string[] RestorePipes(string[] siteIndex)
@@ -417,13 +417,13 @@ namespace Xmltv
 
         public async Task<string> DownloadPagesAsync(string[] indexs, string type, SiteIniConfig encoder, Dictionary<int, string[]> indexPostData, string userAgent, bool userAgentCustom)
         {
-            string strWrk = "";
+            string pageContent = "";
             string strToWork;
             bool blnPostRequest = false;
             string strPostBackData = "";
             bool blnUseManualCredentials = false;
             string returnString = "";
-            string f = "";
+            string firstPageContent = "";
             bool allowAutoRedirect = true;
             HttpClient client = siteGrabber.HttpClient;
             HttpClientHandler handler = siteGrabber.HttpClientHandler;
@@ -441,11 +441,11 @@ namespace Xmltv
                 }
             }
 
-            for (int p = 0; p < indexs.Length; p++)
+            for (int pageIndex = 0; pageIndex < indexs.Length; pageIndex++)
             {
                 if (!skipFirstPage)
                 {
-                    strToWork = indexs[p];
+                    strToWork = indexs[pageIndex];
                     Uri uri = new Uri(strToWork);
 
                     bool blnUseCustomCredentials = false;
@@ -463,18 +463,18 @@ namespace Xmltv
 
                     if (indexPostData.Count > 0)
                     {
-                        if ((p == 1) && blnPostRequest)
+                        if ((pageIndex == 1) && blnPostRequest)
                         {
                             if (indexPostData.Count == 1) siteIndexPostData = RestorePipes(indexPostData[0]);
-                            else if (indexPostData.Count > 1) siteIndexPostData = RestorePipes(indexPostData[p]);
+                            else if (indexPostData.Count > 1) siteIndexPostData = RestorePipes(indexPostData[pageIndex]);
                         }
-                        else if ((p == 1) && indexPostData.Count == 1)
+                        else if ((pageIndex == 1) && indexPostData.Count == 1)
                         {
                             siteIndexPostData = null;
                         }
                         else
                         {
-                            siteIndexPostData = RestorePipes(indexPostData[p]);
+                            siteIndexPostData = RestorePipes(indexPostData[pageIndex]);
                         }
                     }
 
@@ -502,11 +502,11 @@ namespace Xmltv
                             break;
                     }
 
-                    int num = Grabber.ChannelSettings.Retry;
+                    int retryCount = Grabber.ChannelSettings.Retry;
                     if (encoder.Retry != 0)
-                        num = encoder.Retry;
+                        retryCount = encoder.Retry;
 
-                    if (indexs.Length == 2 && p == 0 && encoder.IsUrlIndexPostBack)
+                    if (indexs.Length == 2 && pageIndex == 0 && encoder.IsUrlIndexPostBack)
                         Log.LogRaw(Log.Lvl.Verbose, "p");
                     else
                         Log.LogRaw(Log.Lvl.Verbose, userAgent);
@@ -557,7 +557,7 @@ namespace Xmltv
 
                             if (siteGrabber.LastRequestMethod != null)
                             {
-                                if (!siteIndexPostData.Contains("method=" + siteGrabber.LastRequestMethod) || siteGrabber.LastRequestTarget != type || attempts > 1 || p > 0)
+                                if (!siteIndexPostData.Contains("method=" + siteGrabber.LastRequestMethod) || siteGrabber.LastRequestTarget != type || attempts > 1 || pageIndex > 0)
                                 {
                                     handler = new HttpClientHandler();
                                     client = new HttpClient(handler);
@@ -888,7 +888,7 @@ namespace Xmltv
                             {
                                 await stream.CopyToAsync(ms);
                                 ms.Position = 0;
-                                strWrk = ReadContent(ms, targetEncoding);
+                                pageContent = ReadContent(ms, targetEncoding);
 
                                 if (response.RequestMessage.RequestUri != uri)
                                 {
@@ -906,10 +906,10 @@ namespace Xmltv
                             bool IsError = false;
                             if (type == "robots")
                             {
-                                strWrk = hexception.Message;
+                                pageContent = hexception.Message;
                                 Log.LogLine(Log.Lvl.Warning, "no robots data found", true, Log.OutputType.ScreenOnly);
                                 Log.LogLine(Log.Lvl.Warning, "skipped robots check", true, Log.OutputType.ScreenOnly);
-                                attempts = num;
+                                attempts = retryCount;
                                 IsError = true;
                             }
 
@@ -918,8 +918,8 @@ namespace Xmltv
                                 if (!hexception.StatusCode.HasValue)
                                 {
                                     Log.LogLine(Log.Lvl.Warning, "error downloading page: " + hexception.Message.Replace(", see inner exception.", "."), true, Log.OutputType.ScreenOnly);
-                                    strWrk = "";
-                                    attempts = num;
+                                    pageContent = "";
+                                    attempts = retryCount;
                                 }
                                 else
                                 {
@@ -960,19 +960,19 @@ namespace Xmltv
                                             break;
 
                                         case "client error":
-                                            strWrk = "The remote server returned a ProtocolError\n" + hexception.Message;
+                                            pageContent = "The remote server returned a ProtocolError\n" + hexception.Message;
                                             if (siteGrabber.ScrubStrings.SubPageStopString == null || siteGrabber.ScrubStrings.SubPageStopString != null && siteGrabber.SubPage == siteGrabber.ScrubStrings.subPageStartValue)
                                             {
                                                 Log.LogLine(Log.Lvl.Warning, "error downloading page: " + hexception.Message, true, Log.OutputType.ScreenOnly);
                                             }
                                             error = true;
-                                            attempts = num;
+                                            attempts = retryCount;
                                             break;
 
                                         case "server error":
                                             Log.LogLine(Log.Lvl.Warning, "server error, code " + statusCode.ToString(), Log.OutputType.FileOnly);
                                             error = true;
-                                            attempts = num;
+                                            attempts = retryCount;
                                             break;
                                     }
                                 }
@@ -981,7 +981,7 @@ namespace Xmltv
                         catch (TaskCanceledException tcException) when (tcException.InnerException is TimeoutException)
                         {
                             Log.LogLine(Log.Lvl.Fatal, "error downloading page : TimeOut (" + (attempts * timeOut.TotalSeconds).ToString() + " sec)", true, Log.OutputType.ScreenOnly);
-                            Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + num + " times", true, Log.OutputType.ScreenOnly);
+                            Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + retryCount + " times", true, Log.OutputType.ScreenOnly);
                             error = true;
                         }
                         catch (TaskCanceledException tcException)
@@ -1000,26 +1000,26 @@ namespace Xmltv
                         response.Dispose();
                         request.Dispose();
                     }
-                    while (strWrk == "" && attempts < num || redirect);
+                    while (pageContent == "" && attempts < retryCount || redirect);
 
-                    returnString = WebUtility.HtmlDecode(strWrk);
+                    returnString = WebUtility.HtmlDecode(pageContent);
                 }
 
-                if (p == 0 && indexs.Length == 2)
+                if (pageIndex == 0 && indexs.Length == 2)
                 {
                     skipFirstPage = false;
                     if (!blnPostRequest && !blnUseManualCredentials)
                     {
-                        f += returnString + "\n\r";
+                        firstPageContent += returnString + "\n\r";
                     }
 
                     if (siteGrabber.ScrubStrings.IndexDelay != 0)
                         WG.Common.Utils.Wait(siteGrabber.ScrubStrings.IndexDelay);
 
                     bool urlIndexDebugFound = false;
-                    strWrk = strWrk.Replace("|", "!??!");
+                    pageContent = pageContent.Replace("|", "!??!");
                     ElementProcessor urlIndexVariableElement = new ElementProcessor(siteGrabber, false);
-                    urlIndexVariableElement.ApplyGlobalsAndVariables(strWrk, siteGrabber.ScrubStrings);
+                    urlIndexVariableElement.ApplyGlobalsAndVariables(pageContent, siteGrabber.ScrubStrings);
 
                     string currentDay;
                     if (urlIndexVariableElement.ChannelToUpdate.Day < urlIndexVariableElement.ChannelToUpdate.UrlDate.Length)
@@ -1051,17 +1051,17 @@ namespace Xmltv
 
                         for (int i = 0; i < indexPostData[1].Length; i++)
                         {
-                            string s = indexPostData[1][i];
-                            if (s.StartsWith("postdata"))
+                            string option = indexPostData[1][i];
+                            if (option.StartsWith("postdata"))
                             {
                                 if (urlIndexDebugFound)
                                 {
                                     Log.LogLine(Log.Lvl.FatalQuiet, "POST_BACK function; url_index.header postdata:", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, s, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, option, true, Log.OutputType.ScreenOnly);
                                     Log.LogLine(Log.Lvl.FatalQuiet, "expanded to :", true, Log.OutputType.ScreenOnly);
                                 }
 
-                                strPostBackData = s;
+                                strPostBackData = option;
                                 strPostBackData = strPostBackData.Replace("'urldate'", currentDay);
                                 strPostBackData = strPostBackData.Replace("'urldate_formatted'", currentDay);
                                 strPostBackData = strPostBackData.Replace("'channel'", siteGrabber.Channel.SiteId);
@@ -1082,36 +1082,36 @@ namespace Xmltv
                                     Log.LogLine(Log.Lvl.FatalQuiet, strPostBackData, true, Log.OutputType.ScreenOnly);
                                 }
                                 strPostBackData = strPostBackData.Replace("!??!", "|");
-                                s = strPostBackData;
+                                option = strPostBackData;
                             }
                             else
                             {
-                                string tmp = s;
+                                string originalOption = option;
 
-                                s = s.Replace("'index_variable_element'", siteGrabber.VariableElement);
+                                option = option.Replace("'index_variable_element'", siteGrabber.VariableElement);
                                 foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                                 {
-                                    s = s.Replace("'global_" + propertyInfo.Name + "'", propertyInfo.GetValue(siteGrabber.Globals, null).ToString());
+                                    option = option.Replace("'global_" + propertyInfo.Name + "'", propertyInfo.GetValue(siteGrabber.Globals, null).ToString());
                                 }
 
-                                if (urlIndexDebugFound && (tmp != s))
+                                if (urlIndexDebugFound && (originalOption != option))
                                 {
                                     Log.LogLine(Log.Lvl.FatalQuiet, "POST_BACK function; url_index.header :", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, tmp, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, originalOption, true, Log.OutputType.ScreenOnly);
                                     Log.LogLine(Log.Lvl.FatalQuiet, "expanded to :", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, s, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, option, true, Log.OutputType.ScreenOnly);
                                 }
                             }
-                            indexPostData[1][i] = s;
+                            indexPostData[1][i] = option;
                         }
                     }
 
                     //found url_index in doc
-                    string[] tmpStr2 = urlIndexVariableElement.UrlIndex.Split('|');
-                    string urlidxwrk = tmpStr2[tmpStr2.Length - 1];
-                    if (indexs[p + 1] != urlidxwrk)
+                    string[] urlIndexParts = urlIndexVariableElement.UrlIndex.Split('|');
+                    string urlidxwrk = urlIndexParts[urlIndexParts.Length - 1];
+                    if (indexs[pageIndex + 1] != urlidxwrk)
                     {
-                        indexs[p + 1] = urlidxwrk;
+                        indexs[pageIndex + 1] = urlidxwrk;
                         if (urlIndexDebugFound)
                         {
                             Log.LogLine(Log.Lvl.FatalQuiet, "url_index modified :", true, Log.OutputType.ScreenOnly);
@@ -1120,7 +1120,7 @@ namespace Xmltv
                     }
                 }
             }
-            if (f != "") return (returnString + "\n\r" + f);
+            if (firstPageContent != "") return (returnString + "\n\r" + firstPageContent);
             else return (returnString);
         }
 
@@ -1174,13 +1174,13 @@ namespace Xmltv
 
         public async Task<string> DownloadPageAsync(string[] indexs, string type, SiteIniConfig encoder, Dictionary<int, string[]> indexPostData, string userAgent, bool userAgentCustom)
         {
-            string strWrk = "";
+            string pageContent = "";
             string strToWork;
             bool blnPostRequest = false;
             string strPostBackData = "";
             bool blnUseManualCredentials = false;
             string returnString = "";
-            string f = "";
+            string firstPageContent = "";
             bool allowAutoRedirect = true;
             HttpClient client = siteGrabber.HttpClient;
             HttpClientHandler handler = siteGrabber.HttpClientHandler;
@@ -1198,11 +1198,11 @@ namespace Xmltv
                 }
             }
 
-            for (int p = 0; p < indexs.Length; p++)
+            for (int pageIndex = 0; pageIndex < indexs.Length; pageIndex++)
             {
                 if (!skipFirstPage)
                 {
-                    strToWork = indexs[p];
+                    strToWork = indexs[pageIndex];
                     Uri uri = new Uri(strToWork);
 
                     bool blnUseCustomCredentials = false;
@@ -1220,18 +1220,18 @@ namespace Xmltv
 
                     if (indexPostData.Count > 0)
                     {
-                        if ((p == 1) && blnPostRequest)
+                        if ((pageIndex == 1) && blnPostRequest)
                         {
                             if (indexPostData.Count == 1) siteIndexPostData = RestorePipes(indexPostData[0]);
-                            else if (indexPostData.Count > 1) siteIndexPostData = RestorePipes(indexPostData[p]);
+                            else if (indexPostData.Count > 1) siteIndexPostData = RestorePipes(indexPostData[pageIndex]);
                         }
-                        else if ((p == 1) && indexPostData.Count == 1)
+                        else if ((pageIndex == 1) && indexPostData.Count == 1)
                         {
                             siteIndexPostData = null;
                         }
                         else
                         {
-                            siteIndexPostData = RestorePipes(indexPostData[p]);
+                            siteIndexPostData = RestorePipes(indexPostData[pageIndex]);
                         }
                     }
 
@@ -1259,11 +1259,11 @@ namespace Xmltv
                             break;
                     }
 
-                    int num = Grabber.ChannelSettings.Retry;
+                    int retryCount = Grabber.ChannelSettings.Retry;
                     if (encoder.Retry != 0)
-                        num = encoder.Retry;
+                        retryCount = encoder.Retry;
 
-                    if (indexs.Length == 2 && p == 0 && encoder.IsUrlIndexPostBack)
+                    if (indexs.Length == 2 && pageIndex == 0 && encoder.IsUrlIndexPostBack)
                         Log.LogRaw(Log.Lvl.Verbose, "p");
                     else
                         Log.LogRaw(Log.Lvl.Verbose, userAgent);
@@ -1314,7 +1314,7 @@ namespace Xmltv
 
                             if (siteGrabber.LastRequestMethod != null)
                             {
-                                if (!siteIndexPostData.Contains("method=" + siteGrabber.LastRequestMethod) || siteGrabber.LastRequestTarget != type || attempts > 1 || p > 0)
+                                if (!siteIndexPostData.Contains("method=" + siteGrabber.LastRequestMethod) || siteGrabber.LastRequestTarget != type || attempts > 1 || pageIndex > 0)
                                 {
                                     handler = new HttpClientHandler();
                                     client = new HttpClient(handler);
@@ -1645,7 +1645,7 @@ namespace Xmltv
                             {
                                 await stream.CopyToAsync(ms);
                                 ms.Position = 0;
-                                strWrk = ReadContent(ms, targetEncoding);
+                                pageContent = ReadContent(ms, targetEncoding);
 
                                 if (response.RequestMessage.RequestUri != uri)
                                 {
@@ -1663,10 +1663,10 @@ namespace Xmltv
                             bool IsError = false;
                             if (type == "robots")
                             {
-                                strWrk = hexception.Message;
+                                pageContent = hexception.Message;
                                 Log.LogLine(Log.Lvl.Warning, "no robots data found", true, Log.OutputType.ScreenOnly);
                                 Log.LogLine(Log.Lvl.Warning, "skipped robots check", true, Log.OutputType.ScreenOnly);
-                                attempts = num;
+                                attempts = retryCount;
                                 IsError = true;
                             }
 
@@ -1675,8 +1675,8 @@ namespace Xmltv
                                 if (!hexception.StatusCode.HasValue)
                                 {
                                     Log.LogLine(Log.Lvl.Warning, "error downloading page: " + hexception.Message.Replace(", see inner exception.", "."), true, Log.OutputType.ScreenOnly);
-                                    strWrk = "";
-                                    attempts = num;
+                                    pageContent = "";
+                                    attempts = retryCount;
                                 }
                                 else
                                 {
@@ -1717,19 +1717,19 @@ namespace Xmltv
                                             break;
 
                                         case "client error":
-                                            strWrk = "The remote server returned a ProtocolError\n" + hexception.Message;
+                                            pageContent = "The remote server returned a ProtocolError\n" + hexception.Message;
                                             if (siteGrabber.ScrubStrings.SubPageStopString == null || siteGrabber.ScrubStrings.SubPageStopString != null && siteGrabber.SubPage == siteGrabber.ScrubStrings.subPageStartValue)
                                             {
                                                 Log.LogLine(Log.Lvl.Warning, "error downloading page: " + hexception.Message, true, Log.OutputType.ScreenOnly);
                                             }
                                             error = true;
-                                            attempts = num;
+                                            attempts = retryCount;
                                             break;
 
                                         case "server error":
                                             Log.LogLine(Log.Lvl.Warning, "server error, code " + statusCode.ToString(), Log.OutputType.FileOnly);
                                             error = true;
-                                            attempts = num;
+                                            attempts = retryCount;
                                             break;
                                     }
                                 }
@@ -1738,7 +1738,7 @@ namespace Xmltv
                         catch (TaskCanceledException tcException) when (tcException.InnerException is TimeoutException)
                         {
                             Log.LogLine(Log.Lvl.Fatal, "error downloading page : TimeOut (" + (attempts * timeOut.TotalSeconds).ToString() + " sec)", true, Log.OutputType.ScreenOnly);
-                            Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + num + " times", true, Log.OutputType.ScreenOnly);
+                            Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + retryCount + " times", true, Log.OutputType.ScreenOnly);
                             error = true;
                         }
                         catch (TaskCanceledException tcException)
@@ -1757,26 +1757,26 @@ namespace Xmltv
                         response.Dispose();
                         request.Dispose();
                     }
-                    while (strWrk == "" && attempts < num || redirect);
+                    while (pageContent == "" && attempts < retryCount || redirect);
 
-                    returnString = WebUtility.HtmlDecode(strWrk);
+                    returnString = WebUtility.HtmlDecode(pageContent);
                 }
 
-                if (p == 0 && indexs.Length == 2)
+                if (pageIndex == 0 && indexs.Length == 2)
                 {
                     skipFirstPage = false;
                     if (!blnPostRequest && !blnUseManualCredentials)
                     {
-                        f += returnString + "\n\r";
+                        firstPageContent += returnString + "\n\r";
                     }
 
                     if (siteGrabber.ScrubStrings.IndexDelay != 0)
                         WG.Common.Utils.Wait(siteGrabber.ScrubStrings.IndexDelay);
 
                     bool urlIndexDebugFound = false;
-                    strWrk = strWrk.Replace("|", "!??!");
+                    pageContent = pageContent.Replace("|", "!??!");
                     ElementProcessor urlIndexVariableElement = new ElementProcessor(siteGrabber, false);
-                    urlIndexVariableElement.ApplyGlobalsAndVariables(strWrk, siteGrabber.ScrubStrings);
+                    urlIndexVariableElement.ApplyGlobalsAndVariables(pageContent, siteGrabber.ScrubStrings);
 
                     string currentDay;
                     if (urlIndexVariableElement.ChannelToUpdate.Day < urlIndexVariableElement.ChannelToUpdate.UrlDate.Length)
@@ -1808,17 +1808,17 @@ namespace Xmltv
 
                         for (int i = 0; i < indexPostData[1].Length; i++)
                         {
-                            string s = indexPostData[1][i];
-                            if (s.StartsWith("postdata"))
+                            string option = indexPostData[1][i];
+                            if (option.StartsWith("postdata"))
                             {
                                 if (urlIndexDebugFound)
                                 {
                                     Log.LogLine(Log.Lvl.FatalQuiet, "POST_BACK function; url_index.header postdata:", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, s, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, option, true, Log.OutputType.ScreenOnly);
                                     Log.LogLine(Log.Lvl.FatalQuiet, "expanded to :", true, Log.OutputType.ScreenOnly);
                                 }
 
-                                strPostBackData = s;
+                                strPostBackData = option;
                                 strPostBackData = strPostBackData.Replace("'urldate'", currentDay);
                                 strPostBackData = strPostBackData.Replace("'urldate_formatted'", currentDay);
                                 strPostBackData = strPostBackData.Replace("'channel'", siteGrabber.Channel.SiteId);
@@ -1839,36 +1839,36 @@ namespace Xmltv
                                     Log.LogLine(Log.Lvl.FatalQuiet, strPostBackData, true, Log.OutputType.ScreenOnly);
                                 }
                                 strPostBackData = strPostBackData.Replace("!??!", "|");
-                                s = strPostBackData;
+                                option = strPostBackData;
                             }
                             else
                             {
-                                string tmp = s;
+                                string originalOption = option;
 
-                                s = s.Replace("'index_variable_element'", siteGrabber.VariableElement);
+                                option = option.Replace("'index_variable_element'", siteGrabber.VariableElement);
                                 foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                                 {
-                                    s = s.Replace("'global_" + propertyInfo.Name + "'", propertyInfo.GetValue(siteGrabber.Globals, null).ToString());
+                                    option = option.Replace("'global_" + propertyInfo.Name + "'", propertyInfo.GetValue(siteGrabber.Globals, null).ToString());
                                 }
 
-                                if (urlIndexDebugFound && (tmp != s))
+                                if (urlIndexDebugFound && (originalOption != option))
                                 {
                                     Log.LogLine(Log.Lvl.FatalQuiet, "POST_BACK function; url_index.header :", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, tmp, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, originalOption, true, Log.OutputType.ScreenOnly);
                                     Log.LogLine(Log.Lvl.FatalQuiet, "expanded to :", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, s, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, option, true, Log.OutputType.ScreenOnly);
                                 }
                             }
-                            indexPostData[1][i] = s;
+                            indexPostData[1][i] = option;
                         }
                     }
 
                     //found url_index in doc
-                    string[] tmpStr2 = urlIndexVariableElement.UrlIndex.Split('|');
-                    string urlidxwrk = tmpStr2[tmpStr2.Length - 1];
-                    if (indexs[p + 1] != urlidxwrk)
+                    string[] urlIndexParts = urlIndexVariableElement.UrlIndex.Split('|');
+                    string urlidxwrk = urlIndexParts[urlIndexParts.Length - 1];
+                    if (indexs[pageIndex + 1] != urlidxwrk)
                     {
-                        indexs[p + 1] = urlidxwrk;
+                        indexs[pageIndex + 1] = urlidxwrk;
                         if (urlIndexDebugFound)
                         {
                             Log.LogLine(Log.Lvl.FatalQuiet, "url_index modified :", true, Log.OutputType.ScreenOnly);
@@ -1877,7 +1877,7 @@ namespace Xmltv
                     }
                 }
             }
-            if (f != "") return (returnString + "\n\r" + f);
+            if (firstPageContent != "") return (returnString + "\n\r" + firstPageContent);
             else return (returnString);
         }
 
@@ -1898,7 +1898,7 @@ namespace Xmltv
 
         public string DownloadPages(string[] indexs, string type, SiteIniConfig encoder, Dictionary<int, string[]> indexPostData, string userAgent, bool userAgentCustom)
         {
-            string strWrk = "";
+            string pageContent = "";
             string strToWork;
             bool blnUseManualCredentials = false;
             bool blnPostRequest = false;
@@ -1906,10 +1906,10 @@ namespace Xmltv
             bool blnSoapRequest = false;
             bool blnMultiRequest = false;
             string returnString = "";
-            string f = "";
-            for (int p = 0; p < indexs.Length; p++)
+            string firstPageContent = "";
+            for (int pageIndex = 0; pageIndex < indexs.Length; pageIndex++)
             {
-                strToWork = indexs[p];
+                strToWork = indexs[pageIndex];
 
                 bool blnUseCustomCredentials = false;
                 string username = "";
@@ -1926,19 +1926,19 @@ namespace Xmltv
 
                 if (indexPostData.Count > 0)
                 {
-                    if ((p == 1) && blnPostRequest)
+                    if ((pageIndex == 1) && blnPostRequest)
                     {
                         if (indexPostData.Count == 1) siteIndexPostData = indexPostData[0];
                         else if (indexPostData.Count > 1) siteIndexPostData = indexPostData[1];
                     }
-                    else if ((p == 1) && indexPostData.Count == 1)
+                    else if ((pageIndex == 1) && indexPostData.Count == 1)
                     {
                         siteIndexPostData = null;
                     }
                     else
                     {
                         //index of postData spans each url (GET and POST, so isUrlIndexPostBack doenst work here
-                        siteIndexPostData = indexPostData[p];
+                        siteIndexPostData = indexPostData[pageIndex];
                     }
                 }
 
@@ -1966,13 +1966,13 @@ namespace Xmltv
                         break;
                 }
 
-                int num = Grabber.ChannelSettings.Retry;
+                int retryCount = Grabber.ChannelSettings.Retry;
                 if (encoder.Retry != 0)
-                    num = encoder.Retry;
+                    retryCount = encoder.Retry;
 
                 var cookies = new CookieCollection();
 
-                if (indexs.Length == 2 && p == 0 && encoder.IsUrlIndexPostBack)
+                if (indexs.Length == 2 && pageIndex == 0 && encoder.IsUrlIndexPostBack)
                     Log.LogRaw(Log.Lvl.Verbose, "p");
                 else
                     Log.LogRaw(Log.Lvl.Verbose, userAgent);
@@ -2346,7 +2346,7 @@ namespace Xmltv
                             }
                             using (StreamReader reader = new StreamReader(stream, targetEncoding))
                             {
-                                strWrk = reader.ReadToEnd();
+                                pageContent = reader.ReadToEnd();
                                 stream.Close();
                             }
                         }
@@ -2362,12 +2362,12 @@ namespace Xmltv
                         if (type == "robots")
                         {
                             
-                                strWrk = wexception.Message;
+                                pageContent = wexception.Message;
                                 Log.LogLine(Log.Lvl.Warning, "no robots data found", true, Log.OutputType.ScreenOnly);
                                 Log.LogLine(Log.Lvl.Warning, "skipped robots check", true, Log.OutputType.ScreenOnly);
 
 
-                            attempts = num;
+                            attempts = retryCount;
                             IsError = true;
                         }
                         
@@ -2380,7 +2380,7 @@ namespace Xmltv
                                     break;
                                 case WebExceptionStatus.Timeout:
                                     Log.LogLine(Log.Lvl.Warning, "error downloading page: " + wexception.Message + " (" + attempts * intTimeOut / 1000 + "sec)", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.Warning, "Retry " + attempts + " of " + num + " times", true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.Warning, "Retry " + attempts + " of " + retryCount + " times", true, Log.OutputType.ScreenOnly);
                                     error = true;
                                     IsError = true;
                                     break;
@@ -2396,15 +2396,15 @@ namespace Xmltv
                                     else
                                     {
 
-                                        strWrk = "The remote server returned a ProtocolError\n" + wexception.Message;
+                                        pageContent = "The remote server returned a ProtocolError\n" + wexception.Message;
                                         error = true;
                                     }
-                                    attempts = num;
+                                    attempts = retryCount;
                                     break;
                                 default:
 
                                     Log.LogLine(Log.Lvl.Warning, "error downloading page: " + wexception.Message, true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.Warning, "pausing " + attempts + " of " + num + " times for " + attempts * intTimeOut / 1000 + " seconds before re-try.", true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.Warning, "pausing " + attempts + " of " + retryCount + " times for " + attempts * intTimeOut / 1000 + " seconds before re-try.", true, Log.OutputType.ScreenOnly);
                                     Thread.Sleep(intTimeOut * attempts);
                                     error = true;
                                     break;
@@ -2414,24 +2414,24 @@ namespace Xmltv
                     catch (Exception e)
                     {
                         Log.LogLine(Log.Lvl.Fatal, "error downloading page: " + e.Message + " (" + attempts * intTimeOut / 1000 + "sec)", true, Log.OutputType.ScreenOnly);
-                        Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + num + " times", true, Log.OutputType.ScreenOnly);
+                        Log.LogLine(Log.Lvl.Fatal, "retry " + attempts + " of " + retryCount + " times", true, Log.OutputType.ScreenOnly);
                         error = true;
                     }
                 }
-                while (strWrk == "" && attempts < num || redirect);
+                while (pageContent == "" && attempts < retryCount || redirect);
 
-                returnString = WebUtility.HtmlDecode(strWrk);
+                returnString = WebUtility.HtmlDecode(pageContent);
 
-                if (p == 0 && indexs.Length == 2)
+                if (pageIndex == 0 && indexs.Length == 2)
                 {
                     if (!blnPostRequest && !blnUseManualCredentials)
                     {
-                        f += returnString + "\n\r";
+                        firstPageContent += returnString + "\n\r";
                     }
                     bool urlIndexDebugFound = false;
-                    strWrk = strWrk.Replace("|", "!??!");
+                    pageContent = pageContent.Replace("|", "!??!");
                     ElementProcessor urlIndexVariableElement = new ElementProcessor(siteGrabber, false);
-                    urlIndexVariableElement.ApplyGlobalsAndVariables(strWrk, siteGrabber.ScrubStrings);
+                    urlIndexVariableElement.ApplyGlobalsAndVariables(pageContent, siteGrabber.ScrubStrings);
 
                     string currentDay;
                     if (urlIndexVariableElement.ChannelToUpdate.Day < urlIndexVariableElement.ChannelToUpdate.UrlDate.Length)
@@ -2462,17 +2462,17 @@ namespace Xmltv
 
                         for (int i = 0; i < indexPostData[1].Length; i++)
                         {
-                            string s = indexPostData[1][i];
-                            if (s.StartsWith("postdata"))
+                            string option = indexPostData[1][i];
+                            if (option.StartsWith("postdata"))
                             {
                                 if (urlIndexDebugFound)
                                 {
                                     Log.LogLine(Log.Lvl.FatalQuiet, "POST_BACK function; url_index.header postdata:", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, s, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, option, true, Log.OutputType.ScreenOnly);
                                     Log.LogLine(Log.Lvl.FatalQuiet, "expanded to :", true, Log.OutputType.ScreenOnly);
                                 }
 
-                                strPostBackData = s;
+                                strPostBackData = option;
                                 strPostBackData = strPostBackData.Replace("'urldate'", currentDay);
                                 strPostBackData = strPostBackData.Replace("'channel'", siteGrabber.Channel.SiteId);
                                 if (siteGrabber.ScrubStrings.SubPageList != null)
@@ -2491,36 +2491,36 @@ namespace Xmltv
                                 {
                                     Log.LogLine(Log.Lvl.FatalQuiet, strPostBackData, true, Log.OutputType.ScreenOnly);
                                 }
-                                s = strPostBackData;
+                                option = strPostBackData;
                             }
                             else
                             {
-                                string tmp = s;
+                                string originalOption = option;
 
-                                s = s.Replace("'index_variable_element'", siteGrabber.VariableElement);
+                                option = option.Replace("'index_variable_element'", siteGrabber.VariableElement);
                                 foreach (PropertyInfo propertyInfo in typeof(ExtraStringInfo).GetProperties())
                                 {
-                                    s = s.Replace("'global_" + propertyInfo.Name + "'", propertyInfo.GetValue(siteGrabber.Globals, null).ToString());
+                                    option = option.Replace("'global_" + propertyInfo.Name + "'", propertyInfo.GetValue(siteGrabber.Globals, null).ToString());
                                 }
 
-                                if (urlIndexDebugFound && (tmp != s))
+                                if (urlIndexDebugFound && (originalOption != option))
                                 {
                                     Log.LogLine(Log.Lvl.FatalQuiet, "POST_BACK function; url_index.header :", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, tmp, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, originalOption, true, Log.OutputType.ScreenOnly);
                                     Log.LogLine(Log.Lvl.FatalQuiet, "expanded to :", true, Log.OutputType.ScreenOnly);
-                                    Log.LogLine(Log.Lvl.FatalQuiet, s, true, Log.OutputType.ScreenOnly);
+                                    Log.LogLine(Log.Lvl.FatalQuiet, option, true, Log.OutputType.ScreenOnly);
                                 }
                             }
-                            indexPostData[1][i] = s;
+                            indexPostData[1][i] = option;
                         }
                     }
 
                     //found url_index in doc
-                    string[] tmpStr2 = urlIndexVariableElement.UrlIndex.Split('|');
-                    string urlidxwrk = tmpStr2[tmpStr2.Length - 1];
-                    if (indexs[p + 1] != urlidxwrk)
+                    string[] urlIndexParts = urlIndexVariableElement.UrlIndex.Split('|');
+                    string urlidxwrk = urlIndexParts[urlIndexParts.Length - 1];
+                    if (indexs[pageIndex + 1] != urlidxwrk)
                     {
-                        indexs[p + 1] = urlidxwrk;
+                        indexs[pageIndex + 1] = urlidxwrk;
                         if (urlIndexDebugFound)
                         {
                             Log.LogLine(Log.Lvl.FatalQuiet, "url_index modified :", true, Log.OutputType.ScreenOnly);
@@ -2529,7 +2529,7 @@ namespace Xmltv
                     }
                 }
             }
-            if (f != "") return (returnString + "\n\r" + f);
+            if (firstPageContent != "") return (returnString + "\n\r" + firstPageContent);
             else return (returnString);
         }
         private static void HttpWebRequestMultipart(HttpWebRequest webRequest, Dictionary<string, string> keyValues)
@@ -2537,8 +2537,8 @@ namespace Xmltv
             var boundary = HttpWebRequestMultipartBoundary();
             webRequest.ContentType = "multipart/form-data; boundary=" + boundary;
 
-            var msM = webRequest.GetRequestStream();
-            HttpWebRequestMultipartStream(keyValues, msM, boundary);
+            var requestStream = webRequest.GetRequestStream();
+            HttpWebRequestMultipartStream(keyValues, requestStream, boundary);
         }
 
         private static void HttpWebRequestMultipartStream(Dictionary<string, string> keyValues, Stream ms, string boundary)

@@ -1083,9 +1083,9 @@ internal class SiteIniConfig
 									if (partCount > 2)
 									{
 										cookieDomains = new string[partCount - 2];
-										for (int l = 2; l < partCount; l++)
+										for (int partIndex = 2; partIndex < partCount; partIndex++)
 										{
-											cookieDomains[l - 2] = setting.Split(cookieSeparator)[l].Trim();
+											cookieDomains[partIndex - 2] = setting.Split(cookieSeparator)[partIndex].Trim();
 										}
 									}
 									try
@@ -2032,12 +2032,12 @@ internal class SiteIniConfig
 	{
 		for (int i = 0; i < operationList.Keys.Count; i++)
 		{
-			string text = operationList[i];
-			if (text.Contains("{clear"))
+			string operation = operationList[i];
+			if (operation.Contains("{clear"))
 			{
-				text = text.Replace("{clear", "{remove");
-				text = ((!text.Contains('(')) ? (text + "(type=element)|0") : (text.Insert(text.LastIndexOf(")"), " type=element") + "|0"));
-				operationList[i] = text;
+				operation = operation.Replace("{clear", "{remove");
+				operation = ((!operation.Contains('(')) ? (operation + "(type=element)|0") : (operation.Insert(operation.LastIndexOf(")"), " type=element") + "|0"));
+				operationList[i] = operation;
 			}
 		}
 		return operationList;
@@ -2050,12 +2050,12 @@ internal class SiteIniConfig
 			for (int i = 0; i < operationList.Keys.Count; i++)
 			{
 				bool invalid = false;
-				string text = operationList[i];
-				if (!text.Contains("scope="))
+				string operation = operationList[i];
+				if (!operation.Contains("scope="))
 				{
 					continue;
 				}
-				string spaced = text.Replace(")", " )");
+				string spaced = operation.Replace(")", " )");
 				int scopePos = spaced.IndexOf("scope=");
 				string scopeSetting = spaced.Substring(scopePos, spaced.IndexOf(" ", scopePos) - scopePos);
 				string scope = scopeSetting.Split('=')[1].Split(',')[0];
@@ -2071,7 +2071,7 @@ internal class SiteIniConfig
 				{
 					Log.LogLine(Log.Lvl.WARN, "WARNING : invalid scope setting -- " + scope + " -- detected in :", include_program_name: true);
 					Log.LogLine(Log.Lvl.WARN, "\t" + file, include_program_name: true);
-					Log.LogLine(Log.Lvl.WARN, "\t" + text + "}", include_program_name: true);
+					Log.LogLine(Log.Lvl.WARN, "\t" + operation + "}", include_program_name: true);
 					Log.LogLine(Log.Lvl.WARN, "this scope setting will be ignored!", include_program_name: true);
 				}
 			}
@@ -2364,9 +2364,9 @@ internal class SiteIniConfig
 		CookieCollection cookieCollection = new CookieCollection();
 		bool rewrite = false;
 		char[] separator = new char[2] { '\t', ' ' };
-		string text = File.ReadAllText(cookieFile, Encoding.GetEncoding("UTF-8"));
+		string fileContent = File.ReadAllText(cookieFile, Encoding.GetEncoding("UTF-8"));
 		Log.LogLine(Log.Lvl.FORCE, "Reading cookie file: " + cookieFile, include_program_name: true);
-		using (StringReader reader = new StringReader(text))
+		using (StringReader reader = new StringReader(fileContent))
 		{
 			using StringWriter writer = new StringWriter();
 			writer.WriteLine("#  Cookies for domains related to " + site);

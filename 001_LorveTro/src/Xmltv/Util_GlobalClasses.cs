@@ -141,14 +141,14 @@ namespace Xmltv
     /// <summary>
     /// Get a value that has no property of its own
     /// </summary>
-    /// <param name="Str">Variable name</param>
+    /// <param name="key">Variable name</param>
     /// <param name="Ret">Variable value</param>
     /// <returns>Variable found</returns>
-    public bool TryGetStoredValue(string Str, out string Ret)
+    public bool TryGetStoredValue(string key, out string Ret)
     {
-      if (gara_vars.ContainsKey(Str))
+      if (gara_vars.ContainsKey(key))
       {
-        Ret = gara_vars[Str];
+        Ret = gara_vars[key];
         return true;
       }
       Ret = "";

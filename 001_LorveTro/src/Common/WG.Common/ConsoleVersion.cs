@@ -14,17 +14,17 @@ namespace WG.Common
 
         public ConsoleVersion(string version)
         {
-            var p = (version ?? "").Trim().TrimStart('V', 'v').Split('.', '/', ' ');
-            for (var i = 0; i < 4 && i < p.Length; i++)
-                int.TryParse(new string(p[i].TakeWhile(char.IsDigit).ToArray()), out parts[i]);
+            var versionParts = (version ?? "").Trim().TrimStart('V', 'v').Split('.', '/', ' ');
+            for (var i = 0; i < 4 && i < versionParts.Length; i++)
+                int.TryParse(new string(versionParts[i].TakeWhile(char.IsDigit).ToArray()), out parts[i]);
         }
 
-        public static implicit operator ConsoleVersion(Version v)
+        public static implicit operator ConsoleVersion(Version version)
         {
-            return v == null ? new ConsoleVersion() : new ConsoleVersion(v.ToString());
+            return version == null ? new ConsoleVersion() : new ConsoleVersion(version.ToString());
         }
 
-        public static explicit operator ConsoleVersion(string s) { return new ConsoleVersion(s); }
+        public static explicit operator ConsoleVersion(string version) { return new ConsoleVersion(version); }
 
         public int CompareTo(ConsoleVersion other)
         {
@@ -33,9 +33,9 @@ namespace WG.Common
             return 0;
         }
 
-        public static bool operator <(ConsoleVersion a, ConsoleVersion b) { return a.CompareTo(b) < 0; }
+        public static bool operator <(ConsoleVersion left, ConsoleVersion right) { return left.CompareTo(right) < 0; }
 
-        public static bool operator >(ConsoleVersion a, ConsoleVersion b) { return a.CompareTo(b) > 0; }
+        public static bool operator >(ConsoleVersion left, ConsoleVersion right) { return left.CompareTo(right) > 0; }
 
         public override string ToString() { return string.Join(".", parts); }
     }

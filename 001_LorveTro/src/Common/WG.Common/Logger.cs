@@ -78,8 +78,8 @@ namespace WG.common.logger
 
         public static void LogMessages(LogMessageList messages, OutputType output = OutputType.BOTH)
         {
-            foreach (var m in messages)
-                LogLine(m.Level, m.Message, true, output);
+            foreach (var message in messages)
+                LogLine(message.Level, message.Message, true, output);
         }
 
         private static void Write(Lvl level, string screenText, string fileText, OutputType output)

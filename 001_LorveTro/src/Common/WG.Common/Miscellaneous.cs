@@ -10,8 +10,8 @@ namespace WG.Common {
 
     public IEnumerator GetEnumerator() {
       ArrayList isolated = new ArrayList();
-      foreach (object o in this._enumerable) {
-        isolated.Add(o);
+      foreach (object item in this._enumerable) {
+        isolated.Add(item);
       }
 
       return isolated.GetEnumerator();

@@ -23,18 +23,18 @@ namespace WG.Common
         /// </summary>
         public bool parseLine(string line)
         {
-            var m = header.Match(line.Trim());
-            if (!m.Success) return true;
-            var value = m.Groups[2].Value.Trim();
-            switch (m.Groups[1].Value.ToLowerInvariant())
+            var match = header.Match(line.Trim());
+            if (!match.Success) return true;
+            var value = match.Groups[2].Value.Trim();
+            switch (match.Groups[1].Value.ToLowerInvariant())
             {
                 case "minswversion":
                     MinSw = "V" + value.TrimStart('V', 'v').Trim();
                     break;
                 case "revision":
-                    var r = Regex.Match(value, @"^(\d+)");
-                    if (r.Success)
-                        Revision.Number = int.Parse(r.Groups[1].Value);
+                    var revisionMatch = Regex.Match(value, @"^(\d+)");
+                    if (revisionMatch.Success)
+                        Revision.Number = int.Parse(revisionMatch.Groups[1].Value);
                     break;
             }
             return false;

@@ -18,12 +18,12 @@ namespace WG.common.timezone
         // "+01:00", "-0530", "+1" -> "UTC+01:00"; null when the value is not an offset
         public static string ConvertOffsetToTimezone(string offset)
         {
-            Match m = Regex.Match(offset ?? "", @"^\s*(?:UTC|GMT)?\s*([+-])(\d{1,2}):?(\d{2})?\s*\??$");
-            if (!m.Success)
+            Match match = Regex.Match(offset ?? "", @"^\s*(?:UTC|GMT)?\s*([+-])(\d{1,2}):?(\d{2})?\s*\??$");
+            if (!match.Success)
             {
                 return null;
             }
-            return "UTC" + m.Groups[1].Value + int.Parse(m.Groups[2].Value).ToString("00") + ":" + (m.Groups[3].Success ? m.Groups[3].Value : "00");
+            return "UTC" + match.Groups[1].Value + int.Parse(match.Groups[2].Value).ToString("00") + ":" + (match.Groups[3].Success ? match.Groups[3].Value : "00");
         }
 
         public class ZoneDatabase
@@ -41,10 +41,10 @@ namespace WG.common.timezone
                         return zone;
                     }
                     TimeZoneInfo info = null;
-                    Match m = Regex.Match(id, @"^UTC([+-]\d\d):(\d\d)$");
-                    if (m.Success)
+                    Match match = Regex.Match(id, @"^UTC([+-]\d\d):(\d\d)$");
+                    if (match.Success)
                     {
-                        TimeSpan offset = new TimeSpan(int.Parse(m.Groups[1].Value), (id[3] == '-' ? -1 : 1) * int.Parse(m.Groups[2].Value), 0);
+                        TimeSpan offset = new TimeSpan(int.Parse(match.Groups[1].Value), (id[3] == '-' ? -1 : 1) * int.Parse(match.Groups[2].Value), 0);
                         info = TimeZoneInfo.CreateCustomTimeZone(id, offset, id, id);
                     }
                     else
@@ -94,8 +94,8 @@ namespace WG.common.timezone
             // standard (base) offset in force at that time
             public TimeSpan GetUtcOffset(DateTime time)
             {
-                DateTime t = Wall(time);
-                TimeZoneInfo.AdjustmentRule rule = info.GetAdjustmentRules().FirstOrDefault(r => r.DateStart <= t && t <= r.DateEnd);
+                DateTime wallTime = Wall(time);
+                TimeZoneInfo.AdjustmentRule rule = info.GetAdjustmentRules().FirstOrDefault(r => r.DateStart <= wallTime && wallTime <= r.DateEnd);
                 return info.BaseUtcOffset + (rule == null ? TimeSpan.Zero : rule.BaseUtcOffsetDelta);
             }
 
@@ -108,8 +108,8 @@ namespace WG.common.timezone
             // a time skipped by the spring change counts as daylight saving time
             public bool IsDst(DateTime time)
             {
-                DateTime t = Wall(time);
-                return info.IsInvalidTime(t) || info.IsDaylightSavingTime(t);
+                DateTime wallTime = Wall(time);
+                return info.IsInvalidTime(wallTime) || info.IsDaylightSavingTime(wallTime);
             }
 
             // the time does not exist: it falls in the gap of a change
@@ -128,12 +128,12 @@ namespace WG.common.timezone
             public Offsets GetOffsets(DateTime time)
             {
                 Offsets result = new Offsets { CutoverDate = DateTime.MinValue, DstOffset = TimeSpan.Zero };
-                foreach (KeyValuePair<DateTime, TimeSpan> c in Cutovers(time.AddYears(-1), time.AddYears(1)))
+                foreach (KeyValuePair<DateTime, TimeSpan> cutover in Cutovers(time.AddYears(-1), time.AddYears(1)))
                 {
-                    if (result.CutoverDate == DateTime.MinValue || Math.Abs((c.Key - time).Ticks) < Math.Abs((result.CutoverDate - time).Ticks))
+                    if (result.CutoverDate == DateTime.MinValue || Math.Abs((cutover.Key - time).Ticks) < Math.Abs((result.CutoverDate - time).Ticks))
                     {
-                        result.CutoverDate = c.Key;
-                        result.DstOffset = c.Value.Duration();
+                        result.CutoverDate = cutover.Key;
+                        result.DstOffset = cutover.Value.Duration();
                     }
                 }
                 return result;

@@ -30,23 +30,23 @@ namespace WG.Common
         /// <summary>
         /// First number in the text ('.' or ',' as decimal sign), 0 if none.
         /// </summary>
-        public static double ConvertToDouble(string s)
+        public static double ConvertToDouble(string text)
         {
-            var m = Regex.Match(s ?? "", @"[-+]?\d*[.,]?\d+");
-            return m.Success ? double.Parse(m.Value.Replace(',', '.'), CultureInfo.InvariantCulture) : 0;
+            var match = Regex.Match(text ?? "", @"[-+]?\d*[.,]?\d+");
+            return match.Success ? double.Parse(match.Value.Replace(',', '.'), CultureInfo.InvariantCulture) : 0;
         }
 
         private static DateTime ParseXmltvTime(string xmltvTime, out TimeSpan? offset)
         {
-            var m = Regex.Match(xmltvTime ?? "", @"^\s*(\d{8,14})\s*(?:([+-])(\d\d):?(\d\d))?");
-            if (!m.Success) throw new FormatException("Invalid xmltv time: " + xmltvTime);
+            var match = Regex.Match(xmltvTime ?? "", @"^\s*(\d{8,14})\s*(?:([+-])(\d\d):?(\d\d))?");
+            if (!match.Success) throw new FormatException("Invalid xmltv time: " + xmltvTime);
             offset = null;
-            if (m.Groups[2].Success)
+            if (match.Groups[2].Success)
             {
-                var off = new TimeSpan(int.Parse(m.Groups[3].Value), int.Parse(m.Groups[4].Value), 0);
-                offset = m.Groups[2].Value == "-" ? off.Negate() : off;
+                var absoluteOffset = new TimeSpan(int.Parse(match.Groups[3].Value), int.Parse(match.Groups[4].Value), 0);
+                offset = match.Groups[2].Value == "-" ? absoluteOffset.Negate() : absoluteOffset;
             }
-            return DateTime.ParseExact(m.Groups[1].Value.PadRight(14, '0'), "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+            return DateTime.ParseExact(match.Groups[1].Value.PadRight(14, '0'), "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -79,13 +79,13 @@ namespace WG.Common
             value = text ?? "";
             if (supported == null || supported.Count == 0) return;
             var names = string.Join("|", supported.Select(Regex.Escape));
-            Match m;
-            while ((m = Regex.Match(value, @"^(.*?)\s*\(\s*((?:" + names + @")\s*=[^()]*)\)\s*$", RegexOptions.Singleline)).Success)
+            Match match;
+            while ((match = Regex.Match(value, @"^(.*?)\s*\(\s*((?:" + names + @")\s*=[^()]*)\)\s*$", RegexOptions.Singleline)).Success)
             {
-                foreach (Match a in Regex.Matches(m.Groups[2].Value, @"(" + names + @")\s*=\s*(.*?)\s*(?=\s(?:" + names + @")\s*=|$)"))
-                    if (!attributes.ContainsKey(a.Groups[1].Value))
-                        attributes[a.Groups[1].Value] = a.Groups[2].Value.Trim('"', '\'');
-                value = m.Groups[1].Value;
+                foreach (Match attributeMatch in Regex.Matches(match.Groups[2].Value, @"(" + names + @")\s*=\s*(.*?)\s*(?=\s(?:" + names + @")\s*=|$)"))
+                    if (!attributes.ContainsKey(attributeMatch.Groups[1].Value))
+                        attributes[attributeMatch.Groups[1].Value] = attributeMatch.Groups[2].Value.Trim('"', '\'');
+                value = match.Groups[1].Value;
             }
             value = value.Trim();
         }
@@ -118,51 +118,51 @@ namespace WG.Common
             return string.Join(joiner, items);
         }
 
-        private static string Normalize(string s)
+        private static string Normalize(string text)
         {
-            s = RemoveDiacritics((s ?? "").ToLowerInvariant());
-            return Regex.Replace(Regex.Replace(s, @"[^\p{L}\p{N}]+", " "), @"\s+", " ").Trim();
+            text = RemoveDiacritics((text ?? "").ToLowerInvariant());
+            return Regex.Replace(Regex.Replace(text, @"[^\p{L}\p{N}]+", " "), @"\s+", " ").Trim();
         }
 
-        private static int Levenshtein(string a, string b)
+        private static int Levenshtein(string first, string second)
         {
-            var d = new int[b.Length + 1];
-            for (var j = 0; j <= b.Length; j++) d[j] = j;
-            for (var i = 1; i <= a.Length; i++)
+            var distances = new int[second.Length + 1];
+            for (var j = 0; j <= second.Length; j++) distances[j] = j;
+            for (var i = 1; i <= first.Length; i++)
             {
-                var prev = d[0];
-                d[0] = i;
-                for (var j = 1; j <= b.Length; j++)
+                var prev = distances[0];
+                distances[0] = i;
+                for (var j = 1; j <= second.Length; j++)
                 {
-                    var t = d[j];
-                    d[j] = Math.Min(Math.Min(d[j] + 1, d[j - 1] + 1), prev + (a[i - 1] == b[j - 1] ? 0 : 1));
-                    prev = t;
+                    var previousRowValue = distances[j];
+                    distances[j] = Math.Min(Math.Min(distances[j] + 1, distances[j - 1] + 1), prev + (first[i - 1] == second[j - 1] ? 0 : 1));
+                    prev = previousRowValue;
                 }
             }
-            return d[b.Length];
+            return distances[second.Length];
         }
 
-        private static float LevPercent(string a, string b)
+        private static float LevPercent(string first, string second)
         {
-            var max = Math.Max(a.Length, b.Length);
-            return max == 0 ? 100f : 100f * (max - Levenshtein(a, b)) / max;
+            var max = Math.Max(first.Length, second.Length);
+            return max == 0 ? 100f : 100f * (max - Levenshtein(first, second)) / max;
         }
 
         /// <summary>
         /// Similarity 0..100 of two titles (Levenshtein, ignoring case, accents and punctuation).
         /// </summary>
-        public static float TitleMatchLev(string a, string b)
+        public static float TitleMatchLev(string first, string second)
         {
-            return LevPercent(Normalize(a), Normalize(b));
+            return LevPercent(Normalize(first), Normalize(second));
         }
 
         /// <summary>
         /// Similarity 0..100 of two person names, also in another word order ("Smith, John" = "John Smith").
         /// </summary>
-        public static float NameMatchLev(string a, string b)
+        public static float NameMatchLev(string first, string second)
         {
             string sorted(string s) => string.Join(" ", Normalize(s).Split(' ').OrderBy(w => w, StringComparer.Ordinal));
-            return Math.Max(TitleMatchLev(a, b), LevPercent(sorted(a), sorted(b)));
+            return Math.Max(TitleMatchLev(first, second), LevPercent(sorted(first), sorted(second)));
         }
 
         /// <summary>
@@ -198,13 +198,13 @@ namespace WG.Common
         /// </summary>
         public static string[] RemoveDuplicates(string[] items, string style, int matchPercentage, bool ignoreCase, string span, string keepMode)
         {
-            var maxDistance = int.TryParse(span, out var sp) ? sp : int.MaxValue;
+            var maxDistance = int.TryParse(span, out var spanValue) ? spanValue : int.MaxValue;
             var removed = new bool[items.Length];
-            bool same(string a, string b)
+            bool same(string first, string second)
             {
-                if (style.StartsWith("name")) return NameMatchLev(a, b) >= matchPercentage;
-                if (style.StartsWith("title")) return TitleMatchLev(a, b) >= matchPercentage;
-                return string.Equals(a.Trim(), b.Trim(), ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+                if (style.StartsWith("name")) return NameMatchLev(first, second) >= matchPercentage;
+                if (style.StartsWith("title")) return TitleMatchLev(first, second) >= matchPercentage;
+                return string.Equals(first.Trim(), second.Trim(), ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
             }
             var last = keepMode == "keeplast";
             for (var i = 0; i < items.Length; i++)
@@ -221,8 +221,8 @@ namespace WG.Common
         /// </summary>
         public static bool Match(string text, string pattern, string mode)
         {
-            var cmp = mode.Contains("exact") ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-            return mode.StartsWith("full") ? string.Equals(text, pattern, cmp) : (text ?? "").IndexOf(pattern ?? "", cmp) >= 0;
+            var comparison = mode.Contains("exact") ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            return mode.StartsWith("full") ? string.Equals(text, pattern, comparison) : (text ?? "").IndexOf(pattern ?? "", comparison) >= 0;
         }
 
         /// <summary>
@@ -232,38 +232,38 @@ namespace WG.Common
         {
             int prec(string op) => op == "!" ? 3 : op == "&" ? 2 : op == "|" ? 1 : 0;
             var output = new List<string>();
-            var ops = new Stack<string>();
-            foreach (var p in pieces.Select(x => x.Trim()).Where(x => x != ""))
+            var operators = new Stack<string>();
+            foreach (var piece in pieces.Select(x => x.Trim()).Where(x => x != ""))
             {
-                if (p == "(") ops.Push(p);
-                else if (p == ")")
+                if (piece == "(") operators.Push(piece);
+                else if (piece == ")")
                 {
-                    while (ops.Count > 0 && ops.Peek() != "(") output.Add(ops.Pop());
-                    if (ops.Count > 0) ops.Pop();
+                    while (operators.Count > 0 && operators.Peek() != "(") output.Add(operators.Pop());
+                    if (operators.Count > 0) operators.Pop();
                 }
-                else if (prec(p) > 0)
+                else if (prec(piece) > 0)
                 {
-                    while (p != "!" && ops.Count > 0 && prec(ops.Peek()) >= prec(p)) output.Add(ops.Pop());
-                    ops.Push(p);
+                    while (piece != "!" && operators.Count > 0 && prec(operators.Peek()) >= prec(piece)) output.Add(operators.Pop());
+                    operators.Push(piece);
                 }
-                else output.Add(p);
+                else output.Add(piece);
             }
-            while (ops.Count > 0) output.Add(ops.Pop());
+            while (operators.Count > 0) output.Add(operators.Pop());
             var stack = new Stack<bool>();
-            foreach (var t in output)
+            foreach (var token in output)
             {
-                if (t == "!") stack.Push(!stack.Pop());
-                else if (t == "&" || t == "|")
+                if (token == "!") stack.Push(!stack.Pop());
+                else if (token == "&" || token == "|")
                 {
-                    var b = stack.Pop();
-                    var a = stack.Pop();
-                    stack.Push(t == "&" ? a && b : a || b);
+                    var right = stack.Pop();
+                    var left = stack.Pop();
+                    stack.Push(token == "&" ? left && right : left || right);
                 }
-                else if (t != "(") stack.Push(t.ToLower() == "true");
+                else if (token != "(") stack.Push(token.ToLower() == "true");
             }
-            var res = stack.Count > 0 && stack.Pop();
-            if (log) WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.logall, "   " + string.Join(" ", pieces) + " = " + res);
-            return res;
+            var result = stack.Count > 0 && stack.Pop();
+            if (log) WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.logall, "   " + string.Join(" ", pieces) + " = " + result);
+            return result;
         }
 
         /// <summary>
@@ -273,8 +273,8 @@ namespace WG.Common
         {
             lock (random)
             {
-                var len = random.Next(minLength, maxLength + 1);
-                return new string(Enumerable.Range(0, len).Select(_ => (char)('a' + random.Next(26))).ToArray());
+                var length = random.Next(minLength, maxLength + 1);
+                return new string(Enumerable.Range(0, length).Select(_ => (char)('a' + random.Next(26))).ToArray());
             }
         }
 

@@ -36,11 +36,11 @@ namespace WG.common.xmltv
         public void ApplyDefautlLanguage(string lang)
         {
             IEnumerable<BaseXmltv_ElementWithLang> all = Titles.Cast<BaseXmltv_ElementWithLang>().Concat(SubTitles).Concat(Descriptions).Concat(Categories).Concat(Countries);
-            foreach (BaseXmltv_ElementWithLang e in all.Append(Premiere))
+            foreach (BaseXmltv_ElementWithLang element in all.Append(Premiere))
             {
-                if (e != null && string.IsNullOrEmpty(e.Lang))
+                if (element != null && string.IsNullOrEmpty(element.Lang))
                 {
-                    e.Lang = lang;
+                    element.Lang = lang;
                 }
             }
         }
@@ -51,22 +51,22 @@ namespace WG.common.xmltv
             {
                 ApplyDefautlLanguage(DefaultLang);
             }
-            XmlElement e = doc.CreateElement("programme");
-            BaseXmltv_Element.SetAttr(e, "start", Start?.ToString(null, null));
-            BaseXmltv_Element.SetAttr(e, "stop", Stop?.ToString(null, null));
-            BaseXmltv_Element.SetAttr(e, "channel", Channel);
+            XmlElement element = doc.CreateElement("programme");
+            BaseXmltv_Element.SetAttr(element, "start", Start?.ToString(null, null));
+            BaseXmltv_Element.SetAttr(element, "stop", Stop?.ToString(null, null));
+            BaseXmltv_Element.SetAttr(element, "channel", Channel);
             IEnumerable<BaseXmltv_Element> children = Titles.Cast<BaseXmltv_Element>().Concat(SubTitles).Concat(Descriptions)
                 .Append(Credits).Append(date).Concat(Categories).Concat(Icons).Concat(Urls).Concat(Countries).Concat(EpisodeNums)
                 .Append(Video).Append(PreviouslyShown).Append(Premiere).Concat(Subtitles).Concat(Ratings).Concat(StarRatings);
             foreach (BaseXmltv_Element child in children)
             {
-                XmlElement x = child?.Export(doc);
-                if (x != null && (x.HasChildNodes || x.HasAttributes || child.Flag))
+                XmlElement childElement = child?.Export(doc);
+                if (childElement != null && (childElement.HasChildNodes || childElement.HasAttributes || child.Flag))
                 {
-                    e.AppendChild(x);
+                    element.AppendChild(childElement);
                 }
             }
-            return e;
+            return element;
         }
     }
 
@@ -87,25 +87,25 @@ namespace WG.common.xmltv
 
         internal static string Get(Dictionary<string, string> attributes, string key)
         {
-            return attributes != null && attributes.TryGetValue(key, out string v) && !string.IsNullOrEmpty(v) ? v : null;
+            return attributes != null && attributes.TryGetValue(key, out string attributeValue) && !string.IsNullOrEmpty(attributeValue) ? attributeValue : null;
         }
 
-        internal static void SetAttr(XmlElement e, string name, string value)
+        internal static void SetAttr(XmlElement element, string name, string value)
         {
             if (!string.IsNullOrEmpty(value))
             {
-                e.SetAttribute(name, value);
+                element.SetAttribute(name, value);
             }
         }
 
         public virtual XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = doc.CreateElement(name);
+            XmlElement element = doc.CreateElement(name);
             if (!string.IsNullOrEmpty(Value))
             {
-                e.InnerText = Value;
+                element.InnerText = Value;
             }
-            return e;
+            return element;
         }
 
         public override string ToString()
@@ -127,9 +127,9 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = base.Export(doc);
-            SetAttr(e, "lang", Lang);
-            return e;
+            XmlElement element = base.Export(doc);
+            SetAttr(element, "lang", Lang);
+            return element;
         }
     }
 
@@ -165,10 +165,10 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = base.Export(doc);
-            SetAttr(e, "role", Role);
-            SetAttr(e, "guest", Guest);
-            return e;
+            XmlElement element = base.Export(doc);
+            SetAttr(element, "role", Role);
+            SetAttr(element, "guest", Guest);
+            return element;
         }
     }
 
@@ -186,12 +186,12 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = base.Export(doc);
-            foreach (BaseXmltv_Element c in Directors.Cast<BaseXmltv_Element>().Concat(Actors).Concat(Writers).Concat(Producers).Concat(Composers).Concat(Presenters).Concat(Commentators))
+            XmlElement element = base.Export(doc);
+            foreach (BaseXmltv_Element person in Directors.Cast<BaseXmltv_Element>().Concat(Actors).Concat(Writers).Concat(Producers).Concat(Composers).Concat(Presenters).Concat(Commentators))
             {
-                e.AppendChild(c.Export(doc));
+                element.AppendChild(person.Export(doc));
             }
-            return e;
+            return element;
         }
     }
 
@@ -211,11 +211,11 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = doc.CreateElement("icon");
-            SetAttr(e, "src", Value);
-            SetAttr(e, "width", Width);
-            SetAttr(e, "height", Height);
-            return e;
+            XmlElement element = doc.CreateElement("icon");
+            SetAttr(element, "src", Value);
+            SetAttr(element, "width", Width);
+            SetAttr(element, "height", Height);
+            return element;
         }
     }
 
@@ -234,14 +234,14 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = doc.CreateElement(name);
-            SetAttr(e, "system", System);
-            e.AppendChild(new BaseXmltv_Element("value", Value).Export(doc));
+            XmlElement element = doc.CreateElement(name);
+            SetAttr(element, "system", System);
+            element.AppendChild(new BaseXmltv_Element("value", Value).Export(doc));
             foreach (Icon icon in Icons)
             {
-                e.AppendChild(icon.Export(doc));
+                element.AppendChild(icon.Export(doc));
             }
-            return e;
+            return element;
         }
     }
 
@@ -257,15 +257,15 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = base.Export(doc);
-            foreach (BaseXmltv_Element c in new BaseXmltv_Element[] { Aspect, Quality })
+            XmlElement element = base.Export(doc);
+            foreach (BaseXmltv_Element child in new BaseXmltv_Element[] { Aspect, Quality })
             {
-                if (!string.IsNullOrEmpty(c?.Value))
+                if (!string.IsNullOrEmpty(child?.Value))
                 {
-                    e.AppendChild(c.Export(doc));
+                    element.AppendChild(child.Export(doc));
                 }
             }
-            return e;
+            return element;
         }
     }
 
@@ -284,9 +284,9 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = base.Export(doc);
-            SetAttr(e, "type", Type);
-            return e;
+            XmlElement element = base.Export(doc);
+            SetAttr(element, "type", Type);
+            return element;
         }
     }
 
@@ -307,10 +307,10 @@ namespace WG.common.xmltv
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = base.Export(doc);
-            SetAttr(e, "start", Start);
-            SetAttr(e, "channel", Channel);
-            return e;
+            XmlElement element = base.Export(doc);
+            SetAttr(element, "start", Start);
+            SetAttr(element, "channel", Channel);
+            return element;
         }
     }
 
@@ -322,16 +322,16 @@ namespace WG.common.xmltv
 
         public XmltvDateTime(string value)
         {
-            Match m = Regex.Match(value ?? "", @"^\s*(\d{8,14})\s*(?:([+-])(\d\d):?(\d\d))?");
-            if (!m.Success)
+            Match match = Regex.Match(value ?? "", @"^\s*(\d{8,14})\s*(?:([+-])(\d\d):?(\d\d))?");
+            if (!match.Success)
             {
                 throw new FormatException("Invalid xmltv time: " + value);
             }
-            time = DateTime.ParseExact(m.Groups[1].Value.PadRight(14, '0'), "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
-            if (m.Groups[2].Success)
+            time = DateTime.ParseExact(match.Groups[1].Value.PadRight(14, '0'), "yyyyMMddHHmmss", CultureInfo.InvariantCulture);
+            if (match.Groups[2].Success)
             {
-                offset = new TimeSpan(int.Parse(m.Groups[3].Value), int.Parse(m.Groups[4].Value), 0);
-                offset = m.Groups[2].Value == "-" ? offset.Negate() : offset;
+                offset = new TimeSpan(int.Parse(match.Groups[3].Value), int.Parse(match.Groups[4].Value), 0);
+                offset = match.Groups[2].Value == "-" ? offset.Negate() : offset;
             }
         }
 
@@ -339,14 +339,14 @@ namespace WG.common.xmltv
         public string ToString(TimeZones.Zone zone, string format)
         {
             DateTime local = time;
-            TimeSpan off = offset;
+            TimeSpan localOffset = offset;
             if (zone != null)
             {
                 DateTime utc = time - offset;
                 local = zone.ConvertToLocal(utc);
-                off = local - utc;
+                localOffset = local - utc;
             }
-            return local.ToString(format ?? "yyyyMMddHHmmss", CultureInfo.InvariantCulture) + " " + (off < TimeSpan.Zero ? "-" : "+") + off.Duration().ToString("hhmm");
+            return local.ToString(format ?? "yyyyMMddHHmmss", CultureInfo.InvariantCulture) + " " + (localOffset < TimeSpan.Zero ? "-" : "+") + localOffset.Duration().ToString("hhmm");
         }
     }
 
@@ -362,15 +362,15 @@ namespace WG.common.xmltv
         public EpisodeNum(string value, string system) : base("episode-num", value)
         {
             System = system;
-            if (TryParse(system, value, out EpisodeNum p))
+            if (TryParse(system, value, out EpisodeNum parsed))
             {
-                Series = p.Series;
-                SeriesTotal = p.SeriesTotal;
-                Episode = p.Episode;
-                EpisodeTotal = p.EpisodeTotal;
-                Part = p.Part;
-                PartTotal = p.PartTotal;
-                SubPartsRatio = p.SubPartsRatio;
+                Series = parsed.Series;
+                SeriesTotal = parsed.SeriesTotal;
+                Episode = parsed.Episode;
+                EpisodeTotal = parsed.EpisodeTotal;
+                Part = parsed.Part;
+                PartTotal = parsed.PartTotal;
+                SubPartsRatio = parsed.SubPartsRatio;
             }
             if (system == "xmltv_ns" && Parse(system, value).SubPartsRatio == 0)
             {
@@ -395,7 +395,7 @@ namespace WG.common.xmltv
         // numberFormat (onscreen only) e.g. "S'S1'E'E1'": 'S' 'St' 'E' 'Et' 'P' 'Pt' followed by 1 (plain) or 0 (two digits)
         public static EpisodeNum Parse(string system, string value, string numberFormat = null)
         {
-            EpisodeNum n = new EpisodeNum(value, (Dictionary<string, string>)null) { System = system };
+            EpisodeNum episodeNum = new EpisodeNum(value, (Dictionary<string, string>)null) { System = system };
             string text = Regex.Replace(value ?? "", @"\s", "");
             string regex;
             int[] add = { 0, 0, 0, 0, 0, 0 };
@@ -413,28 +413,28 @@ namespace WG.common.xmltv
                 regex = string.Join("", Regex.Split(Regex.Replace(numberFormat, @"\s", ""), @"('(?:St|Et|Pt|S|E|P)[01]')", RegexOptions.IgnoreCase)
                     .Select(p => Regex.IsMatch(p, @"^'(St|Et|Pt|S|E|P)[01]'$", RegexOptions.IgnoreCase) ? "(?<" + Keys.First(k => k.Equals(p.Substring(1, p.Length - 3), StringComparison.OrdinalIgnoreCase)) + @">\d+)" : Regex.Escape(p)));
             }
-            Match m = Regex.Match(text, regex, RegexOptions.IgnoreCase);
+            Match match = Regex.Match(text, regex, RegexOptions.IgnoreCase);
             int found = 0;
             for (int i = 0; i < Keys.Length; i++)
             {
-                int v = -1;
-                if (m.Success && m.Groups[Keys[i]].Success && m.Groups[Keys[i]].Value != "")
+                int number = -1;
+                if (match.Success && match.Groups[Keys[i]].Success && match.Groups[Keys[i]].Value != "")
                 {
-                    v = int.Parse(m.Groups[Keys[i]].Value) + add[i];
+                    number = int.Parse(match.Groups[Keys[i]].Value) + add[i];
                     found++;
                 }
                 switch (i)
                 {
-                    case 0: n.Series = v; break;
-                    case 1: n.SeriesTotal = v; break;
-                    case 2: n.Episode = v; break;
-                    case 3: n.EpisodeTotal = v; break;
-                    case 4: n.Part = v; break;
-                    default: n.PartTotal = v; break;
+                    case 0: episodeNum.Series = number; break;
+                    case 1: episodeNum.SeriesTotal = number; break;
+                    case 2: episodeNum.Episode = number; break;
+                    case 3: episodeNum.EpisodeTotal = number; break;
+                    case 4: episodeNum.Part = number; break;
+                    default: episodeNum.PartTotal = number; break;
                 }
             }
-            n.SubPartsRatio = found / 6f;
-            return n;
+            episodeNum.SubPartsRatio = found / 6f;
+            return episodeNum;
         }
 
         public static bool TryParse(string system, string value, string numberFormat, out EpisodeNum result)
@@ -459,11 +459,11 @@ namespace WG.common.xmltv
         // xmltv_ns "s.e.p" zero-based with "/total"; onscreen "S1 E2 P1" or after numberFormat
         public string ToString(string system, string numberFormat = null)
         {
-            int[] v = { Series, SeriesTotal, Episode, EpisodeTotal, Part, PartTotal };
-            Func<int, string> num = x => x < 0 ? "" : x.ToString();
+            int[] values = { Series, SeriesTotal, Episode, EpisodeTotal, Part, PartTotal };
+            Func<int, string> formatNumber = x => x < 0 ? "" : x.ToString();
             if (system == "xmltv_ns")
             {
-                Func<int, string> part = i => (v[i] < 1 ? "" : (v[i] - 1).ToString()) + (v[i + 1] < 0 ? "" : "/" + v[i + 1]);
+                Func<int, string> part = i => (values[i] < 1 ? "" : (values[i] - 1).ToString()) + (values[i + 1] < 0 ? "" : "/" + values[i + 1]);
                 return part(0) + "." + part(2) + "." + part(4);
             }
             if (system != "onscreen")
@@ -472,20 +472,20 @@ namespace WG.common.xmltv
             }
             if (string.IsNullOrWhiteSpace(numberFormat))
             {
-                return string.Join(" ", new[] { 0, 2, 4 }.Where(i => v[i] >= 0).Select(i => "SEP"[i / 2] + num(v[i]) + (v[i + 1] < 0 ? "" : "/" + v[i + 1])));
+                return string.Join(" ", new[] { 0, 2, 4 }.Where(i => values[i] >= 0).Select(i => "SEP"[i / 2] + formatNumber(values[i]) + (values[i + 1] < 0 ? "" : "/" + values[i + 1])));
             }
-            return Regex.Replace(numberFormat, @"'(St|Et|Pt|S|E|P)([01])'", m =>
+            return Regex.Replace(numberFormat, @"'(St|Et|Pt|S|E|P)([01])'", match =>
             {
-                int x = v[Array.FindIndex(Keys, k => k.Equals(m.Groups[1].Value, StringComparison.OrdinalIgnoreCase))];
-                return x < 0 ? "" : m.Groups[2].Value == "0" ? x.ToString("00") : x.ToString();
+                int number = values[Array.FindIndex(Keys, k => k.Equals(match.Groups[1].Value, StringComparison.OrdinalIgnoreCase))];
+                return number < 0 ? "" : match.Groups[2].Value == "0" ? number.ToString("00") : number.ToString();
             }, RegexOptions.IgnoreCase);
         }
 
         public override XmlElement Export(XmlDocument doc)
         {
-            XmlElement e = base.Export(doc);
-            SetAttr(e, "system", System);
-            return e;
+            XmlElement element = base.Export(doc);
+            SetAttr(element, "system", System);
+            return element;
         }
     }
 }
