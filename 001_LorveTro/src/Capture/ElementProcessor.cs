@@ -534,7 +534,7 @@ namespace Xmltv
         {
             foreach (PropertyInfo propertyInfo in this.indexData.GetType().GetProperties())
             {
-                foreach (Attribute attribute in ((IEnumerable)propertyInfo.GetPublicCustomAttributes(false)).Cast<Attribute>())
+                foreach (Attribute attribute in propertyInfo.GetPublicCustomAttributes(false).Cast<Attribute>())
                 {
                     if (attribute is WGconsole.EnablePrevious)
                     {
@@ -1171,9 +1171,8 @@ namespace Xmltv
                             }
                         }
                     }
-                    string operationCopy = operationLine;
                     int argumentsStart = operationLine.IndexOf("{") + 1;
-                    string argumentsText = operationCopy.Substring(argumentsStart, operationCopy.Length - argumentsStart);
+                    string argumentsText = operationLine.Substring(argumentsStart, operationLine.Length - argumentsStart);
                     string[] commandParts;
                     if (!argumentsText.Contains('{') || !argumentsText.Contains('}'))
                     {
@@ -1191,11 +1190,10 @@ namespace Xmltv
                             '|'
                         });
                         int partIndex = 0;
-                        string[] partsToScan = commandParts;
                         int scanIndex = 0;
-                        while (scanIndex < partsToScan.Length)
+                        while (scanIndex < commandParts.Length)
                         {
-                            if (partsToScan[scanIndex].Contains("scrubs"))
+                            if (commandParts[scanIndex].Contains("scrubs"))
                             {
                                 commandParts[partIndex] = commandParts[partIndex].Replace("scrubs", scrubBlock);
                             }

@@ -179,10 +179,9 @@ namespace Xmltv
                             {
                                 charBytes[i] = (byte)(chars[i] & 255);
                             }
-                            byte[] bytes = charBytes;
-                            for (int j = 0; j < bytes.Length; j++)
+                            for (int j = 0; j < charBytes.Length; j++)
                             {
-                                byte byteValue = bytes[j];
+                                byte byteValue = charBytes[j];
                                 result += $"{byteValue.ToString("D3")}";
                             }
                         }
@@ -295,9 +294,8 @@ namespace Xmltv
                             }
                         }
                     }
-                    string[] splitTerms = b.Split(markerChars, StringSplitOptions.RemoveEmptyEntries);
+                    string[] terms = b.Split(markerChars, StringSplitOptions.RemoveEmptyEntries);
                     string errorMessage = "";
-                    string[] terms = splitTerms;
                     for (int i = 0; i < terms.Length; i++)
                     {
                         string term = terms[i];
@@ -553,7 +551,7 @@ namespace Xmltv
                         {
                             try
                             {
-                                numericResult = (float)(byte)~byte.Parse(numericResult.ToString());
+                                numericResult = (byte)~byte.Parse(numericResult.ToString());
                             }
                             catch
                             {
@@ -630,7 +628,7 @@ namespace Xmltv
                                 value = expressionParts[0].Substring(0, expressionParts[0].Length);
                             }
                             searchStrings[0] = searchStrings[0].Substring(1, searchStrings[0].Length - 2);
-                            numericResult = (double)(value.Split(searchStrings, StringSplitOptions.None).Length - 1);
+                            numericResult = value.Split(searchStrings, StringSplitOptions.None).Length - 1;
                             if (debug && !Silent)
                             {
                                 WG.common.logger.Log.LogLine(WG.common.logger.Log.Lvl.INFO, "     Calculate \"" + searchStrings[0].Replace("!?double!?", "\"").Replace("!?single!?", "'") + "\" # (count)", true, WG.common.logger.Log.OutputType.GUI);
@@ -648,11 +646,11 @@ namespace Xmltv
                         switch (valueType)
                         {
                             case "char":
-                                numericResult = (double)value.Length;
+                                numericResult = value.Length;
                                 break;
                             case "word":
                                 value = value.Replace("|", " ");
-                                numericResult = (double)value.Split(new char[]
+                                numericResult = value.Split(new char[]
                                 {
                                     ' '
                                 }, StringSplitOptions.None).Length;
@@ -665,7 +663,7 @@ namespace Xmltv
                                     '!',
                                     '|'
                                 }, StringSplitOptions.RemoveEmptyEntries);
-                                numericResult = (double)segments.Length;
+                                numericResult = segments.Length;
                                 break;
                             case "paragraph":
                                 value = value.Replace("\\a", "##a##").Replace("\n\r", "\a").Replace("\r\n", "\a");
@@ -675,14 +673,14 @@ namespace Xmltv
                                     '\r',
                                     '\a'
                                 }, StringSplitOptions.RemoveEmptyEntries);
-                                numericResult = (double)segments.Length;
+                                numericResult = segments.Length;
                                 break;
                             case "element":
                                 segments = value.Split(new char[]
                                 {
                                     '|'
                                 }, StringSplitOptions.None);
-                                numericResult = (double)segments.Length;
+                                numericResult = segments.Length;
                                 break;
                         }
                         if (debug && !Silent)
@@ -713,10 +711,10 @@ namespace Xmltv
                         switch (valueType)
                         {
                             case "char":
-                                numericResult = (double)value.IndexOf(searchStrings[0]);
+                                numericResult = value.IndexOf(searchStrings[0]);
                                 if (searchMode == "-@ (last-index-of)")
                                 {
-                                    numericResult = (double)value.LastIndexOf(searchStrings[0]);
+                                    numericResult = value.LastIndexOf(searchStrings[0]);
                                     break;
                                 }
                                 break;
@@ -738,7 +736,7 @@ namespace Xmltv
                                         {
                                             j = -1;
                                         }
-                                        numericResult = (double)j;
+                                        numericResult = j;
                                         break;
                                     }
                                     for (i = segments.Length - 1; i > -1; i--)
@@ -748,7 +746,7 @@ namespace Xmltv
                                             break;
                                         }
                                     }
-                                    numericResult = (double)i;
+                                    numericResult = i;
                                     break;
                                 }
                             case "sentence":
@@ -771,7 +769,7 @@ namespace Xmltv
                                         {
                                             k = -1;
                                         }
-                                        numericResult = (double)k;
+                                        numericResult = k;
                                         break;
                                     }
                                     for (i = segments.Length - 1; i > -1; i--)
@@ -781,7 +779,7 @@ namespace Xmltv
                                             break;
                                         }
                                     }
-                                    numericResult = (double)i;
+                                    numericResult = i;
                                     break;
                                 }
                             case "paragraph":
@@ -805,7 +803,7 @@ namespace Xmltv
                                         {
                                             index = -1;
                                         }
-                                        numericResult = (double)index;
+                                        numericResult = index;
                                         break;
                                     }
                                     searchStrings[0] = searchStrings[0].Replace("\\a", "##a##");
@@ -816,7 +814,7 @@ namespace Xmltv
                                             break;
                                         }
                                     }
-                                    numericResult = (double)i;
+                                    numericResult = i;
                                     break;
                                 }
                             case "element":
@@ -836,7 +834,7 @@ namespace Xmltv
                                         {
                                             index = -1;
                                         }
-                                        numericResult = (double)index;
+                                        numericResult = index;
                                         break;
                                     }
                                     for (i = segments.Length - 1; i > -1; i--)
@@ -846,14 +844,14 @@ namespace Xmltv
                                             break;
                                         }
                                     }
-                                    numericResult = (double)i;
+                                    numericResult = i;
                                     break;
                                 }
                             default:
-                                numericResult = (double)value.IndexOf(searchStrings[0]);
+                                numericResult = value.IndexOf(searchStrings[0]);
                                 if (searchMode == "-@ (last-index-of)")
                                 {
-                                    numericResult = (double)value.LastIndexOf(searchStrings[0]);
+                                    numericResult = value.LastIndexOf(searchStrings[0]);
                                 }
                                 break;
                         }

@@ -573,10 +573,9 @@ internal class XmltvMerger
                 }
                 if (offsetChanged)
                 {
-                    string[] changes = offsetChanges;
-                    for (int j = 0; j < changes.Length; j++)
+                    for (int j = 0; j < offsetChanges.Length; j++)
                     {
-                        string change = changes[j];
+                        string change = offsetChanges[j];
                         if (change != null)
                         {
                             string[] parts = change.Split(',');

@@ -272,8 +272,8 @@ namespace Xmltv
 
         public void InsertProgramme(ProgrammeData data)
         {
-            string start = data.Programme.Start.ToString((TimeZones.Zone)null, (string)null);
-            string stop = data.Programme.Stop.ToString((TimeZones.Zone)null, (string)null);
+            string start = data.Programme.Start.ToString(null, null);
+            string stop = data.Programme.Stop.ToString(null, null);
             string channelId = data.Programme.Channel;
             this.FindInsertPosition(start, stop, channelId);
             XmlElement xmlElement = data.Programme.Export(this.document);

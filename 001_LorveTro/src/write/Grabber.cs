@@ -1746,7 +1746,7 @@ namespace Xmltv
         private static bool ProcessSameAsChannel(SiteGrabber grabber, XmltvWriter writer)
         {
             // create transfer object for logging
-            var logmms = new ChannelStats(grabber.XChannel, (ElementProcessor)null);
+            var logmms = new ChannelStats(grabber.XChannel, null);
 
             // During program execution times accumulate, show relative figures when transfer is complete.
 
@@ -2382,8 +2382,8 @@ namespace Xmltv
                                     foreach (XmlNode overlappingShow in overlappingShows)
                                     {
 
-                                        var start = ((XmlNode)overlappingShow.Attributes["start"]).InnerText;
-                                        var stop = ((XmlNode)overlappingShow.Attributes["stop"]).InnerText;
+                                        var start = overlappingShow.Attributes["start"].InnerText;
+                                        var stop = overlappingShow.Attributes["stop"].InnerText;
                                         var startTime = Utils.ConvertToTime(start);
                                         var stopTime = Utils.ConvertToTime(stop);
                                         var overlappingTitle = overlappingShow["title"].InnerText;
@@ -2411,7 +2411,7 @@ namespace Xmltv
                                                 xmltvWriter.UpdateProgrammeTimes(overlappingShow, "start", xmltvStop);
 
                                                 programmeData.Replaces[overlapIndex] = "";
-                                                ((XmlNode)overlappingShow.Attributes["start"]).Value = xmltvStop;
+                                                overlappingShow.Attributes["start"].Value = xmltvStop;
                                             }
                                             else
                                             if (((startTime < dateTimeParser.PrevStart && stopTime > dateTimeParser.Stop))) // current show is matched to the end, while overlapping closes a gap. (8 in drawing)
@@ -2440,8 +2440,8 @@ namespace Xmltv
                                     {
                                         foreach (XmlNode repair in repairs)
                                         {
-                                            var repairStart = Int64.Parse(((XmlNode)repair.Attributes["start"]).Value);
-                                            var repairStop = Int64.Parse(((XmlNode)repair.Attributes["stop"]).Value);
+                                            var repairStart = Int64.Parse(repair.Attributes["start"].Value);
+                                            var repairStop = Int64.Parse(repair.Attributes["stop"].Value);
 
                                             if (Int64.Parse(xmltvStart.Substring(0, 12)) >= repairStart && Int64.Parse(xmltvStop.Substring(0, 12)) <= repairStop)
                                             {
@@ -3049,7 +3049,7 @@ namespace Xmltv
                                 // also adjust previous show endtime when different s/e times
                                 try
                                 {
-                                    if (showIndex > 0 && long.Parse(programmeData.Programme.Start.ToString((TimeZones.Zone)null, null).Split()[0]) < long.Parse(previousProgrammeData.Programme.Start.ToString((TimeZones.Zone)null, null).Split()[0]))
+                                    if (showIndex > 0 && long.Parse(programmeData.Programme.Start.ToString(null, null).Split()[0]) < long.Parse(previousProgrammeData.Programme.Start.ToString(null, null).Split()[0]))
                                     {
                                         previousProgrammeData.Programme.Stop = programmeData.Programme.Start;
                                     }
@@ -3927,7 +3927,7 @@ namespace Xmltv
                     Log.LogLine(Log.Lvl.VERBOSE, " NEW show added,", outtype);
                 }
 
-                Log.LogLine(Log.Lvl.VERBOSE, "      show with ---- start = " + Utils.ConvertToTime(programmeData.Programme.Start.ToString((TimeZones.Zone)null, null)) + " stop = " + Utils.ConvertToTime(programmeData.Programme.Stop.ToString((TimeZones.Zone)null, null)) + " title = " + programmeData.Programme.Titles.First(), outtype);
+                Log.LogLine(Log.Lvl.VERBOSE, "      show with ---- start = " + Utils.ConvertToTime(programmeData.Programme.Start.ToString(null, null)) + " stop = " + Utils.ConvertToTime(programmeData.Programme.Stop.ToString(null, null)) + " title = " + programmeData.Programme.Titles.First(), outtype);
 
                 for (int i = 0; i < programmeData.Replaces.Count; i++)
                 {
