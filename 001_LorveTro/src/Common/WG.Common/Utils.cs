@@ -308,9 +308,9 @@ namespace WG.Common
         public static string LocateIni(string folder, string iniName)
         {
             var file = iniName + ".ini";
-            foreach (var dir in new[] { folder, Path.Combine(folder, "siteini.user") })
+            foreach (var dir in new[] { folder, Path.Combine(folder, Xmltv.Grabber.SiteIniUserFile) })
                 if (File.Exists(Path.Combine(dir, file))) return Path.Combine(dir, file);
-            var pack = Path.Combine(folder, "siteini.pack");
+            var pack = Path.Combine(folder, Xmltv.Grabber.SiteIniPackFile);
             var found = Directory.Exists(pack) ? Directory.EnumerateFiles(pack, file, SearchOption.AllDirectories).FirstOrDefault() : null;
             return found ?? Path.Combine(folder, iniName);
         }
