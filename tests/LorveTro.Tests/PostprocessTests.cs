@@ -85,6 +85,22 @@ namespace LorveTro.Tests
             Assert.DoesNotContain("Starting REX", log);
         }
 
+        // with no guide to enrich, MDB says so and ends
+        [Fact]
+        public void MdbWithoutAGuideEndsWithItsMessage()
+        {
+            string folder = Setup("<postprocess run=\"y\" grab=\"n\">mdb</postprocess>");
+            File.Delete(Path.Combine(folder, "guide.xml"));
+            Directory.CreateDirectory(Path.Combine(folder, "mdb"));
+            File.WriteAllText(Path.Combine(folder, "mdb", "mdb.config.xml"), "<settings><filename>mdb-guide.xml</filename><mdbsite_movies>testmdb</mdbsite_movies></settings>");
+
+            Assert.Equal(0, GrabHarness.Run(folder));
+
+            string log = GrabHarness.Log(folder);
+            Assert.Contains("doesn't exist", log);
+            Assert.Contains("Finished Postprocess MDB", log);
+        }
+
         [Fact]
         public void MdbEnrichesAMovieAndRecordsANoMatch()
         {

@@ -194,10 +194,10 @@ namespace Xmltv
                 }
             }
             xmltvDocument = LoadXmltv(Grabber.Config.XmltvFile);
-            xmltvDocument.Schemas = schemaSet;
-            xmltvDocument.Validate(schemaValidation);
             if (xmltvDocument != null)
             {
+                xmltvDocument.Schemas = schemaSet;
+                xmltvDocument.Validate(schemaValidation);
                 CandidateSelector xmltvStats = new CandidateSelector(xmltvDocument);
                 result.SelectedMovies = xmltvStats.SelectedMovies.Count;
                 result.SelectedSeries = xmltvStats.SelectedSeries.Count;
