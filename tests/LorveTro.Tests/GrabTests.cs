@@ -54,7 +54,8 @@ namespace LorveTro.Tests
             using var server = new PageServer(new Dictionary<string, string>());
             string folder = ExampleFolder(server, Page(
                 Show("06:00", "07:00", "Morning News", "<span class=\"desc\">Headlines.</span><span class=\"cat\">News</span>"),
-                Show("07:00", "08:30", "Cartoons", "<span class=\"desc\">Fun.</span><span class=\"cat\">Kids</span>")));
+                Show("07:00", "08:30", "Cartoons", "<span class=\"desc\">Fun.</span><span class=\"cat\">Kids</span>"),
+                Show("08:30", "24:00", "Late Film")));
 
             Assert.Equal(0, GrabHarness.Run(folder));
 
@@ -62,10 +63,11 @@ namespace LorveTro.Tests
             var guide = Guide(folder);
             Assert.Equal("Fake One", guide.SelectSingleNode("/tv/channel[@id='Fake.One']/display-name").InnerText);
             var shows = guide.SelectNodes("/tv/programme[@channel='Fake.One']").Cast<XmlElement>().ToList();
-            Assert.Equal(new[] { "Morning News", "Cartoons" }, shows.Select(p => p["title"].InnerText));
+            Assert.Equal(new[] { "Morning News", "Cartoons", "Late Film" }, shows.Select(p => p["title"].InnerText));
             Assert.Equal(Stamp(6, 0), shows[0].GetAttribute("start"));
             Assert.Equal(Stamp(7, 0), shows[0].GetAttribute("stop"));
             Assert.Equal(Stamp(8, 30), shows[1].GetAttribute("stop"));
+            Assert.Equal(Stamp(0, 0, 1), shows[2].GetAttribute("stop"));
             Assert.StartsWith("Headlines.", shows[0]["desc"].InnerText);
             Assert.Equal("Kids", shows[1]["category"].InnerText);
             Assert.Equal("Mozilla/5.0 (example)", server.Requests.Last(r => r.Path.StartsWith("/ch1/")).Headers["User-Agent"]);

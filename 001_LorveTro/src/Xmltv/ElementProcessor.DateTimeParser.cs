@@ -377,7 +377,7 @@ namespace Xmltv
 					}
 					catch (Exception ex)
 					{
-						if (!ex.Message.Contains("The DateTime represented by the string is not supported in calendar System.Globalization.GregorianCalendar."))
+						if (!ex.Message.Contains("is not supported in calendar"))
 						{
 							return result;
 						}
@@ -388,7 +388,7 @@ namespace Xmltv
 						}
 					}
 				}
-				while (!parsed && remaining >= 0);
+				while (!parsed && remaining > 0);
 				return result;
 			}
 
