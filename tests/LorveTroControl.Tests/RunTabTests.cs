@@ -44,7 +44,7 @@ namespace LorveTroControl.Tests
         {
             if (Directory.Exists(Temp)) Directory.Delete(Temp, true);
             foreach (var f in new[] { "adaptersettings.json", "two.ovpn", "LorveTro++.config.xml", "LorveTro++.config.original.xml", "runlog.txt", "adapterlog.txt",
-                "guide.xml", "LorveTro++.log.txt", "WGLicense.log.txt", "merged.xml", "merged_prev.xml" })
+                "guide.xml", "LorveTro++.log.txt", "WGLicense.log.txt", "merged.xml", "merged_prev.xml", "seen.txt" })
                 File.Delete(Path.Combine(Dir, f));
         }
 
@@ -170,6 +170,24 @@ namespace LorveTroControl.Tests
                 Assert.Single(log.Split('\n'), l => l.Contains("WG++ exited with code"));
                 Assert.DoesNotContain("Starting site 'two.tv'", log);
                 Assert.Equal(ConfigXml, File.ReadAllText(Config));
+            }
+        }
+
+        // channels inside a <channels> group are a site's too: each site's run holds its own channels only
+        [Fact]
+        public void Each_site_runs_with_only_its_own_channels_also_those_of_a_channel_group()
+        {
+            File.Delete(Exe);
+            File.WriteAllText(Exe, "#!/bin/sh\ngrep -c '<channel ' \"$1/LorveTro++.config.xml\" >> \"$1/seen.txt\"\n"); // counts the channels it is given
+            Process.Start("chmod", $"+x \"{Exe}\"").WaitForExit();
+            using (var form = NewForm())
+            {
+                File.WriteAllText(Config, ConfigXml.Replace("  <channel update=\"i\" site=\"one.tv\"", "  <channels>\n  <channel update=\"i\" site=\"one.tv\"")
+                    .Replace("</settings>", "  </channels>\n</settings>"));
+
+                Start(form);
+
+                Assert.Equal("1\n1\n", File.ReadAllText(Path.Combine(Dir, "seen.txt")));
             }
         }
 
